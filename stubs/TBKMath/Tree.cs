@@ -76,6 +76,15 @@ namespace TBKMath
             Name = string.Empty;
         }
 
+        /// <summary>A single node with the given name and contents, for building trees in code.</summary>
+        internal static Tree<T> Node(string name, T contents)
+        {
+            Tree<T> node = new Tree<T>();
+            node.Name = name;
+            node.Contents = contents;
+            return node;
+        }
+
         /// <summary>Appends a child and makes this node its parent.</summary>
         public void AddChild(Tree<T> child)
         {
