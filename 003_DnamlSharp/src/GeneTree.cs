@@ -8,6 +8,7 @@ using Bio;
 using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
+using CalriVan;
 
 
 namespace DnamlSharp

@@ -2,6 +2,9 @@ using System;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("DnamlSharp")]
 
 namespace CalriVan
 {

@@ -59,7 +59,7 @@ namespace CalriVan
 
         public static Polymer<PMFEnc, Double[]> GetConsensus(PolymerPair<PMFEnc, Double[], PMFEnc, Double[]> pair)
         {
-            Polymer<PMFEnc, Double[]> cons = new Polymer<PMFEnc, Double[]>("consensus", null, null, -33);
+            Polymer<PMFEnc, Double[]> cons = new Polymer<PMFEnc, Double[]>("consensus", (string)null, null, -33);
             cons.Seq = new Double[pair.Length][];
             for (Int32 i = 0; i < pair.Length; i++)
             {
@@ -134,7 +134,7 @@ namespace CalriVan
                 weights[i] = weights[i] / weightSum;
             }
 
-            Polymer<PMFEnc, Double[]> cons = new Polymer<PMFEnc, Double[]>("consensus", null, null, -33);
+            Polymer<PMFEnc, Double[]> cons = new Polymer<PMFEnc, Double[]>("consensus", (string)null, null, -33);
             cons.Seq = new Double[pair.Length][];
             for (Int32 i = 0; i < pair.Length; i++)
             {

@@ -296,9 +296,9 @@ namespace CalriVan
         /// <returns>The monomer at that position.</returns>
         public T Seq(string uid, int position)
         {
-            // Only Jump positions hold a residue. Every other gap state returns the encoder's gap
+            // Only None positions hold a residue. Every other gap state returns the encoder's gap
             // value.
-            if (Indicator[uid][position] == GapType.Jump)
+            if (Indicator[uid][position] == GapType.None)
             { return members[uid].Seq[Map[uid][position]]; }
             else { return Encoder.GapValue; }
         }
@@ -309,7 +309,7 @@ namespace CalriVan
         /// <returns>PMF of the reference.</returns>
         public double[] RefSeq(int position)
         {
-            if (Indicator["Reference"][position] == GapType.Jump)
+            if (Indicator["Reference"][position] == GapType.None)
             { return Reference.Seq[Map["Reference"][position]]; }
             else { return pmfe.GapValue; }
         }
@@ -328,7 +328,7 @@ namespace CalriVan
             int adjust = pos;
             // At a gap, the search moves left to the nearest residue and uses its score. Leading
             // gaps with no residue to their left give 0.
-            while (Indicator[uid][adjust] != GapType.Jump)
+            while (Indicator[uid][adjust] != GapType.None)
             {
                 --adjust;
                 if (adjust < 0) { return 0; }

@@ -37,7 +37,7 @@ namespace CalriVan
                 }
             }
            
-            Polymer<PMFEnc, Double[]> np = new Polymer<PMFEnc, Double[]>(p.UID + "-normalized", null, null, -33);
+            Polymer<PMFEnc, Double[]> np = new Polymer<PMFEnc, Double[]>(p.UID + "-normalized", (string)null, null, -33);
             np.Seq = pmfSeq;
             return np;
         }

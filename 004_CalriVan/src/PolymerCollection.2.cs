@@ -349,12 +349,14 @@ namespace CalriVan
         }
 
         /// <summary>Returns an enumerator</summary>
-        public IEnumerator GetEnumerator()
+        public PolymerEnum<U,T> GetEnumerator()
         {
             // The enumerator walks the live dictionary, so changing members during a foreach makes
             // MoveNext throw.
             return new PolymerEnum<U,T>(members);
         }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
         /// <summary>
         /// An empty collection yields 0.

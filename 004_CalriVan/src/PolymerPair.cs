@@ -234,7 +234,7 @@ namespace CalriVan
 
             // In a gap column, map[0][pos] holds the neighbouring residue index, so the gap value
             // is returned instead of indexing the sequence.
-            if (this.gapIndicator[0][pos] == GapType.GapNone)
+            if (this.gapIndicator[0][pos] == GapType.None)
             {
                 return (this.polymer0.Seq[this.map[0][pos]]);
             }
@@ -248,7 +248,7 @@ namespace CalriVan
         /// underlying polymer collection</summary>
         public T1 Seq1(int pos)
         {
-            if (this.gapIndicator[1][pos] == GapType.GapNone)
+            if (this.gapIndicator[1][pos] == GapType.None)
             {
                 return (this.polymer1.Seq[this.map[1][pos]]);
             }
@@ -266,7 +266,7 @@ namespace CalriVan
             int gapPosition = pos;
             // A gap column takes the quality of the nearest residue to its left. If only gaps lie
             // to the left, the result is 0.
-            while (this.gapIndicator[0][gapPosition] != GapType.GapNone)
+            while (this.gapIndicator[0][gapPosition] != GapType.None)
             {
                 gapPosition--;
                 if (gapPosition < 0)
@@ -283,7 +283,7 @@ namespace CalriVan
         public byte Qual1(int pos)
         {
             int gapPosition = pos;
-            while (this.gapIndicator[1][gapPosition] != GapType.GapNone)
+            while (this.gapIndicator[1][gapPosition] != GapType.None)
             {
                 gapPosition--;
                 if (gapPosition < 0)

@@ -265,7 +265,7 @@ namespace CalriVan
 			return rtnVec;
 		}
 
-		public static PolymerAlignment<PMFEnc, double[]> ToPMFs(PolymerAlignment<DegNucEnc, byte> alignment)
+		public static PolymerAlignment<PMFEnc, double[]> ToPMFs(this PolymerAlignment<DegNucEnc, byte> alignment)
 		{
 			var coll = new PolymerCollection<PMFEnc, double[]>();
 			var map = new Dictionary<string, int[]>();
