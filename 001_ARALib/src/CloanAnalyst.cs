@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using CalriVan;
+using TBKMath;
 
 namespace ARALib
 {
@@ -121,7 +122,7 @@ namespace ARALib
             }//end if collection has more than two sequences
             else
             {
-                string alignString = cloan.HeavyChainAlignment.ToString(SequenceFileFormat.Linear);
+                string alignString = cloan.HeavyChainAlignment.ToString(SequenceFileFormat.FASTA);
                 TreeOptions opts = new TreeOptions();
                 GeneTree genetree = new GeneTree(alignString, opts);
                 cloan.HTreeDescriptor = genetree.NewickTree;
@@ -169,7 +170,7 @@ namespace ARALib
             }//end if collection has more than two sequences
             else
             {
-                string alignString = cloan.LightChainAlignment.ToString(SequenceFileFormat.Linear);
+                string alignString = cloan.LightChainAlignment.ToString(SequenceFileFormat.FASTA);
                 TreeOptions opts = new TreeOptions();
                 GeneTree genetree = new GeneTree(alignString, opts);
                 cloan.LTreeDescriptor = genetree.NewickTree;
@@ -498,7 +499,7 @@ namespace ARALib
             }//end if the new collection has more than two sequences
             else
             {
-                string alignString = pseq.ToString(SequenceFileFormat.Linear);
+                string alignString = pseq.ToString(SequenceFileFormat.FASTA);
                 TreeOptions opts = new TreeOptions();
                 GeneTree genetree = new GeneTree(alignString, opts);
                 tree = genetree.NewickTree;
@@ -699,12 +700,12 @@ namespace ARALib
             {
                 // The inferred ancestor becomes the alignment reference, so later adds and
                 // CompareFounders align against it.
-                cloan.HeavyChainAlignment.SetReference(ua, cloan.HeavyChainAlignment.Map[nameof(pmfPair.Reference)]);
+                cloan.HeavyChainAlignment.SetReference(ua, cloan.HeavyChainAlignment.Map["Reference"]);
                 cloan.HGSM = raSum.ComputeGeneSegmentMarginals(rpp.LogLikelihoods, true);
             }//end if heavy chain
             else
             {
-                cloan.LightChainAlignment.SetReference(ua, cloan.LightChainAlignment.Map[nameof(pmfPair.Reference)]);
+                cloan.LightChainAlignment.SetReference(ua, cloan.LightChainAlignment.Map["Reference"]);
                 cloan.LGSM = raSum.ComputeGeneSegmentMarginals(rpp.LogLikelihoods, true);
             }//end else light chain
             return true;

@@ -339,7 +339,7 @@ public UAData ComputeUCA(String treeDescriptor, PolymerAlignment <DegNucEnc,byte
     // MDL and marked-alignment steps.
     recombinationParameterProcessor.LogLikelihoods.ExponentiateAndNormalize();
     RecombinationAnalysisSummarizer recombinationAnalysisSummarizer = new RecombinationAnalysisSummarizer();
-    GeneSegmentMarginals gsm = recombinationAnalysisSummarizer.ComputeGeneSegmentMarginals(recombinationParameterProcessor.LogLikelihoods, marginalVD: true);
+    GeneSegmentMarginals gsm = recombinationAnalysisSummarizer.ComputeGeneSegmentMarginals(recombinationParameterProcessor.LogLikelihoods, true);
     Polymer<PMFEnc, double[]> upt = recombinator.GetUA(recombinationParameterProcessor.LogLikelihoods);
 
     if(upt == null)

@@ -21,14 +21,6 @@ namespace ARALib
         Empty
     }
 
-    public enum SegmentType
-    {
-        V,
-        D,
-        J,
-        Undetermined
-    }
-
     public enum VRGRegion
     {
         FR1,

@@ -125,7 +125,7 @@ namespace ARALib
                 {
                     if (gene.IsComplete3Prime.HasValue && gene.IsComplete3Prime.Value)
                     {
-                        gene.Seq = appendPNucleotides(gene.Seq, NucleicAcidEnd.Three, maxPExtension);
+                        gene.Seq = appendPNucleotides(gene.Seq, NucleicAcidEnd.ThreePrime, maxPExtension);
                         gene.PExtensionLength = maxPExtension;
                     }
                     else
@@ -135,7 +135,7 @@ namespace ARALib
                 {
                     if (gene.IsComplete5Prime.HasValue && gene.IsComplete5Prime.Value)
                     {
-                        gene.Seq = appendPNucleotides(gene.Seq, NucleicAcidEnd.Five, maxPExtension);
+                        gene.Seq = appendPNucleotides(gene.Seq, NucleicAcidEnd.FivePrime, maxPExtension);
                         gene.PExtensionLength = maxPExtension;
                         gene.ShiftAnnotations(maxPExtension);
                     }
@@ -146,7 +146,7 @@ namespace ARALib
                 {
                     if (gene.IsComplete3Prime.HasValue && gene.IsComplete3Prime.Value)
                     {
-                        gene.Seq = appendPNucleotides(gene.Seq, NucleicAcidEnd.Three, maxPExtension);
+                        gene.Seq = appendPNucleotides(gene.Seq, NucleicAcidEnd.ThreePrime, maxPExtension);
                         gene.PExtensionLength = maxPExtension;
                     }
                     else
@@ -157,7 +157,7 @@ namespace ARALib
                     // extended.
                     if (gene.IsComplete5Prime.HasValue && gene.IsComplete5Prime.Value)
                     {
-                        gene.Seq = appendPNucleotides(gene.Seq, NucleicAcidEnd.Five, maxPExtension);
+                        gene.Seq = appendPNucleotides(gene.Seq, NucleicAcidEnd.FivePrime, maxPExtension);
                         gene.PExtensionLength = maxPExtension;
                         gene.ShiftAnnotations(maxPExtension);
                     }
@@ -237,7 +237,7 @@ namespace ARALib
 
             T[] newSeq = new T[newLength];
 
-            if (end == NucleicAcidEnd.Three)
+            if (end == NucleicAcidEnd.ThreePrime)
             {
                 seq.CopyTo(newSeq, 0);
                 for (int i = 0; i < maxPExtension; i++)

@@ -204,10 +204,11 @@ namespace ARALib
                         pair = geneScores.ItemByName(gsTree.Name);
                         PolymerPair<U1, T1, U2, T2> newPair = new PolymerPair<U1, T1, U2, T2>(pair.Polymer0, activeVolume.GeneSegments[st.Name], pair.Map[0], pair.Map[1]);
                         kernel.Polymer1 = newPair.Polymer1;
-                        double gfS = aligner.ScoreAlignedPair(newPair);
+                        VRGPair<U1, T1, U2, T2> tmpVRGPair = new VRGPair<U1, T1, U2, T2>(newPair, activeVolume.GeneSegments[st.Name]);
+                        tmpVRGPair.Rescore(kernel);
+                        double gfS = tmpVRGPair.Score[tmpVRGPair.Score.Length - 1];
                         if (gfS >= geneScores.TopScore - threshold)
                         {
-                            VRGPair<U1, T1, U2, T2> tmpVRGPair = new VRGPair<U1, T1, U2, T2>(newPair, activeVolume.GeneSegments[st.Name]);
                             tmpVRGPair.CreateInverseMap();
                             tmpVRGPair.Name = st.Name;
                             geneScores.Add(tmpVRGPair, gfS);

@@ -797,9 +797,9 @@ namespace ARALib
             {
                 rm.RJonJConc.Add(kv.Key,kv.Value.Count);
             }
-            // Only chain H gets a D table. Otherwise D stays null and the D concentrations are not
+            // Only the heavy chain gets a D table. Otherwise D stays null and the D concentrations are not
             // set.
-            if (ggl.Chain == Chain.H)
+            if (ggl.Chain == ChainType.Heavy)
             {
                 rm.DRDPMF = ComputeUniformPriorD(ggl.GeneSegmentVolumes[SegmentType.D]);
                 rm.DConc = rm.DRDPMF.Count;

@@ -125,7 +125,7 @@ namespace ARALib
             {
                 // Only positions where both the query and the gene carry a letter can serve as the
                 // V end, because Map gives no valid coordinates inside a gap.
-                if (vPair.IsGap(1, v3LoopIndex) == GapType.NoGap && vPair.IsGap(0, v3LoopIndex) == GapType.NoGap)
+                if (vPair.IsGap(1, v3LoopIndex) == GapType.None && vPair.IsGap(0, v3LoopIndex) == GapType.None)
                 {
                     double vScore = vPair.Score[v3LoopIndex];
 
@@ -151,7 +151,7 @@ namespace ARALib
                         {
                             for (int k33 = 1; k33 < jStart; k33++)
                             {
-                                if (jPair.IsGap(0, k33) == GapType.NoGap && jPair.IsGap(1, k33) == GapType.NoGap)
+                                if (jPair.IsGap(0, k33) == GapType.None && jPair.IsGap(1, k33) == GapType.None)
                                 {
                                     int jStartIndex = jPair.Map[0][k33] + qOffset;
 
@@ -177,7 +177,7 @@ namespace ARALib
 
                                         for (int d3LoopIndex = 1; d3LoopIndex < dPair.Length - 1; d3LoopIndex++)
                                         {
-                                            if (dPair.IsGap(0, d3LoopIndex) == GapType.NoGap && dPair.IsGap(1, d3LoopIndex) == GapType.NoGap)
+                                            if (dPair.IsGap(0, d3LoopIndex) == GapType.None && dPair.IsGap(1, d3LoopIndex) == GapType.None)
                                             {
                                                 // D alignment positions are offset by qOffset + 1 to
                                                 // reach the NScores coordinates, one more than the
@@ -219,7 +219,7 @@ namespace ARALib
 
                                                 for (int d5LoopIndex = d3LoopIndex + 1; d5LoopIndex < dPair.Length; d5LoopIndex++)
                                                 {
-                                                    if (dPair.IsGap(0, d5LoopIndex) == GapType.NoGap && dPair.IsGap(1, d5LoopIndex) == GapType.NoGap)
+                                                    if (dPair.IsGap(0, d5LoopIndex) == GapType.None && dPair.IsGap(1, d5LoopIndex) == GapType.None)
                                                     {
                                                         //Need to go back 1 before the D start to get the correct Score.
                                                         double dScore = dPair.Score[d5LoopIndex] - dPair.Score[d3LoopIndex - 1];
@@ -395,7 +395,7 @@ namespace ARALib
 
                             for (int d3LoopIndex = 1; d3LoopIndex < dPair.Length - 1; d3LoopIndex++)
                             {
-                                if (dPair.IsGap(0, d3LoopIndex) == GapType.NoGap && dPair.IsGap(1, d3LoopIndex) == GapType.NoGap)
+                                if (dPair.IsGap(0, d3LoopIndex) == GapType.None && dPair.IsGap(1, d3LoopIndex) == GapType.None)
                                 {
                                     //Map position to NSequence, NScores coordinates
                                     int dStartIndex = dPair.Map[0][d3LoopIndex] + qOffset + 1;
@@ -411,7 +411,7 @@ namespace ARALib
 
                                     for (int d5LoopIndex = d3LoopIndex + 1; d5LoopIndex < dPair.Length; d5LoopIndex++)
                                     {
-                                        if (dPair.IsGap(0, d5LoopIndex) == GapType.NoGap && dPair.IsGap(1, d5LoopIndex) == GapType.NoGap)
+                                        if (dPair.IsGap(0, d5LoopIndex) == GapType.None && dPair.IsGap(1, d5LoopIndex) == GapType.None)
                                         {
                                             double dScore = dPair.Score[d5LoopIndex] - dPair.Score[d3LoopIndex - 1];
 

@@ -12,6 +12,7 @@ namespace  ARALib
         V,
         D,
         J,
+        Undetermined,
         SubV,
         SubJ,
         SubL

@@ -141,7 +141,7 @@ namespace ARALib
             {
                 // The nucleotide draw indexes the valid nucleotide symbols, so the weights must
                 // line up with that symbol order.
-                sb.Append(SymbolSets.ValidSymbols(MonomerType.Nucleotide)[nucleotideDistribution.Next()]);
+                sb.Append(SymbolSets.ValidSymbols(MonomerType.PureNucleotide)[nucleotideDistribution.Next()]);
             }
             return sb.ToString();
         }
@@ -231,7 +231,7 @@ namespace ARALib
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < count; i++)
             {
-                sb.Append(SymbolSets.ValidSymbols(MonomerType.Nucleotide)[nucleotideDistribution.Next()]);
+                sb.Append(SymbolSets.ValidSymbols(MonomerType.PureNucleotide)[nucleotideDistribution.Next()]);
             }
             return sb.ToString();
         }

@@ -189,9 +189,9 @@ namespace ARALib
                     {
                         score[j] = kernel.ContinueGapScore1(vrgp.Map[0][j], vrgp.Map[1][j]);
                     }
-                    else if (vrgp.IsGap(1, j) == GapType.Unmatched)
+                    else if (vrgp.IsGap(1, j) == GapType.End)
                     {
-                        // A query residue with an Unmatched partner scores only by the query's
+                        // A query residue with an unmatched (End) partner scores only by the query's
                         // unmatched score.
                         score[j] = kernel.UnmatchedScoreArray0[vrgp.Map[0][j]];
                     }
@@ -212,9 +212,9 @@ namespace ARALib
                         score[j] = kernel.ContinueGapScore0(vrgp.Map[0][j], vrgp.map[1][j]);
                     }
                 }
-                else if (vrgp.IsGap(0, j) == GapType.Unmatched)
+                else if (vrgp.IsGap(0, j) == GapType.End)
                 {
-                    // An Unmatched query column scores only by the segment residue's unmatched
+                    // An unmatched (End) query column scores only by the segment residue's unmatched
                     // score.
                     score[j] = kernel.UnmatchedScoreArray1[vrgp.Map[1][j]];
                 }

@@ -296,7 +296,7 @@ namespace Cloanalyst
                     int index = 4 * i + j;
                     // Assumes the DNA symbol set has at least four entries; ordering follows that
                     // set, not a fixed A, C, T, G.
-                    temp[index] = chains[i] + CalriVan.SymbolSets.ValidSymbols(CalriVan.MonomerType.DNA)[j].ToString();
+                    temp[index] = chains[i] + CalriVan.SymbolSets.ValidSymbols(CalriVan.MonomerType.PureNucleotide)[j].ToString();
                 }
             }
             return temp;
