@@ -140,14 +140,14 @@ namespace Cloanalyst
         /// </summary>
         public static Dictionary<VRGRegion, string> RegionGroups = new Dictionary<VRGRegion, string>
         {
-            {VRGRegion.fr1, "FR"},
-            {VRGRegion.fr2, "FR"},
-            {VRGRegion.fr3, "FR"},
-            {VRGRegion.fr4, "FR"},
-            {VRGRegion.cdr1, "CDR"},
-            {VRGRegion.cdr2, "CDR"},
-            {VRGRegion.cdr23, "CDR"},
-            {VRGRegion.unknown, "Invalid"}
+            {VRGRegion.FR1, "FR"},
+            {VRGRegion.FR2, "FR"},
+            {VRGRegion.FR3, "FR"},
+            {VRGRegion.FR4, "FR"},
+            {VRGRegion.CDR1, "CDR"},
+            {VRGRegion.CDR2, "CDR"},
+            {VRGRegion.CDR3, "CDR"},
+            {VRGRegion.Invalid, "Invalid"}
         };
 
         /// <summary>
@@ -156,18 +156,18 @@ namespace Cloanalyst
         /// </summary>
         public static Dictionary<char, VRGRegion> RegionDecoder = new Dictionary<char, VRGRegion>
         {
-            {'1', VRGRegion.fr1},
-            {'2', VRGRegion.fr2},
-            {'3', VRGRegion.fr3},
-            {'4', VRGRegion.fr4},
-            {'A', VRGRegion.cdr1},
-            {'B', VRGRegion.cdr2},
-            {'C', VRGRegion.cdr23},
-            {'V', VRGRegion.cdr23},
-            {'D', VRGRegion.cdr23},
-            {'J', VRGRegion.cdr23},
-            {'N', VRGRegion.cdr23},
-            {' ', VRGRegion.unknown}
+            {'1', VRGRegion.FR1},
+            {'2', VRGRegion.FR2},
+            {'3', VRGRegion.FR3},
+            {'4', VRGRegion.FR4},
+            {'A', VRGRegion.CDR1},
+            {'B', VRGRegion.CDR2},
+            {'C', VRGRegion.CDR3},
+            {'V', VRGRegion.CDR3},
+            {'D', VRGRegion.CDR3},
+            {'J', VRGRegion.CDR3},
+            {'N', VRGRegion.CDR3},
+            {' ', VRGRegion.Invalid}
         };
         public static Dictionary<string, MutationAnalysis> AnalyzeMutations(Dictionary<string, Tuple<VRGMutationList, double[]>> mutations, Dictionary<string,Dictionary<string, double[]>> expected)
         {
@@ -210,14 +210,14 @@ namespace Cloanalyst
         {
             // The region boundaries must be ascending; a position falls in the first region whose
             // upper bound exceeds it. Out-of-range positions give unknown.
-            if (pos < 0 | pos >= vrg.Seq.Length) { return VRGRegion.unknown; }
-            if (pos < vrg.CDR1Start) { return VRGRegion.fr1; }
-            if (pos < vrg.FR2Start) { return VRGRegion.cdr1; }
-            if (pos < vrg.CDR2Start) { return VRGRegion.fr2; }
-            if (pos < vrg.FR3Start) { return VRGRegion.cdr2; }
-            if (pos < vrg.CDR3Start) { return VRGRegion.fr3; }
-            if (pos < vrg.FR4Start) { return VRGRegion.cdr23; }
-            return VRGRegion.fr4;
+            if (pos < 0 | pos >= vrg.Seq.Length) { return VRGRegion.Invalid; }
+            if (pos < vrg.CDR1Start) { return VRGRegion.FR1; }
+            if (pos < vrg.FR2Start) { return VRGRegion.CDR1; }
+            if (pos < vrg.CDR2Start) { return VRGRegion.FR2; }
+            if (pos < vrg.FR3Start) { return VRGRegion.CDR2; }
+            if (pos < vrg.CDR3Start) { return VRGRegion.FR3; }
+            if (pos < vrg.FR4Start) { return VRGRegion.CDR3; }
+            return VRGRegion.FR4;
         }
         private void WriteMutationAnalysisList(Dictionary<string,MutationAnalysis> ma, string filename)
         {
@@ -349,7 +349,7 @@ namespace Cloanalyst
 
                 LikelihoodDegNucKernel Lkernel = new LikelihoodDegNucKernel(0.001, 0.1, 0.2);
                 // create ui_ua_inferrer (with the heavy chain gene segment library), 
-                FounderInferrer ui_ua_inferrer = new FounderInferrer(gslProvider.SelectedGeneSegmentLibrary(ChainType.IGH), kernel, Lkernel,  null);
+                FounderInferrer ui_ua_inferrer = new FounderInferrer(gslProvider.SelectedGeneSegmentLibrary(ChainType.Heavy), kernel, Lkernel,  null);
                 UA_results[0] = ui_ua_inferrer.ComputeUCA(tree, aln, -1.0);
                 // and compute the UA.
                 Message += "UCA computation complete.\n";
@@ -384,17 +384,17 @@ namespace Cloanalyst
             region_mutprobs.Add("Invalid", new double[] { 0.0, 0.0 });
             Dictionary<VRGRegion, double[]> reg_mutprobs = new Dictionary<VRGRegion, double[]>
             {
-                {VRGRegion.fr1, new double[] {0.0, 0.0}},
-                {VRGRegion.fr2, new double[] {0.0, 0.0}},
-                {VRGRegion.fr3, new double[] {0.0, 0.0}},
-                {VRGRegion.fr4, new double[] {0.0, 0.0}},
-                {VRGRegion.cdr1, new double[] {0.0, 0.0}},
-                {VRGRegion.cdr2, new double[] {0.0, 0.0}},
-                {VRGRegion.cdr23, new double[] {0.0, 0.0}},
-                {VRGRegion.unknown, new double[] {0.0, 0.0}}
+                {VRGRegion.FR1, new double[] {0.0, 0.0}},
+                {VRGRegion.FR2, new double[] {0.0, 0.0}},
+                {VRGRegion.FR3, new double[] {0.0, 0.0}},
+                {VRGRegion.FR4, new double[] {0.0, 0.0}},
+                {VRGRegion.CDR1, new double[] {0.0, 0.0}},
+                {VRGRegion.CDR2, new double[] {0.0, 0.0}},
+                {VRGRegion.CDR3, new double[] {0.0, 0.0}},
+                {VRGRegion.Invalid, new double[] {0.0, 0.0}}
             };
 
-            VRGRegion lastRegion = VRGRegion.unknown;
+            VRGRegion lastRegion = VRGRegion.Invalid;
             Array subTypes = Enum.GetValues(typeof(SubstitutionType));
             StringBuilder RegionValuesStr = new StringBuilder();            
             RegionValuesStr.Append("VRG.UID\t");
@@ -521,7 +521,7 @@ namespace Cloanalyst
             DegNucEnc enc = new DegNucEnc();
             // Compute expected cdr/fr counts
             Dictionary<string, Dictionary<string, double[]>> returnValues = new Dictionary<string, Dictionary<string, double[]>>();
-            VRGRegion lastRegion = VRGRegion.unknown;
+            VRGRegion lastRegion = VRGRegion.Invalid;
             Array subTypes = Enum.GetValues(typeof(SubstitutionType));
 
             // Iterate over sequences

@@ -111,7 +111,7 @@ namespace Cloanalyst
         {
             Dictionary<SegmentType, Tree<bool>> treeList = new Dictionary<SegmentType, Tree<bool>>();
             string filename;
-            if (chainType == ChainType.H)
+            if (chainType == ChainType.Heavy)
             {                
                 #region heavy chain structure trees.
                 // The leading backslash is needed because the name is appended directly to
@@ -120,56 +120,56 @@ namespace Cloanalyst
                 try
                 {
                     Tree<bool> vStructure = new Tree<bool>(File.ReadAllText(geneSegmentDirectory.FullName + filename));
-                    treeList.Add(SegmentType.v, vStructure);
+                    treeList.Add(SegmentType.V, vStructure);
                 }
                 catch
                 {
-                    treeList.Add(SegmentType.v, null);
+                    treeList.Add(SegmentType.V, null);
                 }
                 filename = String.Format(@"\{0} IGHJ[{1}]Structure.nwk", species, version);
                 try
                 {
                     Tree<bool> jStructure = new Tree<bool>(File.ReadAllText(geneSegmentDirectory.FullName + filename));
-                    treeList.Add(SegmentType.j, jStructure);
+                    treeList.Add(SegmentType.J, jStructure);
                 }
                 catch
                 {
-                    treeList.Add(SegmentType.j, null);
+                    treeList.Add(SegmentType.J, null);
                 }
                 filename = String.Format(@"\{0} IGHD[{1}]Structure.nwk", species, version);
                 try
                 {
                     Tree<bool> dStructure = new Tree<bool>(File.ReadAllText(geneSegmentDirectory.FullName + filename));
-                    treeList.Add(SegmentType.d, dStructure);
+                    treeList.Add(SegmentType.D, dStructure);
                 }
                 catch
                 {
-                    treeList.Add(SegmentType.d, null);
+                    treeList.Add(SegmentType.D, null);
                 }
                 #endregion
             }
-            else if (chainType == ChainType.K)
+            else if (chainType == ChainType.Kappa)
             {
                 #region kappa light chain structure trees
                 filename = String.Format(@"\{0} IGKV[{1}]Structure.nwk", species, version);
                 try
                 {
                     Tree<bool> vStructure = new Tree<bool>(File.ReadAllText(geneSegmentDirectory.FullName + filename));
-                    treeList.Add(SegmentType.v, vStructure);
+                    treeList.Add(SegmentType.V, vStructure);
                 }
                 catch
                 {
-                    treeList.Add(SegmentType.v, null);
+                    treeList.Add(SegmentType.V, null);
                 }
                 filename = String.Format(@"\{0} IGKJ[{1}]Structure.nwk", species, version);
                 try
                 {
                     Tree<bool> jStructure = new Tree<bool>(File.ReadAllText(geneSegmentDirectory.FullName + filename));
-                    treeList.Add(SegmentType.j, jStructure);
+                    treeList.Add(SegmentType.J, jStructure);
                 }
                 catch
                 {
-                    treeList.Add(SegmentType.j, null);
+                    treeList.Add(SegmentType.J, null);
                 }
                 #endregion
             }
@@ -180,21 +180,21 @@ namespace Cloanalyst
                 try
                 {
                     Tree<bool> vStructure = new Tree<bool>(File.ReadAllText(geneSegmentDirectory.FullName + filename));
-                    treeList.Add(SegmentType.v, vStructure);
+                    treeList.Add(SegmentType.V, vStructure);
                 }
                 catch
                 {
-                    treeList.Add(SegmentType.v, null);
+                    treeList.Add(SegmentType.V, null);
                 }
                 filename = String.Format(@"\{0} IGLJ[{1}]Structure.nwk", species, version);
                 try
                 {
                     Tree<bool> jStructure = new Tree<bool>(File.ReadAllText(geneSegmentDirectory.FullName + filename));
-                    treeList.Add(SegmentType.j, jStructure);
+                    treeList.Add(SegmentType.J, jStructure);
                 }
                 catch
                 {
-                    treeList.Add(SegmentType.j, null);
+                    treeList.Add(SegmentType.J, null);
                 }
                 #endregion
             }    
@@ -652,10 +652,10 @@ namespace Cloanalyst
                 // Folder names follow the list index, so reordering the list renumbers the clone
                 // folders.
                 DirectoryInfo cloneDirectory = Directory.CreateDirectory(paDirectory.FullName + @"\Clone" + i);
-                // Clonal and Polyclonal clones get both heavy and light output. Each chain is
+                // Paired clones get both heavy and light output. Each chain is
                 // written three times: as an NPMF of PMFs, as a FASTA alignment and as a Newick
                 // clonogram.
-                if (cloan.ClonType == CloneType.HeavyIntermediate | cloan.ClonType == CloneType.Clonal | cloan.ClonType == CloneType.Polyclonal)
+                if (cloan.ClonType == CloneType.HeavyOnly | cloan.ClonType == CloneType.PairedKappa | cloan.ClonType == CloneType.PairedLambda)
                 {
                     string heavyIntermStr = Writer.WriteNPMF(cloan.HeavyChainAlignment.ToPMFs());
                     File.WriteAllText(Path.Combine(cloneDirectory.FullName, "HeavyIntermediates.npmf"), heavyIntermStr);
@@ -663,13 +663,13 @@ namespace Cloanalyst
                     File.WriteAllText(Path.Combine(cloneDirectory.FullName, @"HeavyIntermediates.fasta"), heavyIntermStr);
                     File.WriteAllText(Path.Combine(cloneDirectory.FullName, @"HeavyClonogram.nwk"), cloan.HTreeDescriptor);
                 }
-                if (cloan.ClonType == CloneType.KappaIntermediate | cloan.ClonType == CloneType.LambdaIntermediate | cloan.ClonType == CloneType.Clonal | cloan.ClonType == CloneType.Polyclonal)
+                if (cloan.ClonType == CloneType.KappaOnly | cloan.ClonType == CloneType.LambdaOnly | cloan.ClonType == CloneType.PairedKappa | cloan.ClonType == CloneType.PairedLambda)
                 {
                     string lightIntermStr = Writer.WriteNPMF(cloan.LightChainAlignment.ToPMFs());
                     string chainType = "";
-                    // Clonal clones are labelled Kappa. Polyclonal clones and lambda intermediates
+                    // PairedKappa clones are labelled Kappa. PairedLambda clones and lambda-only clones
                     // fall through to Lambda.
-                    if (cloan.ClonType == CloneType.KappaIntermediate | cloan.ClonType == CloneType.Clonal) chainType = "Kappa";
+                    if (cloan.ClonType == CloneType.KappaOnly | cloan.ClonType == CloneType.PairedKappa) chainType = "Kappa";
                     else chainType = "Lambda";
                     File.WriteAllText(Path.Combine(cloneDirectory.FullName, chainType + "Intermediates.npmf"), lightIntermStr);
                     lightIntermStr = cloan.LightChainAlignment.ToString(SequenceFileFormat.FASTA);
@@ -709,9 +709,9 @@ namespace Cloanalyst
                 // and so does the Clone{i} folder written by WritePartition when given the same
                 // list.
                 summary.Append(String.Format("C{0}\t{1}\t{2}", i, cloans[i].Count, cloans[i].MDLH + cloans[i].MDLL));
-                // Kappa and lambda intermediates have no heavy-chain data, so two empty columns
+                // Kappa-only and lambda-only clones have no heavy-chain data, so two empty columns
                 // keep the seven-column layout.
-                if (cloans[i].ClonType != CloneType.KappaIntermediate && cloans[i].ClonType != CloneType.LambdaIntermediate)
+                if (cloans[i].ClonType != CloneType.KappaOnly && cloans[i].ClonType != CloneType.LambdaOnly)
                 {
                     DictionarySorter<string>.SortDictionary(cloans[i].HGSM.VMarginals);
                     DictionarySorter<string>.SortDictionary(cloans[i].HGSM.JMarginals);
@@ -723,9 +723,9 @@ namespace Cloanalyst
                 {
                     summary.Append("\t\t");
                 }
-                // Heavy intermediates have no light-chain data, so the light columns stay blank.
-                // Every other clone type, including Clonal and Polyclonal, must have LGSM set.
-                if (cloans[i].ClonType != CloneType.HeavyIntermediate)
+                // Heavy-only clones have no light-chain data, so the light columns stay blank.
+                // Every other clone type, including both paired types, must have LGSM set.
+                if (cloans[i].ClonType != CloneType.HeavyOnly)
                 {
                     DictionarySorter<string>.SortDictionary(cloans[i].LGSM.VMarginals);
                     DictionarySorter<string>.SortDictionary(cloans[i].LGSM.JMarginals);

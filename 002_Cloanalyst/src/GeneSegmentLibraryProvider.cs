@@ -64,20 +64,20 @@ namespace Cloanalyst
 
         public string SelectedHeavyLibraryName
         {
-            get { return selectedLibraryName[ChainType.HEAVY]; }
-            set { selectedLibraryName[ChainType.HEAVY] = value; }
+            get { return selectedLibraryName[ChainType.Heavy]; }
+            set { selectedLibraryName[ChainType.Heavy] = value; }
         }
 
         public string SelectedKappaLibraryName
         {
-            get { return selectedLibraryName[ChainType.KAPPA]; }
-            set { selectedLibraryName[ChainType.KAPPA] = value; }
+            get { return selectedLibraryName[ChainType.Kappa]; }
+            set { selectedLibraryName[ChainType.Kappa] = value; }
         }
 
         public string SelectedLambdaLibraryName
         {
-            get { return selectedLibraryName[ChainType.LAMBDA]; }
-            set { selectedLibraryName[ChainType.LAMBDA] = value; }
+            get { return selectedLibraryName[ChainType.Lambda]; }
+            set { selectedLibraryName[ChainType.Lambda] = value; }
         }
 
         /// <summary>
@@ -140,10 +140,10 @@ namespace Cloanalyst
                 ChainType primaryVal;
                 // Any locus code other than H, K or L is filed under ONEHEAVY, so unexpected codes
                 // do not throw.
-                if (kvp.Value.Locus == "H") { primaryVal = ChainType.HEAVY; }
-                else if (kvp.Value.Locus == "K") { primaryVal = ChainType.KAPPA; }
-                else if (kvp.Value.Locus == "L") { primaryVal = ChainType.LAMBDA; }
-                else { primaryVal = ChainType.ONEHEAVY; }
+                if (kvp.Value.Locus == "H") { primaryVal = ChainType.Heavy; }
+                else if (kvp.Value.Locus == "K") { primaryVal = ChainType.Kappa; }
+                else if (kvp.Value.Locus == "L") { primaryVal = ChainType.Lambda; }
+                else { primaryVal = ChainType.Undetermined; }
 
                 // all of these sequences should come from the master annotation and can be used to make the unfiltered and filtered/coding libraries
                 if (!this.availableLibraries[kvp.Value.Species].ContainsKey(primaryVal)) {
@@ -165,7 +165,7 @@ namespace Cloanalyst
                     // Each iteration calls the shared builder. It therefore uses the MaxPExtension
                     // and IncludeDComplements values that were current when this method started;
                     // setting them later only affects CreateLibrary.
-                    GeneSegmentLibrary<DegNucEnc, byte> gsLib = gsLibraryBuilder.BuildLibrary(species2, chainType);
+                    GeneSegmentLibrary<DegNucEnc, byte> gsLib = gsLibraryBuilder.BuildLibrary(species2, chainType, null);
                     gsLib.Name = version;
                     this.gsLibraries[species2][chainType].Add(version, gsLib);
                     this.availableLibraries[species2][chainType].Add(version);
@@ -258,21 +258,21 @@ namespace Cloanalyst
         /// <returns></returns>
         public GeneSegmentLibrary<DegNucEnc, byte> SelectedGeneSegmentLibrary(ChainType chainType) 
         {
-            if (chainType == ChainType.HEAVY)
+            if (chainType == ChainType.Heavy)
             {
                 // All three branches throw KeyNotFoundException unless the selected species, the
                 // chain, and the selected name for that chain are all registered.
-                return this.gsLibraries[this.selectedSpecies][chainType][this.selectedLibraryName[ChainType.HEAVY]];
+                return this.gsLibraries[this.selectedSpecies][chainType][this.selectedLibraryName[ChainType.Heavy]];
             }
-            else if (chainType == ChainType.KAPPA)
+            else if (chainType == ChainType.Kappa)
             {
-                return this.gsLibraries[this.selectedSpecies][chainType][this.selectedLibraryName[ChainType.KAPPA]];
+                return this.gsLibraries[this.selectedSpecies][chainType][this.selectedLibraryName[ChainType.Kappa]];
             }
             else
             {
                 // Any chain other than HEAVY or KAPPA, including ONEHEAVY, is looked up with the
                 // LAMBDA selection name.
-                return this.gsLibraries[this.selectedSpecies][chainType][this.selectedLibraryName[ChainType.LAMBDA]];
+                return this.gsLibraries[this.selectedSpecies][chainType][this.selectedLibraryName[ChainType.Lambda]];
             }
         }
 
@@ -295,9 +295,9 @@ namespace Cloanalyst
         public void saveGeneSegmentLibrary(ChainType chain)
         {
             PolymerCollection<DegNucEnc, byte> pc = new PolymerCollection<DegNucEnc, byte>();
-            if(chain == ChainType.HEAVY)
+            if(chain == ChainType.Heavy)
             {
-                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.HEAVY).GeneSegmentVolumes[SegmentType.V].GeneSegments)
+                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.Heavy).GeneSegmentVolumes[SegmentType.V].GeneSegments)
                 {
                     Polymer<DegNucEnc, byte> pol = new Polymer<DegNucEnc, byte>(kvp.Value.Name + "|" + kvp.Key, kvp.Value.Seq);
                     // Drops the trailing P-extension from a V segment. If the length is 10 and the
@@ -308,10 +308,10 @@ namespace Cloanalyst
                 }
                 // The file name is the bracketed library name followed by the species and the gene
                 // prefix with no separator, for example "[X Unf] speciesIGHV.fasta".
-                pc.Name = "[" + this.selectedLibraryName[ChainType.HEAVY] + "] " + this.selectedSpecies + "IGHV.fasta";
+                pc.Name = "[" + this.selectedLibraryName[ChainType.Heavy] + "] " + this.selectedSpecies + "IGHV.fasta";
                 fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name);
                 pc = new PolymerCollection<DegNucEnc, byte>();
-                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.HEAVY).GeneSegmentVolumes[SegmentType.J].GeneSegments)
+                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.Heavy).GeneSegmentVolumes[SegmentType.J].GeneSegments)
                 {
                     Polymer<DegNucEnc, byte> pol = new Polymer<DegNucEnc, byte>(kvp.Value.Name + "|" + kvp.Key, kvp.Value.Seq);
                     // Drops the leading P-extension from a J segment. With a length of 10 and a
@@ -319,10 +319,10 @@ namespace Cloanalyst
                     pol.Seq = pol.Subsequence(kvp.Value.PExtensionLength, pol.Seq.Length - 1);
                     pc.AddMember(pol);
                 }
-                pc.Name = "[" + this.selectedLibraryName[ChainType.HEAVY] + "] " + this.selectedSpecies + "IGHJ.fasta";
+                pc.Name = "[" + this.selectedLibraryName[ChainType.Heavy] + "] " + this.selectedSpecies + "IGHJ.fasta";
                 fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name);
                 pc = new PolymerCollection<DegNucEnc, byte>();
-                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.HEAVY).GeneSegmentVolumes[SegmentType.D].GeneSegments)
+                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.Heavy).GeneSegmentVolumes[SegmentType.D].GeneSegments)
                 {
                     Polymer<DegNucEnc, byte> pol = new Polymer<DegNucEnc, byte>(kvp.Value.Name + "|" + kvp.Key, kvp.Value.Seq);
                     // A D segment carries a P-extension at both ends, so both are removed. With a
@@ -330,46 +330,46 @@ namespace Cloanalyst
                     pol.Seq = pol.Subsequence(kvp.Value.PExtensionLength, pol.Seq.Length - kvp.Value.PExtensionLength - 1);
                     pc.AddMember(pol);
                 }
-                pc.Name = "[" + this.selectedLibraryName[ChainType.HEAVY] + "] " + this.selectedSpecies + "IGHD.fasta";
+                pc.Name = "[" + this.selectedLibraryName[ChainType.Heavy] + "] " + this.selectedSpecies + "IGHD.fasta";
                 fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name);
             }
-            else if(chain == ChainType.KAPPA){
-                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.KAPPA).GeneSegmentVolumes[SegmentType.V].GeneSegments)
+            else if(chain == ChainType.Kappa){
+                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.Kappa).GeneSegmentVolumes[SegmentType.V].GeneSegments)
                 {
                     Polymer<DegNucEnc, byte> pol = new Polymer<DegNucEnc, byte>(kvp.Value.Name + "|" + kvp.Key, kvp.Value.Seq);
                     pol.Seq = pol.Subsequence(0, pol.Seq.Length - kvp.Value.PExtensionLength - 1);
                     pc.AddMember(pol);
                 }
-                pc.Name = "[" + this.selectedLibraryName[ChainType.KAPPA] + "] " + this.selectedSpecies + "IGKV.fasta";
+                pc.Name = "[" + this.selectedLibraryName[ChainType.Kappa] + "] " + this.selectedSpecies + "IGKV.fasta";
                 fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name);
                 pc = new PolymerCollection<DegNucEnc, byte>();
-                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.KAPPA).GeneSegmentVolumes[SegmentType.J].GeneSegments)
+                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.Kappa).GeneSegmentVolumes[SegmentType.J].GeneSegments)
                 {
                     Polymer<DegNucEnc, byte> pol = new Polymer<DegNucEnc, byte>(kvp.Value.Name + "|" + kvp.Key, kvp.Value.Seq);
                     pol.Seq = pol.Subsequence(kvp.Value.PExtensionLength, pol.Seq.Length - 1);
                     pc.AddMember(pol);
                 }
-                pc.Name = "[" + this.selectedLibraryName[ChainType.KAPPA] + "] " + this.selectedSpecies + "IGKJ.fasta";
+                pc.Name = "[" + this.selectedLibraryName[ChainType.Kappa] + "] " + this.selectedSpecies + "IGKJ.fasta";
                 fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name);
             }
             else
             {
-                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.LAMBDA).GeneSegmentVolumes[SegmentType.V].GeneSegments)
+                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.Lambda).GeneSegmentVolumes[SegmentType.V].GeneSegments)
                 {
                     Polymer<DegNucEnc, byte> pol = new Polymer<DegNucEnc, byte>(kvp.Value.Name + "|" + kvp.Key, kvp.Value.Seq);
                     pol.Seq = pol.Subsequence(0, pol.Seq.Length - kvp.Value.PExtensionLength - 1);
                     pc.AddMember(pol);
                 }
-                pc.Name = "[" + this.selectedLibraryName[ChainType.LAMBDA] + "] " + this.selectedSpecies + "IGLV.fasta";
+                pc.Name = "[" + this.selectedLibraryName[ChainType.Lambda] + "] " + this.selectedSpecies + "IGLV.fasta";
                 fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name);
                 pc = new PolymerCollection<DegNucEnc, byte>();
-                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.LAMBDA).GeneSegmentVolumes[SegmentType.J].GeneSegments)
+                foreach (KeyValuePair<string, GeneSegment<DegNucEnc, byte>> kvp in SelectedGeneSegmentLibrary(ChainType.Lambda).GeneSegmentVolumes[SegmentType.J].GeneSegments)
                 {
                     Polymer<DegNucEnc, byte> pol = new Polymer<DegNucEnc, byte>(kvp.Value.Name + "|" + kvp.Key, kvp.Value.Seq);
                     pol.Seq = pol.Subsequence(kvp.Value.PExtensionLength, pol.Seq.Length - 1);
                     pc.AddMember(pol);
                 }
-                pc.Name = "[" + this.selectedLibraryName[ChainType.LAMBDA] + "] " + this.selectedSpecies + "IGLJ.fasta";
+                pc.Name = "[" + this.selectedLibraryName[ChainType.Lambda] + "] " + this.selectedSpecies + "IGLJ.fasta";
                 fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name);
             }
         }
@@ -466,7 +466,7 @@ namespace Cloanalyst
                     if (!pScores.ContainsKey(uids[j])) { pScores.Add(uids[j], new Dictionary<string, double>()); rcScores.Add(uids[j], new Dictionary<string, bool>()); }
 
                     dnl.Polymer1 = volume[uids[j]];
-                    int[] matrix = pwa.FillScoreMatrix(1, 1, null, null, end0:true, end1:true);
+                    int[] matrix = pwa.FillScoreMatrix(1, 1, null, null, true, true);
                     pwa.TraceBack(matrix, false, false);
                     pScores[uids[j]].Add(uids[i], pwa.AlignmentScore);
                     bool b = false;
@@ -542,7 +542,7 @@ namespace Cloanalyst
                 MaxPExtension = maxPExtension,
                 IncludeDComplements = includeDComplements
             };
-            GeneSegmentLibrary<DegNucEnc, byte> lib = libBuilder.BuildLibrary(species, chain);
+            GeneSegmentLibrary<DegNucEnc, byte> lib = libBuilder.BuildLibrary(species, chain, null);
 
             return lib;
         }

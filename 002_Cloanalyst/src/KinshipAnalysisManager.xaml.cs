@@ -1,4 +1,3 @@
-using Cloanalyst.Cloanalyst;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -308,12 +307,12 @@ namespace Cloanalyst
                 // paired as kappa only. A heavy chain with neither partner produces no input.
                 if (kappaChainCollection.Contains(p.UID))
                 {
-                    t = new Tuple<CalriVan.Polymer<CalriVan.DegNucEnc, byte>, CalriVan.Polymer<CalriVan.DegNucEnc, byte>, ARALib.CloneType>(p, kappaChainCollection[p.UID], ARALib.CloneType.Kappa);
+                    t = new Tuple<CalriVan.Polymer<CalriVan.DegNucEnc, byte>, CalriVan.Polymer<CalriVan.DegNucEnc, byte>, ARALib.CloneType>(p, kappaChainCollection[p.UID], ARALib.CloneType.PairedKappa);
                     inputs[n].Add(t);
                 }
                 else if (lambdaChainCollection.Contains(p.UID))
                 {
-                    t = new Tuple<CalriVan.Polymer<CalriVan.DegNucEnc, byte>, CalriVan.Polymer<CalriVan.DegNucEnc, byte>, ARALib.CloneType>(p, lambdaChainCollection[p.UID], ARALib.CloneType.Lambda);
+                    t = new Tuple<CalriVan.Polymer<CalriVan.DegNucEnc, byte>, CalriVan.Polymer<CalriVan.DegNucEnc, byte>, ARALib.CloneType>(p, lambdaChainCollection[p.UID], ARALib.CloneType.PairedLambda);
                     inputs[n].Add(t);
                 }
                 else
@@ -358,10 +357,10 @@ namespace Cloanalyst
             CalriVan.KimuraEvolutionModel kem = new CalriVan.KimuraEvolutionModel(time, new double[1] { 2.0 });
             CalriVan.DegNucPMFKernel dnpmfk = new CalriVan.DegNucPMFKernel(mmManager.OpenInsertionProbability, mmManager.ContinueInsertionProbability, kem);
 
-            ARALib.ChainType otherChain = ARALib.ChainType.None;
-            // Only HeavyLambda and Lambda select the lambda libraries; every other clone type,
-            // including Heavy, takes kappa as the second chain.
-            if (ct == ARALib.CloneType.HeavyLambda || ct == ARALib.CloneType.Lambda)
+            ARALib.ChainType otherChain = ARALib.ChainType.Undetermined;
+            // Only PairedLambda selects the lambda libraries; every other clone type,
+            // including HeavyOnly, takes kappa as the second chain.
+            if (ct == ARALib.CloneType.PairedLambda)
             {
                 otherChain = ARALib.ChainType.Lambda;
             }
@@ -435,11 +434,11 @@ namespace Cloanalyst
             // dropped.
             foreach (ARALib.Singlet s in pairedSingletManager.AggregatedResults)
             {
-                if (s.ClonType == ARALib.CloneType.Kappa)
+                if (s.ClonType == ARALib.CloneType.PairedKappa)
                 {
                     kappaChainSinglets.Add(s);
                 }
-                else if (s.ClonType == ARALib.CloneType.Lambda)
+                else if (s.ClonType == ARALib.CloneType.PairedLambda)
                     lambdaChainSinglets.Add(s);
             }
 
@@ -453,12 +452,12 @@ namespace Cloanalyst
 
             if (kappaChainSinglets.Count > 0)
             {
-                cloans.AddRange(ComputeCloans(kappaChainSinglets, ARALib.CloneType.Kappa));
+                cloans.AddRange(ComputeCloans(kappaChainSinglets, ARALib.CloneType.PairedKappa));
             }
 
             if (lambdaChainSinglets.Count > 0)
             {
-                cloans.AddRange(ComputeCloans(lambdaChainSinglets, ARALib.CloneType.Lambda));
+                cloans.AddRange(ComputeCloans(lambdaChainSinglets, ARALib.CloneType.PairedLambda));
             }
 
             // Short labels are turned back into original UIDs before anything is written, so the
@@ -751,7 +750,7 @@ namespace Cloanalyst
                 else
                 {
                     diversityIndices.Add(cloneName, new Dictionary<ARALib.ChainType, Dictionary<string, double>>());
-                    // Every ChainType value is tried, None included, by looking for
+                    // Every ChainType value is tried, Undetermined included, by looking for
                     // "<name>Intermediates.fasta".
                     foreach (ARALib.ChainType loci in Enum.GetValues(typeof(ARALib.ChainType)))
                     {
@@ -762,10 +761,10 @@ namespace Cloanalyst
                             string currentFile = fManager.ReadText(baseName, true);
                             Tuple<string, Dictionary<string, int[]>> dict;
                             CalriVan.SequenceFileReader.ReadFASTA(currentFile, out dict);
-                            pa = new CalriVan.PolymerAlignment<CalriVan.DegNucEnc, byte>(new CalriVan.PolymerCollection<CalriVan.DegNucEnc, byte>(dict.Item1, CalriVan.SequenceFileFormat.MultiFASTA), dict.Item2);
+                            pa = new CalriVan.PolymerAlignment<CalriVan.DegNucEnc, byte>(new CalriVan.PolymerCollection<CalriVan.DegNucEnc, byte>(dict.Item1, CalriVan.SequenceFileFormat.FASTA), dict.Item2);
                             // Mutations are measured against the UCA: it becomes the reference and
                             // is then removed, so it never appears among the members.
-                            pa.SetReference(pa["UCA"].AsPolyPMF(), pa.Map["UCA"]);
+                            pa.SetReference(CalriVan.TypeConverter.AsPolyPMF(pa["UCA"]), pa.Map["UCA"]);
                             pa.RemoveMember("UCA");
                             Dictionary<string, CalriVan.MutationList> mutations = CalriVan.MutationFinder.GetMutations(pa, 0.01);
                             // Diversity is computed only when more than two members remain after
@@ -842,7 +841,7 @@ namespace Cloanalyst
             {
                 sb3.Append(clone);
                 foreach (ARALib.ChainType chain in Enum.GetValues(typeof(ARALib.ChainType)))
-                    if (chain != ARALib.ChainType.None && diversityIndices[clone].ContainsKey(chain))
+                    if (chain != ARALib.ChainType.Undetermined && diversityIndices[clone].ContainsKey(chain))
                     {
                         sb3.Append("\t" + Enum.GetName(typeof(ARALib.ChainType), chain));
                         foreach (string vn2 in visitNumbers)
@@ -1368,7 +1367,7 @@ namespace Cloanalyst
             string[] keys = cloan.UIDKey.Keys.ToArray();
             // Heavy labels are renamed for Heavy, Kappa and Lambda clone types; other clone types
             // leave the heavy alignment and tree untouched.
-            if (cloan.ClonType == ARALib.CloneType.Lambda || cloan.ClonType == ARALib.CloneType.Kappa || cloan.ClonType == ARALib.CloneType.Heavy)
+            if (cloan.ClonType == ARALib.CloneType.PairedLambda || cloan.ClonType == ARALib.CloneType.PairedKappa || cloan.ClonType == ARALib.CloneType.HeavyOnly)
             {
                 Dictionary<string, string> hLabelAssociator = new Dictionary<string, string>();
                 foreach (string key in keys)
@@ -1392,7 +1391,7 @@ namespace Cloanalyst
 
             // Every clone type except Heavy has a light chain whose labels are restored the same
             // way.
-            if (cloan.ClonType != ARALib.CloneType.Heavy)
+            if (cloan.ClonType != ARALib.CloneType.HeavyOnly)
             {
                 Dictionary<string, string> lLabelAssociator = new Dictionary<string, string>();
                 foreach (string key in keys)

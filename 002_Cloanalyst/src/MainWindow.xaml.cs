@@ -221,7 +221,7 @@ namespace Cloanalyst
 
             // Only column 0 of the table is used. Each cell is a title to look up.
             Table t = new Table(ofd.FileName);
-            if (!this.pcManager.PromptAndRead(ChainType.PrimerID, "Navigate to fasta/fastq file containing the sequences themselves."))
+            if (!this.pcManager.PromptAndRead(ChainType.Undetermined, "Navigate to fasta/fastq file containing the sequences themselves."))
             {
                 return;
             }
@@ -235,9 +235,9 @@ namespace Cloanalyst
                 string UID = t.Data[i, 0].Trim();
                 // A title that was already taken lands in notFound. A repeated title is therefore
                 // reported as missing and lowers foundCount against NRows.
-                if (this.pcManager.ActiveCollection(ChainType.PrimerID).Contains(UID) && !result.Contains(UID))
+                if (this.pcManager.ActiveCollection(ChainType.Undetermined).Contains(UID) && !result.Contains(UID))
                 {
-                    result.AddMember(this.pcManager.ActiveCollection(ChainType.PrimerID)[t.Data[i, 0]]);
+                    result.AddMember(this.pcManager.ActiveCollection(ChainType.Undetermined)[t.Data[i, 0]]);
                     foundCount++;
                 }
                 else
@@ -252,17 +252,17 @@ namespace Cloanalyst
                 return;
             }
 
-            SequenceFileFormat ff = SequenceFileFormat.Fasta;
+            SequenceFileFormat ff = SequenceFileFormat.FASTA;
             // The output format follows the first retrieved sequence: FASTQ if it carries quality
             // scores, otherwise FASTA.
             if (result.MemberByIndex(0).Qual != null)
             {
-                ff = SequenceFileFormat.Fastq;
+                ff = SequenceFileFormat.FASTQ;
             }
 
             Microsoft.Win32.SaveFileDialog sfd = new Microsoft.Win32.SaveFileDialog();
             sfd.Title = "Save sequence set.";
-            if (ff == SequenceFileFormat.Fasta)
+            if (ff == SequenceFileFormat.FASTA)
             {
                 sfd.Filter = "FASTA files|*.fasta|all files|*.*";
                 sfd.FileName = titleFileBase + ".fasta";
@@ -301,7 +301,7 @@ namespace Cloanalyst
         private void assessPurity(object sender, RoutedEventArgs e)
         {
             PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open sequences to annotate.",
-                                                                                                    SequenceFileFormat.Fasta);
+                                                                                                    SequenceFileFormat.FASTA);
             if (pc == null)
             {
                 return;
@@ -327,7 +327,7 @@ namespace Cloanalyst
         private void annotateGeneSegmentButton_Click(object sender, RoutedEventArgs e)
         {
             PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open sequences to annotate.", 
-                                                                                                    SequenceFileFormat.Fasta);
+                                                                                                    SequenceFileFormat.FASTA);
             if (pc == null)
             {
                 return;
@@ -451,7 +451,7 @@ namespace Cloanalyst
         private void computeExpectedMutations_Click(object sender, RoutedEventArgs e)
         {
             Tuple<string, string, SequenceFileFormat> prompt = fManager.PromptForPolymerCollectionString("SimpleMarkedUAs file",
-                                                                SequenceFileFormat.Fasta);
+                                                                SequenceFileFormat.FASTA);
             if (prompt == null)
             {
                 return;
@@ -502,19 +502,19 @@ namespace Cloanalyst
         /// </summary>
         private void orientAndDivvyUpButton_Click(object sender, RoutedEventArgs e)
         {
-            if (!this.pcManager.PromptAndRead(ChainType.PrimerID, "Open the reference collection."))
+            if (!this.pcManager.PromptAndRead(ChainType.Undetermined, "Open the reference collection."))
             {
                 return;
             }
             // The reference must be captured here, because the second read targets the same
             // PrimerID slot.
-            PolymerCollection<CalriVan.DegNucEnc, byte> orientationRefence = this.pcManager.ActiveCollection(ChainType.PrimerID);
+            PolymerCollection<CalriVan.DegNucEnc, byte> orientationRefence = this.pcManager.ActiveCollection(ChainType.Undetermined);
 
-            if (!this.pcManager.PromptAndRead(ChainType.PrimerID, "Open the collection to be oriented."))
+            if (!this.pcManager.PromptAndRead(ChainType.Undetermined, "Open the collection to be oriented."))
             {
                 return;
             }
-            PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.pcManager.ActiveCollection(ChainType.PrimerID);
+            PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.pcManager.ActiveCollection(ChainType.Undetermined);
             // Each returned line is UID|gene name|orientation|theta. classifications.txt stores
             // the same fields separated by tabs.
             List<string> temp = Utilities.OrientAndDivvyUp(pc, orientationRefence);
@@ -592,9 +592,9 @@ namespace Cloanalyst
                 }
             }
 
-            fManager.WritePolymerCollection(heavy.ToString(SequenceFileFormat.Fasta), "Heavies.fasta");
-            fManager.WritePolymerCollection(kappa.ToString(SequenceFileFormat.Fasta), "Kappas.fasta");
-            fManager.WritePolymerCollection(lambda.ToString(SequenceFileFormat.Fasta), "Lambdas.fasta");
+            fManager.WritePolymerCollection(heavy.ToString(SequenceFileFormat.FASTA), "Heavies.fasta");
+            fManager.WritePolymerCollection(kappa.ToString(SequenceFileFormat.FASTA), "Kappas.fasta");
+            fManager.WritePolymerCollection(lambda.ToString(SequenceFileFormat.FASTA), "Lambdas.fasta");
             fManager.ResetOutputDirectory("");
 
             mainTextBox.AppendText("Done.\n");
@@ -608,7 +608,7 @@ namespace Cloanalyst
         /// </summary>
         private void fastqConversion_Click(object sender, RoutedEventArgs e)
         {
-            PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open fastq file for conversion", SequenceFileFormat.Fastq);
+            PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open fastq file for conversion", SequenceFileFormat.FASTQ);
             if (pc == null)
             {
                 return;
@@ -618,7 +618,7 @@ namespace Cloanalyst
             
             // Quality scores are dropped, and the FASTA file is written beside the input as
             // <name>.fasta.
-            fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.Fasta), pc.Name + ".fasta");
+            fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name + ".fasta");
             this.fManager.ResetOutputDirectory("");
 
             MainWindow.WriteTextToTextBox("Conversion complete.\n");
@@ -665,12 +665,12 @@ namespace Cloanalyst
 
         private void addGeneToLibraryButton_Click(object sender, RoutedEventArgs e)
         {
-            PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open sequences to be added.", SequenceFileFormat.Fasta);
+            PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open sequences to be added.", SequenceFileFormat.FASTA);
             if (pc == null)
             {
                 return;
             }
-            PolymerCollection<CalriVan.DegNucEnc, byte> geneLibrary = this.fManager.PromptForPolymerCollection("Open library.", SequenceFileFormat.Fasta);
+            PolymerCollection<CalriVan.DegNucEnc, byte> geneLibrary = this.fManager.PromptForPolymerCollection("Open library.", SequenceFileFormat.FASTA);
             if (geneLibrary == null)
             {
                 return;
@@ -705,7 +705,7 @@ namespace Cloanalyst
 
             // Writes geneLibrary as it stands after the additions, under a new name beside the
             // input.
-            this.fManager.WritePolymerCollection(geneLibrary.ToString(SequenceFileFormat.Fasta), geneLibrary.Name + "Amended.fasta");
+            this.fManager.WritePolymerCollection(geneLibrary.ToString(SequenceFileFormat.FASTA), geneLibrary.Name + "Amended.fasta");
             StringBuilder sb = new StringBuilder("Original Name\tNew Name\n");
             foreach (KeyValuePair<string, string> kvp in changeKey)
             {
@@ -757,7 +757,7 @@ namespace Cloanalyst
 
         private void computePairwiseAlignments(object sender, RoutedEventArgs e)
         {
-            PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open sequences to be compared.", SequenceFileFormat.Fasta);
+            PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open sequences to be compared.", SequenceFileFormat.FASTA);
             if (pc == null)
             {
                 return;
@@ -856,7 +856,7 @@ namespace Cloanalyst
         private void characterizeGeneSegmentVolume(object sender, RoutedEventArgs e)
         {
             Tuple< string, string, SequenceFileFormat> temp = fManager.PromptForPolymerCollectionString("Open sequences to be compared.",
-                                                                SequenceFileFormat.Fasta);
+                                                                SequenceFileFormat.FASTA);
             if(temp == null)
             {
                 return;
@@ -1013,7 +1013,7 @@ namespace Cloanalyst
         private void structureVolumeButton_Click(object sender, RoutedEventArgs e)
         {
             Tuple<string, string, SequenceFileFormat> temp = fManager.PromptForPolymerCollectionString("Open sequence collection to be structured.",
-                                                                SequenceFileFormat.Fasta);
+                                                                SequenceFileFormat.FASTA);
             if(temp == null)
             {
                 return;
@@ -1237,11 +1237,11 @@ namespace Cloanalyst
             // above guarantee that this member exists.
             if (pc.MemberByIndex(0).Qual != null)
             {
-                fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.Fastq), pc.Name + ".fastq");
+                fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTQ), pc.Name + ".fastq");
             }
             else
             {
-                fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.Fasta), pc.Name + ".fasta");
+                fManager.WritePolymerCollection(pc.ToString(SequenceFileFormat.FASTA), pc.Name + ".fasta");
             }
 
             this.fManager.ResetOutputDirectory("");
@@ -1314,7 +1314,7 @@ namespace Cloanalyst
             }
             PolymerCollection<CalriVan.DegNucEnc, byte> sequences = RecombinationAnalysisManager.MakeSimpleUAs(this.gslProvider, 
                 this.rmProvider, RPs, chain);
-            fManager.WritePolymerCollection(sequences.ToString(SequenceFileFormat.Fasta), "VRG.fasta");
+            fManager.WritePolymerCollection(sequences.ToString(SequenceFileFormat.FASTA), "VRG.fasta");
         }
         #endregion
 
@@ -1431,18 +1431,18 @@ namespace Cloanalyst
                         lambdaDR.ResetUID(uid, tempString);
                     }
                 }
-                String outFile = heavyDR.ToString(SequenceFileFormat.Fasta);
+                String outFile = heavyDR.ToString(SequenceFileFormat.FASTA);
                 // The heavy file is always written. The light files are written only when they
                 // have members.
                 this.fManager.WritePolymerCollection(outFile, heavyDR.Name + ".fasta");
                 if (kappaDR.Count > 0)
                 {
-                    outFile = kappaDR.ToString(SequenceFileFormat.Fasta);
+                    outFile = kappaDR.ToString(SequenceFileFormat.FASTA);
                     this.fManager.WritePolymerCollection(outFile, kappaDR.Name + ".fasta");
                 }
                 if (lambdaDR.Count > 0)
                 {
-                    outFile = lambdaDR.ToString(SequenceFileFormat.Fasta);
+                    outFile = lambdaDR.ToString(SequenceFileFormat.FASTA);
                     this.fManager.WritePolymerCollection(outFile, lambdaDR.Name + ".fasta");
                 }
 
@@ -1477,7 +1477,7 @@ namespace Cloanalyst
 
                 outputPC.Name = Enum.GetName(typeof(ChainType), this.pcManager.SelectedLocus) + "ChainsDR";
 
-                string outFile = outputPC.ToString(SequenceFileFormat.Fasta);
+                string outFile = outputPC.ToString(SequenceFileFormat.FASTA);
                 this.fManager.WritePolymerCollection(outFile, outputPC.Name + ".fasta");
 
                 StringBuilder sb = new StringBuilder();
@@ -1528,14 +1528,14 @@ namespace Cloanalyst
                 this.fManager.InputDirectory = new DirectoryInfo(dirPath);
                 if (this.fManager.FileExists("HeavyChains.fasta", true))
                 {
-                    heavy = new PolymerCollection<CalriVan.DegNucEnc, byte>(this.fManager.ReadText("HeavyChains.fasta", true), SequenceFileFormat.Fasta);
+                    heavy = new PolymerCollection<CalriVan.DegNucEnc, byte>(this.fManager.ReadText("HeavyChains.fasta", true), SequenceFileFormat.FASTA);
                 }
 
                 PolymerCollection<CalriVan.DegNucEnc, byte> lightPC = new PolymerCollection<CalriVan.DegNucEnc, byte>();
 
                 if (this.fManager.FileExists("KappaChains.fasta", true))
                 {
-                    kappa = new PolymerCollection<CalriVan.DegNucEnc, byte>(this.fManager.ReadText("KappaChains.fasta", true), SequenceFileFormat.Fasta);
+                    kappa = new PolymerCollection<CalriVan.DegNucEnc, byte>(this.fManager.ReadText("KappaChains.fasta", true), SequenceFileFormat.FASTA);
                     foreach (Polymer<CalriVan.DegNucEnc, byte> tempPolymer in kappa)
                     {
                         lightPC.AddMember(tempPolymer);
@@ -1546,7 +1546,7 @@ namespace Cloanalyst
 
                 if (this.fManager.FileExists("LambdaChains.fasta", true))
                 {
-                    lambda = new PolymerCollection<CalriVan.DegNucEnc, byte>(this.fManager.ReadText("LambdaChains.fasta", true), SequenceFileFormat.Fasta);
+                    lambda = new PolymerCollection<CalriVan.DegNucEnc, byte>(this.fManager.ReadText("LambdaChains.fasta", true), SequenceFileFormat.FASTA);
                     foreach (Polymer<CalriVan.DegNucEnc, byte> tempPolymer in lambda)
                     {
                         lightPC.AddMember(tempPolymer);
@@ -1580,16 +1580,16 @@ namespace Cloanalyst
                         lambdaDR.ResetUID(uid, tempString);
                     }
                 }
-                String outFile = heavyDR.ToString(SequenceFileFormat.Fasta);
+                String outFile = heavyDR.ToString(SequenceFileFormat.FASTA);
                 this.fManager.WritePolymerCollection(outFile, heavyDR.Name + ".fasta");
                 if (kappaDR.Count > 0)
                 {
-                    outFile = kappaDR.ToString(SequenceFileFormat.Fasta);
+                    outFile = kappaDR.ToString(SequenceFileFormat.FASTA);
                     this.fManager.WritePolymerCollection(outFile, kappaDR.Name + ".fasta");
                 }
                 if (lambdaDR.Count > 0)
                 {
-                    outFile = lambdaDR.ToString(SequenceFileFormat.Fasta);
+                    outFile = lambdaDR.ToString(SequenceFileFormat.FASTA);
                     this.fManager.WritePolymerCollection(outFile, lambdaDR.Name + ".fasta");
                 }
 
@@ -1624,7 +1624,7 @@ namespace Cloanalyst
 
             foreach (string file in files)
             {
-                PolymerCollection<CalriVan.DegNucEnc, byte> temp = new PolymerCollection<CalriVan.DegNucEnc, byte>(System.IO.File.ReadAllText(file), SequenceFileFormat.Fasta);
+                PolymerCollection<CalriVan.DegNucEnc, byte> temp = new PolymerCollection<CalriVan.DegNucEnc, byte>(System.IO.File.ReadAllText(file), SequenceFileFormat.FASTA);
                 // The chain is taken from the file name, with Heavy checked first. A file matching
                 // none of the three names is skipped.
                 if (file.Contains("Heavy"))
@@ -1658,7 +1658,7 @@ namespace Cloanalyst
             files = this.fManager.PromptForFilenames("Select plasmablast files.", "fasta files|*.fasta|all files|*.*");
             foreach (string file in files)
             {
-                PolymerCollection<CalriVan.DegNucEnc, byte> temp = new PolymerCollection<CalriVan.DegNucEnc, byte>(System.IO.File.ReadAllText(file), SequenceFileFormat.Fasta);
+                PolymerCollection<CalriVan.DegNucEnc, byte> temp = new PolymerCollection<CalriVan.DegNucEnc, byte>(System.IO.File.ReadAllText(file), SequenceFileFormat.FASTA);
                 if (file.Contains("Heavy"))
                 {
                     foreach (Polymer<CalriVan.DegNucEnc, byte> p in temp)
@@ -1685,9 +1685,9 @@ namespace Cloanalyst
                 }
             }
 
-            this.fManager.WritePolymerCollection(heavy.ToString(SequenceFileFormat.Fasta), "CollectedHeavy.fasta");
-            this.fManager.WritePolymerCollection(kappa.ToString(SequenceFileFormat.Fasta), "CollectedKappa.fasta");
-            this.fManager.WritePolymerCollection(lambda.ToString(SequenceFileFormat.Fasta), "CollectedLambda.fasta");
+            this.fManager.WritePolymerCollection(heavy.ToString(SequenceFileFormat.FASTA), "CollectedHeavy.fasta");
+            this.fManager.WritePolymerCollection(kappa.ToString(SequenceFileFormat.FASTA), "CollectedKappa.fasta");
+            this.fManager.WritePolymerCollection(lambda.ToString(SequenceFileFormat.FASTA), "CollectedLambda.fasta");
             this.fManager.ResetOutputDirectory("");
         }
 
@@ -1881,21 +1881,21 @@ namespace Cloanalyst
 
                 if (File.Exists("HeavyChains.fasta"))
                 {
-                    foreach (Polymer<CalriVan.DegNucEnc, byte> poly in new PolymerCollection<CalriVan.DegNucEnc, byte>(File.ReadAllText("HeavyChains.fasta"), SequenceFileFormat.Fasta))
+                    foreach (Polymer<CalriVan.DegNucEnc, byte> poly in new PolymerCollection<CalriVan.DegNucEnc, byte>(File.ReadAllText("HeavyChains.fasta"), SequenceFileFormat.FASTA))
                     {
                         headerPC.AddMember(poly);
                     }
                 }
                 if (File.Exists("KappaChains.fasta"))
                 {
-                    foreach (Polymer<CalriVan.DegNucEnc, byte> poly in new PolymerCollection<CalriVan.DegNucEnc, byte>(File.ReadAllText("KappaChains.fasta"), SequenceFileFormat.Fasta))
+                    foreach (Polymer<CalriVan.DegNucEnc, byte> poly in new PolymerCollection<CalriVan.DegNucEnc, byte>(File.ReadAllText("KappaChains.fasta"), SequenceFileFormat.FASTA))
                     {
                         kappaPC.AddMember(poly);
                     }
                 }
                 if (File.Exists("LambdaChains.fasta"))
                 {
-                    foreach (Polymer<CalriVan.DegNucEnc, byte> poly in new PolymerCollection<CalriVan.DegNucEnc, byte>(File.ReadAllText("LambdaChains.fasta"), SequenceFileFormat.Fasta))
+                    foreach (Polymer<CalriVan.DegNucEnc, byte> poly in new PolymerCollection<CalriVan.DegNucEnc, byte>(File.ReadAllText("LambdaChains.fasta"), SequenceFileFormat.FASTA))
                     {
                         lambdaPC.AddMember(poly);
                     }
@@ -1904,9 +1904,9 @@ namespace Cloanalyst
                 // The collected files are rewritten after every folder, so the last write holds
                 // the sequences from all folders.
                 this.fManager.OutputDirectory = baseDir;
-                this.fManager.WritePolymerCollection(headerPC.ToString(SequenceFileFormat.Fasta), "CollectedHeavies.fasta");
-                this.fManager.WritePolymerCollection(kappaPC.ToString(SequenceFileFormat.Fasta), "CollectedKappas.fasta");
-                this.fManager.WritePolymerCollection(lambdaPC.ToString(SequenceFileFormat.Fasta), "CollectedLambdas.fasta");
+                this.fManager.WritePolymerCollection(headerPC.ToString(SequenceFileFormat.FASTA), "CollectedHeavies.fasta");
+                this.fManager.WritePolymerCollection(kappaPC.ToString(SequenceFileFormat.FASTA), "CollectedKappas.fasta");
+                this.fManager.WritePolymerCollection(lambdaPC.ToString(SequenceFileFormat.FASTA), "CollectedLambdas.fasta");
             }
         }
 
@@ -1967,7 +1967,7 @@ namespace Cloanalyst
         private void ClusterSequences_Click(object sender, RoutedEventArgs e)
         {
             PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.fManager.PromptForPolymerCollection("Open the corresponding clonal sequences.", 
-                                                            SequenceFileFormat.Fasta);
+                                                            SequenceFileFormat.FASTA);
             if (pc == null)
             {
                 return;

@@ -109,10 +109,10 @@ namespace Cloanalyst
 
                 try
                 {
-                    // Light-chain library index: 1 (K) when Item3 equals CloneType.H, otherwise 2
+                    // Light-chain library index: 1 (K) when Item3 equals CloneType.PairedKappa, otherwise 2
                     // (L). The same test is repeated in the catch so the error line names the
                     // library that was tried.
-                    int i = (sequence.Item3 == ARALib.CloneType.H) ? 1 : 2;
+                    int i = (sequence.Item3 == ARALib.CloneType.PairedKappa) ? 1 : 2;
                     doubleSinglet[1] = fis[i].CreateSinglet(sequence.Item2);
                     if (ReferenceEquals(doubleSinglet[1], null) || double.IsNaN(doubleSinglet[1].MDLH + doubleSinglet[1].MDLL))
                     {
@@ -127,7 +127,7 @@ namespace Cloanalyst
                 }
                 catch (Exception e)
                 {
-                    int i = (sequence.Item3 == ARALib.CloneType.H) ? 1 : 2;
+                    int i = (sequence.Item3 == ARALib.CloneType.PairedKappa) ? 1 : 2;
                     errorMessages.Add(string.Format("{0}-{1}\t{2}\t{3}", sequence.Item2.UID, geneNames[i], e.Message, e.StackTrace));
                     continue;
                 }

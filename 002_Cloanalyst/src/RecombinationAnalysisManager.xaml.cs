@@ -269,7 +269,7 @@ namespace Cloanalyst
             PolymerCollection<DegNucEnc, byte> pc,
             PolymerCollection<DegNucEnc, byte> libpc,
             string species = "Macaca mulatta",
-            ChainType chain = ChainType.VH,
+            ChainType chain = ChainType.Heavy,
             string segmentType = "V")
 		{
 
@@ -553,7 +553,7 @@ namespace Cloanalyst
                     {
                         if (t != null && t.Item2 != null)
                         {
-                            sw.Write(t.Item2.ToString(CalriVan.SequenceFileFormat.Fasta));
+                            sw.Write(t.Item2.ToString(CalriVan.SequenceFileFormat.FASTA));
                         }
                     }
                 }
@@ -654,7 +654,7 @@ namespace Cloanalyst
             PolymerCollection<DegNucEnc, byte> polc = new PolymerCollection<DegNucEnc, byte>();
             // Each ancestor sequence is named after its query with "-UA" appended.
             foreach (KeyValuePair<string, RecombinationParameters> kvp in pars)
-                polc.AddMember( new Polymer<DegNucEnc, byte>(kvp.Key + "-UA", TypeConverter.ToDegNucs(rec.MakePMFSequence(kvp.Value), false), null, -33));
+                polc.AddMember( new Polymer<DegNucEnc, byte>(kvp.Key + "-UA", CalriVan.TypeConverter.ToDegNucs(rec.MakePMFSequence(kvp.Value), false), null, -33));
             return polc;
 
 		}

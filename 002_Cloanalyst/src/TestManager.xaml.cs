@@ -88,7 +88,7 @@ namespace Cloanalyst
         #region Test methods
         private void TestSinglet_Click(object sender, RoutedEventArgs e)
         {
-            PolymerCollection<DegNucEnc, byte> pCol = fManager.PromptForPolymerCollection("", SequenceFileFormat.Fasta);
+            PolymerCollection<DegNucEnc, byte> pCol = fManager.PromptForPolymerCollection("", SequenceFileFormat.FASTA);
             TestSinglet(pCol);
         }
 
@@ -145,14 +145,14 @@ namespace Cloanalyst
         private void testReplicatorButton_Click(object sender, RoutedEventArgs e)
         {
             GeneReplicator gr = mmManager.Replicator;
-            bool success = pcManager.PromptAndRead(ChainType.Unknown, "");
+            bool success = pcManager.PromptAndRead(ChainType.Undetermined, "");
             if (!success)
             {
                 return;
             }
-            List<String> uids = pcManager.ActiveCollection(ChainType.Unknown).GetUIDs();
+            List<String> uids = pcManager.ActiveCollection(ChainType.Undetermined).GetUIDs();
             // Only the first sequence is used, and an empty collection makes uids[0] throw.
-            Polymer<DegNucEnc, byte> p = pcManager.ActiveCollection(ChainType.Unknown)[uids[0]];
+            Polymer<DegNucEnc, byte> p = pcManager.ActiveCollection(ChainType.Undetermined)[uids[0]];
             double[] mutRates = gr.GetMutationRates(p);
 
             // One line per position: the index, a tab, then the rate. The path is joined with a
@@ -171,7 +171,7 @@ namespace Cloanalyst
 
         private void testAligner_Click(object sender, RoutedEventArgs e)
         {
-            pcManager.PromptAndRead(ChainType.Unknown, "");
+            pcManager.PromptAndRead(ChainType.Undetermined, "");
             testAligner(pcManager.ActiveCollection(pcManager.SelectedLocus));
         }
 

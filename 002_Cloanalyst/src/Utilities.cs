@@ -340,7 +340,7 @@ namespace Cloanalyst
                                 {
                                     // Only aligned columns where neither sequence has a gap are
                                     // scored and counted.
-                                    if (clone.IsGap(uids[i], k) == GapType.NotAGap && clone.IsGap(uids[j], k) == GapType.NotAGap)
+                                    if (clone.IsGap(uids[i], k) == GapType.None && clone.IsGap(uids[j], k) == GapType.None)
                                     {
                                         // Map turns an alignment column into that sequence's own
                                         // index, so Seq is indexed by residue and not by column.
@@ -381,7 +381,7 @@ namespace Cloanalyst
                 return null;
             string annotations = dialog.FileName;
             GeneSegmentVolume<DegNucEnc, byte> refgenes = GetAnnotationsReference(sequences, annotations);
-            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.15, 2);
+            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.15, new double[] { 2 });
             double degtransitioncost = 1e-3;
             double matchprob = 0.9;
             // The location-aware kernel is used here, while the chain-specific overload uses
@@ -449,7 +449,7 @@ namespace Cloanalyst
                 AnnotationReference.Add(specifictype, refgenes);
             }
             GeneSegmentVolume<DegNucEnc, byte> refgene = AnnotationReference[specifictype];
-            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.15, 2);
+            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.15, new double[] { 2 });
             double degtransitioncost = 1e-3;
             double matchprob = 0.9;
             DegNucKernel kern = new DegNucKernel(degtransitioncost, matchprob, kimu);
@@ -701,7 +701,7 @@ namespace Cloanalyst
         /// </summary>
         public static Dictionary<string, Dictionary<string, Tuple<MutationList, double>>> ComputeSymmetricPairwiseScores(PolymerCollection<DegNucEnc, byte> pc)
         {
-            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.3, 2);
+            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.3, new double[] { 2 });
             double degenerationcost = 1e-3;
             double matchprob = 0.9;
             DegNucLocKernel kern = new DegNucLocKernel(degenerationcost, matchprob, kimu);
@@ -845,8 +845,8 @@ namespace Cloanalyst
             StringTable mismatches = FManager.ReadStringTable("", "Open the corresponding Mutations.txt file.");
             if (mismatches == null)
                 return;
-            // Substitutions are counted per (V gene, position, nucleotide). Mismatch is a struct
-            // of value fields, so equal fields give equal dictionary keys.
+            // Substitutions are counted per (V gene, position, nucleotide). Mismatch compares its
+            // fields in Equals and GetHashCode, so equal fields give equal dictionary keys.
             Dictionary<Mismatch, int> mismatchcounts = new Dictionary<Mismatch, int>();
             Dictionary<Mismatch, List<string>> mismatchjs = new Dictionary<Mismatch, List<string>>();
             for (int i = 0; i < mismatches.NRows; i++)
@@ -1166,10 +1166,4 @@ namespace Cloanalyst
         #endregion
     }
 
-    public struct Mismatch
-    {
-        public string VGene;
-        public int Position;
-        public char Nucleotide;
-    }
 }

@@ -14,6 +14,8 @@ namespace Cloanalyst
 
         public VDJModelView()
         {
+            // The view model is created here and exposed through VM, so the main window can inject
+            // its providers after construction.
             vm = new VDJModelViewModel();
       
             this.DataContext = vm;

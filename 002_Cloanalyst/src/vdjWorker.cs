@@ -106,7 +106,7 @@ namespace Cloanalyst
             // The kernel and analyzer are created anew for each packet, so one call to Task does
             // not share the mutable Time or Polymer0 with another call.
             var mk = new DegNucKernel(gapProbabilities.OpenInsertionProbability, gapProbabilities.ContinueInsertionProbability,
-                        new KimuraEvolutionModel(initialMutationFrequency, 2));
+                        new KimuraEvolutionModel(initialMutationFrequency, new double[] { 2 }));
             DegNucPair pair = new DegNucPair();
             var analyzer = new RecombinationAnalyzer<DegNucEnc, byte, DegNucEnc, byte>(maxLength, geneSegmentLibrary, threshold, mk);
             var tupleList = new List<Tuple<RecombinationAnalysisSummary, PolymerAlignment<LetterEnc, char>>>();
@@ -130,7 +130,7 @@ namespace Cloanalyst
                         // kernel must hold the current sequence before the cumulative unmatched
                         // scores are built.
                         mk.Polymer0 = polymerToProcess;
-                        double[] v1umd = Utilities.Cumulate(mk.UnmatchedScoreArray0);
+                        double[] v1umd = TBKMath.Utilities.Cumulate(mk.UnmatchedScoreArray0);
 
                         RecombinationAnalysisSummary summary;
                         if (Rescore)
