@@ -192,9 +192,9 @@ namespace ARALib
             else
             {
                 Clone murine = new Clone(read);
-                // The clone key is the count before insertion, so keys run 0, 1, 2 and so on
-                // without gaps.
-                murine.Clonotype.CDR3.Name = clones.Count().ToString();
+                // The clone key is the count before insertion, so clone IDs run 0, 1, 2 and so on
+                // without gaps, then '|' and the founding read's set tag, for example "0|S1".
+                murine.Clonotype.CDR3.Name = clones.Count().ToString() + "|" + read.CDR3.Name.Split('|')[0];
                 clones.Add(murine.Clonotype.CDR3.Name, murine);
             }
         }
@@ -332,7 +332,7 @@ namespace ARALib
 
             foreach (string key in clones.Keys)
             {
-                // Keys have the form "C<clone>|S<n>", so tokens[0] is the clone ID and tokens[1]
+                // Keys have the form "<clone>|S<n>", so tokens[0] is the clone ID and tokens[1]
                 // the set.
                 string[] tokens = key.Split('|');
                 sb.Append(tokens[0] + "\t" + tokens[1] + "\t" + clones[key].Clonotype.VGene + "\t" + clones[key].Clonotype.JGene + "\t");
@@ -385,8 +385,8 @@ namespace ARALib
 
             List<CloneSequenceInfo> reads = new List<CloneSequenceInfo>();
 
-            // Row 0 is skipped on the assumption that it holds the header.
-            for (int i = 1; i < table.NRows; i++)
+            // StringTable keeps the header out of its rows, so row 0 is the first read.
+            for (int i = 0; i < table.NRows; i++)
             {
                 string cdr3 = table["CDR3", i];
 

@@ -1007,7 +1007,24 @@ namespace Cloanalyst
                 }
             }
 
-            Utilities.PartitionBySimilarity(data);
+            Dictionary<string, List<string>> partition = Utilities.PartitionBySimilarity(data);
+
+            // One row per sequence, under the seed that names its group.
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("Group\tUID");
+            foreach (KeyValuePair<string, List<string>> group in partition)
+            {
+                foreach (string uid in group.Value)
+                {
+                    sb.AppendLine(group.Key + "\t" + uid);
+                }
+            }
+            this.fManager.OutputDirectory = this.fManager.InputDirectory;
+            this.fManager.WriteText("VolumePartition.txt", sb.ToString(), true);
+            this.fManager.ResetOutputDirectory("");
+
+            mainTextBox.AppendText("Partition volume is complete: VolumePartition.txt.\n");
+            mainTextBox.ScrollToEnd();
         }
 
         private void structureVolumeButton_Click(object sender, RoutedEventArgs e)
@@ -1250,7 +1267,12 @@ namespace Cloanalyst
         private void organizeLansatorFiles_Click(object sender, RoutedEventArgs e)
         {
 
-            if(Utilities.OrganizeLansatorFiles())
+            string root = this.fManager.PromptForDirectory("Select the folder holding the sorting key and the collected sequences.");
+            if (root == "")
+            {
+                return;
+            }
+            if(Utilities.OrganizeLansatorFiles(root))
             {
                 this.mainTextBox.AppendText("Organize Lansator files is complete.\n");
             }
@@ -1503,10 +1525,15 @@ namespace Cloanalyst
 
         private void RemoveDulicatesAll_Click(object sender, RoutedEventArgs e)
         {
-            // Applies the paired duplicate removal to every subfolder of a fixed batch folder. It
+            // Applies the paired duplicate removal to every subfolder of the chosen batch folder. It
             // reads HeavyChains, KappaChains and LambdaChains FASTA files and writes the results
             // and log into the same subfolder.
-            List<string> dirList = new List<string>(Directory.EnumerateDirectories("C:\\Users\\labuser\\Google Drive\\Documents\\research\\affinity maturation\\Pelvovan\\batch-000002-2016-06-10"));
+            string batchDirectory = this.fManager.PromptForDirectory("Select the batch folder.");
+            if (batchDirectory == "")
+            {
+                return;
+            }
+            List<string> dirList = new List<string>(Directory.EnumerateDirectories(batchDirectory));
 
             foreach (string dirPath in dirList)
             {
@@ -1982,6 +2009,13 @@ namespace Cloanalyst
                 p.Seq = p.Subsequence(0, stp);
             }
             PolymerCollection<CalriVan.DegNucEnc, byte> results = ClustalWrapper.RunClustalW(pc);
+
+            this.fManager.OutputDirectory = this.fManager.PCInputDirectory;
+            fManager.WritePolymerCollection(results.ToString(SequenceFileFormat.FASTA), pc.Name + "Clustered.fasta");
+            this.fManager.ResetOutputDirectory("");
+
+            mainTextBox.AppendText("Cluster sequences is complete: " + pc.Name + "Clustered.fasta.\n");
+            mainTextBox.ScrollToEnd();
         }
         #endregion
 

@@ -495,7 +495,7 @@ namespace Cloanalyst
             int count = 0;
             foreach (String dir in dirs)
             {
-                String filename = System.IO.Path.Combine(dir, "HeavyChainIntermediates.fasta");
+                String filename = System.IO.Path.Combine(dir, "HeavyIntermediates.fasta");
                 if (!File.Exists(filename))
                 {
                     continue;
@@ -503,7 +503,7 @@ namespace Cloanalyst
 
                 var col = fManager.readPolymerCollection(filename);
 
-                filename = System.IO.Path.Combine(dir, "HeavyChainClonogram.nwk");
+                filename = System.IO.Path.Combine(dir, "HeavyClonogram.nwk");
                 // A subdirectory is skipped unless it holds both the intermediates FASTA and the
                 // clonogram.
                 if (!File.Exists(filename))

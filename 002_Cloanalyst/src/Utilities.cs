@@ -675,11 +675,24 @@ namespace Cloanalyst
             return new string[] { queryname, geneseg.NewName };
         }
 
+        /// <summary>
+        /// Aligns the query with every target and returns the pair with the highest alignment
+        /// score; the query is Polymer0 and the matched target Polymer1.
+        /// </summary>
         public static PolymerPair<DegNucEnc, byte, DegNucEnc, byte> FindBestMatch(Polymer<DegNucEnc, byte> query,
             PolymerCollection<DegNucEnc, byte> targets)
         {
-
-            return null;
+            DegNucLocKernel kern = new DegNucLocKernel(1e-3, 0.9, new KimuraEvolutionModel(0.15, new double[] { 2 }));
+            PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte> aligner = new PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte>(kern);
+            ScoreKeeper<PolymerPair<DegNucEnc, byte, DegNucEnc, byte>> keeper = new ScoreKeeper<PolymerPair<DegNucEnc, byte, DegNucEnc, byte>>();
+            kern.Polymer0 = query;
+            foreach (Polymer<DegNucEnc, byte> target in targets)
+            {
+                kern.Polymer1 = target;
+                int[] matrix = aligner.FillScoreMatrix(1.0, 1.0);
+                keeper.Add(aligner.TraceBack(matrix), aligner.AlignmentScore);
+            }
+            return keeper.TopItem;
         }
 
         /// <summary>
@@ -898,9 +911,8 @@ namespace Cloanalyst
                     rps.Remove(seqname);
         }
 
-        public static bool OrganizeLansatorFiles()
+        public static bool OrganizeLansatorFiles(string root)
         {
-            string root = "C:\\Users\\analyst\\Google Drive\\Documents\\research\\affinity maturation\\ProjectG\\batch-000002-2016-06-10";
             if (!File.Exists(root + "\\sorting key.txt"))
                 return false;
             StringTable key = TBKMath.StringTable.FromString(FManager.ReadText(root + "\\sorting key.txt", false), '\t');
