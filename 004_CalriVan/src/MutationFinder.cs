@@ -18,6 +18,7 @@ namespace CalriVan
         {
             MutationList mlist = new MutationList();
             mlist.Mutations = new List<Mutation>();
+            int[][] Map = columnMap(pair);
 
             bool deletion = false;
             bool insertion = false;
@@ -32,14 +33,14 @@ namespace CalriVan
                 
                 // Both sides must hold a non-gap residue for the column to count as a possible
                 // substitution.
-                if(pair.Map[p][0] > -1 && pair.Polymer0.Seq[pair.Map[p][0]] != DegNucEnc.NSymbols && pair.Map[p][1] > -1 && pair.Polymer1.Seq[pair.Map[p][1]] != DegNucEnc.NSymbols)
+                if(Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols && Map[p][1] > -1 && pair.Polymer1.Seq[Map[p][1]] != DegNucEnc.NSymbols)
                 {
-                    if (!DegNucEnc.AreConsistent((byte)(pair.Polymer0.Seq[pair.Map[p][0]]), (byte)(pair.Polymer1.Seq[pair.Map[p][1]]))) 
+                    if (!DegNucEnc.AreConsistent((byte)(pair.Polymer0.Seq[Map[p][0]]), (byte)(pair.Polymer1.Seq[Map[p][1]]))) 
                     {
                         // Codon index in polymer 0 coordinates. For example, readingFrame 1 and
                         // index 7 give codon 2, whose first base b is 7.
-                        int codon = (int)(Math.Floor((pair.Map[p][0]-readingFrame) / 3.0));
-                        int b = (int)(3 * Math.Floor((pair.Map[p][0] - readingFrame) / 3.0) + readingFrame);
+                        int codon = (int)(Math.Floor((Map[p][0]-readingFrame) / 3.0));
+                        int b = (int)(3 * Math.Floor((Map[p][0] - readingFrame) / 3.0) + readingFrame);
 
                         string n1;
                         string n2;
@@ -67,23 +68,23 @@ namespace CalriVan
 
                         // The detail lists polymer 1 base, polymer 0 base, codon index, polymer 1
                         // amino acid and polymer 0 amino acid.
-                        mlist.Mutations.Add(new Mutation() { Type = MutationType.Substitution, Position = pair.Map[p][1], Detail = en.ToChar(pair.Polymer1.Seq[pair.Map[p][1]]) + "\t" + en.ToChar(pair.Polymer0.Seq[pair.Map[p][0]]) + "\t" + codon + "\t" + n2 + "\t" + n1 });
+                        mlist.Mutations.Add(new Mutation() { Type = MutationType.Substitution, Position = Map[p][1], Detail = en.ToChar(pair.Polymer1.Seq[Map[p][1]]) + "\t" + en.ToChar(pair.Polymer0.Seq[Map[p][0]]) + "\t" + codon + "\t" + n2 + "\t" + n1 });
                     }
                 }
                 else
                 {
                     // Polymer 0 is missing while polymer 1 has a base, which starts a deletion
                     // run.
-                    if ((pair.Map[p][0] < 0 || pair.Polymer0.Seq[pair.Map[p][0]] == DegNucEnc.NSymbols) &&
-                        pair.Map[p][1] > -1 && pair.Polymer1.Seq[pair.Map[p][1]] != DegNucEnc.NSymbols)
+                    if ((Map[p][0] < 0 || pair.Polymer0.Seq[Map[p][0]] == DegNucEnc.NSymbols) &&
+                        Map[p][1] > -1 && pair.Polymer1.Seq[Map[p][1]] != DegNucEnc.NSymbols)
                     {
                         deletion = true;
                     }
-                    else if (pair.Map[p][0] > -1 && pair.Polymer0.Seq[pair.Map[p][0]] != DegNucEnc.NSymbols &&
-                        (pair.Map[p][1] < 0 || pair.Polymer1.Seq[pair.Map[p][1]] == DegNucEnc.NSymbols))
+                    else if (Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols &&
+                        (Map[p][1] < 0 || pair.Polymer1.Seq[Map[p][1]] == DegNucEnc.NSymbols))
                     {
                         insertion = true;
-                        insertedNuc = en.ToChar(pair.Polymer0.Seq[pair.Map[p][0]]).ToString();
+                        insertedNuc = en.ToChar(pair.Polymer0.Seq[Map[p][0]]).ToString();
                     }
 
                     // Scans forward for the end of the run. A run that reaches the last column is
@@ -92,7 +93,7 @@ namespace CalriVan
                     {
                         if (deletion)
                         {
-                            if (pair.Map[p + i][0] <= -1 || pair.Polymer0.Seq[pair.Map[p + i][0]] == DegNucEnc.NSymbols)
+                            if (Map[p + i][0] <= -1 || pair.Polymer0.Seq[Map[p + i][0]] == DegNucEnc.NSymbols)
                             {
                                 continue;
                             }
@@ -110,10 +111,10 @@ namespace CalriVan
                         }
                         if (insertion)
                         {
-                            if ((pair.Map[p + i][1] < 0 || pair.Polymer1.Seq[pair.Map[p + i][1]] == DegNucEnc.NSymbols) &&
-                                (pair.Map[p][0] > -1 && pair.Polymer0.Seq[pair.Map[p][0]] != DegNucEnc.NSymbols))
+                            if ((Map[p + i][1] < 0 || pair.Polymer1.Seq[Map[p + i][1]] == DegNucEnc.NSymbols) &&
+                                (Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols))
                             {
-                                insertedNuc += en.ToChar(pair.Polymer0.Seq[pair.Map[p + i][0]]).ToString();
+                                insertedNuc += en.ToChar(pair.Polymer0.Seq[Map[p + i][0]]).ToString();
                                 continue;
                             }
 
@@ -143,6 +144,7 @@ namespace CalriVan
         {
             MutationList mlist = new MutationList();
             mlist.Mutations = new List<Mutation>();
+            int[][] Map = columnMap(pair);
 
             bool deletion = false;
             bool insertion = false;
@@ -155,14 +157,14 @@ namespace CalriVan
             for (int p = lowerLimit; p < ul; p++)
             {
 
-                if (pair.Map[p][0] > -1 && pair.Polymer0.Seq[pair.Map[p][0]] != DegNucEnc.NSymbols && pair.Map[p][1] > -1 && pair.Polymer1.Seq[pair.Map[p][1]] != DegNucEnc.NSymbols)
+                if (Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols && Map[p][1] > -1 && pair.Polymer1.Seq[Map[p][1]] != DegNucEnc.NSymbols)
                 {
-                    if (!DegNucEnc.AreConsistent((byte)(pair.Polymer0.Seq[pair.Map[p][0]]), (byte)(pair.Polymer1.Seq[pair.Map[p][1]])))
+                    if (!DegNucEnc.AreConsistent((byte)(pair.Polymer0.Seq[Map[p][0]]), (byte)(pair.Polymer1.Seq[Map[p][1]])))
                     {
                         // For example, readingFrame 1 and index 7 give codon 2, whose first base b
                         // is 7.
-                        int codon = (int)(Math.Floor((pair.Map[p][0] - readingFrame) / 3.0));
-                        int b = (int)(3 * Math.Floor((pair.Map[p][0] - readingFrame) / 3.0) + readingFrame);
+                        int codon = (int)(Math.Floor((Map[p][0] - readingFrame) / 3.0));
+                        int b = (int)(3 * Math.Floor((Map[p][0] - readingFrame) / 3.0) + readingFrame);
 
                         string n1;
                         string n2;
@@ -186,28 +188,28 @@ namespace CalriVan
                             n2 = "X";
                         }
 
-                        mlist.Mutations.Add(new Mutation() { Type = MutationType.Substitution, Position = pair.Map[p][1], Detail = en.ToChar(pair.Polymer1.Seq[pair.Map[p][1]]) + "\t" + en.ToChar(pair.Polymer0.Seq[pair.Map[p][0]]) + "\t" + codon + "\t" + n2 + "\t" + n1 });
+                        mlist.Mutations.Add(new Mutation() { Type = MutationType.Substitution, Position = Map[p][1], Detail = en.ToChar(pair.Polymer1.Seq[Map[p][1]]) + "\t" + en.ToChar(pair.Polymer0.Seq[Map[p][0]]) + "\t" + codon + "\t" + n2 + "\t" + n1 });
                     }
                 }
                 else
                 {
-                    if ((pair.Map[p][0] < 0 || pair.Polymer0.Seq[pair.Map[p][0]] == DegNucEnc.NSymbols) &&
-                        pair.Map[p][1] > -1 && pair.Polymer1.Seq[pair.Map[p][1]] != DegNucEnc.NSymbols)
+                    if ((Map[p][0] < 0 || pair.Polymer0.Seq[Map[p][0]] == DegNucEnc.NSymbols) &&
+                        Map[p][1] > -1 && pair.Polymer1.Seq[Map[p][1]] != DegNucEnc.NSymbols)
                     {
                         deletion = true;
                     }
-                    else if (pair.Map[p][0] > -1 && pair.Polymer0.Seq[pair.Map[p][0]] != DegNucEnc.NSymbols &&
-                        (pair.Map[p][1] < 0 || pair.Polymer1.Seq[pair.Map[p][1]] == DegNucEnc.NSymbols))
+                    else if (Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols &&
+                        (Map[p][1] < 0 || pair.Polymer1.Seq[Map[p][1]] == DegNucEnc.NSymbols))
                     {
                         insertion = true;
-                        insertedNuc = en.ToChar(pair.Polymer0.Seq[pair.Map[p][0]]).ToString();
+                        insertedNuc = en.ToChar(pair.Polymer0.Seq[Map[p][0]]).ToString();
                     }
 
                     for (int i = 1; p + i < pair.Length; i++)
                     {
                         if (deletion)
                         {
-                            if (pair.Map[p + i][0] <= -1 || pair.Polymer0.Seq[pair.Map[p + i][0]] == DegNucEnc.NSymbols)
+                            if (Map[p + i][0] <= -1 || pair.Polymer0.Seq[Map[p + i][0]] == DegNucEnc.NSymbols)
                             {
                                 continue;
                             }
@@ -221,10 +223,10 @@ namespace CalriVan
                         }
                         if (insertion)
                         {
-                            if ((pair.Map[p + i][1] < 0 || pair.Polymer1.Seq[pair.Map[p + i][1]] == DegNucEnc.NSymbols) &&
-                                (pair.Map[p][0] > -1 && pair.Polymer0.Seq[pair.Map[p][0]] != DegNucEnc.NSymbols))
+                            if ((Map[p + i][1] < 0 || pair.Polymer1.Seq[Map[p + i][1]] == DegNucEnc.NSymbols) &&
+                                (Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols))
                             {
-                                insertedNuc += en.ToChar(pair.Polymer0.Seq[pair.Map[p + i][0]]).ToString();
+                                insertedNuc += en.ToChar(pair.Polymer0.Seq[Map[p + i][0]]).ToString();
                                 continue;
                             }
 
@@ -258,6 +260,22 @@ namespace CalriVan
         private static bool AreConsistent(byte b, double[] d)
         {
             return PMFEnc.IDFlux(dne.ToPMF(b), d) > 0.5;
+        }
+
+        /// <summary>
+        /// The pair's maps by column, Map[p][k], with -1 where polymer k has no residue at
+        /// column p; the scans of GetMutations read this layout.
+        /// </summary>
+        private static int[][] columnMap<U0, T0, U1, T1>(PolymerPair<U0, T0, U1, T1> pair)
+            where U0 : MonomerEncoder<T0>, new() where U1 : MonomerEncoder<T1>, new()
+        {
+            int[][] map = new int[pair.Length][];
+            for (int p = 0; p < pair.Length; p++)
+            {
+                map[p] = new int[] { pair.IsGap(0, p) == GapType.None ? pair.Map[0][p] : -1,
+                    pair.IsGap(1, p) == GapType.None ? pair.Map[1][p] : -1 };
+            }
+            return map;
         }
 
         /// <summary>

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Text;
+using CalriVan;
+using Xunit;
+
+// Several classes keep static state (GeneReplicator's motif tables, the current directory the
+// FileManager reads from), so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public class CalriVanTests
+    {
+        /// <summary>The germline-like sequence most tests start from.</summary>
+        public const string Germline = "GAGGTGCAGCTGGTGGAGTCTGGGGGAGGCTTGGTACAGCCTGGGGGGTCCCTGAGACTCTCCTGTGCAGCCTCTGGATTCACCTTTAGC";
+
+        [Fact]
+        public void FastaAndFastqAreReadAndWrittenBack()
+        {
+            var fasta = new PolymerCollection<DegNucEnc, byte>(">a\nACGTN\nacgt\n\n>b\nGGCC\n", SequenceFileFormat.FASTA);
+            Assert.Equal("ACGTNACGT", new string(new DegNucEnc().ToChars(fasta["a"].Seq)));
+            var again = new PolymerCollection<DegNucEnc, byte>(fasta.ToString(SequenceFileFormat.FASTA), SequenceFileFormat.FASTA);
+            Assert.Equal(fasta.GetUIDs(), again.GetUIDs());
+            Assert.Equal(fasta["a"].Seq, again["a"].Seq);
+
+            var fastq = new PolymerCollection<DegNucEnc, byte>("@r1\nACGT\n+\nII#5\n@r2\nGG\n+\nAB\n", SequenceFileFormat.FASTQ);
+            Assert.Equal(2, fastq.Count);
+            var fastqAgain = new PolymerCollection<DegNucEnc, byte>(fastq.ToString(SequenceFileFormat.FASTQ), SequenceFileFormat.FASTQ);
+            Assert.Equal(fastq["r1"].Qual, fastqAgain["r1"].Qual);
+            Assert.Equal(fastq["r2"].Seq, fastqAgain["r2"].Seq);
+        }
+
+        [Fact]
+        public void FastqRecordWithQualityOfAnotherLengthIsRefused()
+        {
+            Assert.Throws<ArgumentException>(() => SequenceFileReader.ReadFASTQ("@r1\nACGT\n+\nII\n"));
+        }
+
+        /// <summary>Aligns two sequences as the app's pairwise jobs do.</summary>
+        public static PolymerPair<DegNucEnc, byte, DegNucEnc, byte> Align(string query, string reference)
+        {
+            var kernel = new DegNucLocKernel(1e-3, 0.9, new KimuraEvolutionModel(0.3, new double[] { 2 }));
+            var aligner = new PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte>(kernel);
+            kernel.Polymer0 = new Polymer<DegNucEnc, byte>("query", query);
+            kernel.Polymer1 = new Polymer<DegNucEnc, byte>("reference", reference);
+            return aligner.TraceBack(aligner.FillScoreMatrix(1.0, 1.0));
+        }
+
+        [Fact]
+        public void AlignmentWithADeletionAndASubstitutionGivesThoseMutations()
+        {
+            // The mutated copy lacks three bases (positions 30-32) and has one substitution at 60.
+            StringBuilder copy = new StringBuilder(Germline.Remove(30, 3));
+            copy[57] = copy[57] == 'A' ? 'G' : 'A';
+            var pair = Align(copy.ToString(), Germline);
+
+            int gapColumns = 0;
+            for (int p = 0; p < pair.Length; p++)
+            {
+                if (pair.IsGap(0, p) != GapType.None) { gapColumns++; }
+            }
+            Assert.Equal(3, gapColumns);
+
+            MutationList mutations = MutationFinder.GetMutations(pair, 0, 0, 0);
+            Assert.Equal(1, mutations.TotalSubstitutions);
+            Assert.Equal(3, mutations.NucleotidesDeleted + mutations.NucleotidesInserted);
+            Assert.Contains(mutations.Mutations, m => m.Type == MutationType.Substitution && m.Position == 60);
+        }
+
+        [Fact]
+        public void IdenticalSequencesHaveNoMutations()
+        {
+            MutationList mutations = MutationFinder.GetMutations(Align(Germline, Germline), 0, 0, 0);
+            Assert.Empty(mutations.Mutations);
+            Assert.Equal(Germline.Length, mutations.TotalBases);
+        }
+
+        [Fact]
+        public void CodonsTranslateByTheStandardCode()
+        {
+            Assert.Equal("C", Translator.Translate("TGT"));
+            Assert.Equal("W", Translator.Translate("tgg"));
+            Assert.Equal("*", Translator.Translate("TAA"));
+            Assert.Equal("X", Translator.Translate("TN-"));
+        }
+
+        [Fact]
+        public void ReplicatorMutatesEveryInnerSiteByTheMotifTable()
+        {
+            // One motif that matches every window: always mutable, always a transition.
+            var table = new MemoryStream(Encoding.ASCII.GetBytes("NNNNN\t1\t1\t0\t0\n"));
+            var replicator = new GeneReplicator(table) { MutationRate = 1.0 };
+            DegNucEnc enc = new DegNucEnc();
+            byte[] mutated = replicator.Mutate(enc.FromString("ACGTACGT"));
+            // The first and last two sites have no full window and stay; the rest undergo a
+            // transition (A<->G, C<->T).
+            Assert.Equal("ACACGTGT", new string(enc.ToChars(mutated)));
+
+            replicator.MutationRate = 0;
+            Assert.Equal("ACGTACGT", new string(enc.ToChars(replicator.Mutate(enc.FromString("ACGTACGT")))));
+        }
+    }
+}
