@@ -340,7 +340,7 @@ namespace Cloanalyst
                                 {
                                     // Only aligned columns where neither sequence has a gap are
                                     // scored and counted.
-                                    if (clone.IsGap(uids[i], k) == GapType.NotAGap && clone.IsGap(uids[j], k) == GapType.NotAGap)
+                                    if (clone.IsGap(uids[i], k) == GapType.None && clone.IsGap(uids[j], k) == GapType.None)
                                     {
                                         // Map turns an alignment column into that sequence's own
                                         // index, so Seq is indexed by residue and not by column.
@@ -381,7 +381,7 @@ namespace Cloanalyst
                 return null;
             string annotations = dialog.FileName;
             GeneSegmentVolume<DegNucEnc, byte> refgenes = GetAnnotationsReference(sequences, annotations);
-            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.15, 2);
+            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.15, new double[] { 2 });
             double degtransitioncost = 1e-3;
             double matchprob = 0.9;
             // The location-aware kernel is used here, while the chain-specific overload uses
@@ -449,7 +449,7 @@ namespace Cloanalyst
                 AnnotationReference.Add(specifictype, refgenes);
             }
             GeneSegmentVolume<DegNucEnc, byte> refgene = AnnotationReference[specifictype];
-            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.15, 2);
+            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.15, new double[] { 2 });
             double degtransitioncost = 1e-3;
             double matchprob = 0.9;
             DegNucKernel kern = new DegNucKernel(degtransitioncost, matchprob, kimu);
@@ -675,11 +675,24 @@ namespace Cloanalyst
             return new string[] { queryname, geneseg.NewName };
         }
 
+        /// <summary>
+        /// Aligns the query with every target and returns the pair with the highest alignment
+        /// score; the query is Polymer0 and the matched target Polymer1.
+        /// </summary>
         public static PolymerPair<DegNucEnc, byte, DegNucEnc, byte> FindBestMatch(Polymer<DegNucEnc, byte> query,
             PolymerCollection<DegNucEnc, byte> targets)
         {
-
-            return null;
+            DegNucLocKernel kern = new DegNucLocKernel(1e-3, 0.9, new KimuraEvolutionModel(0.15, new double[] { 2 }));
+            PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte> aligner = new PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte>(kern);
+            ScoreKeeper<PolymerPair<DegNucEnc, byte, DegNucEnc, byte>> keeper = new ScoreKeeper<PolymerPair<DegNucEnc, byte, DegNucEnc, byte>>();
+            kern.Polymer0 = query;
+            foreach (Polymer<DegNucEnc, byte> target in targets)
+            {
+                kern.Polymer1 = target;
+                int[] matrix = aligner.FillScoreMatrix(1.0, 1.0);
+                keeper.Add(aligner.TraceBack(matrix), aligner.AlignmentScore);
+            }
+            return keeper.TopItem;
         }
 
         /// <summary>
@@ -701,7 +714,7 @@ namespace Cloanalyst
         /// </summary>
         public static Dictionary<string, Dictionary<string, Tuple<MutationList, double>>> ComputeSymmetricPairwiseScores(PolymerCollection<DegNucEnc, byte> pc)
         {
-            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.3, 2);
+            KimuraEvolutionModel kimu = new KimuraEvolutionModel(0.3, new double[] { 2 });
             double degenerationcost = 1e-3;
             double matchprob = 0.9;
             DegNucLocKernel kern = new DegNucLocKernel(degenerationcost, matchprob, kimu);
@@ -845,8 +858,8 @@ namespace Cloanalyst
             StringTable mismatches = FManager.ReadStringTable("", "Open the corresponding Mutations.txt file.");
             if (mismatches == null)
                 return;
-            // Substitutions are counted per (V gene, position, nucleotide). Mismatch is a struct
-            // of value fields, so equal fields give equal dictionary keys.
+            // Substitutions are counted per (V gene, position, nucleotide). Mismatch compares its
+            // fields in Equals and GetHashCode, so equal fields give equal dictionary keys.
             Dictionary<Mismatch, int> mismatchcounts = new Dictionary<Mismatch, int>();
             Dictionary<Mismatch, List<string>> mismatchjs = new Dictionary<Mismatch, List<string>>();
             for (int i = 0; i < mismatches.NRows; i++)
@@ -898,9 +911,8 @@ namespace Cloanalyst
                     rps.Remove(seqname);
         }
 
-        public static bool OrganizeLansatorFiles()
+        public static bool OrganizeLansatorFiles(string root)
         {
-            string root = "C:\\Users\\analyst\\Google Drive\\Documents\\research\\affinity maturation\\ProjectG\\batch-000002-2016-06-10";
             if (!File.Exists(root + "\\sorting key.txt"))
                 return false;
             StringTable key = TBKMath.StringTable.FromString(FManager.ReadText(root + "\\sorting key.txt", false), '\t');
@@ -1166,10 +1178,4 @@ namespace Cloanalyst
         #endregion
     }
 
-    public struct Mismatch
-    {
-        public string VGene;
-        public int Position;
-        public char Nucleotide;
-    }
 }
