@@ -192,9 +192,9 @@ namespace ARALib
             else
             {
                 Clone murine = new Clone(read);
-                // The clone key is the count before insertion, so clone IDs run 0, 1, 2 and so on
-                // without gaps, then '|' and the founding read's set tag, for example "0|S1".
-                murine.Clonotype.CDR3.Name = clones.Count().ToString() + "|" + read.CDR3.Name.Split('|')[0];
+                // The clone key is the count before insertion, so keys run 0, 1, 2 and so on
+                // without gaps.
+                murine.Clonotype.CDR3.Name = clones.Count().ToString();
                 clones.Add(murine.Clonotype.CDR3.Name, murine);
             }
         }
@@ -303,11 +303,11 @@ namespace ARALib
                 {
                     // The first '|' token of a read name is the set tag added in
                     // ReadCloneSequenceInfo, so clones are split by input set and the key becomes
-                    // "C<clone>|S<n>".
+                    // "<clone>|S<n>", with the clone ID an integer.
                     string[] tokens = info.CDR3.Name.Split('|');
                     string v = tokens[0];
 
-                    string key2 = "C" + key + "|" + v;
+                    string key2 = key + "|" + v;
 
                     if (!dict.ContainsKey(key2))
                     {

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ARALib;
+using TBKMath;
+using Xunit;
+
+namespace Tests
+{
+    public class ARALibTests
+    {
+        [Fact]
+        public void RecombinationModelIsWrittenAndReadBack()
+        {
+            string text = "IGHV1-1*01\t0\t0.75\nIGHV1-1*01\t2\t0.25\nIGHJ1*01\t1\t1\nIGHD1-1*01\t0\t3\t0.5\nIGHD1-1*01\t1\t2\t0.5\n";
+            RecombinationModel model = RecombinationModel.FromString(text);
+            RecombinationModel again = RecombinationModel.FromString(RecombinationModel.Write(model));
+
+            Assert.Equal(0.25, again.VRVPMF["IGHV1-1*01"][2]);
+            Assert.Equal(1.0, again.JRJPMF["IGHJ1*01"][1]);
+            Assert.Equal(0.5, again.DRDPMF["IGHD1-1*01"][1][2]);
+            // A light-chain model has no D rows, and its D table stays null.
+            Assert.Null(RecombinationModel.FromString("IGKV1*01\t0\t1\nIGKJ1*01\t0\t1\n").DRDPMF);
+        }
+
+        [Fact]
+        public void ClonogramIsRerootedOnTheUcaRenamedAndWrittenBack()
+        {
+            // As the kinship job treats a tree from dnaml: reroot on UCA, give the short labels
+            // back their names, write it out and read it again.
+            Tree<string> tree = new Tree<string>("(s1:0.1,s2:0.2,UCA:0.3);\n");
+            tree = Tree<string>.Reroot(tree, "UCA");
+            Assert.Equal("UCA", tree.Name);
+            Assert.Equal(0.3, tree.Children[0].BranchLength, 6);
+
+            tree.RenameNodes(new Dictionary<string, string> { { "s1", "read one" }, { "s2", "read2" } });
+            string descriptor = tree.GetDescriptor();
+            Tree<string> reread = new Tree<string>(descriptor);
+            Assert.Equal(descriptor, reread.GetDescriptor());
+            Assert.Contains("read one", descriptor);
+            Assert.Equal("UCA", reread.Name);
+        }
+
+        [Fact]
+        public void MalformedNewickThrows()
+        {
+            Assert.ThrowsAny<Exception>(() => new Tree<bool>("((a:0.1,b:0.2);"));
+        }
+
+        [Fact]
+        public void ScoreManagerKeepsTheThresholdWindowAndNormalizes()
+        {
+            ScoreManager2<string> scores = new ScoreManager2<string>(false) { Threshold = 2 };
+            scores.Add("best", -1);
+            scores.Add("near", -2.5);
+            scores.Add("far", -10);
+            scores.Revalidate();
+            Assert.Equal(2, scores.Count);
+            Assert.Equal("best", scores.TopItem);
+
+            scores.ExponentiateAndNormalize();
+            Assert.True(scores.IsNormalized);
+            double total = 0;
+            foreach (ScoredObject<string> so in scores) { total += so.Score; }
+            Assert.Equal(1.0, total, 9);
+            Assert.Equal(1 / (1 + Math.Exp(-1.5)), scores.TopScore, 9);
+        }
+
+        [Fact]
+        public void FastPartitionWritesIntegerCloneIdsAndTheSetOfEachFile()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            string header = "UID\tVGene\tJGene\tCDR3\t#VBases\t#VSubstitutions\n";
+            string first = Path.Combine(dir, "RecombinationSummaries1.txt");
+            string second = Path.Combine(dir, "RecombinationSummaries2.txt");
+            File.WriteAllText(first, header +
+                "r1\tIGHV1-2*02\tIGHJ4*02\tGCGAGAGATTACTACGGTATGGACGTC\t280\t5\n" +
+                "r2\tIGHV3-23*01\tIGHJ6*02\tGCGAAAGGGGGCAGCAGCTGGTACTTT\t280\t2\n");
+            File.WriteAllText(second, header +
+                "r3\tIGHV1-2*02\tIGHJ4*02\tGCGAGAGATTACTACGGTATGGACGTC\t280\t7\n");
+
+            ProgressivePartitioner pp = new ProgressivePartitioner();
+            pp.AddSummary(first);
+            pp.AddSummary(second);
+            pp.MakeAssignments();
+            StringTable assignments = StringTable.FromString(pp.Write()[1], '\t');
+
+            Dictionary<string, string> cloneOfRead = new Dictionary<string, string>();
+            for (int i = 0; i < assignments.NRows; i++)
+            {
+                Assert.True(int.TryParse(assignments["CloneID", i], out _));
+                cloneOfRead.Add(assignments["ReadID", i], assignments["CloneID", i] + assignments["Set", i]);
+            }
+            // Every read, the first of each file included, is assigned; r1 and r3 share a clone
+            // across the two sets.
+            Assert.Equal(3, cloneOfRead.Count);
+            Assert.Equal(cloneOfRead["S1|r1"].Replace("S1", ""), cloneOfRead["S2|r3"].Replace("S2", ""));
+            Assert.EndsWith("S2", cloneOfRead["S2|r3"]);
+            Assert.NotEqual(cloneOfRead["S1|r1"], cloneOfRead["S1|r2"]);
+            Directory.Delete(dir, true);
+        }
+    }
+}
