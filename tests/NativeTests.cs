@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using CalriVan;
+using TBKMath;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The tree and alignment jobs through the C# wrappers of the native libraries, which run
+    /// Debian's dnaml and clustalw.
+    /// </summary>
+    public class NativeTests
+    {
+        /// <summary>Four aligned rows: a reference and three members, one with a gap.</summary>
+        private const string Aligned =
+            ">UCA\nGAGGTGCAGCTGGTGGAGTCTGGGGGAGGCTTGGTACAGCC\n" +
+            ">member-with-a-long-name-1\nGAGGTGCAGCTGGTGGAGTCTGGGGGAGGCTTGGTACAGTC\n" +
+            ">member-with-a-long-name-2\nGAGGTGCAGCTGGTCGAGTCTGGGGCAGGCTTGGTACAGTC\n" +
+            ">m3\nGAGGTACAGCTGGTCGAGTC---GGCAGGCTTGGTACAGTC\n";
+
+        /// <summary>The leaf names of a Newick tree.</summary>
+        private static List<string> Leaves(string newick)
+        {
+            return Regex.Matches(newick, @"[(,]([^(),:;]+)").Select(m => m.Groups[1].Value).OrderBy(s => s, StringComparer.Ordinal).ToList();
+        }
+
+        [Fact]
+        public void GeneTreeOfFourAlignedSequencesNamesThemAllAndHasALikelihood()
+        {
+            GeneTree tree = new GeneTree(Aligned, new TreeOptions());
+
+            Assert.Equal(new List<string> { "UCA", "m3", "member-with-a-long-name-1", "member-with-a-long-name-2" }, Leaves(tree.NewickTree));
+            Assert.EndsWith(";", tree.NewickTree);
+            Assert.True(tree.Likelihood < 0);
+            Assert.Null(tree.AncestorSequences);
+        }
+
+        [Fact]
+        public void CloneOfOneMemberStillGetsItsTree()
+        {
+            // A clone of one member is aligned with its reference only: two rows, which dnaml
+            // alone cannot take.
+            string two = string.Join("\n", Aligned.Split('\n').Take(4)) + "\n";
+            GeneTree tree = new GeneTree(two, new TreeOptions());
+
+            Assert.Equal(new List<string> { "UCA", "member-with-a-long-name-1" }, Leaves(tree.NewickTree));
+            Tree<string> parsed = Tree<string>.Reroot(new Tree<string>(tree.NewickTree), "UCA");
+            Assert.Equal("member-with-a-long-name-1", Assert.Single(parsed.Children).Name);
+            Assert.True(tree.Likelihood < 0);
+        }
+
+        [Fact]
+        public void RowsOfUnequalLengthMakeGeneTreeThrow()
+        {
+            string ragged = Aligned.Replace("GGTACAGCC\n", "GGTACAG\n");
+            Exception e = Assert.ThrowsAny<Exception>(() => new GeneTree(ragged, new TreeOptions()));
+            Assert.Equal("error in MakeTree", e.Message);
+        }
+
+        [Fact]
+        public void DnamlWrapperReturnsATreeRootedOnTheReference()
+        {
+            var rows = new PolymerCollection<DegNucEnc, byte>(string.Join("\n", Aligned.Split('\n').Skip(2)), SequenceFileFormat.FASTA);
+            var alignment = new PolymerAlignment<DegNucEnc, byte>(rows);
+            string reference = Aligned.Split('\n')[1];
+            Assert.True(alignment.SetReference(new Polymer<PMFEnc, double[]>("UCA", reference), PolymerAlignment.MakeIdentityMap(reference.Length)));
+
+            Tuple<Tree<Polymer<DegNucEnc, byte>>, string> result = DNAMLWrapper.RunDNAML(alignment);
+
+            Tree<Polymer<DegNucEnc, byte>> tree = result.Item1;
+            Assert.Equal("UCA", tree.Name);
+            var leaves = new List<string>();
+            var stack = new Stack<Tree<Polymer<DegNucEnc, byte>>>(tree.Children);
+            while (stack.Count > 0)
+            {
+                Tree<Polymer<DegNucEnc, byte>> node = stack.Pop();
+                if (node.Children.Count == 0)
+                {
+                    leaves.Add(node.Name);
+                    // Each leaf carries its gapped row.
+                    Assert.Equal(reference.Length, node.Contents.Seq.Length);
+                }
+                foreach (Tree<Polymer<DegNucEnc, byte>> child in node.Children)
+                {
+                    stack.Push(child);
+                }
+            }
+            Assert.Equal(new List<string> { "m3", "member-with-a-long-name-1", "member-with-a-long-name-2" }, leaves.OrderBy(s => s, StringComparer.Ordinal).ToList());
+            Assert.Contains("Ln Likelihood", result.Item2);
+        }
+
+        [Fact]
+        public void ClustalAlignsThreeSequencesOneWithADeletionIntoRowsOfEqualLength()
+        {
+            string germline = CalriVanTests.Germline;
+            var pc = new PolymerCollection<DegNucEnc, byte>(
+                ">first\n" + germline + "\n>short one\n" + germline.Remove(30, 6) + "\n>third\n" + germline.Replace("GGTACAG", "GGTTCAG") + "\n",
+                SequenceFileFormat.FASTA);
+
+            PolymerAlignment<DegNucEnc, byte> aligned = ClustalWrapper.RunClustalW(pc);
+
+            Assert.Equal(germline.Length, aligned.Length);
+            Assert.Equal(3, aligned.Count);
+            string shortRow = aligned.AlignedMemberAsString("short one");
+            Assert.Equal(germline.Length, shortRow.Length);
+            Assert.Equal(6, shortRow.Count(c => c == '-'));
+            Assert.Equal(germline, aligned.AlignedMemberAsString("first"));
+        }
+
+        [Fact]
+        public void TreeThatDoesNotFitTheBufferGivesTheErrorCode()
+        {
+            string phylip = "4 41\r\n" + string.Concat(Aligned.Split('\n').Where(l => l.Length > 0).Select((l, i) => i % 2 == 0 ? l.Substring(1).PadRight(10).Substring(0, 10) : l + "\r\n"));
+            StringBuilder small = new StringBuilder(30);
+
+            Assert.Equal(3, NativeMethods.run_dnaml("O=1", null, null, phylip, small, small.Capacity));
+            Assert.Equal("", small.ToString());
+            StringBuilder enough = new StringBuilder(300);
+            Assert.Equal(0, NativeMethods.run_dnaml("O=1", null, null, phylip, enough, enough.Capacity));
+        }
+    }
+}
