@@ -1,0 +1,14 @@
+using System;
+
+namespace System.Windows
+{
+    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string messageBoxText)
+        {
+            throw new InvalidOperationException("No window can be shown in a test: " + messageBoxText);
+        }
+    }
+}
