@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using ARALib;
 using CalriVan;
 using TBKMath;
 using Xunit;
@@ -42,8 +44,8 @@ namespace Tests
         [Fact]
         public void CloneOfOneMemberStillGetsItsTree()
         {
-            // A clone of one member is aligned with its reference only: two rows, which dnaml
-            // alone cannot take.
+            // The clonal UCA job aligns a clone of one member with its reference only: two rows,
+            // which dnaml alone cannot take.
             string two = string.Join("\n", Aligned.Split('\n').Take(4)) + "\n";
             GeneTree tree = new GeneTree(two, new TreeOptions());
 
@@ -59,6 +61,45 @@ namespace Tests
             string ragged = Aligned.Replace("GGTACAGCC\n", "GGTACAG\n");
             Exception e = Assert.ThrowsAny<Exception>(() => new GeneTree(ragged, new TreeOptions()));
             Assert.Equal("error in MakeTree", e.Message);
+        }
+
+        [Fact]
+        public void CloneGrowsItsHeavyChainTreeOneMemberAtATime()
+        {
+            string folder = Path.Combine(AppContext.BaseDirectory, "dependencies", "gene segments");
+            var segments = new PolymerCollection<DegNucEnc, byte>(File.ReadAllText(Path.Combine(folder, "Gene segment libraries[SAMPLE].fasta")), SequenceFileFormat.FASTA);
+            var annotations = GeneSegmentAnnotation.FromString(File.ReadAllText(Path.Combine(folder, "Gene segment libraries[SAMPLE]Annotations.txt")));
+            GeneSegmentLibrary<DegNucEnc, byte> library = new GeneSegmentLibraryBuilder<DegNucEnc, byte>(segments, annotations).BuildLibrary("Homo sapiens", ChainType.Heavy, null);
+            RecombinationModel model = RecombinationModel.ComputeUniformPrior(library);
+            double time = 0.02;
+            var kem = new KimuraEvolutionModel(time, new double[] { 2.0 });
+            var inferrer = new FounderInferrer(library, new DegNucKernel(1e-3, 0.9, kem), new LikelihoodDegNucKernel(1e-3, 0.9, time), model);
+
+            // One rearrangement (V, N, D, N, J) and members that share some of their mutations.
+            DegNucEnc enc = new DegNucEnc();
+            string rearranged = "";
+            foreach (string uid in new[] { "IGHV1-S1*01", "IGHD1-S1*01", "IGHJ-S1*01" })
+            {
+                rearranged += enc.ToString(segments[uid].Seq) + (uid.StartsWith("IGHJ") ? "" : "GGT");
+            }
+            int[][] mutations = { new[] { 20, 100 }, new[] { 20, 100, 150 }, new[] { 20, 200 }, new[] { 20, 200, 250 }, new[] { 20, 100, 150, 260 } };
+            var analyst = new CloanAnalyst(time, library, null, model, null, new DegNucPMFKernel(1e-3, 0.9, kem)) { OverlapMin = 0.01 };
+            for (int i = 0; i < mutations.Length; i++)
+            {
+                char[] seq = rearranged.ToCharArray();
+                foreach (int p in mutations[i])
+                {
+                    seq[p] = seq[p] == 'A' ? 'G' : 'A';
+                }
+                Singlet singlet = inferrer.CreateSinglet(new Polymer<DegNucEnc, byte>("s" + (i + 1), new string(seq)));
+                Assert.True(analyst.TryAddMember(singlet));
+                Assert.Equal(i + 1, analyst.Cloan.Count);
+                if (i > 0)
+                {
+                    var expected = Enumerable.Range(1, i + 1).Select(k => "s" + k).Append(analyst.Cloan.HeavyChainAlignment.Reference.UID).OrderBy(s => s, StringComparer.Ordinal).ToList();
+                    Assert.Equal(expected, Leaves(analyst.Cloan.HTreeDescriptor));
+                }
+            }
         }
 
         [Fact]

@@ -52,7 +52,6 @@ ND_EXPORT int run_clustalw(const char *options, const char *input, char *out, in
     }
     if (a.n == 1)
     {
-        b.n = 0;
         nd_aln_add(&b, "S1", a.seqs[0]);
         status = 0;
     }
