@@ -11,20 +11,17 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Runs the non-UI part of MainWindow's start-up on the shipped dependencies folder.
-    /// FileManager resolves "dependencies\..." against the current directory and writes its logs
-    /// under the home folder, so each test lays the folder out in a temporary directory and points
-    /// both there. Tests that change the current directory or HOME share the "CurrentDirectory"
-    /// collection, which xunit never runs in parallel with itself.
+    /// The shipped dependencies folder laid out for the app's classes. FileManager resolves
+    /// "dependencies\..." against the current directory and writes its logs under the home
+    /// folder, so each test lays the folder out in a temporary directory and points both there.
     /// </summary>
-    [Collection("CurrentDirectory")]
-    public class DataFolderTests : IDisposable
+    public class ShippedDataFolder : IDisposable
     {
-        private readonly string root;
+        protected readonly string root;
         private readonly string previousDirectory;
         private readonly string previousHome;
 
-        public DataFolderTests()
+        public ShippedDataFolder()
         {
             root = Directory.CreateTempSubdirectory("datafolder").FullName;
             // The app copies dependencies/** to its output, and the test output gets it through
@@ -58,8 +55,8 @@ namespace Tests
             Directory.Delete(root, true);
         }
 
-        [Fact]
-        public void StartUpBuildsEachChainsLibraryAndUniformModelAndAReplicatorThatMutates()
+        /// <summary>The providers as MainWindow's constructor joins them.</summary>
+        protected static Tuple<FileManager, GeneSegmentLibraryProvider, RecombinationModelProvider> StartProviders()
         {
             FileManager fManager = new FileManager();
             GeneSegmentLibraryProvider gslProvider = new GeneSegmentLibraryProvider();
@@ -68,6 +65,20 @@ namespace Tests
             RecombinationModelProvider rmProvider = new RecombinationModelProvider();
             rmProvider.FManager = fManager;
             rmProvider.GSLP = gslProvider;
+            return Tuple.Create(fManager, gslProvider, rmProvider);
+        }
+    }
+
+    /// <summary>Runs the non-UI part of MainWindow's start-up on the shipped dependencies folder.</summary>
+    public class DataFolderTests : ShippedDataFolder
+    {
+        [Fact]
+        public void StartUpBuildsEachChainsLibraryAndUniformModelAndAReplicatorThatMutates()
+        {
+            var providers = StartProviders();
+            FileManager fManager = providers.Item1;
+            GeneSegmentLibraryProvider gslProvider = providers.Item2;
+            RecombinationModelProvider rmProvider = providers.Item3;
 
             string species = Assert.Single(gslProvider.AvailableSpecies);
             string fasta = File.ReadAllText(Path.Combine(root, @"dependencies\gene segments", "Gene segment libraries[SAMPLE].fasta"));

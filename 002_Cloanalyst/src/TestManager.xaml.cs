@@ -511,7 +511,7 @@ namespace Cloanalyst
                     continue;
                 }
 
-                var treeString = fManager.ReadText(filename);
+                var treeString = fManager.ReadText(filename, false);
 
                 // The donor ID is the folder name up to its first space, e.g. "abc def" gives
                 // "abc".
@@ -571,7 +571,7 @@ namespace Cloanalyst
                 // accumulate entries.
                 String outfile = System.IO.Path.Combine(baseDir, "LikelihoodFunction.npmf");
                 var lf = fi.ComputeLikelihood(treeString, pa);
-                fManager.AppendText(outfile, lf.ToString(SequenceFileFormat.NPMF));
+                File.AppendAllText(outfile, lf.ToString(SequenceFileFormat.NPMF));
             }
             MainWindow.WriteTextToTextBox("Test complete.\n");
         }

@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ARALib;
+using CalriVan;
+using Cloanalyst;
+using Utilities = Cloanalyst.Utilities;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The app's jobs below their windows, run as the handlers call them, on the shipped data
+    /// folder and on files the tests make.
+    /// </summary>
+    public class AppTests : ShippedDataFolder
+    {
+        [Fact]
+        public void ModelViewChoicesReachBothProviders()
+        {
+            var providers = StartProviders();
+            GeneSegmentLibraryProvider gslProvider = providers.Item2;
+            RecombinationModelProvider rmProvider = providers.Item3;
+
+            // As MainWindow hands the providers to the view's model.
+            VDJModelViewModel vm = new VDJModelViewModel();
+            vm.GSLProvider = gslProvider;
+            vm.RMProvider = rmProvider;
+
+            // Start-up choices: the providers' libraries and the first model of each chain, so
+            // the jobs that read the selected model no longer throw.
+            Assert.Equal("UNIFORM", rmProvider.SelectedKappaModelName);
+            Assert.NotNull(rmProvider.SelectedRecombinationModel(ChainType.Heavy));
+            Assert.Equal(gslProvider.AvailableLibraries(vm.SelectedSpecies, ChainType.Heavy), vm.HeavyLibraries);
+
+            vm.SelectedLambdaLibrary = "SAMPLE Unf";
+            Assert.Equal("SAMPLE Unf", gslProvider.SelectedGeneSegmentLibrary(ChainType.Lambda).Name);
+            vm.SelectedHeavyModel = vm.HeavyModels.Last();
+            Assert.Equal(vm.HeavyModels.Last(), rmProvider.SelectedHeavyModelName);
+        }
+
+        [Fact]
+        public void ImgtHeaderIsParsedAndAShortOneRefused()
+        {
+            string header = File.ReadLines(Path.Combine(root, @"dependencies\gene segments", "imgtrefseq_sample.fasta")).First().Substring(1);
+            IMGTAnnotation annotation = IMGTAnnotation.Parse(header);
+            Assert.Equal("IGHV1-S1*01", annotation.Name);
+            Assert.Equal("F", annotation.Functionality);
+            Assert.Equal(IMGTAnnotation.Header.Split('\t').Length, IMGTAnnotation.ToString(annotation).Split('\t').Length);
+
+            Assert.Throws<ArgumentException>(() => IMGTAnnotation.Parse("X1|IGHV1*01|Homo sapiens|F"));
+        }
+
+        [Fact]
+        public void ReaderTakesFastqByItsExtensionAndTheSequencesAreAssessedAndDeduplicated()
+        {
+            string fastq = Path.Combine(root, "reads.fastq");
+            File.WriteAllText(fastq, "@r1 sample\nACGTAC\n+\nIIIIII\n@r2\nACGTAC\n+\nIIIIII\n@r3\nACGTRC\n+\nIIIIII\n@r4\nACGTA\n+\nIIIII\n");
+            FileManager fManager = new FileManager();
+            PolymerCollection<DegNucEnc, byte> pc = fManager.readPolymerCollection(fastq);
+            Assert.Equal("reads", pc.Name);
+            Assert.True(pc.Contains("r1"));
+            Assert.Equal(root, fManager.PCInputDirectory.FullName);
+
+            Dictionary<string, bool> purities = Utilities.AssessPurities(pc);
+            Assert.False(purities["r3"]);
+            Assert.True(purities["r1"]);
+
+            // r2 repeats r1, and r4 is r1 less its last base; r3 differs.
+            var groups = Utilities.RemoveDuplicates(pc);
+            Assert.Equal(2, groups.Count);
+            var duplicates = groups.Single(g => g.Value.Count > 0);
+            Assert.Equal(new[] { "r1", "r2", "r4" }, duplicates.Value.Select(p => p.UID).Append(duplicates.Key.UID).OrderBy(u => u));
+        }
+
+        [Fact]
+        public void NewGeneIsPairedWithItsClosestLibraryMember()
+        {
+            PolymerCollection<DegNucEnc, byte> library = new PolymerCollection<DegNucEnc, byte>(
+                ">IGHV1-1*01\n" + CalriVanTests.Germline + "\n>IGHV3-1*01\nCAGGTACAGCTGCAGGAGTCGGGCCCAGGACTGGTGAAGCCTTCGGAGACCCTGTCCCTCACCTGCACTGTCTCTGGTGGCTCCATCAGC\n",
+                SequenceFileFormat.FASTA);
+            char[] changed = CalriVanTests.Germline.ToCharArray();
+            changed[40] = changed[40] == 'C' ? 'T' : 'C';
+            Polymer<DegNucEnc, byte> query = new Polymer<DegNucEnc, byte>("new", new string(changed));
+
+            // As AddSequenceToGeneSegmentLibrary does before it names the new allele.
+            PolymerPair<DegNucEnc, byte, DegNucEnc, byte> pair = Utilities.FindBestMatch(query, library);
+            Assert.Equal("IGHV1-1*01", pair.Polymer1.UID);
+            MutationList muts = MutationFinder.GetMutations(pair, 0, 0, 0);
+            Assert.Equal(1, muts.TotalSubstitutions);
+        }
+
+        [Fact]
+        public void LikelihoodIsComputedFromThePartitionFilesOfAClone()
+        {
+            // Files under the names Make Partition writes, in a clone folder.
+            string clone = Directory.CreateDirectory(Path.Combine(root, "partition", "Donor1 clone")).FullName;
+            File.WriteAllText(Path.Combine(clone, "HeavyIntermediates.fasta"),
+                ">a\nACGTACGTACGTTTGA\n>b\nACGTACGAACGTTTGA\n>c\nACGTACGTACCTTTGA\n");
+            File.WriteAllText(Path.Combine(clone, "HeavyClonogram.nwk"), "(a:0.05,b:0.06,c:0.04,Donor1:0.02);");
+
+            // The steps of the Test UCA job for one folder.
+            FileManager fManager = new FileManager();
+            var providers = StartProviders();
+            PolymerCollection<DegNucEnc, byte> col = fManager.readPolymerCollection(Path.Combine(clone, "HeavyIntermediates.fasta"));
+            string treeString = fManager.ReadText(Path.Combine(clone, "HeavyClonogram.nwk"), false);
+            var pa = new PolymerAlignment<DegNucEnc, byte>();
+            foreach (Polymer<DegNucEnc, byte> p in col)
+            {
+                pa.AddAlignedMember(p, PolymerAlignment.MakeIdentityMap(p.Seq.Length));
+            }
+            KimuraEvolutionModel kem = new KimuraEvolutionModel(0.3, new double[] { 2.0 });
+            DegNucPMFKernel dnpk = new DegNucPMFKernel(0.001, 0.9, kem);
+            Polymer<PMFEnc, double[]> consensus = new AlignmentAnalyst<DegNucEnc, byte>(dnpk).GetAdditiveConsensus(pa);
+            consensus.UID = "Donor1";
+            pa.SetReference(consensus, PolymerAlignment.MakeIdentityMap(pa.Length));
+            FounderInferrer fi = new FounderInferrer(providers.Item2.SelectedGeneSegmentLibrary(ChainType.Heavy),
+                new DegNucKernel(0.001, 0.9, kem), new LikelihoodDegNucKernel(0.001, 0.9, 0.3), null);
+
+            Polymer<PMFEnc, double[]> likelihood = fi.ComputeLikelihood(treeString, pa);
+            Assert.Equal(16, likelihood.Seq.Length);
+            // Each site's PMF over A, C, G, T favours the base all three members share.
+            Assert.All(likelihood.Seq, pmf => Assert.False(double.IsNaN(pmf.Sum())));
+            Assert.Equal(Array.IndexOf(likelihood.Seq[0], likelihood.Seq[0].Max()), Array.IndexOf(new PMFEnc().FromChar('A'), 1.0));
+        }
+
+        [Fact]
+        public void VolumeIsSplitIntoTwoGroups()
+        {
+            var similarity = new Dictionary<string, Dictionary<string, double>>
+            {
+                { "a1", new Dictionary<string, double> { { "a1", 10 }, { "a2", 9 }, { "b1", 1 }, { "b2", 2 } } },
+                { "a2", new Dictionary<string, double> { { "a2", 10 }, { "b1", 2 }, { "b2", 1 } } },
+                { "b1", new Dictionary<string, double> { { "b1", 10 }, { "b2", 9 } } },
+                { "b2", new Dictionary<string, double> { { "b2", 10 } } },
+            };
+            // The two groups, each under the seed that names it, hold every sequence once.
+            Dictionary<string, List<string>> partition = Utilities.PartitionBySimilarity(similarity);
+            Assert.Equal(2, partition.Count);
+            Assert.Equal(new[] { "a1", "a2", "b1", "b2" }, partition.Values.SelectMany(g => g).OrderBy(n => n));
+            Assert.All(partition, group => Assert.Contains(group.Key, group.Value));
+        }
+
+        [Fact]
+        public void LansatorFilesAreOrganizedByGroupInTheChosenFolder()
+        {
+            // The folder the user chose; the code names the key and the group folders with a
+            // backslash after it, which on Linux is part of the file name.
+            string chosen = Directory.CreateDirectory(Path.Combine(root, "batch")).FullName;
+            File.WriteAllText(chosen + "\\sorting key.txt", "pair\tgroup\tl_c\np1\tG1\tK\np2\tG1\tL\np3\tG2\tK\n");
+            File.WriteAllText(Path.Combine(chosen, "CollectedHeavies.fasta"), ">p1\nACGT\n>p2\nGGGG\n>p3\nTTTT\n");
+            File.WriteAllText(Path.Combine(chosen, "CollectedKappas.fasta"), ">p1\nCCCC\n>p3\nAAAA\n");
+            File.WriteAllText(Path.Combine(chosen, "CollectedLambdas.fasta"), ">p2\nGATC\n");
+            Utilities.FManager = new FileManager();
+
+            Assert.True(Utilities.OrganizeLansatorFiles(chosen));
+            var heavies = new PolymerCollection<DegNucEnc, byte>(File.ReadAllText(chosen + "\\G1\\HeavyChains.fasta"), SequenceFileFormat.FASTA);
+            Assert.Equal(new[] { "p1", "p2" }, heavies.GetUIDs().OrderBy(u => u));
+            Assert.Contains(">p2", File.ReadAllText(chosen + "\\G1\\LambdaChains.fasta"));
+            Assert.Contains(">p3", File.ReadAllText(chosen + "\\G2\\KappaChains.fasta"));
+
+            // Without the sorting key nothing is done.
+            Assert.False(Utilities.OrganizeLansatorFiles(Directory.CreateDirectory(Path.Combine(root, "empty")).FullName));
+        }
+
+        [Fact]
+        public void PairsAreDuplicatesOnlyWhenBothChainsMatch()
+        {
+            var heavies = new PolymerCollection<DegNucEnc, byte>(">h1\nACGTACGT\n>h2\nACGTACGT\n>h3\nACGTACGT\n", SequenceFileFormat.FASTA);
+            var lights = new PolymerCollection<DegNucEnc, byte>(">h1\nGGCCAA\n>h2\nGGCCAA\n>h3\nGGCCTT\n", SequenceFileFormat.FASTA);
+            Dictionary<string, List<string>> groups = Utilities.RemoveDuplicatePairs(heavies, lights);
+            Assert.Equal(new List<string> { "h2" }, groups["h1"]);
+            Assert.Empty(groups["h3"]);
+        }
+    }
+}
