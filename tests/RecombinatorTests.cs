@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using ARALib;
 using CalriVan;
+using Cloanalyst;
+using RallaRio;
 using TBKMath;
 using Xunit;
 
@@ -95,25 +97,29 @@ namespace Tests
             PolymerCollection<DegNucEnc, byte> vdjs = recombinator.MakeVDJs(6, template, nRegions, nRegions);
             Assert.Equal(6, vdjs.Count);
 
-            // As the VDJ job analyses each sequence (vdjWorker.Task, without rescoring).
-            var kernel = new DegNucKernel(0.02, 0.9, new KimuraEvolutionModel(0.3, new double[] { 2 }));
-            var analyzer = new RecombinationAnalyzer<DegNucEnc, byte, DegNucEnc, byte>(200, gsl, 5.0, kernel);
-            var summarizer = new RecombinationAnalysisSummarizer();
+            // The VDJ job, writing alignments, as the recombination analysis runs it.
+            var worker = new vdjWorker(gsl, new GapProbabilities(), 0.3, 5.0, 200, 1000, true);
+            WorkCompletedEventArgs<Tuple<RecombinationAnalysisSummary, PolymerAlignment<LetterEnc, char>>> done = null;
+            worker.OnStepCompleted += (sender, e) => { };
+            worker.OnWorkCompleted += (sender, e) => done = e;
+            var packet = new List<Polymer<DegNucEnc, byte>>();
+            foreach (Polymer<DegNucEnc, byte> p in vdjs) packet.Add(p);
+            worker.Task(new Tuple<IEnumerable<Polymer<DegNucEnc, byte>>, int>(packet, 0));
+            Assert.Empty(done.Exceptions);
+            Assert.Equal(6, done.Results.Count);
+
             var allowedMarkers = new HashSet<char>("1234ABVNDJ");
-            foreach (Polymer<DegNucEnc, byte> p in vdjs)
+            foreach (Tuple<RecombinationAnalysisSummary, PolymerAlignment<LetterEnc, char>> result in done.Results)
             {
-                RecombinationIntermediate<DegNucEnc, byte, DegNucEnc, byte> ri = analyzer.ProcessVDJ(p);
-                kernel.Polymer0 = p;
-                double[] nScores = TBKMath.Utilities.Cumulate(kernel.UnmatchedScoreArray0);
-                RecombinationAnalysisSummary summary = summarizer.GetSummary(p.UID, ri, 5.0, nScores);
+                RecombinationAnalysisSummary summary = result.Item1;
+                Polymer<DegNucEnc, byte> p = vdjs[summary.QueryName];
                 RecombinationParameters made = recombinator.Parameters[p.UID];
                 Assert.Equal(made.VGeneName, summary.RecombPars.VGeneName);
                 Assert.Equal(made.DGeneName, summary.RecombPars.DGeneName);
                 Assert.Equal(made.JGeneName, summary.RecombPars.JGeneName);
 
                 // The SimpleMarkedUAs records, written and read back as the app does.
-                PolymerAlignment<LetterEnc, char> marked = Recombinator<DegNucEnc, byte, DegNucEnc, byte>.MakeMarkedUAAlignment(summary.RecombPars, ri, gsl);
-                var records = new PolymerCollection<LetterEnc, char>(marked.ToString(SequenceFileFormat.FASTA), SequenceFileFormat.FASTA);
+                var records = new PolymerCollection<LetterEnc, char>(result.Item2.ToString(SequenceFileFormat.FASTA), SequenceFileFormat.FASTA);
                 List<string> uids = records.GetUIDs();
                 Assert.Equal(3, uids.Count);
                 Assert.Equal(p.UID, uids[0]);
