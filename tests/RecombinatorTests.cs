@@ -30,30 +30,29 @@ namespace Tests
         /// <summary>
         /// A heavy-chain library built the way the app builds one: sequences and an annotation
         /// table (one-based positions) through GeneSegmentLibraryBuilder. Every segment is
-        /// complete at both ends, so pExtension P nucleotides are added. UIDs are the gene names,
-        /// as in the app's reference files (the default volume trees name their leaves by Name
-        /// and the analyzer looks the leaves up by UID).
+        /// complete at both ends, so pExtension P nucleotides are added. UIDs differ from the gene
+        /// names, as accession numbers do.
         /// </summary>
         private static GeneSegmentLibrary<DegNucEnc, byte> Library(int pExtension = 0)
         {
             var sequences = new PolymerCollection<DegNucEnc, byte>(
-                ">" + vNames[0] + "\n" + V1 + "\n>" + vNames[1] + "\n" + V2 + "\n>" + vNames[2] + "\n" + V3
-                + "\n>" + dNames[0] + "\n" + D1 + "\n>" + dNames[1] + "\n" + D2 + "\n>" + dNames[2] + "\n" + D3
-                + "\n>" + jNames[0] + "\n" + J4 + "\n>" + jNames[1] + "\n" + J6 + "\n", SequenceFileFormat.FASTA);
+                ">id" + vNames[0] + "\n" + V1 + "\n>id" + vNames[1] + "\n" + V2 + "\n>id" + vNames[2] + "\n" + V3
+                + "\n>id" + dNames[0] + "\n" + D1 + "\n>id" + dNames[1] + "\n" + D2 + "\n>id" + dNames[2] + "\n" + D3
+                + "\n>id" + jNames[0] + "\n" + J4 + "\n>id" + jNames[1] + "\n" + J6 + "\n", SequenceFileFormat.FASTA);
             var table = new StringBuilder("UID\tSpecies\tLocus\tSegment\tName\tFamilyName\tGeneName\tAllele\tIsComplete5Prime\tIsComplete3Prime"
                 + "\tCys2CodonStart\tCDR1Start\tFR2Start\tCDR2Start\tFR3Start\tCDR3Start\tFR4Start\n");
             for (int i = 0; i < 3; i++)
             {
                 int s = i == 2 ? 3 : 0;
-                table.Append(vNames[i] + "\tHomo sapiens\tH\tV\t" + vNames[i] + "\tIGHV\t" + i + "\t1\tTRUE\tTRUE\t"
+                table.Append("id" + vNames[i] + "\tHomo sapiens\tH\tV\t" + vNames[i] + "\tIGHV\t" + i + "\t1\tTRUE\tTRUE\t"
                     + (85 + s) + "\t" + (25 + s) + "\t" + (37 + s) + "\t" + (52 + s) + "\t" + (61 + s) + "\t" + (88 + s) + "\t\n");
             }
             for (int i = 0; i < 3; i++)
             {
-                table.Append(dNames[i] + "\tHomo sapiens\tH\tD\t" + dNames[i] + "\tIGHD\t" + i + "\t1\tTRUE\tTRUE\t\t\t\t\t\t\t\n");
+                table.Append("id" + dNames[i] + "\tHomo sapiens\tH\tD\t" + dNames[i] + "\tIGHD\t" + i + "\t1\tTRUE\tTRUE\t\t\t\t\t\t\t\n");
             }
-            table.Append("IGHJ4*02\tHomo sapiens\tH\tJ\tIGHJ4*02\tIGHJ\t4\t2\tTRUE\tTRUE\t\t\t\t\t\t\t17\n");
-            table.Append("IGHJ6*02\tHomo sapiens\tH\tJ\tIGHJ6*02\tIGHJ\t6\t2\tTRUE\tTRUE\t\t\t\t\t\t\t17\n");
+            table.Append("idIGHJ4*02\tHomo sapiens\tH\tJ\tIGHJ4*02\tIGHJ\t4\t2\tTRUE\tTRUE\t\t\t\t\t\t\t17\n");
+            table.Append("idIGHJ6*02\tHomo sapiens\tH\tJ\tIGHJ6*02\tIGHJ\t6\t2\tTRUE\tTRUE\t\t\t\t\t\t\t17\n");
             var builder = new GeneSegmentLibraryBuilder<DegNucEnc, byte>(sequences, GeneSegmentAnnotation.FromString(table.ToString()))
             {
                 MaxPExtension = pExtension

@@ -194,7 +194,7 @@ namespace ARALib
                 tree = new Tree<bool>("NULL", null);
                 foreach(var gene in sequences)
                 {
-                    Tree<bool> branch = new Tree<bool>(gene.Name, null);
+                    Tree<bool> branch = new Tree<bool>(gene.UID, null);
                     branch.BranchLength = 1;
                     tree.AddChild(branch);
                 }
@@ -215,7 +215,7 @@ namespace ARALib
                 tree = new Tree<bool>("NULL", null);
                 foreach (var gene in volume.GeneSegments.Values)
                 {
-                    Tree<bool> branch = new Tree<bool>(gene.Name, null);
+                    Tree<bool> branch = new Tree<bool>(gene.UID, null);
                     branch.BranchLength = 1;
                     tree.AddChild(branch);
                 }
