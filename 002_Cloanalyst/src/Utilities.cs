@@ -409,14 +409,14 @@ namespace Cloanalyst
                 // A reference landmark is converted to a query position through the inverse map,
                 // then +1 for 1-based output. Position 0 is treated as unset, just like an
                 // out-of-range index. Note that & evaluates both sides.
-                result.Add("Cys1CodonStart", keeper.TopItem.Cys1CodonStart > 0 & keeper.TopItem.Cys1CodonStart < keeper.TopItem.Map.Length ? keeper.TopItem.Map[keeper.TopItem.Cys1CodonStart][0] + 1 : -1);
-                result.Add("Cys2CodonStart", keeper.TopItem.Cys2CodonStart > 0 & keeper.TopItem.Cys2CodonStart < keeper.TopItem.Map.Length ? keeper.TopItem.Map[keeper.TopItem.Cys2CodonStart][0] + 1 : -1);
-                result.Add("CDR1Start", keeper.TopItem.CDR1Start > 0 & keeper.TopItem.CDR1Start < keeper.TopItem.Map.Length ? keeper.TopItem.Map[keeper.TopItem.CDR1Start][0] + 1 : -1);
-                result.Add("FR2Start", keeper.TopItem.FR2Start > 0 & keeper.TopItem.FR2Start < keeper.TopItem.Map.Length ? keeper.TopItem.Map[keeper.TopItem.FR2Start][0] + 1 : -1);
-                result.Add("CDR2Start", keeper.TopItem.CDR2Start > 0 & keeper.TopItem.CDR2Start < keeper.TopItem.Map.Length ? keeper.TopItem.Map[keeper.TopItem.CDR2Start][0] + 1 : -1);
-                result.Add("FR3Start", keeper.TopItem.FR3Start > 0 & keeper.TopItem.FR3Start < keeper.TopItem.Map.Length ? keeper.TopItem.Map[keeper.TopItem.FR3Start][0] + 1 : -1);
-                result.Add("CDR3Start", keeper.TopItem.CDR3Start > 0 & keeper.TopItem.CDR3Start < keeper.TopItem.Map.Length ? keeper.TopItem.Map[keeper.TopItem.CDR3Start][0] + 1 : -1);
-                result.Add("FR4Start", keeper.TopItem.FR4Start > 0 & keeper.TopItem.FR4Start < keeper.TopItem.Map.Length ? keeper.TopItem.Map[keeper.TopItem.FR4Start][0] + 1 : -1);
+                result.Add("Cys1CodonStart", keeper.TopItem.Cys1CodonStart > 0 & keeper.TopItem.Cys1CodonStart < keeper.TopItem.Map[0].Length ? keeper.TopItem.Map[0][keeper.TopItem.Cys1CodonStart] + 1 : -1);
+                result.Add("Cys2CodonStart", keeper.TopItem.Cys2CodonStart > 0 & keeper.TopItem.Cys2CodonStart < keeper.TopItem.Map[0].Length ? keeper.TopItem.Map[0][keeper.TopItem.Cys2CodonStart] + 1 : -1);
+                result.Add("CDR1Start", keeper.TopItem.CDR1Start > 0 & keeper.TopItem.CDR1Start < keeper.TopItem.Map[0].Length ? keeper.TopItem.Map[0][keeper.TopItem.CDR1Start] + 1 : -1);
+                result.Add("FR2Start", keeper.TopItem.FR2Start > 0 & keeper.TopItem.FR2Start < keeper.TopItem.Map[0].Length ? keeper.TopItem.Map[0][keeper.TopItem.FR2Start] + 1 : -1);
+                result.Add("CDR2Start", keeper.TopItem.CDR2Start > 0 & keeper.TopItem.CDR2Start < keeper.TopItem.Map[0].Length ? keeper.TopItem.Map[0][keeper.TopItem.CDR2Start] + 1 : -1);
+                result.Add("FR3Start", keeper.TopItem.FR3Start > 0 & keeper.TopItem.FR3Start < keeper.TopItem.Map[0].Length ? keeper.TopItem.Map[0][keeper.TopItem.FR3Start] + 1 : -1);
+                result.Add("CDR3Start", keeper.TopItem.CDR3Start > 0 & keeper.TopItem.CDR3Start < keeper.TopItem.Map[0].Length ? keeper.TopItem.Map[0][keeper.TopItem.CDR3Start] + 1 : -1);
+                result.Add("FR4Start", keeper.TopItem.FR4Start > 0 & keeper.TopItem.FR4Start < keeper.TopItem.Map[0].Length ? keeper.TopItem.Map[0][keeper.TopItem.FR4Start] + 1 : -1);
                 results.Add(query.UID, result);
             }
             return results;
