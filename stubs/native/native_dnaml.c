@@ -364,32 +364,7 @@ ND_EXPORT int degap(void *inst)
     return k;
 }
 
-/*
- * Runs dnaml on PHYLIP (or FASTA) text. With U in the options the buffer holds the seed tree.
- * 0: the tree is in the buffer; 1 bad input; 2 dnaml failed; 3 the buffer is too small.
- */
-ND_EXPORT int run_dnaml(const char *options, const char *weights, const char *categories,
-                        const char *input, char *buf, int len)
-{
-    nd_aln a = {0};
-    nd_result r;
-    int rc;
-    if (!input || !buf || nd_aln_parse(input, &a))
-    {
-        nd_aln_free(&a);
-        return ND_BAD_INPUT;
-    }
-    rc = nd_run(options, weights, categories, NULL, 0, &a, buf, &r);
-    if (rc == ND_OK)
-    {
-        rc = put(buf, len, r.newick);
-    }
-    nd_result_free(&r);
-    nd_aln_free(&a);
-    return rc;
-}
-
-/* run_dnaml that also keeps the rows, tree, likelihood and ancestors in the handle. */
+/* run_dnaml that also keeps the rows, tree, likelihood and ancestors in the handle, if one is given. */
 ND_EXPORT int run_dnaml2(void *inst, const char *options, const char *weights,
                          const char *categories, const char *input, char *buf, int len)
 {
@@ -403,7 +378,7 @@ ND_EXPORT int run_dnaml2(void *inst, const char *options, const char *weights,
         return ND_BAD_INPUT;
     }
     rc = nd_run(options, weights, categories, NULL, 0, &a, buf, &r);
-    if (rc == ND_OK)
+    if (rc == ND_OK && h)
     {
         nd_aln_free(&h->aln);
         h->aln = a;
@@ -413,9 +388,22 @@ ND_EXPORT int run_dnaml2(void *inst, const char *options, const char *weights,
         h->newick = nd_strdup(r.newick);
         h->like = r.like;
         h->hypseq = nd_strdup(r.hypseq);
+    }
+    if (rc == ND_OK)
+    {
         rc = put(buf, len, r.newick);
     }
     nd_result_free(&r);
     nd_aln_free(&a);
     return rc;
+}
+
+/*
+ * Runs dnaml on PHYLIP (or FASTA) text. With U in the options the buffer holds the seed tree.
+ * 0: the tree is in the buffer; 1 bad input; 2 dnaml failed; 3 the buffer is too small.
+ */
+ND_EXPORT int run_dnaml(const char *options, const char *weights, const char *categories,
+                        const char *input, char *buf, int len)
+{
+    return run_dnaml2(NULL, options, weights, categories, input, buf, len);
 }
