@@ -116,6 +116,10 @@ namespace Tests
                 Assert.Equal(made.VGeneName, summary.RecombPars.VGeneName);
                 Assert.Equal(made.DGeneName, summary.RecombPars.DGeneName);
                 Assert.Equal(made.JGeneName, summary.RecombPars.JGeneName);
+                // The junction: after the V's second-cysteine codon (0-based 84-86) up to the
+                // J's FR4 start (0-based 16 of a 49-base J).
+                string junction = p.SeqAsString().Substring(87, p.Seq.Length - 33 - 87);
+                Assert.Equal(junction, summary.CDR3);
 
                 // The SimpleMarkedUAs records, written and read back as the app does.
                 var records = new PolymerCollection<LetterEnc, char>(result.Item2.ToString(SequenceFileFormat.FASTA), SequenceFileFormat.FASTA);

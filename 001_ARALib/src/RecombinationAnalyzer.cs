@@ -389,9 +389,7 @@ namespace ARALib
                     // mapped FR4 start minus endJ.
                     query0LengthUnmatchedAtJGene = jgScores.TopItem.Map[0][jgScores.TopItem.FR4Start] - endJ;
                     returnValue.CDR3 = new T1[query0LengthUnmatchedAtJGene];
-                    // Copies from the full query starting at index startJ+1, not from the Cys2
-                    // offset.
-                    Array.Copy(query.Seq, startJ + 1, returnValue.CDR3, 0, query0LengthUnmatchedAtJGene);
+                    Array.Copy(subQueryAtJ.Seq, startJ, returnValue.CDR3, 0, query0LengthUnmatchedAtJGene);
 
                     query0EndUnmatchedAtJGene = jgScores.TopItem.FR4Start - 1;
                 }
