@@ -41,15 +41,18 @@ namespace Tests
         }
 
         [Fact]
-        public void ImgtHeaderIsParsedAndAShortOneRefused()
+        public void ImgtTableShowsEachRecordAndAMalformedOneWithItsParseMessage()
         {
-            string header = File.ReadLines(Path.Combine(root, @"dependencies\gene segments", "imgtrefseq_sample.fasta")).First().Substring(1);
-            IMGTAnnotation annotation = IMGTAnnotation.Parse(header);
-            Assert.Equal("IGHV1-S1*01", annotation.Name);
-            Assert.Equal("F", annotation.Functionality);
-            Assert.Equal(IMGTAnnotation.Header.Split('\t').Length, IMGTAnnotation.ToString(annotation).Split('\t').Length);
-
-            Assert.Throws<ArgumentException>(() => IMGTAnnotation.Parse("X1|IGHV1*01|Homo sapiens|F"));
+            // The IMGT tab's table of the shipped reference file, with a record of four fields added.
+            string fasta = File.ReadAllText(Path.Combine(root, @"dependencies\gene segments", "imgtrefseq_sample.fasta"))
+                + ">X1|IGHV1*01|Homo sapiens|F\nACGT\n";
+            string[] rows = IMGTAnnotation.AnnotationTable(fasta).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(IMGTAnnotation.Header, rows[0]);
+            Assert.Equal(9, rows.Length);
+            string[] first = rows[1].Split('\t');
+            Assert.Equal(new[] { "SMPL0001", "IGHV1-S1*01", "Homo sapiens", "F" }, first.Take(4));
+            Assert.Equal(IMGTAnnotation.Header.Split('\t').Length, first.Length);
+            Assert.Equal("X1|IGHV1*01|Homo sapiens|F\tThe descriptor is malformed.", rows[8]);
         }
 
         [Fact]

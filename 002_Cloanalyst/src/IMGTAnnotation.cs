@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using CalriVan;
 
 namespace Cloanalyst
 {
@@ -114,6 +116,28 @@ namespace Cloanalyst
             sb.Append("\t" + annotation.IsPartial5p.ToString());
             sb.Append("\t" + annotation.IsPartial3p.ToString());
             sb.Append("\t" + annotation.IsComplement);
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// The IMGT tab's table: one row per FASTA record, parsed from its IMGT header, below
+        /// Header; a malformed header is shown with the parse message.
+        /// </summary>
+        public static string AnnotationTable(string referenceFasta)
+        {
+            StringBuilder sb = new StringBuilder(Header);
+            sb.AppendLine();
+            foreach (KeyValuePair<string, string> record in SequenceFileReader.ReadFASTA(referenceFasta))
+            {
+                try
+                {
+                    sb.AppendLine(ToString(Parse(record.Key)));
+                }
+                catch (ArgumentException e)
+                {
+                    sb.AppendLine(record.Key + "\t" + e.Message);
+                }
+            }
             return sb.ToString();
         }
 

@@ -1,7 +1,4 @@
-using System.Collections.Generic;
-using System.Text;
 using System.Windows.Controls;
-using CalriVan;
 
 namespace Cloanalyst
 {
@@ -31,22 +28,7 @@ namespace Cloanalyst
         {
             var reference = fManager.GetIMGTReferenceCollection();
             if (reference == null) { return; }
-            annotationTable.Text = AnnotationTable(reference.Item1);
-        }
-
-        /// <summary>
-        /// One row per FASTA record, parsed from its IMGT header, below IMGTAnnotation.Header.
-        /// A header with fewer than fifteen fields throws ArgumentException.
-        /// </summary>
-        public static string AnnotationTable(string referenceFasta)
-        {
-            StringBuilder sb = new StringBuilder(IMGTAnnotation.Header);
-            sb.AppendLine();
-            foreach (KeyValuePair<string, string> record in SequenceFileReader.ReadFASTA(referenceFasta))
-            {
-                sb.AppendLine(IMGTAnnotation.ToString(IMGTAnnotation.Parse(record.Key)));
-            }
-            return sb.ToString();
+            annotationTable.Text = IMGTAnnotation.AnnotationTable(reference.Item1);
         }
     }
 }
