@@ -149,6 +149,37 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void EstimatedModelFavoursTheCutPointsOfUntrimmedRearrangements()
+        {
+            GeneSegmentLibrary<DegNucEnc, byte> gsl = Library();
+            // Rearrangements with nothing trimmed from any segment.
+            var untrimmed = new StringBuilder();
+            foreach (string name in vNames.Concat(jNames)) untrimmed.AppendLine(name + "\t0\t1");
+            foreach (string name in dNames) untrimmed.AppendLine(name + "\t0\t0\t1");
+            var recombinator = new Recombinator<DegNucEnc, byte, DegNucEnc, byte>(gsl, RecombinationModel.FromString(untrimmed.ToString()));
+            var template = new RecombinationParameters { VGeneName = "IGHV1-2*01", DGeneName = "RANDOM", JGeneName = "IGHJ4*02" };
+            var nRegions = new NRegionGeneratorCat(new Dictionary<string, double> { { "ACG", 1 }, { "TTC", 1 } });
+            var packet = new List<Polymer<DegNucEnc, byte>>();
+            foreach (Polymer<DegNucEnc, byte> p in recombinator.MakeVDJs(4, template, nRegions, nRegions)) packet.Add(p);
+
+            // The Estimate recombination model job: the worker's probabilities folded into the
+            // UNIFORM prior, which weighs every cut point alike.
+            var worker = new rmWorker(gsl, new GapProbabilities(), 0.3, 5.0, 200, 1000, true) { Rescore = true };
+            WorkCompletedEventArgs<ScoreManager2<RecombinationParameters>> done = null;
+            worker.OnStepCompleted += (sender, e) => { };
+            worker.OnWorkCompleted += (sender, e) => done = e;
+            worker.Task(new Tuple<IEnumerable<Polymer<DegNucEnc, byte>>, int>(packet, 0));
+            Assert.Empty(done.Exceptions);
+            RecombinationModel model = RecombinationModel.ComputeUniformPrior(gsl);
+            foreach (ScoreManager2<RecombinationParameters> scores in done.Results)
+            {
+                RecombinationModel.UpdateRecombinationModel(scores, model);
+            }
+            Assert.Equal(0, model.RVonVPMF["IGHV1-2*01"].OrderByDescending(cut => cut.Value).First().Key);
+            Assert.Equal(0, model.RJonJPMF["IGHJ4*02"].OrderByDescending(cut => cut.Value).First().Key);
+        }
+
         private static string D(string name)
         {
             return new[] { D1, D2, D3 }[Array.IndexOf(dNames, name)];

@@ -91,7 +91,7 @@ namespace Cloanalyst {
 
                     kernel.Polymer0 = p;
 
-                    double[] unmatchedScoreArray0 = kernel.UnmatchedScoreArray0;
+                    double[] unmatchedScoreArray0 = TBKMath.Utilities.Cumulate(kernel.UnmatchedScoreArray0);
 
                     // Frequency is taken from the top-scoring V alignment and never falls below
                     // minMutationFrequency.
