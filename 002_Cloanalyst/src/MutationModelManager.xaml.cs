@@ -143,6 +143,7 @@ namespace Cloanalyst
                 {
                     activeModel = value;
                     // update to the replicator
+                    modelStreams[activeModel].Position = 0;
                     replicator = new GeneReplicator(modelStreams[activeModel]);
                     OnPropertyChanged("ActiveModel");
                 }
