@@ -174,8 +174,10 @@ namespace RallaRio
             // completion handler locks them.
             AggregatedResults = new List<U>();
             AggregatedExceptions = new List<String>();
-            nActiveWorkers = 0;
-            nextPacketNumber = 0;
+            // The counters are set before any worker starts, so a fast worker that finishes
+            // early sees the packets already taken.
+            nActiveWorkers = Math.Min(numPackets, maxNumberThreads);
+            nextPacketNumber = nActiveWorkers;
             int progressIndicatorIndex = 0;
 
             //start the (existing number of) initial workers
@@ -185,10 +187,6 @@ namespace RallaRio
                 thisWorkerThread.IsBackground = true;
                 Tuple<IEnumerable<T>, int> t = new Tuple<IEnumerable<T>, int>(data[i], progressIndicatorIndex);
                 thisWorkerThread.Start(t);
-                // The counters are updated after Start, so a very fast worker could finish before
-                // they are incremented.
-                nActiveWorkers++;
-                nextPacketNumber++;
                 progressIndicatorIndex++;
             }
         }
