@@ -327,6 +327,8 @@ namespace Cloanalyst
                 else
                 {
                     aln =new PolymerAlignment<DegNucEnc, byte>(pcManager.ActiveCollection(pcManager.SelectedLocus), null);
+                    // A blank reference spanning every column, as ClustalWrapper sets after its alignment.
+                    aln.SetReference(new Polymer<PMFEnc, double[]>("Reference", new double[aln.Length][], (string)null, -33), PolymerAlignment.MakeIdentityMap(aln.Length));
                 }
 
                 // The additive consensus of the alignment serves as the starting UCA.
