@@ -462,6 +462,7 @@ namespace Cloanalyst
 
             // Short labels are turned back into original UIDs before anything is written, so the
             // partition files carry the input UIDs.
+            RestoreUIDs(heavyChainCollection, kappaChainCollection, lambdaChainCollection);
             for (int i = 0; i < cloans.Count; i++)
                 RestoreUIDs(cloans[i], false);
 
@@ -512,6 +513,7 @@ namespace Cloanalyst
             // type.
             List<ARALib.Cloan> cloans = ComputeCloans(singlets, singlets.First().ClonType);
 
+            RestoreUIDs(heavyChainCollection, kappaChainCollection, lambdaChainCollection);
             for (int i = 0; i < cloans.Count; i++)
                 RestoreUIDs(cloans[i], false);
 
@@ -681,6 +683,14 @@ namespace Cloanalyst
                         }
                     }
                 }
+
+                // Each clone's collections go into its folder, named by chain.
+                if (hcCollection.Count > 0)
+                    File.WriteAllText(outputDirectory.FullName + @"\HeavyChains.fasta", hcCollection.ToString(CalriVan.SequenceFileFormat.FASTA));
+                if (lcCollection.Count > 0)
+                    File.WriteAllText(outputDirectory.FullName + @"\" + activeLightChainType + "Chains.fasta", lcCollection.ToString(CalriVan.SequenceFileFormat.FASTA));
+                if (err != "")
+                    errors.Add(kvp.Key + "\t" + err);
             }
 
             using (StreamWriter sw = File.CreateText(fManager.PartitionDirectory.FullName + @"\Errors.txt"))
@@ -827,9 +837,9 @@ namespace Cloanalyst
             sb3.Append("cloneID");
             foreach (int i in vn)
                 visitNumbers.Add(i.ToString());
-            // The number of Chain column groups follows the first clone's chain count, which needs
-            // at least one clone with diversity data.
-            for (int i = 0; i < diversityIndices.First().Value.Count; i++)
+            // The number of Chain column groups follows the first clone's chain count; with no
+            // clone of diversity data there are none.
+            for (int i = 0; i < (diversityIndices.Count == 0 ? 0 : diversityIndices.First().Value.Count); i++)
             {
                 sb3.Append("\tChain");
                 foreach (string vns in visitNumbers)
@@ -1422,23 +1432,14 @@ namespace Cloanalyst
 
         private void makePartitionButtonThreaded_Click(object sender, RoutedEventArgs e)
         {
-            // The run log, namekey.txt and partition output start in the collection's input
-            // directory. The log is written before UIDs are shortened.
-            fManager.OutputDirectory = fManager.PCInputDirectory;
-            fManager.WriteText("PartitionLog.txt", getPartitioningInformation(), true);
-
             DEBUG = (bool)debugCheckBox.IsChecked;
 
             heavyChainCollection = pcManager.ActiveCollection(ARALib.ChainType.Heavy);
             kappaChainCollection = pcManager.ActiveCollection(ARALib.ChainType.Kappa);
             lambdaChainCollection = pcManager.ActiveCollection(ARALib.ChainType.Lambda);
 
-            // UIDs are shortened before the chain checks, so the collections are renamed even when
-            // a check below returns early.
-            SimplifyUIDs();
-
-            MainWindow.WriteTextToTextBox(string.Format("\nPartion Set Started at {0}\n", DateTime.Now));
-
+            // The chain checks come first; the run starts below once one of them passes.
+            Action computeSinglets;
             if (pcManager.PairedSelected)//paired
             {
                 if (heavyChainCollection == null)
@@ -1453,7 +1454,7 @@ namespace Cloanalyst
                 if (lambdaChainCollection == null)
                     lambdaChainCollection = new CalriVan.PolymerCollection<CalriVan.DegNucEnc, byte>();
 
-                ComputeSinglets(heavyChainCollection, kappaChainCollection, lambdaChainCollection);
+                computeSinglets = () => ComputeSinglets(heavyChainCollection, kappaChainCollection, lambdaChainCollection);
             }
             else
             {
@@ -1465,7 +1466,7 @@ namespace Cloanalyst
                         return;
                     }
                     activeChainType = ARALib.ChainType.Heavy;
-                    ComputeSinglets(heavyChainCollection, ARALib.ChainType.Heavy);
+                    computeSinglets = () => ComputeSinglets(heavyChainCollection, ARALib.ChainType.Heavy);
                 }
                 else if (pcManager.SelectedLocus == ARALib.ChainType.Kappa)
                 {
@@ -1475,7 +1476,7 @@ namespace Cloanalyst
                         return;
                     }
                     activeChainType = ARALib.ChainType.Kappa;
-                    ComputeSinglets(kappaChainCollection, ARALib.ChainType.Kappa);
+                    computeSinglets = () => ComputeSinglets(kappaChainCollection, ARALib.ChainType.Kappa);
                 }
                 else
                 {
@@ -1485,9 +1486,20 @@ namespace Cloanalyst
                         return;
                     }
                     activeChainType = ARALib.ChainType.Lambda;
-                    ComputeSinglets(lambdaChainCollection, ARALib.ChainType.Lambda);
+                    computeSinglets = () => ComputeSinglets(lambdaChainCollection, ARALib.ChainType.Lambda);
                 }
             }
+
+            // The run log, namekey.txt and partition output start in the collection's input
+            // directory. The log is written before UIDs are shortened.
+            fManager.OutputDirectory = fManager.PCInputDirectory;
+            fManager.WriteText("PartitionLog.txt", getPartitioningInformation(), true);
+
+            SimplifyUIDs();
+
+            MainWindow.WriteTextToTextBox(string.Format("\nPartion Set Started at {0}\n", DateTime.Now));
+
+            computeSinglets();
         }
 
         private void resetThreadNumber()
