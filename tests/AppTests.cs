@@ -97,17 +97,20 @@ namespace Tests
         [Fact]
         public void LikelihoodIsComputedFromThePartitionFilesOfAClone()
         {
-            // Files under the names Make Partition writes, in a clone folder.
-            string clone = Directory.CreateDirectory(Path.Combine(root, "partition", "Donor1 clone")).FullName;
+            // A clone folder as Make partition writes it: the UCA row and the members, and a
+            // clonogram whose root leaf is UCA.
+            string clone = Directory.CreateDirectory(Path.Combine(root, "Partition", "Clone1")).FullName;
             File.WriteAllText(Path.Combine(clone, "HeavyIntermediates.fasta"),
-                ">a\nACGTACGTACGTTTGA\n>b\nACGTACGAACGTTTGA\n>c\nACGTACGTACCTTTGA\n");
-            File.WriteAllText(Path.Combine(clone, "HeavyClonogram.nwk"), "(a:0.05,b:0.06,c:0.04,Donor1:0.02);");
+                ">UCA\nACGTACGTACGTTTGA\n>a\nACGTACGTACGTTTGA\n>b\nACGTACGAACGTTTGA\n>c\nACGTACGTACCTTTGA\n");
+            File.WriteAllText(Path.Combine(clone, "HeavyClonogram.nwk"), "(a:0.05,b:0.06,c:0.04,UCA:0.02);");
 
-            // The steps of the Test UCA job for one folder.
+            // The steps of the Test UCA job on the folder Make partition wrote: its clones are in Partition.
             FileManager fManager = new FileManager();
             var providers = StartProviders();
-            PolymerCollection<DegNucEnc, byte> col = fManager.readPolymerCollection(Path.Combine(clone, "HeavyIntermediates.fasta"));
-            string treeString = fManager.ReadText(Path.Combine(clone, "HeavyClonogram.nwk"), false);
+            string dir = Assert.Single(fManager.GetDirectories(Path.Combine(root, "Partition")));
+            PolymerCollection<DegNucEnc, byte> col = fManager.readPolymerCollection(Path.Combine(dir, "HeavyIntermediates.fasta"));
+            string treeString = fManager.ReadText(Path.Combine(dir, "HeavyClonogram.nwk"), false);
+            col.RemoveMember("UCA");
             var pa = new PolymerAlignment<DegNucEnc, byte>();
             foreach (Polymer<DegNucEnc, byte> p in col)
             {
@@ -116,7 +119,7 @@ namespace Tests
             KimuraEvolutionModel kem = new KimuraEvolutionModel(0.3, new double[] { 2.0 });
             DegNucPMFKernel dnpk = new DegNucPMFKernel(0.001, 0.9, kem);
             Polymer<PMFEnc, double[]> consensus = new AlignmentAnalyst<DegNucEnc, byte>(dnpk).GetAdditiveConsensus(pa);
-            consensus.UID = "Donor1";
+            consensus.UID = "UCA";
             pa.SetReference(consensus, PolymerAlignment.MakeIdentityMap(pa.Length));
             FounderInferrer fi = new FounderInferrer(providers.Item2.SelectedGeneSegmentLibrary(ChainType.Heavy),
                 new DegNucKernel(0.001, 0.9, kem), new LikelihoodDegNucKernel(0.001, 0.9, 0.3), null);
@@ -138,10 +141,9 @@ namespace Tests
                 { "b1", new Dictionary<string, double> { { "b1", 10 }, { "b2", 9 } } },
                 { "b2", new Dictionary<string, double> { { "b2", 10 } } },
             };
-            // The two groups, each under the seed that names it, hold every sequence once.
+            // The split of lowest cross-group similarity, each group under the seed that names it.
             Dictionary<string, List<string>> partition = Utilities.PartitionBySimilarity(similarity);
-            Assert.Equal(2, partition.Count);
-            Assert.Equal(new[] { "a1", "a2", "b1", "b2" }, partition.Values.SelectMany(g => g).OrderBy(n => n));
+            Assert.Equal(new[] { "a1 a2", "b1 b2" }, partition.Values.Select(g => string.Join(" ", g.OrderBy(n => n))).OrderBy(g => g));
             Assert.All(partition, group => Assert.Contains(group.Key, group.Value));
         }
 

@@ -133,6 +133,7 @@ namespace Cloanalyst
             string parentdir = Path.GetDirectoryName(dialog.FileName);
             string filecontents = File.ReadAllText(dialog.FileName);
             PolymerCollection<DegNucEnc, byte> sequences = new PolymerCollection<DegNucEnc, byte>(filecontents, SequenceFileFormat.FASTA);
+            sequences.Name = Path.GetFileNameWithoutExtension(dialog.FileName);
             int populationbefore = sequences.Count;
             // This iterates over the GetUIDs list while members are removed from the collection,
             // so the list must be a separate copy. A sequence with several ambiguous bases reaches
@@ -230,9 +231,10 @@ namespace Cloanalyst
                 return;
             List<double> cdflist = new List<double>();
             Table cdft = new Table(dialog.FileName);
-            // Only column 0, the frequency, is read back from the CDF file. The stored CDF values
-            // are ignored and the CDF is rebuilt from the distinct frequencies.
-            for (int row = 1; row < cdft.NRows; row++)
+            // Only column 0, the frequency, is read back from the CDF file, which MakeCDF writes
+            // with no header row. The stored CDF values are ignored and the CDF is rebuilt from
+            // the distinct frequencies.
+            for (int row = 0; row < cdft.NRows; row++)
             {
                 double val;
                 if (!double.TryParse(cdft.Data[row, 0], out val))
@@ -642,7 +644,7 @@ namespace Cloanalyst
             else
             {
                 string[] existinggenename = GeneSegmentVolume.ParseName(pair.Polymer1.UID);
-                string genenamebase = existinggenename[0] + "-" + existinggenename[1];
+                string genenamebase = existinggenename[0] + existinggenename[1];
                 int highest = -1;
                 foreach (string vname in validnames)
                     if (vname.Contains(genenamebase))
@@ -768,7 +770,6 @@ namespace Cloanalyst
                     double maxintercrosssim = double.MinValue;
                     globalseperation = double.MaxValue;
                     minseperation = double.MaxValue;
-                    bool newresults = false;
                     List<string> s1names = new List<string>();
                     List<string> s2names = new List<string>();
                     foreach (string unknown in names)
@@ -791,24 +792,16 @@ namespace Cloanalyst
                             s2names.Add(unknown);
                             if (s2 < minseperation)
                                 minseperation = s2;
-                            foreach (string discovered in s2names)
+                            foreach (string discovered in s1names)
                                 if ((mine = sim(unknown, discovered)) > maxintercrosssim)
-                                {
                                     maxintercrosssim = mine;
-                                    // maxcrosssim is kept across all seed/alternate pairs, so
-                                    // results are replaced only when a split beats every earlier
-                                    // one.
-                                    if (maxintercrosssim < maxcrosssim)
-                                    {
-                                        maxcrosssim = maxintercrosssim;
-                                        results.Clear();
-                                        newresults = true;
-                                    }
-                                }
                         }
                     }
-                    if(newresults)
+                    // maxcrosssim is kept across all seed/alternate pairs, so results are
+                    // replaced only when a whole split beats every earlier one.
+                    if (maxintercrosssim < maxcrosssim)
                     {
+                        maxcrosssim = maxintercrosssim;
                         results.Clear();
                         results.Add(seed, s1names);
                         results.Add(alternate, s2names);
