@@ -488,9 +488,10 @@ namespace Cloanalyst
         private void testUCA_Click(object sender, RoutedEventArgs e)
         {
             // The base directory is the folder holding the chosen file. Each of its subdirectories
-            // is one candidate.
+            // is one candidate, or each of its Partition folder's, where Make partition writes them.
             String baseDir = System.IO.Directory.GetParent(fManager.PromptForFilename("Select any file in the base directory","")).ToString();
-            String[] dirs = fManager.GetDirectories(baseDir);
+            String partitionDir = System.IO.Path.Combine(baseDir, "Partition");
+            String[] dirs = fManager.GetDirectories(Directory.Exists(partitionDir) ? partitionDir : baseDir);
             int tol = 50;
             int count = 0;
             foreach (String dir in dirs)
@@ -553,7 +554,8 @@ namespace Cloanalyst
                     = new PairwiseAligner2<DegNucEnc, byte, PMFEnc, double[]>(dnpk);
                 AlignmentAnalyst<DegNucEnc,byte> pml = new AlignmentAnalyst<DegNucEnc,byte>(dnpk);
                 Polymer<PMFEnc, double[]> consensus = pml.GetAdditiveConsensus(pa);
-                consensus.UID = donorID;
+                // The clonograms name their root "UCA", and the tree is rerooted at this UID.
+                consensus.UID = "UCA";
 
                 // The consensus spans the whole alignment, so an identity map over pa.Length
                 // positions sets it as the reference.
@@ -571,6 +573,7 @@ namespace Cloanalyst
                 // accumulate entries.
                 String outfile = System.IO.Path.Combine(baseDir, "LikelihoodFunction.npmf");
                 var lf = fi.ComputeLikelihood(treeString, pa);
+                lf.UID = donorID;
                 File.AppendAllText(outfile, lf.ToString(SequenceFileFormat.NPMF));
             }
             MainWindow.WriteTextToTextBox("Test complete.\n");
@@ -580,6 +583,7 @@ namespace Cloanalyst
         {
             String path = fManager.PromptForFilename("Select an NPMF-formatted sequence file", "NPMF files|*.npmf|all files|*.*");
             var pc = fManager.ReadNPMFCollection(path);
+            MainWindow.WriteTextToTextBox("Read " + pc.Count + " sequences of " + pc.Name + ".\n");
         }
         #endregion Test methods
     }
