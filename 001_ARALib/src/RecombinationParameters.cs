@@ -276,12 +276,12 @@ namespace ARALib {
         }
 
         /// <summary>
-        /// Writes only names and trims, in V, D, J order. Scores, N regions and UIDs are not
+        /// Writes names and trims, in V, D, J order, then the N regions. Scores and UIDs are not
         /// written, so the output does not round-trip through the table readers.
         /// </summary>
         public static string Write(RecombinationParameters rp) {
             string result = rp.VGeneName + "\t" + rp.DGeneName + "\t" + rp.JGeneName + "\t" +
-                 rp.RV + "\t" + rp.RD1 + "\t" + rp.RD2 + "\t" + rp.RJ;
+                 rp.RV + "\t" + rp.RD1 + "\t" + rp.RD2 + "\t" + rp.RJ + "\t" + rp.SVDN + "\t" + rp.SDJN;
             return result;
         }
 
