@@ -237,7 +237,7 @@ namespace Cloanalyst
                 // reported as missing and lowers foundCount against NRows.
                 if (this.pcManager.ActiveCollection(ChainType.Undetermined).Contains(UID) && !result.Contains(UID))
                 {
-                    result.AddMember(this.pcManager.ActiveCollection(ChainType.Undetermined)[t.Data[i, 0]]);
+                    result.AddMember(this.pcManager.ActiveCollection(ChainType.Undetermined)[UID]);
                     foundCount++;
                 }
                 else
@@ -1814,7 +1814,7 @@ namespace Cloanalyst
 
 
             Dictionary<string, List<string>> subUIDtoMutations = new Dictionary<string, List<string>>();
-            subUIDtoMutations.Add("uid", new List<string>() { "uid", "mutation frequency" }); // for header
+            subUIDtoMutations.Add("uid", new List<string>() { "mutation frequency" }); // for header
             foreach (string folder in folderList)
             {
                 this.fManager.InputDirectory = new DirectoryInfo(folder);
@@ -1828,12 +1828,13 @@ namespace Cloanalyst
                     while ((read = sr.ReadLine()) != null)
                     {
                         string[] elements = read.Split('\t');
-                        string key = elements[1].Split('.')[0];
+                        // Columns are Clone, Chain, UID and SubsFreq, as All mutations writes them.
+                        string key = elements[2].Split('.')[0];
                         // The first mutation frequency seen for a base UID wins, and later folders
                         // do not overwrite it.
                         if (!subUIDtoMutations.ContainsKey(key))
                         {
-                            subUIDtoMutations.Add(key, new List<string>() { elements[2] });
+                            subUIDtoMutations.Add(key, new List<string>() { elements[3] });
                         }
                     }
                 }
@@ -1843,7 +1844,6 @@ namespace Cloanalyst
             // UID, so a row's width can differ from the header's.
             subUIDtoClone["uid"].Add("abundance");
             subUIDtoClone["uid"].AddRange(uidToSampleData["VRG.UID"]);
-            subUIDtoClone["uid"].Add("mutation frequency");
 
             foreach(string key in subUIDtoClone.Keys)
             {
@@ -1870,6 +1870,7 @@ namespace Cloanalyst
                     subUIDtoClone[key].Add("" + pairCount[key]["plasmablasts"]);
                 }
             }
+            subUIDtoClone["uid"].AddRange(new List<string>() { "antigen-specific mBs", "plasmablasts" });
 
             // write output
             StringBuilder sb = new StringBuilder();
@@ -2008,10 +2009,14 @@ namespace Cloanalyst
                 int stp = temp[p.UID]["CDR3Start"];
                 p.Seq = p.Subsequence(0, stp);
             }
-            PolymerCollection<CalriVan.DegNucEnc, byte> results = ClustalWrapper.RunClustalW(pc);
+            PolymerAlignment<CalriVan.DegNucEnc, byte> results = ClustalWrapper.RunClustalW(pc);
+            // The aligned rows of the members, without the blank reference row.
+            StringBuilder aligned = new StringBuilder();
+            foreach (Polymer<CalriVan.DegNucEnc, byte> p in results)
+                aligned.AppendLine(">" + p.UID).AppendLine(results.AlignedMemberAsString(p.UID));
 
             this.fManager.OutputDirectory = this.fManager.PCInputDirectory;
-            fManager.WritePolymerCollection(results.ToString(SequenceFileFormat.FASTA), pc.Name + "Clustered.fasta");
+            fManager.WritePolymerCollection(aligned.ToString(), pc.Name + "Clustered.fasta");
             this.fManager.ResetOutputDirectory("");
 
             mainTextBox.AppendText("Cluster sequences is complete: " + pc.Name + "Clustered.fasta.\n");
