@@ -116,9 +116,10 @@ namespace Tests
                 Assert.Equal(made.VGeneName, summary.RecombPars.VGeneName);
                 Assert.Equal(made.DGeneName, summary.RecombPars.DGeneName);
                 Assert.Equal(made.JGeneName, summary.RecombPars.JGeneName);
-                // The junction: after the V's second-cysteine codon (0-based 84-86) up to the
-                // J's FR4 start (0-based 16 of a 49-base J).
-                string junction = p.SeqAsString().Substring(87, p.Seq.Length - 33 - 87);
+                // The junction: after the V's second-cysteine codon (0-based 84-86, 3 more in
+                // V3) up to the J's FR4 start (0-based 16 of a 49-base J).
+                int cdr3Start = made.VGeneName == vNames[2] ? 90 : 87;
+                string junction = p.SeqAsString().Substring(cdr3Start, p.Seq.Length - 33 - cdr3Start);
                 Assert.Equal(junction, summary.CDR3);
 
                 // The SimpleMarkedUAs records, written and read back as the app does.
