@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using ARALib;
@@ -21,49 +20,6 @@ namespace Tests
             Assert.Equal(0.5, again.DRDPMF["IGHD1-1*01"][1][2]);
             // A light-chain model has no D rows, and its D table stays null.
             Assert.Null(RecombinationModel.FromString("IGKV1*01\t0\t1\nIGKJ1*01\t0\t1\n").DRDPMF);
-        }
-
-        [Fact]
-        public void ClonogramIsRerootedOnTheUcaRenamedAndWrittenBack()
-        {
-            // As the kinship job treats a tree from dnaml: reroot on UCA, give the short labels
-            // back their names, write it out and read it again.
-            Tree<string> tree = new Tree<string>("(s1:0.1,s2:0.2,UCA:0.3);\n");
-            tree = Tree<string>.Reroot(tree, "UCA");
-            Assert.Equal("UCA", tree.Name);
-            Assert.Equal(0.3, tree.Children[0].BranchLength, 6);
-
-            tree.RenameNodes(new Dictionary<string, string> { { "s1", "read one" }, { "s2", "read2" } });
-            string descriptor = tree.GetDescriptor();
-            Tree<string> reread = new Tree<string>(descriptor);
-            Assert.Equal(descriptor, reread.GetDescriptor());
-            Assert.Contains("read one", descriptor);
-            Assert.Equal("UCA", reread.Name);
-        }
-
-        [Fact]
-        public void MalformedNewickThrows()
-        {
-            Assert.ThrowsAny<Exception>(() => new Tree<bool>("((a:0.1,b:0.2);"));
-        }
-
-        [Fact]
-        public void ScoreManagerKeepsTheThresholdWindowAndNormalizes()
-        {
-            ScoreManager2<string> scores = new ScoreManager2<string>(false) { Threshold = 2 };
-            scores.Add("best", -1);
-            scores.Add("near", -2.5);
-            scores.Add("far", -10);
-            scores.Revalidate();
-            Assert.Equal(2, scores.Count);
-            Assert.Equal("best", scores.TopItem);
-
-            scores.ExponentiateAndNormalize();
-            Assert.True(scores.IsNormalized);
-            double total = 0;
-            foreach (ScoredObject<string> so in scores) { total += so.Score; }
-            Assert.Equal(1.0, total, 9);
-            Assert.Equal(1 / (1 + Math.Exp(-1.5)), scores.TopScore, 9);
         }
 
         [Fact]

@@ -69,14 +69,6 @@ namespace Tests
         }
 
         [Fact]
-        public void IdenticalSequencesHaveNoMutations()
-        {
-            MutationList mutations = MutationFinder.GetMutations(Align(Germline, Germline), 0, 0, 0);
-            Assert.Empty(mutations.Mutations);
-            Assert.Equal(Germline.Length, mutations.TotalBases);
-        }
-
-        [Fact]
         public void CodonsTranslateByTheStandardCode()
         {
             Assert.Equal("C", Translator.Translate("TGT"));

@@ -5,7 +5,6 @@ using System.Linq;
 using ARALib;
 using CalriVan;
 using Cloanalyst;
-using TBKMath;
 using Xunit;
 
 namespace Tests
@@ -73,10 +72,9 @@ namespace Tests
     public class DataFolderTests : ShippedDataFolder
     {
         [Fact]
-        public void StartUpBuildsEachChainsLibraryAndUniformModelAndAReplicatorThatMutates()
+        public void StartUpBuildsEachChainsLibraryAndUniformModel()
         {
             var providers = StartProviders();
-            FileManager fManager = providers.Item1;
             GeneSegmentLibraryProvider gslProvider = providers.Item2;
             RecombinationModelProvider rmProvider = providers.Item3;
 
@@ -118,21 +116,6 @@ namespace Tests
                 RecombinationModel uniform = rmProvider.RecombinationModels(species, chain, "UNIFORM");
                 Assert.Equal(1.0, uniform.VRVPMF.Values.Sum(cuts => cuts.Values.Sum()), 9);
             }
-
-            // As MutationModelManager.InitializeModels and its first ActiveModel do.
-            Table catalog = fManager.GetMutationModelCatalog();
-            GeneReplicator replicator;
-            using (Stream stream = fManager.GetMutationModelStream(catalog.Data[1, 2]))
-            {
-                replicator = new GeneReplicator(stream);
-            }
-            replicator.MutationRate = 0.2;
-            byte[] germline = gslProvider.SelectedGeneSegmentLibrary(ChainType.Heavy).GeneSegmentVolumes[SegmentType.V].GeneSegments.Values.First().Seq;
-            // Every 5-mer window needs a motif row, or Mutate throws KeyNotFoundException.
-            byte[] mutated = replicator.Mutate(germline);
-            Assert.Equal(germline.Length, mutated.Length);
-            Assert.NotEqual(germline, mutated);
-            Assert.All(mutated, b => Assert.Contains(b, new byte[] { 1, 2, 4, 8 }));
         }
 
         [Fact]

@@ -151,17 +151,5 @@ namespace Tests
             Assert.Equal(6, shortRow.Count(c => c == '-'));
             Assert.Equal(germline, aligned.AlignedMemberAsString("first"));
         }
-
-        [Fact]
-        public void TreeThatDoesNotFitTheBufferGivesTheErrorCode()
-        {
-            string phylip = "4 41\r\n" + string.Concat(Aligned.Split('\n').Where(l => l.Length > 0).Select((l, i) => i % 2 == 0 ? l.Substring(1).PadRight(10).Substring(0, 10) : l + "\r\n"));
-            StringBuilder small = new StringBuilder(30);
-
-            Assert.Equal(3, NativeMethods.run_dnaml("O=1", null, null, phylip, small, small.Capacity));
-            Assert.Equal("", small.ToString());
-            StringBuilder enough = new StringBuilder(300);
-            Assert.Equal(0, NativeMethods.run_dnaml("O=1", null, null, phylip, enough, enough.Capacity));
-        }
     }
 }

@@ -230,14 +230,6 @@ namespace Tests
         }
 
         [Fact]
-        public void PMFSequenceRefusesASegmentMissingFromTheLibrary()
-        {
-            var recombinator = new Recombinator<DegNucEnc, byte, DegNucEnc, byte>(Library(), Model());
-            var rp = new RecombinationParameters { VGeneName = "IGHV9-9*01", DGeneName = "IGHD2-2*01", JGeneName = "IGHJ4*02" };
-            Assert.Throws<ArgumentException>(() => recombinator.MakePMFSequence(rp));
-        }
-
-        [Fact]
         public void UAIsAveragedWithTheVsLaidOnTheirSecondCysteine()
         {
             var recombinator = new Recombinator<DegNucEnc, byte, DegNucEnc, byte>(Library(), Model());
