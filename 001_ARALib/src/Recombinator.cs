@@ -65,16 +65,9 @@ namespace ARALib
         /// become the PMFs of their monomers; N positions are the parameters' VDN and DJN rows,
         /// and a row that is missing (or null) is a uniform base.
         /// </summary>
-        /// <exception cref="ArgumentException">A named segment is not in the library.</exception>
         public double[][] MakePMFSequence(RecombinationParameters rp)
         {
-            Rearrangement r = Rearrangement.Assemble(rp, library);
-            if (r == null)
-            {
-                throw new ArgumentException("The segments " + rp.VGeneName + ", " + rp.DGeneName + ", " + rp.JGeneName
-                    + " are not all in the gene segment library.");
-            }
-            return r.PMFs;
+            return Rearrangement.Assemble(rp, library).PMFs;
         }
 
         /// <summary>
@@ -131,7 +124,7 @@ namespace ARALib
         /// library.</returns>
         public Polymer<PMFEnc, double[]> GetUA(ScoreManager2<RecombinationParameters> probabilities)
         {
-            if (probabilities == null || probabilities.Count == 0)
+            if (probabilities.Count == 0)
             {
                 return null;
             }
@@ -271,7 +264,6 @@ namespace ARALib
         /// model and library have D segments. The N regions come from vdGenerator (V-D, or V-J
         /// without a D) and djGenerator (D-J).
         /// </summary>
-        /// <exception cref="ArgumentException">No gene of the model and library fits the template.</exception>
         public PolymerCollection<U2, T2> MakeVDJs(int count, RecombinationParameters template,
             IRandomSequenceGenerator vdGenerator, IRandomSequenceGenerator djGenerator)
         {
@@ -313,12 +305,6 @@ namespace ARALib
                     }
                 }
             }
-            if (vChoices.Count == 0 || jChoices.Count == 0 || (hasD && dChoices.Count == 0))
-            {
-                throw new ArgumentException("The recombination model and the gene segment library have no genes for "
-                    + template.VGeneName + ", " + template.DGeneName + ", " + template.JGeneName + ".");
-            }
-
             PolymerCollection<U2, T2> rearrangements = new PolymerCollection<U2, T2>();
             for (int i = 0; i < count; i++)
             {

@@ -20,7 +20,7 @@ namespace CalriVan
         /// </summary>
         public static string Translate(string codon)
         {
-            if (codon == null || codon.Length != 3) { return "X"; }
+            if (codon.Length != 3) { return "X"; }
             int index = 0;
             foreach (char c in codon.ToUpperInvariant().Replace('U', 'T'))
             {
