@@ -1,6 +1,5 @@
 // Stand-in for the outside .NET Bio library (not on NuGet): the sequence interface, the FASTA
 // parser and the string conversion the project calls.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -49,16 +48,12 @@ namespace Bio.IO.FastA
     /// </summary>
     public class FastAParser
     {
-        /// <summary>
-        /// Parses every record in the stream, which is left open. Throws FormatException if text
-        /// comes before the first '>' line or a record has no sequence line.
-        /// </summary>
+        /// <summary>Parses every record in the stream, which is left open.</summary>
         public IEnumerable<ISequence> Parse(Stream stream)
         {
             List<ISequence> sequences = new List<ISequence>();
             string id = null;
             StringBuilder symbols = new StringBuilder();
-            bool hasSequenceLine = false;
             using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, true, 4096, true))
             {
                 string line;
@@ -72,37 +67,22 @@ namespace Bio.IO.FastA
                     {
                         if (id != null)
                         {
-                            sequences.Add(finish(id, symbols, hasSequenceLine));
+                            sequences.Add(new TextSequence(id, symbols.ToString()));
                         }
                         id = line.Substring(1);
                         symbols.Clear();
-                        hasSequenceLine = false;
-                    }
-                    else if (id == null)
-                    {
-                        throw new FormatException("FASTA text must start with a '>' line.");
                     }
                     else
                     {
                         symbols.Append(line);
-                        hasSequenceLine = true;
                     }
                 }
             }
             if (id != null)
             {
-                sequences.Add(finish(id, symbols, hasSequenceLine));
+                sequences.Add(new TextSequence(id, symbols.ToString()));
             }
             return sequences;
-        }
-
-        private static ISequence finish(string id, StringBuilder symbols, bool hasSequenceLine)
-        {
-            if (!hasSequenceLine)
-            {
-                throw new FormatException("FASTA record '" + id + "' has no sequence.");
-            }
-            return new TextSequence(id, symbols.ToString());
         }
     }
 }

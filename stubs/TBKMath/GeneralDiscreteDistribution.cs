@@ -16,10 +16,6 @@ namespace TBKMath
 
         public GeneralDiscreteDistribution(T[] values, double[] weights)
         {
-            if (values.Length != weights.Length)
-            {
-                throw new ArgumentException("There must be one weight for each value.");
-            }
             this.values = values;
             cumulativeWeights = Utilities.Cumulate(weights);
         }

@@ -47,16 +47,8 @@ namespace TBKMath
         /// </summary>
         public Tree(string descriptor, Tree<T> parent = null)
         {
-            if (descriptor == null)
-            {
-                throw new ArgumentNullException("descriptor");
-            }
             NewickReader reader = new NewickReader(descriptor);
             reader.SkipWhiteSpace();
-            if (reader.AtEnd)
-            {
-                throw new FormatException("Empty tree descriptor.");
-            }
             reader.ReadNode(this);
             reader.SkipWhiteSpace();
             if (!reader.AtEnd && reader.Peek == ';')

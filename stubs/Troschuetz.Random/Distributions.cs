@@ -13,7 +13,6 @@ namespace Troschuetz.Random.Distributions.Discrete
         public BernoulliDistribution(IGenerator generator)
         {
             this.generator = generator;
-            Alpha = 0.5;
         }
 
         /// <summary>Probability of 1. Values of 1 or more always give 1, values of 0 or less 0.</summary>
@@ -37,7 +36,6 @@ namespace Troschuetz.Random.Distributions.Discrete
         public PoissonDistribution(IGenerator generator)
         {
             this.generator = generator;
-            Lambda = 1;
         }
 
         public double Lambda { get; set; }
@@ -76,31 +74,19 @@ namespace Troschuetz.Random.Distributions.Discrete
     public class GeometricDistribution
     {
         private readonly IGenerator generator;
-        private double alpha = 0.5;
 
         public GeometricDistribution(IGenerator generator)
         {
             this.generator = generator;
         }
 
-        /// <summary>Success probability, in (0, 1].</summary>
-        public double Alpha
-        {
-            get { return alpha; }
-            set
-            {
-                if (!(value > 0 && value <= 1))
-                {
-                    throw new ArgumentOutOfRangeException("value", "Alpha must lie in (0, 1].");
-                }
-                alpha = value;
-            }
-        }
+        /// <summary>Success probability.</summary>
+        public double Alpha { get; set; }
 
         public int Next()
         {
             int n = 1;
-            while (generator.NextDouble() >= alpha)
+            while (generator.NextDouble() >= Alpha)
             {
                 n++;
             }
@@ -145,19 +131,10 @@ namespace Troschuetz.Random.Distributions.Discrete
         }
     }
 
-    /// <summary>
-    /// Uniform distribution over the integers Alpha .. Beta, both included; defaults 0 and 1. Beta
-    /// may be set below Alpha, but Next then throws.
-    /// </summary>
+    /// <summary>Uniform distribution over the integers Alpha .. Beta, both included.</summary>
     public class DiscreteUniformDistribution
     {
         private readonly IGenerator generator = new MT19937Generator();
-
-        public DiscreteUniformDistribution()
-        {
-            Alpha = 0;
-            Beta = 1;
-        }
 
         public int Alpha { get; set; }
 
@@ -166,10 +143,6 @@ namespace Troschuetz.Random.Distributions.Discrete
         public int Next()
         {
             long width = (long)Beta - Alpha + 1;
-            if (width <= 0)
-            {
-                throw new InvalidOperationException("Beta is below Alpha.");
-            }
             return (int)(Alpha + (long)(generator.NextDouble() * width));
         }
     }
