@@ -138,7 +138,7 @@ namespace Cloanalyst
                 }
 
                 ChainType primaryVal;
-                // Any locus code other than H, K or L is filed under ONEHEAVY, so unexpected codes
+                // Any locus code other than H, K or L is filed under Undetermined, so unexpected codes
                 // do not throw.
                 if (kvp.Value.Locus == "H") { primaryVal = ChainType.Heavy; }
                 else if (kvp.Value.Locus == "K") { primaryVal = ChainType.Kappa; }
@@ -181,9 +181,9 @@ namespace Cloanalyst
                 foreach (ChainType chainType in this.gsLibraries[species2].Keys)
                 {
                     List<string> exclude = new List<string>();
-                    // The locus letter is the first letter of the enum name, so HEAVY gives "H",
-                    // KAPPA gives "K" and LAMBDA gives "L". This matches the annotation Locus
-                    // codes. ONEHEAVY gives "O", which no annotation parsed above maps to, so that
+                    // The locus letter is the first letter of the enum name, so Heavy gives "H",
+                    // Kappa gives "K" and Lambda gives "L". This matches the annotation Locus
+                    // codes. Undetermined gives "U", which no annotation parsed above maps to, so that
                     // chain's exclude list stays empty.
                     string locus = Enum.GetName(typeof(ChainType), chainType).Substring(0, 1);
                     // uses the raw alleles
@@ -270,8 +270,8 @@ namespace Cloanalyst
             }
             else
             {
-                // Any chain other than HEAVY or KAPPA, including ONEHEAVY, is looked up with the
-                // LAMBDA selection name.
+                // Any chain other than Heavy or Kappa, including Undetermined, is looked up with the
+                // Lambda selection name.
                 return this.gsLibraries[this.selectedSpecies][chainType][this.selectedLibraryName[ChainType.Lambda]];
             }
         }

@@ -1399,7 +1399,7 @@ namespace Cloanalyst
                 cloan.HTreeDescriptor = hTree.GetDescriptor();
             }
 
-            // Every clone type except Heavy has a light chain whose labels are restored the same
+            // Every clone type except HeavyOnly has a light chain whose labels are restored the same
             // way.
             if (cloan.ClonType != ARALib.CloneType.HeavyOnly)
             {

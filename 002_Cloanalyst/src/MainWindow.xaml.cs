@@ -507,7 +507,7 @@ namespace Cloanalyst
                 return;
             }
             // The reference must be captured here, because the second read targets the same
-            // PrimerID slot.
+            // Undetermined slot.
             PolymerCollection<CalriVan.DegNucEnc, byte> orientationRefence = this.pcManager.ActiveCollection(ChainType.Undetermined);
 
             if (!this.pcManager.PromptAndRead(ChainType.Undetermined, "Open the collection to be oriented."))
