@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using ARALib;
+using CalriVan;
 using TBKMath;
 using Xunit;
 
@@ -20,6 +23,40 @@ namespace Tests
             Assert.Equal(0.5, again.DRDPMF["IGHD1-1*01"][1][2]);
             // A light-chain model has no D rows, and its D table stays null.
             Assert.Null(RecombinationModel.FromString("IGKV1*01\t0\t1\nIGKJ1*01\t0\t1\n").DRDPMF);
+        }
+
+        [Fact]
+        public void ModelWithoutDKeepsNoDTableThroughCopiesAndMarginalsAndNoDIsScored()
+        {
+            RecombinationModel light = RecombinationModel.FromString("IGKV1*01\t0\t1\nIGKJ1*01\t0\t1\n");
+            var rp = new RecombinationParameters { VGeneName = "IGKV1*01", JGeneName = "IGKJ1*01", DGeneName = "No D" };
+            RecombinationModel copy = new RecombinationModel(light);
+            Assert.Null(copy.DRDPMF);
+            Assert.Equal(1.0, copy.Probability(rp));
+            Assert.Null(RecombinationModel.MarginalizeOverAlleles(light).DRDPMF);
+            Assert.Null(RecombinationModel.MarginalizeOverGenes(light).DRDPMF);
+
+            // A heavy model read from text, never factorized: "No D" takes one share per D gene.
+            RecombinationModel heavy = RecombinationModel.FromString("IGHV1-1*01\t0\t0.75\nIGHJ1*01\t1\t1\nIGHD1-1*01\t0\t3\t0.5\nIGHD2-2*01\t0\t3\t0.5\n");
+            rp = new RecombinationParameters { VGeneName = "IGHV1-1*01", RV = 0, JGeneName = "IGHJ1*01", RJ = 1, DGeneName = "No D" };
+            Assert.Equal(0.375, heavy.Probability(rp));
+        }
+
+        [Fact]
+        public void UpdateGrowsTheConcentrationOfEachObservedGene()
+        {
+            RecombinationModel model = RecombinationModel.FromString("IGHV1-1*01\t0\t0.5\nIGHV1-1*01\t2\t0.5\nIGHJ1*01\t1\t1\nIGHD1-1*01\t0\t3\t1\n");
+            model.RVonVConc = new Dictionary<string, double> { { "IGHV1-1*01", 2 } };
+            model.RJonJConc = new Dictionary<string, double> { { "IGHJ1*01", 1 } };
+            model.RDonDConc = new Dictionary<string, double> { { "IGHD1-1*01", 1 } };
+            var scores = new ScoreManager2<RecombinationParameters>(false);
+            scores.Add(new RecombinationParameters { VGeneName = "IGHV1-1*01", RV = 2, JGeneName = "IGHJ1*01", RJ = 1, DGeneName = "IGHD1-1*01", RD1 = 0, RD2 = 3 }, 0);
+
+            RecombinationModel.UpdateRecombinationModel(scores, model);
+
+            Assert.Equal(3, model.RVonVConc["IGHV1-1*01"], 9);
+            Assert.Equal(2, model.RJonJConc["IGHJ1*01"], 9);
+            Assert.Equal(2, model.RDonDConc["IGHD1-1*01"], 9);
         }
 
         [Fact]

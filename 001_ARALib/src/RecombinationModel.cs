@@ -83,13 +83,12 @@ namespace ARALib
             }
             VRVPMF = new Dictionary<string, Dictionary<int, double>>(pmf.VRVPMF);
             JRJPMF = new Dictionary<string, Dictionary<int, double>>(pmf.JRJPMF);
-            // A source with no D keeps an empty D table here rather than null. Probability then
-            // scores every D name other than "No D" as zero.
+            // A source with no D keeps a null D table, so Probability skips the D term.
             if (pmf.DRDPMF != null)
                 DRDPMF = new Dictionary<string, Dictionary<int, Dictionary<int, double>>>(pmf.DRDPMF);
             else
             {
-                DRDPMF = new Dictionary<string, Dictionary<int, Dictionary<int, double>>>();
+                DRDPMF = null;
             }
 
         }
@@ -126,9 +125,9 @@ namespace ARALib
             }
             else if ((rp.DGeneName == "No D") & (DRDPMF != null))
             {
-                // "No D" has no table entry, so it takes an even share 1/DPMF.Count of the
-                // remaining probability. This needs DPMF, which exists only after Factorize.
-                probability =probability/DPMF.Count;
+                // "No D" has no table entry, so it takes an even share 1/DRDPMF.Count of the
+                // remaining probability, one share per D gene.
+                probability =probability/DRDPMF.Count;
             }
             else if (DRDPMF != null)
             {
@@ -332,6 +331,10 @@ namespace ARALib
             model.RVonVPMF = rvonvpmfnew;
             model.RJonJPMF = rjonjpmfnew;
             model.RDonDPMF = rdondpmfnew;
+
+            model.RVonVConc = rvonvconcnew;
+            model.RJonJConc = rjonjconcnew;
+            model.RDonDConc = rdondconcnew;
 
             // Concentrations grow by 1 per update call, whatever the number or weights of the
             // scores.
@@ -718,6 +721,10 @@ namespace ARALib
                     }
                 }
             }
+            else
+            {
+                pnew.DRDPMF = null;
+            }
             return pnew;
         }
 
@@ -770,6 +777,10 @@ namespace ARALib
                         }
                     }
                 }
+            }
+            else
+            {
+                pnew.DRDPMF = null;
             }
             return pnew;
         }
