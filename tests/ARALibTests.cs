@@ -60,6 +60,43 @@ namespace Tests
         }
 
         [Fact]
+        public void MutationsCountAWholeDeletionAndAnInsertionAtTheEnd()
+        {
+            var gene = new GeneSegment<DegNucEnc, byte>(new Polymer<DegNucEnc, byte>("g", "AAACCCGGGTTT"));
+            // The gene's CCC is missing from the query: one gap run of three columns.
+            var deleted = new VRGPair<DegNucEnc, byte, DegNucEnc, byte>(new Polymer<DegNucEnc, byte>("q", "AAAGGGTTT"), gene,
+                new[] { 0, 1, 2, 2, 2, 2, 3, 4, 5, 6, 7, 8 }, Enumerable.Range(0, 12).ToArray());
+            VRGMutationList ml = VRGMutationFinder.GetMutations(deleted);
+            Assert.Equal(3, ml.NucleotidesDeleted);
+            Assert.Equal(MutationType.Deletion, Assert.Single(ml.Mutations).Type);
+
+            // Two query letters after the gene's last one, up to the last column.
+            var inserted = new VRGPair<DegNucEnc, byte, DegNucEnc, byte>(new Polymer<DegNucEnc, byte>("q", "AAACCCGGGTTTAC"), gene,
+                Enumerable.Range(0, 14).ToArray(), Enumerable.Range(0, 12).Concat(new[] { 11, 11 }).ToArray());
+            ml = VRGMutationFinder.GetMutations(inserted);
+            Assert.Equal(2, ml.NucleotidesInserted);
+            Assert.Equal("2\tAC\t\t\t", Assert.Single(ml.Mutations).Detail);
+        }
+
+        [Fact]
+        public void UnmatchedQueryGetsUndeterminedResidues()
+        {
+            var summary = new RecombinationAnalysisSummary("q");
+            RecombinationIntermediate<DegNucEnc, byte, DegNucEnc, byte>.DetermineFunction(new RecombinationIntermediate<DegNucEnc, byte, DegNucEnc, byte>(), summary);
+            Assert.Equal("XXX", summary.AAatCys1 + summary.AAatCys2 + summary.AAatTrp);
+        }
+
+        [Fact]
+        public void LibraryBuiltFromSequencesTakesStructuredVolumes()
+        {
+            var v = new PolymerCollection<DegNucEnc, byte>(">v1\nACGTACGTACGT\n", SequenceFileFormat.FASTA);
+            var j = new PolymerCollection<DegNucEnc, byte>(">j1\nTGGGGCCAAGG\n", SequenceFileFormat.FASTA);
+            var gsl = new GeneSegmentLibrary<DegNucEnc, byte>(ChainType.Kappa, v, null, j, null);
+            gsl.StructuredGeneSegmentVolumes.Add(SegmentType.V, GeneSegmentVolume<DegNucEnc, byte>.MakeStructuredVolume(gsl.GeneSegmentVolumes[SegmentType.V]));
+            Assert.Equal("v1", Assert.Single(gsl.StructuredGeneSegmentVolumes[SegmentType.V].GeneSegmentTree.Children).Name);
+        }
+
+        [Fact]
         public void FastPartitionWritesIntegerCloneIdsAndTheSetOfEachFile()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;

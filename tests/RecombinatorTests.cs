@@ -229,6 +229,58 @@ namespace Tests
             Assert.Equal(expected, Letters(recombinator.MakePMFSequence(rp)));
         }
 
+        /// <summary>The VDJ job's analysis of one read: its intermediate and cumulative unmatched scores.</summary>
+        private static Tuple<RecombinationIntermediate<DegNucEnc, byte, DegNucEnc, byte>, double[]> Analyse(Polymer<DegNucEnc, byte> p)
+        {
+            var kernel = new DegNucKernel(0.02, 0.9, new KimuraEvolutionModel(0.3, new double[] { 2 }));
+            var analyzer = new RecombinationAnalyzer<DegNucEnc, byte, DegNucEnc, byte>(200, Library(), 5.0, kernel);
+            RecombinationIntermediate<DegNucEnc, byte, DegNucEnc, byte> ri = analyzer.ProcessVDJ(p);
+            kernel.Polymer0 = p;
+            return Tuple.Create(ri, TBKMath.Utilities.Cumulate(kernel.UnmatchedScoreArray0));
+        }
+
+        [Fact]
+        public void SummaryGivesSegmentProbabilitiesAndAssembliesAreScoredWithoutAnNSequence()
+        {
+            var p = new Polymer<DegNucEnc, byte>("q", V2 + "ACG" + D2 + "TTC" + J6);
+            var analysis = Analyse(p);
+
+            RecombinationAnalysisSummary summary = new RecombinationAnalysisSummarizer().GetSummary(p.UID, analysis.Item1, 5.0, analysis.Item2);
+            Assert.Equal("IGHV3-7*01", summary.RecombPars.VGeneName);
+            Assert.All(summary.VProbs.Concat(summary.DProbs).Concat(summary.JProbs), prob => Assert.InRange(prob, 0.01, 1.0000001));
+            Assert.DoesNotContain("NaN", summary.ToString());
+
+            // The N sequence is optional: assemblies with and without a D are scored on NScores alone.
+            var rpp = new RecombinationParameterProcessor<DegNucEnc, byte, DegNucEnc, byte>(5.0);
+            rpp.ComputeLogLikelihood(analysis.Item1, analysis.Item2);
+            Assert.Equal(dNames[1], rpp.LogLikelihoods.TopItem.DGeneName);
+            Assert.Equal(jNames[1], rpp.LogLikelihoods.TopItem.JGeneName);
+            analysis.Item1.DScores = null;
+            rpp.ComputeLogLikelihood(analysis.Item1, analysis.Item2);
+            Assert.Equal("No D", rpp.LogLikelihoods.TopItem.DGeneName);
+            Assert.Equal(jNames[1], rpp.LogLikelihoods.TopItem.JGeneName);
+        }
+
+        [Fact]
+        public void DWithoutJLeavesTheDBetweenItsInsertions()
+        {
+            // A long V-D insertion, so the D lies far into the query.
+            var p = new Polymer<DegNucEnc, byte>("q", V2 + "GGAGGAGGAGGAGGAGGAGGAGGA" + D2 + "TTC" + J6);
+            var analysis = Analyse(p);
+            Assert.Equal(dNames[1], analysis.Item1.DScores.TopItem.GeneSegment.Name);
+            analysis.Item1.JScores = null;
+
+            var rpp = new RecombinationParameterProcessor<DegNucEnc, byte, DegNucEnc, byte>(5.0);
+            rpp.ComputeLogLikelihood(analysis.Item1, analysis.Item2);
+            Assert.NotEqual(0, rpp.LogLikelihoods.Count);
+            foreach (ScoredObject<RecombinationParameters> so in rpp.LogLikelihoods)
+            {
+                // What follows the V end is the V-D insertion, the D, then nDJN + 1 letters.
+                int dLetters = p.Seq.Length - (V2.Length - so.Item.RV) - so.Item.nVDN - (so.Item.nDJN + 1);
+                Assert.InRange(dLetters, 1, D2.Length);
+            }
+        }
+
         [Fact]
         public void UAIsAveragedWithTheVsLaidOnTheirSecondCysteine()
         {

@@ -64,6 +64,7 @@ namespace ARALib
         PolymerCollection<U, T> dGeneSequences = null, Dictionary<String, GeneSegmentAnnotation> dGeneAnnotations = null)
     {
         Chain = chain;
+        StructuredGeneSegmentVolumes = new Dictionary<SegmentType, StructuredGeneSegmentVolume<U, T>>();
         loadVolumes(chain, vGeneSequences, vGeneAnnotations, jGeneSequences, jGeneAnnotations, dGeneSequences, dGeneAnnotations);
     }
 

@@ -220,6 +220,10 @@ namespace ARALib
             probDist.ExponentiateAndNormalize();
             // Allele suffixes after '*' are dropped, so alleles of one gene add up under one key.
             summary.GeneSegmentMarginals = ComputeGeneSegmentMarginals(probDist, true);
+            Dictionary<SegmentType, double[]> segmentProbs = SummarizeGeneMarginals(ComputeGeneSegmentMarginals(probDist));
+            summary.VProbs = segmentProbs[SegmentType.V];
+            summary.DProbs = segmentProbs[SegmentType.D];
+            summary.JProbs = segmentProbs[SegmentType.J];
             // get AA and nucleotide mutations
             vpr = null;
             // Mutations are counted against the V pair whose gene matches the best assembly, which

@@ -276,7 +276,7 @@ namespace ARALib
             // These checks guard the index into Map[0] and make sure at least three query
             // characters remain after the mapped Cys2 start. The single | evaluates both
             // comparisons before the || short-circuits.
-            if (vgScores.TopItem.Cys2CodonStart < 0 | vgScores.TopItem.Cys2CodonStart > vgScores.TopItem.Map[0].Length
+            if (vgScores.TopItem.Cys2CodonStart < 0 | vgScores.TopItem.Cys2CodonStart >= vgScores.TopItem.Map[0].Length
                 || vgScores.TopItem.Map[0][vgScores.TopItem.Cys2CodonStart] > query.Seq.Length - 3)
             {
                 // V results are still returned when Cys2 cannot be placed, but J, D and CDR3 are

@@ -147,9 +147,8 @@ namespace ARALib
         public static void DetermineFunction(RecombinationIntermediate<DegNucEnc, Byte, DegNucEnc, Byte> ri,
             RecombinationAnalysisSummary summary)
         {
-            // Assumes VScores is non-null. ProcessVDJ leaves it null for empty or unmatched
-            // queries, which would throw here.
-            if (ri.VScores.TopItem != null && ri.VScores.TopItem.Cys1CodonStart > -1)
+            // ProcessVDJ leaves VScores null for empty or unmatched queries, which get "X".
+            if (ri.VScores != null && ri.VScores.TopItem != null && ri.VScores.TopItem.Cys1CodonStart > -1)
             {
                 int cys1 = ri.VScores.TopItem.Cys1CodonStart;
                 // The codon is translated only when all three alignment columns map to real query
@@ -176,7 +175,7 @@ namespace ARALib
                 summary.AAatCys1 = "X";
             }
 
-            if (ri.VScores.TopItem != null && ri.VScores.TopItem.Cys2CodonStart > -1)
+            if (ri.VScores != null && ri.VScores.TopItem != null && ri.VScores.TopItem.Cys2CodonStart > -1)
             {
                 int cys2 = ri.VScores.TopItem.Cys2CodonStart;
                 // Same rule as Cys1: all three mapped bases must exist, otherwise the result is
@@ -201,7 +200,7 @@ namespace ARALib
                 summary.AAatCys2 = "X";
             }
 
-            // JScores is null-checked here, unlike VScores, because the J stage is often skipped.
+            // JScores is null-checked as well, because the J stage is often skipped.
             if (ri.JScores != null && ri.JScores.TopItem != null && ri.JScores.TopItem.FR4Start > -1)
             {
                 int trp = ri.JScores.TopItem.FR4Start;

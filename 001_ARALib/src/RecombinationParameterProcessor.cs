@@ -54,8 +54,8 @@ namespace ARALib
 
         /// <summary>
         /// This method adds to LogLikelihoods every V end, D start and end, and J start combination
-        /// that scores within deltaScore of the best score. NSequence is indexed on the D paths
-        /// even when it is null.
+        /// that scores within deltaScore of the best score. Without NSequence the insertion rows
+        /// are left unfilled.
         /// </summary>
         public void LoopOverRecombinationPoints(VRGPair<U1, T1, U2, T2> vPair, VRGPair<U1, T1, U2, T2> dPair,
             VRGPair<U1, T1, U2, T2> jPair, double[] NScores, int qOffset, double[][] NSequence = null)
@@ -199,7 +199,7 @@ namespace ARALib
                                                 // NSequence, later D start positions only move
                                                 // further right, so the D loop stops here instead of
                                                 // continuing.
-                                                if ((vPos - qOffset + R.nVDN) >= NSequence.Length)
+                                                if (processSequence && (vPos - qOffset + R.nVDN) >= NSequence.Length)
                                                 {
                                                     break;
                                                 }
@@ -279,7 +279,7 @@ namespace ARALib
                                                             // + 1 - qOffset, which turns score coordinates into
                                                             // NSequence indices. The inner arrays are shared
                                                             // with NSequence, not copied.
-                                                            Array.Copy(NSequence, vPos + 1 - qOffset, R.VDN, 0, R.nVDN);
+                                                            if (processSequence) Array.Copy(NSequence, vPos + 1 - qOffset, R.VDN, 0, R.nVDN);
                                                         }
 
                                                         if (processSequence)
@@ -330,7 +330,7 @@ namespace ARALib
                                         // When the J start lies one past the end of NScores, or
                                         // the insertion runs past the end of NSequence, later J
                                         // positions only get worse, so the J loop stops.
-                                        if ((jStartIndex - 1 == NScores.Length) || ((vPos + R.nVDN - qOffset) >= NSequence.Length))
+                                        if ((jStartIndex - 1 == NScores.Length) || (processSequence && (vPos + R.nVDN - qOffset) >= NSequence.Length))
                                         {
                                             break;
                                         }
@@ -415,7 +415,7 @@ namespace ARALib
                                         {
                                             double dScore = dPair.Score[d5LoopIndex] - dPair.Score[d3LoopIndex - 1];
 
-                                            int dEndIndex = dPair.Map[1][d5LoopIndex] + qOffset + 1;
+                                            int dEndIndex = dPair.Map[0][d5LoopIndex] + qOffset + 1;
                                             R.RD1 = d3LoopIndex - (dPair.GeneSegment.PExtensionLength - 1);
                                             R.RD2 = dPair.Last - d5LoopIndex;
                                             // With no J, the D-J insertion runs from the D end to

@@ -93,13 +93,13 @@ namespace ARALib
                         gappedS = true;
                         gglogo = dne.ToChar(pair.Polymer0.Seq[pair.Map[0][i]]).ToString();
                     }
-                    // Looks ahead from column i for the end of the gap run, then moves i to the
-                    // run's last column.
-                    for (int j = 1; i + j < pair.Length; j++)
+                    // Looks ahead from column i for the end of the gap run, which may be the end of
+                    // the alignment, then moves i to the run's last column.
+                    for (int j = 1; i + j <= pair.Length; j++)
                     {
                         if (gappedQ)
                         {
-                            if (pair.IsGap(0, i + j) == GapType.None)
+                            if (i + j < pair.Length && pair.IsGap(0, i + j) != GapType.None)
                                 continue;
                             gappedQ = false;
                             ml.Mutations.Add(new VRGMutation()
@@ -113,7 +113,7 @@ namespace ARALib
                         }
                         else if (gappedS)
                         {
-                            if (pair.IsGap(1, i + j) != GapType.None && pair.IsGap(0, i) == GapType.None)
+                            if (i + j < pair.Length && pair.IsGap(1, i + j) != GapType.None && pair.IsGap(0, i) == GapType.None)
                             {
                                 gglogo += dne.ToChar(pair.Polymer0.Seq[pair.Map[0][i + j]]).ToString();
                                 continue;
