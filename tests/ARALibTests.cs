@@ -60,6 +60,14 @@ namespace Tests
         }
 
         [Fact]
+        public void PosteriorSpreadsTheRateOverAllFiveSymbols()
+        {
+            double[] oneHot = { 1, 0, 0, 0, 0 };
+            Assert.Equal(new[] { 0.92, 0.02, 0.02, 0.02, 0.02 }, Bayeserizer.Posterior(oneHot, 0.1).Select(x => Math.Round(x, 12)));
+            Assert.Equal(Math.Log(0.92), Bayeserizer.LogProb(oneHot, oneHot, 0.1), 12);
+        }
+
+        [Fact]
         public void MutationsCountAWholeDeletionAndAnInsertionAtTheEnd()
         {
             var gene = new GeneSegment<DegNucEnc, byte>(new Polymer<DegNucEnc, byte>("g", "AAACCCGGGTTT"));

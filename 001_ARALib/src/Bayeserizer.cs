@@ -19,7 +19,7 @@ namespace ARALib
         public static double[] Posterior(double[] p, double mu)
         {
             double[] post = new double[p.Length];
-            double mth = 1 - mu;
+            double mth = 1 - mu + mu / 5;
             double mm = mu / 5;
 
             for (int j = 0; j < 5; j++)
@@ -37,7 +37,7 @@ namespace ARALib
         {
             double[] post = new double[p.Length];
 
-            double mth = 1 - mu;
+            double mth = 1 - mu + mu / pmfEnc.Size;
             double mm = mu / pmfEnc.Size;
 
             for (int j = 0; j < pmfEnc.Size; j++)
@@ -59,7 +59,7 @@ namespace ARALib
         {
             double[] post = new double[p.Length];
 
-            double mth = 1 - mu;
+            double mth = 1 - mu + mu / pmfEnc.Size;
             double mm = mu / pmfEnc.Size;
 
             for (int j = 0; j < pmfEnc.Size; j++)
