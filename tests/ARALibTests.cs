@@ -105,6 +105,41 @@ namespace Tests
         }
 
         [Fact]
+        public void RejectedMemberLeavesTheCloneItsGeneSegmentMarginals()
+        {
+            string folder = Path.Combine(AppContext.BaseDirectory, "dependencies", "gene segments");
+            var segments = new PolymerCollection<DegNucEnc, byte>(File.ReadAllText(Path.Combine(folder, "Gene segment libraries[SAMPLE].fasta")), SequenceFileFormat.FASTA);
+            var annotations = GeneSegmentAnnotation.FromString(File.ReadAllText(Path.Combine(folder, "Gene segment libraries[SAMPLE]Annotations.txt")));
+            var heavy = new GeneSegmentLibraryBuilder<DegNucEnc, byte>(segments, annotations).BuildLibrary("Homo sapiens", ChainType.Heavy, null);
+            var kappa = new GeneSegmentLibraryBuilder<DegNucEnc, byte>(segments, annotations).BuildLibrary("Homo sapiens", ChainType.Kappa, null);
+            RecombinationModel hModel = RecombinationModel.ComputeUniformPrior(heavy), kModel = RecombinationModel.ComputeUniformPrior(kappa);
+            var kem = new KimuraEvolutionModel(0.02, new double[] { 2.0 });
+            var hInferrer = new FounderInferrer(heavy, new DegNucKernel(1e-3, 0.9, kem), new LikelihoodDegNucKernel(1e-3, 0.9, 0.02), hModel);
+            var kInferrer = new FounderInferrer(kappa, new DegNucKernel(1e-3, 0.9, kem), new LikelihoodDegNucKernel(1e-3, 0.9, 0.02), kModel);
+            Func<string, string> seq = uid => new DegNucEnc().ToString(segments[uid].Seq);
+            // Two members of one rearrangement, then a third with the same V and J but other junctions.
+            string[] h = { seq("IGHV1-S1*01") + "GGT" + seq("IGHD1-S1*01") + "GGT" + seq("IGHJ-S1*01"), "", seq("IGHV1-S1*01") + "CCATAGCA" + seq("IGHD3-S1*01") + "CCATAGCA" + seq("IGHJ-S1*01") };
+            string[] k = { seq("IGKV1-S1*01") + "GGT" + seq("IGKJ-S1*01"), "", seq("IGKV1-S1*01") + "CCATAGCATT" + seq("IGKJ-S1*01") };
+            h[1] = h[0].Remove(20, 1).Insert(20, "A");
+            k[1] = k[0].Remove(20, 1).Insert(20, "A");
+            foreach (bool paired in new[] { false, true })
+            {
+                var analyst = new CloanAnalyst(0.02, heavy, kappa, hModel, kModel, new DegNucPMFKernel(1e-3, 0.9, kem)) { OverlapMin = 0.01 };
+                for (int i = 0; i < 3; i++)
+                {
+                    Singlet singlet = hInferrer.CreateSinglet(new Polymer<DegNucEnc, byte>("h" + i, h[i]));
+                    if (paired) singlet = new Singlet(singlet, kInferrer.CreateSinglet(new Polymer<DegNucEnc, byte>("k" + i, k[i])));
+                    GeneSegmentMarginals hgsm = analyst.Cloan?.HGSM, lgsm = analyst.Cloan?.LGSM;
+                    // The third does not shorten the description, so it is turned away.
+                    Assert.Equal(i < 2, analyst.TryAddMember(singlet));
+                    if (i < 2) continue;
+                    Assert.Same(hgsm, analyst.Cloan.HGSM);
+                    Assert.Same(lgsm, analyst.Cloan.LGSM);
+                }
+            }
+        }
+
+        [Fact]
         public void FastPartitionWritesIntegerCloneIdsAndTheSetOfEachFile()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;

@@ -313,10 +313,12 @@ namespace ARALib
             string uidKey = "";
             if (singlet.ClonType == CloneType.PairedKappa || singlet.ClonType == CloneType.PairedLambda)
             {
-                // Everything addPairedChain can change is snapshotted here: MDLs, trees, reference
-                // profiles, maps and gap indicators.
+                // Everything addPairedChain can change is snapshotted here: MDLs, marginals, trees,
+                // reference profiles, maps and gap indicators.
                 double mdlH = cloan.MDLH;//save current MDL for possible revert
                 double mdlL = cloan.MDLL;
+                GeneSegmentMarginals hgsm = cloan.HGSM;
+                GeneSegmentMarginals lgsm = cloan.LGSM;
                 string treeH = cloan.HTreeDescriptor;//save curent tree for possible revert
                 string treeL = cloan.LTreeDescriptor;
                 // A paired clone without a paired tree cannot seed the joint tree, so the add is
@@ -363,6 +365,8 @@ namespace ARALib
                 cloan.LightChainAlignment.Revert(uidKey, mapL, indicatorL, refL);
                 cloan.MDLH = mdlH;
                 cloan.MDLL = mdlL;
+                cloan.HGSM = hgsm;
+                cloan.LGSM = lgsm;
                 cloan.UIDKey.Remove(uidKey);
                 cloan.Count--;
                 return false;//on add failure
@@ -370,6 +374,7 @@ namespace ARALib
             else if (singlet.ClonType == CloneType.HeavyOnly)
             {
                 double mdl = cloan.MDLH;//save current MDL for possible revert
+                GeneSegmentMarginals gsm = cloan.HGSM;
                 string treeH = cloan.HTreeDescriptor;//save curent tree for possible revert
                 Dictionary<string, int[]> map = cloan.HeavyChainAlignment.Map.Copy();
                 Dictionary<string, GapType[]> indicator = cloan.HeavyChainAlignment.Indicator.Copy();
@@ -391,6 +396,7 @@ namespace ARALib
                 cloan.HTreeDescriptor = treeH;
                 cloan.HeavyChainAlignment.Revert(uidKey, map, indicator, refSeq);
                 cloan.MDLH = mdl;
+                cloan.HGSM = gsm;
                 cloan.UIDKey.Remove(uidKey);
                 cloan.Count--;
                 return false;//on alignment add failure
@@ -398,6 +404,7 @@ namespace ARALib
             else if (singlet.ClonType == CloneType.KappaOnly || singlet.ClonType == CloneType.LambdaOnly)
             {
                 double mdl = cloan.MDLL;//save current MDL for possible revert
+                GeneSegmentMarginals gsm = cloan.LGSM;
                 string treeL = cloan.LTreeDescriptor;//save curent tree for possible revert
                 Dictionary<string, int[]> map = cloan.LightChainAlignment.Map.Copy();
                 Dictionary<string, GapType[]> indicator = cloan.LightChainAlignment.Indicator.Copy();
@@ -418,6 +425,7 @@ namespace ARALib
                 // Passing uidPair[1] matches uidKey, which was set from the same element.
                 cloan.LightChainAlignment.Revert(uidPair[1], map, indicator, refSeq);
                 cloan.MDLL = mdl;
+                cloan.LGSM = gsm;
                 cloan.UIDKey.Remove(uidKey);
                 cloan.Count--;
                 return false;//alignment add failure
