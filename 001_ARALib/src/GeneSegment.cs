@@ -474,7 +474,6 @@ public GeneSegmentAnnotation Copy()
 public static GeneSegmentAnnotation Copy(GeneSegmentAnnotation annotation)
 {
 
-    // Functionality is not copied, so the copy has it null.
     GeneSegmentAnnotation gsa = new GeneSegmentAnnotation
     {
         Allele = annotation.Allele,
@@ -487,6 +486,7 @@ public static GeneSegmentAnnotation Copy(GeneSegmentAnnotation annotation)
         FR2Start = annotation.FR2Start,
         FR3Start = annotation.FR3Start,
         FR4Start = annotation.FR4Start,
+        Functionality = annotation.Functionality,
         GeneName = annotation.GeneName,
         IsComplete3Prime = annotation.IsComplete3Prime,
         IsComplete5Prime = annotation.IsComplete5Prime,
