@@ -135,6 +135,47 @@ namespace Tests
         }
 
         [Fact]
+        public void RemoveLastAfterAOneSequenceRangeUndoesOnlyThatSequence()
+        {
+            string[] lines = Aligned.Split('\n');
+            string three = string.Join("\n", lines.Take(6)) + "\n";
+            var range = new List<FastaSequence> { new FastaSequence { Id = "m4", Sequence = lines[7].Replace('-', 'T') } };
+
+            GeneTree tree = new GeneTree(three, new TreeOptions());
+            Assert.True(tree.Add("m3", lines[7]));
+            string afterAdd = tree.NewickTree;
+            Assert.True(tree.AddRange(range));
+            Assert.True(tree.RemoveLast());
+            Assert.Equal(afterAdd, tree.NewickTree);
+            Assert.Equal(4, tree.getNumSeq());
+
+            DnamlSharp.GeneTree other = new DnamlSharp.GeneTree(three, new TreeOptions());
+            Assert.True(other.Add("m3", lines[7]));
+            afterAdd = other.NewickTree;
+            Assert.True(other.AddRange(range));
+            Assert.True(other.RemoveLast());
+            Assert.Equal(afterAdd, other.NewickTree);
+        }
+
+        [Fact]
+        public void RefineRenewsTheAncestorsOfTheChangedTree()
+        {
+            // A poor user tree is evaluated first; refine searches and finds a better one.
+            var options = new TreeOptions { Flags = "5", UserTree = "((UCA,m3),(member-with-a-long-name-1,member-with-a-long-name-2));" };
+            GeneTree tree = new GeneTree(Aligned, options);
+            string ancestors = tree.AncestorSequences;
+            double like = tree.Likelihood;
+            tree.refine();
+            Assert.True(tree.Likelihood > like);
+            Assert.NotEqual(ancestors, tree.AncestorSequences);
+
+            DnamlSharp.GeneTree other = new DnamlSharp.GeneTree(Aligned, options);
+            ancestors = other.AncestorSequences;
+            other.refine();
+            Assert.NotEqual(ancestors, other.AncestorSequences);
+        }
+
+        [Fact]
         public void ClustalAlignsThreeSequencesOneWithADeletionIntoRowsOfEqualLength()
         {
             string germline = CalriVanTests.Germline;

@@ -40,6 +40,7 @@ namespace DnamlSharp
 			// it, so the capacity passed is the limit for the output. An alignment of length 1000
 			// gives 1000*10+100 = 10100 characters.
 			int retVal=NativeMethods.run_dnaml2(nativeTree,tos.Flags,tos.Weights,tos.Category,tos.Alignment,newickTreeResult,newickTreeResult.Capacity);
+			NativeMethods.DeleteGeneTree(nativeTree);
 
 			if(retVal!=0)throw new Exception("error encountered running native dnamal");
 			// Line breaks are stripped so the returned Newick tree is a single line.
@@ -231,6 +232,11 @@ namespace DnamlSharp
 			NativeMethods.EndAddEnry(_nativeTree);
 			bool result=NativeMethods.MakeTree(_nativeTree, out newTree, out lik);
 			if(result==false)return false;
+			// A batch of one sequence is a single step that RemoveLast can undo, as with Add.
+			if(seqlist.Count==1){
+				lastNewick=NewickTree;
+				lastLike=Likelihood;
+			}
 			NewickTree=Marshal.PtrToStringAnsi(newTree);
 			if(NewickTree!=null)
 			{
@@ -292,6 +298,7 @@ namespace DnamlSharp
 				}
 			}
 			Likelihood=lik;
+			setHypothenticalSequence();
 		}
 
 		public void SaveTreeToFile(string filename)

@@ -63,6 +63,7 @@ namespace CalriVan
 				tos.Alignment,
 				str, 
 				str.Capacity);
+			NativeMethods.DeleteGeneTree(treeptr);
 			if (ret!=0)
             {
 				throw new Exception("error encountered running native dnamal");
@@ -251,6 +252,13 @@ namespace CalriVan
 			{
 				return ok;
 			}
+			// A one-item range saves the rollback point as Add does; a bulk add of more than one
+			// sequence clears it below.
+			if (seqlist.Count == 1)
+			{
+				lastNewick = NewickTree;
+				lastLike = Likelihood;
+			}
 			NewickTree = Marshal.PtrToStringAnsi(newick);
 			if (NewickTree != null && NewickTree.Length > 0)
 			{
@@ -260,8 +268,6 @@ namespace CalriVan
 
 			Likelihood = like;
 			setHypothenticalSequence();
-			// Only a bulk add of more than one sequence clears the rollback point; a one-item
-			// range leaves whatever an earlier Add saved.
 			if (seqlist.Count > 1)
 			{
 				lastNewick = null;
@@ -312,6 +318,7 @@ namespace CalriVan
 			}
 
 			Likelihood = like;
+			setHypothenticalSequence();
 		}
 
 		public void SaveTreeToFile(string filename)
