@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -132,6 +133,41 @@ namespace Tests
             }
             Assert.Equal(new List<string> { "m3", "member-with-a-long-name-1", "member-with-a-long-name-2" }, leaves.OrderBy(s => s, StringComparer.Ordinal).ToList());
             Assert.Contains("Ln Likelihood", result.Item2);
+        }
+
+        [Fact]
+        public void DnamlWrapperRootsOnAReferenceListedFirstOrWithALongName()
+        {
+            Assert.Equal("((0:0.2,(1:0.3,2:0.4):0.5):0.1)UCA;", DNAMLWrapper.RerootNewick("(UCA:0.1,0:0.2,(1:0.3,2:0.4):0.5);", "UCA"));
+
+            var rows = new PolymerCollection<DegNucEnc, byte>(string.Join("\n", Aligned.Split('\n').Skip(2)), SequenceFileFormat.FASTA);
+            var alignment = new PolymerAlignment<DegNucEnc, byte>(rows);
+            string reference = Aligned.Split('\n')[1];
+            Assert.True(alignment.SetReference(new Polymer<PMFEnc, double[]>("UCA-of-the-clone", reference), PolymerAlignment.MakeIdentityMap(reference.Length)));
+            Tree<Polymer<DegNucEnc, byte>> tree = DNAMLWrapper.RunDNAML(alignment).Item1;
+            Assert.Equal("UCA-of-the-clone", tree.Name);
+            Assert.Equal(3, Leaves(tree.GetDescriptor()).Count);
+        }
+
+        [Fact]
+        public void DnamlWrapperWritesAndReadsRatesWithPointsUnderACommaCulture()
+        {
+            var rows = new PolymerCollection<DegNucEnc, byte>(Aligned, SequenceFileFormat.FASTA);
+            var alignment = new PolymerAlignment<DegNucEnc, byte>(rows);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Contains("2.500", DNAMLWrapper.RunDNAML(alignment, new[] { 1.0, 2.5 }, categoryMap: new string('1', 20) + new string('2', 21)).Item2);
+                Tuple<Tree<Polymer<DegNucEnc, byte>>, string> result = DNAMLWrapper.RunDNAML(alignment, gammaCategories: 2, cv: 0.5);
+                Assert.NotNull(result.Item1);
+                // The rate of each HMM state, read back from dnaml's output.
+                Assert.Equal(new List<double> { 0.691, 1.809 }, DNAMLWrapper.ParseDNAMLOutput(result.Item2).Item1);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

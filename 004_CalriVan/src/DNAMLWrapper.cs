@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using TBKMath;
 
@@ -46,12 +48,12 @@ namespace CalriVan
 				// single category is left to the default.
 				options += "C=" + categories.Length;
 				foreach (double d in categories)
-					options += " " + d;
+					options += " " + d.ToString(CultureInfo.InvariantCulture);
 				options += ";";
 			}
 			if (gammaCategories > 1)
 			{
-				options += "R1=" + cv + " " + gammaCategories + ";";
+				options += "R1=" + cv.ToString(CultureInfo.InvariantCulture) + " " + gammaCategories + ";";
 			}
 			// UIDs are swapped for numeric keys in UIDSToSafeUIDS, so this call with idkey maps
 			// them back once phylipData has been written with the numeric names.
@@ -94,13 +96,16 @@ namespace CalriVan
 		/// </summary>
         public static string RerootNewick(string newick, string refUID)
         {
-			// This wraps everything before ",refUID" in an extra clade and appends the reference
-			// after it. It assumes refUID occurs exactly once, preceded by a comma.
+			// This takes the reference leaf (named as PHYLIP cut it, to ten characters) and one
+			// comma beside it out of the tree, wraps the rest in an extra clade on the reference's
+			// branch length and appends the reference after it. It assumes the reference occurs
+			// once, among the children of the root.
+			Match leaf = Regex.Match(newick, "(?<=[(,])" + Regex.Escape(refUID.Substring(0, Math.Min(10, refUID.Length))) + "(:[^,();]*)?(?=[,)])");
+			newick = newick.Remove(newick[leaf.Index - 1] == ',' ? leaf.Index - 1 : leaf.Index, leaf.Length + 1);
 			newick = "(" + newick;
 			newick = newick.TrimEnd(new char[] { ';' });
-			newick = newick.Replace("," + refUID, ")");
 
-			newick = newick + refUID + ";";
+			newick = newick + leaf.Groups[1].Value + ")" + refUID + ";";
 			return newick;
         }
 
@@ -168,11 +173,11 @@ namespace CalriVan
 							{
 								if (j == 1)
 								{
-									nucleotideFrequencies.Add(double.Parse(words[k]));
+									nucleotideFrequencies.Add(double.Parse(words[k], CultureInfo.InvariantCulture));
 								}
 								else if (j == 2)
 								{
-									rateCategoryFrequencies.Add(double.Parse(words[k]));
+									rateCategoryFrequencies.Add(double.Parse(words[k], CultureInfo.InvariantCulture));
 								}
 								j++;
 							}
