@@ -100,6 +100,7 @@ namespace RallaRio
         /// </summary>
         protected void threadWorkCompleted(Object sender, WorkCompletedEventArgs<U> p)
         {
+            int thisPacketNumber = -1;
             lock (AggregatedResults)
             {
                 lock (AggregatedExceptions)
@@ -112,16 +113,24 @@ namespace RallaRio
                         var args1 = new WorkCompletedEventArgs<U>(AggregatedResults, AggregatedExceptions, -1);
                         AllWorkCompletedEvent(this, args1);
                     }
+                    // The next packet is taken, or this worker counted out, under the same lock as
+                    // the check above, so no two workers take one chunk and the last one is seen.
+                    if (nextPacketNumber < numPackets)
+                    {
+                        thisPacketNumber = nextPacketNumber++;
+                    }
+                    else
+                    {
+                        // Only when no chunk remains does the active count drop; a replacement
+                        // keeps it unchanged.
+                        nActiveWorkers--;
+                    }
                 }
             }
 
             //if there is another data packet remaining to process, get it and start a new worker on it
-            if (nextPacketNumber < numPackets)
+            if (thisPacketNumber >= 0)
             {
-                // The packet number is read first and incremented after, so the chunk index and
-                // its bar size refer to the same packet.
-                int thisPacketNumber = nextPacketNumber;
-                Interlocked.Increment(ref nextPacketNumber);
                 // The finished worker's bar index is handed to the new worker, so each bar always
                 // belongs to one running thread.
                 Tuple<IEnumerable<T>, int> t = new Tuple<IEnumerable<T>, int>(data[thisPacketNumber], p.IndicatorIndex);
@@ -138,12 +147,6 @@ namespace RallaRio
                     PPI.progressIndicators[p.IndicatorIndex].Dispatcher.Invoke(new Action(() => PPI.progressIndicators[p.IndicatorIndex].TaskCountBox.Text = taskSize[thisPacketNumber].ToString()));
 
                 }
-            }
-            else
-            {
-                // Only when no chunk remains does the active count drop; a replacement keeps it
-                // unchanged.
-                Interlocked.Decrement(ref nActiveWorkers);
             }
             // Clears the bars once every worker is done, after the completion event has been
             // raised.
