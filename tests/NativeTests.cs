@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -132,6 +133,82 @@ namespace Tests
             }
             Assert.Equal(new List<string> { "m3", "member-with-a-long-name-1", "member-with-a-long-name-2" }, leaves.OrderBy(s => s, StringComparer.Ordinal).ToList());
             Assert.Contains("Ln Likelihood", result.Item2);
+        }
+
+        [Fact]
+        public void DnamlWrapperRootsOnAReferenceListedFirstOrWithALongName()
+        {
+            Assert.Equal("((0:0.2,(1:0.3,2:0.4):0.5):0.1)UCA;", DNAMLWrapper.RerootNewick("(UCA:0.1,0:0.2,(1:0.3,2:0.4):0.5);", "UCA"));
+
+            var rows = new PolymerCollection<DegNucEnc, byte>(string.Join("\n", Aligned.Split('\n').Skip(2)), SequenceFileFormat.FASTA);
+            var alignment = new PolymerAlignment<DegNucEnc, byte>(rows);
+            string reference = Aligned.Split('\n')[1];
+            Assert.True(alignment.SetReference(new Polymer<PMFEnc, double[]>("UCA-of-the-clone", reference), PolymerAlignment.MakeIdentityMap(reference.Length)));
+            Tree<Polymer<DegNucEnc, byte>> tree = DNAMLWrapper.RunDNAML(alignment).Item1;
+            Assert.Equal("UCA-of-the-clone", tree.Name);
+            Assert.Equal(3, Leaves(tree.GetDescriptor()).Count);
+        }
+
+        [Fact]
+        public void DnamlWrapperWritesAndReadsRatesWithPointsUnderACommaCulture()
+        {
+            var rows = new PolymerCollection<DegNucEnc, byte>(Aligned, SequenceFileFormat.FASTA);
+            var alignment = new PolymerAlignment<DegNucEnc, byte>(rows);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Contains("2.500", DNAMLWrapper.RunDNAML(alignment, new[] { 1.0, 2.5 }, categoryMap: new string('1', 20) + new string('2', 21)).Item2);
+                Tuple<Tree<Polymer<DegNucEnc, byte>>, string> result = DNAMLWrapper.RunDNAML(alignment, gammaCategories: 2, cv: 0.5);
+                Assert.NotNull(result.Item1);
+                // The rate of each HMM state, read back from dnaml's output.
+                Assert.Equal(new List<double> { 0.691, 1.809 }, DNAMLWrapper.ParseDNAMLOutput(result.Item2).Item1);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void RemoveLastAfterAOneSequenceRangeUndoesOnlyThatSequence()
+        {
+            string[] lines = Aligned.Split('\n');
+            string three = string.Join("\n", lines.Take(6)) + "\n";
+            var range = new List<FastaSequence> { new FastaSequence { Id = "m4", Sequence = lines[7].Replace('-', 'T') } };
+
+            GeneTree tree = new GeneTree(three, new TreeOptions());
+            Assert.True(tree.Add("m3", lines[7]));
+            string afterAdd = tree.NewickTree;
+            Assert.True(tree.AddRange(range));
+            Assert.True(tree.RemoveLast());
+            Assert.Equal(afterAdd, tree.NewickTree);
+            Assert.Equal(4, tree.getNumSeq());
+
+            DnamlSharp.GeneTree other = new DnamlSharp.GeneTree(three, new TreeOptions());
+            Assert.True(other.Add("m3", lines[7]));
+            afterAdd = other.NewickTree;
+            Assert.True(other.AddRange(range));
+            Assert.True(other.RemoveLast());
+            Assert.Equal(afterAdd, other.NewickTree);
+        }
+
+        [Fact]
+        public void RefineRenewsTheAncestorsOfTheChangedTree()
+        {
+            // A poor user tree is evaluated first; refine searches and finds a better one.
+            var options = new TreeOptions { Flags = "5", UserTree = "((UCA,m3),(member-with-a-long-name-1,member-with-a-long-name-2));" };
+            GeneTree tree = new GeneTree(Aligned, options);
+            string ancestors = tree.AncestorSequences;
+            double like = tree.Likelihood;
+            tree.refine();
+            Assert.True(tree.Likelihood > like);
+            Assert.NotEqual(ancestors, tree.AncestorSequences);
+
+            DnamlSharp.GeneTree other = new DnamlSharp.GeneTree(Aligned, options);
+            ancestors = other.AncestorSequences;
+            other.refine();
+            Assert.NotEqual(ancestors, other.AncestorSequences);
         }
 
         [Fact]
