@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using TBKMath;
 using Troschuetz.Random;
 using Troschuetz.Random.Distributions.Discrete;
@@ -114,12 +115,12 @@ namespace CalriVan
                 {
                     SpectrumDistribution[motif].Add(st, 0);
                 }
-                baseMutabilities.Add(motif, Double.Parse(MotifRates.Data[i, 1]));
-                spectrumProbabilities.Add(motif, new double[] { Double.Parse(MotifRates.Data[i, 2]), Double.Parse(MotifRates.Data[i, 3]), Double.Parse(MotifRates.Data[i, 4]) });
-                SpectrumProbabilities.Add(motif, new TBKMath.GeneralDiscreteDistribution<int>(new int[] { 0, 1, 2 }, new double[] { Double.Parse(MotifRates.Data[i, 2]), Double.Parse(MotifRates.Data[i, 3]), Double.Parse(MotifRates.Data[i, 4]) }));
-                SpectrumDistribution[motif][SubstitutionType.Transition] = Double.Parse(MotifRates.Data[i, 2]);
-                SpectrumDistribution[motif][SubstitutionType.TransversionToComplement] = Double.Parse(MotifRates.Data[i, 3]);
-                SpectrumDistribution[motif][SubstitutionType.TransversionToNonComplement] = Double.Parse(MotifRates.Data[i, 4]);
+                baseMutabilities.Add(motif, Double.Parse(MotifRates.Data[i, 1], CultureInfo.InvariantCulture));
+                spectrumProbabilities.Add(motif, new double[] { Double.Parse(MotifRates.Data[i, 2], CultureInfo.InvariantCulture), Double.Parse(MotifRates.Data[i, 3], CultureInfo.InvariantCulture), Double.Parse(MotifRates.Data[i, 4], CultureInfo.InvariantCulture) });
+                SpectrumProbabilities.Add(motif, new TBKMath.GeneralDiscreteDistribution<int>(new int[] { 0, 1, 2 }, new double[] { Double.Parse(MotifRates.Data[i, 2], CultureInfo.InvariantCulture), Double.Parse(MotifRates.Data[i, 3], CultureInfo.InvariantCulture), Double.Parse(MotifRates.Data[i, 4], CultureInfo.InvariantCulture) }));
+                SpectrumDistribution[motif][SubstitutionType.Transition] = Double.Parse(MotifRates.Data[i, 2], CultureInfo.InvariantCulture);
+                SpectrumDistribution[motif][SubstitutionType.TransversionToComplement] = Double.Parse(MotifRates.Data[i, 3], CultureInfo.InvariantCulture);
+                SpectrumDistribution[motif][SubstitutionType.TransversionToNonComplement] = Double.Parse(MotifRates.Data[i, 4], CultureInfo.InvariantCulture);
             }
 
             // Copies the keys into an array so Motif can scan them in order; a duplicate motif row
@@ -163,6 +164,10 @@ namespace CalriVan
                 byte[] mot = new byte[width];
                 Array.Copy(seq, i - halfWidth, mot, 0, width);
                 byte[] motif = Motif(mot);
+                // A window that matches no table motif has no mutability, so its site never
+                // mutates.
+                if (!MotifMutabilities.ContainsKey(motif))
+                    continue;
 
                 // The product is the per-site Bernoulli probability, for example rate 0.01 times
                 // mutability 3 gives 0.03.
@@ -203,7 +208,8 @@ namespace CalriVan
                 byte[] mot = new byte[width];
                 Array.Copy(seq, i - halfWidth, mot, 0, width);
                 byte[] motif = Motif(mot);
-                totalMutability += MotifMutabilities[motif];
+                if (MotifMutabilities.ContainsKey(motif))
+                    totalMutability += MotifMutabilities[motif];
                 N++;
             }
 
@@ -227,7 +233,8 @@ namespace CalriVan
         }
 
         /// <summary>
-        /// Edge sites that lack a full window get a fixed rate of 1 rather than a motif mutability.
+        /// Edge sites that lack a full window, and sites whose window matches no table motif, get a
+        /// fixed rate of 1 rather than a motif mutability.
         /// </summary>
         public double[] GetMutationRates(Polymer<DegNucEnc, byte> p)
         {
@@ -240,7 +247,7 @@ namespace CalriVan
                 byte[] mot = new byte[width];
                 Array.Copy(p.Seq, i - halfWidth, mot, 0, width);
                 byte[] motif = Motif(mot);
-                ret[i] = MotifMutabilities[motif];
+                ret[i] = MotifMutabilities.ContainsKey(motif) ? MotifMutabilities[motif] : 1;
             }
             for (int i = p.Seq.Length - halfWidth; i < p.Seq.Length; i++)
                 ret[i] = 1;

@@ -59,13 +59,12 @@ namespace CalriVan
         public static MutationList FromString(string mutationListString)
         {
             MutationList mutationList = new MutationList();
-            // Lines are split on '\n' only; a '\r' left over from CRLF text is removed by the Trim
-            // below. A header followed by '\r' does not equal Header, though, so it is not
-            // skipped.
+            // Lines are split on '\n' only; a '\r' left over from CRLF text is dropped before the
+            // header and blank-line test, and removed by the Trim below before parsing.
             string[] lines = mutationListString.Split(new char[] { '\n' });
             foreach (string line in lines)
             {
-                if (line == Header || line.Length == 0) { continue; }
+                if (line.TrimEnd('\r') == Header || line.TrimEnd('\r').Length == 0) { continue; }
                 // Item1 holds the read ID and is thrown away here, so the rows of every read go
                 // into one list.
                 Tuple<string, Mutation> mutationLine = Mutation.FromString(line.Trim(), '\t');
@@ -81,7 +80,7 @@ namespace CalriVan
             string[] lines = mutationDictionaryString.Split(new char[] { '\n' });
             foreach (string line in lines)
             {
-                if (line == Header || line.Length == 0) { continue; }
+                if (line.TrimEnd('\r') == Header || line.TrimEnd('\r').Length == 0) { continue; }
                 Tuple<string, Mutation> mutationLine = Mutation.FromString(line.Trim(), '\t');
                 // The first row for an ID makes its list, and later rows with that ID add to it in
                 // file order.

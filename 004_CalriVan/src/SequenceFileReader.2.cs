@@ -28,8 +28,7 @@ namespace CalriVan
 
             using (StreamReader sr = new StreamReader(stream))
             {
-                // A stream with no lines makes ReadLine return null, so Trim throws.
-                string line = sr.ReadLine().Trim();
+                string line = sr.ReadLine()?.Trim();
 
                 while (line != null)
                 {
@@ -38,7 +37,7 @@ namespace CalriVan
                     {
                         case FastqReaderState.Start:
                             //looking for fastq uid coding character @
-                            if (line[0] == '@')
+                            if (line.Length > 0 && line[0] == '@')
                             {
                                 //found character, assume remainder of line is the unique 
                                 //identifier for polymer

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 namespace CalriVan
 {
@@ -14,7 +15,6 @@ namespace CalriVan
         public static Dictionary<string,string[]> ReadFASTQ(string fastqString)
         {
             Dictionary<string,string[]> _dict = new Dictionary<string,string[]>();
-            // An empty string makes ReadLine return null, so the first Trim throws.
             StringReader _sr = new StringReader(fastqString);
 
             FastqReaderState state = FastqReaderState.Start;
@@ -28,7 +28,7 @@ namespace CalriVan
             {
                 // Only the first line is trimmed. Later lines keep surrounding whitespace and are
                 // used as read, with the "@" and "+" checks applied to their first character.
-                line = _sr.ReadLine().Trim();
+                line = _sr.ReadLine()?.Trim();
                 while (line != null)
                 {
                     //State machine to read lines of fastq file. Sequences are converted to uppercase.
@@ -36,7 +36,7 @@ namespace CalriVan
                     {
                         case FastqReaderState.Start:
                             //looking for fastq uid coding character @
-                            if (line[0] == '@')
+                            if (line.Length > 0 && line[0] == '@')
                             {
                                 //found character, assume remainder of line is the unique 
                                 //identifier for polymer
@@ -211,7 +211,7 @@ namespace CalriVan
                         for (int j = 0; j < _cols; j++)
                         {
                             _store[j] = new double[5];
-                            if (!double.TryParse(_entries[j + 1], out _store[j][0]))
+                            if (!double.TryParse(_entries[j + 1], CultureInfo.InvariantCulture, out _store[j][0]))
                             {
                                 throw new System.Exception("Entry cannot be parsed as number.");
                             }
@@ -229,7 +229,7 @@ namespace CalriVan
                         }
                         for (int j = 0; j < _cols; j++)
                         {
-                            if (!double.TryParse(_entries[j + 1], out _store[j][1]))
+                            if (!double.TryParse(_entries[j + 1], CultureInfo.InvariantCulture, out _store[j][1]))
                             {
                                 throw new System.Exception("Entry cannot be parsed as number.");
                             }
@@ -246,7 +246,7 @@ namespace CalriVan
                         }
                         for (int j = 0; j < _cols; j++)
                         {
-                            if (!double.TryParse(_entries[j + 1], out _store[j][2]))
+                            if (!double.TryParse(_entries[j + 1], CultureInfo.InvariantCulture, out _store[j][2]))
                             {
                                 throw new System.Exception("Entry cannot be parsed as number.");
                             }
@@ -264,7 +264,7 @@ namespace CalriVan
                         }
                         for (int j = 0; j < _cols; j++)
                         {
-                            if (!double.TryParse(_entries[j + 1], out _store[j][3]))
+                            if (!double.TryParse(_entries[j + 1], CultureInfo.InvariantCulture, out _store[j][3]))
                             {
                                 throw new System.Exception("Entry cannot be parsed as number.");
                             }
@@ -281,7 +281,7 @@ namespace CalriVan
                         }
                         for (int j = 0; j < _cols; j++)
                         {
-                            if (!double.TryParse(_entries[j + 1], out _store[j][4]))
+                            if (!double.TryParse(_entries[j + 1], CultureInfo.InvariantCulture, out _store[j][4]))
                             {
                                 throw new System.Exception("Entry cannot be parsed as number.");
                             }
