@@ -20,6 +20,32 @@ namespace Tests
         }
 
         [Fact]
+        public void InsertionBeforeAColumnGappedInBothIsCounted()
+        {
+            // Columns: A C G - T over A - - - T; the insertion CG ends at the column gapped in both.
+            int[] map0 = { 0, 1, 2, 2, 3 }, map1 = { 0, 0, 0, 0, 1 };
+            var deg = new PolymerPair<DegNucEnc, byte, DegNucEnc, byte>(
+                new Polymer<DegNucEnc, byte>("q", "ACGT"), new Polymer<DegNucEnc, byte>("r", "AT"), map0, map1);
+            Assert.Equal("2\tCG", MutationFinder.GetMutations(deg).Mutations.Single(m => m.Type == MutationType.Insertion).Detail);
+            var pure = new PolymerPair<PureNucEnc, byte, PureNucEnc, byte>(
+                new Polymer<PureNucEnc, byte>("q", "ACGT"), new Polymer<PureNucEnc, byte>("r", "AT"), map0, map1);
+            Assert.Equal(2, MutationFinder.GetMutations(pure).NucleotidesInserted);
+        }
+
+        [Fact]
+        public void AlignmentMutationsReachTheLastColumn()
+        {
+            // As the intermediates summary does: the UCA row of an aligned FASTA is the reference.
+            SequenceFileReader.ReadFASTA(">UCA\nAC-GT\n>m\nACCGA\n", out Tuple<string, Dictionary<string, int[]>> aligned);
+            var pa = new PolymerAlignment<DegNucEnc, byte>(new PolymerCollection<DegNucEnc, byte>(aligned.Item1, SequenceFileFormat.FASTA), aligned.Item2);
+            pa.SetReference(TypeConverter.AsPolyPMF(pa["UCA"]), pa.Map["UCA"]);
+            pa.RemoveMember("UCA");
+            MutationList m = MutationFinder.GetMutations(pa, 0.01)["m"];
+            Assert.Equal(1, m.NucleotidesInserted);
+            Assert.Equal(1, m.TotalSubstitutions);
+        }
+
+        [Fact]
         public void MutationTextWithCrlfLineEndsIsRead()
         {
             string text = MutationList.Header + "\r\nr1\tSubstitution\t5\tA\tG\t1\tK\tR\r\n\r\n";

@@ -112,7 +112,7 @@ namespace CalriVan
                         if (insertion)
                         {
                             if ((Map[p + i][1] < 0 || pair.Polymer1.Seq[Map[p + i][1]] == DegNucEnc.NSymbols) &&
-                                (Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols))
+                                (Map[p + i][0] > -1 && pair.Polymer0.Seq[Map[p + i][0]] != DegNucEnc.NSymbols))
                             {
                                 insertedNuc += en.ToChar(pair.Polymer0.Seq[Map[p + i][0]]).ToString();
                                 continue;
@@ -224,7 +224,7 @@ namespace CalriVan
                         if (insertion)
                         {
                             if ((Map[p + i][1] < 0 || pair.Polymer1.Seq[Map[p + i][1]] == DegNucEnc.NSymbols) &&
-                                (Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols))
+                                (Map[p + i][0] > -1 && pair.Polymer0.Seq[Map[p + i][0]] != DegNucEnc.NSymbols))
                             {
                                 insertedNuc += en.ToChar(pair.Polymer0.Seq[Map[p + i][0]]).ToString();
                                 continue;
@@ -296,7 +296,7 @@ namespace CalriVan
                 bool gapARef = false;
                 string insertedNucs = string.Empty;
                 
-                for (int i = 0; i < len; i++)
+                for (int i = 0; i < pa.Length; i++)
                 {
                     // Columns inside an end gap of the reference are skipped entirely.
                     if (pa.IsGap("Reference", i) != GapType.End)
