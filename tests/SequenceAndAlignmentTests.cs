@@ -20,6 +20,16 @@ namespace Tests
         }
 
         [Fact]
+        public void GappedSequenceIsRebuiltFromItsMap()
+        {
+            byte[] seq = enc.FromString("-AC-G");
+            int[] map = Maps.GapsToMaps<DegNucEnc, byte>(ref seq);
+            byte[] gapped = Maps.MapsToGaps<DegNucEnc, byte>(ref map, seq);
+            Assert.Equal("-AC-G", new string(enc.ToChars(gapped)));
+            Assert.Equal(new[] { -1, 0, 1, 1, 2 }, map);
+        }
+
+        [Fact]
         public void InsertionBeforeAColumnGappedInBothIsCounted()
         {
             // Columns: A C G - T over A - - - T; the insertion CG ends at the column gapped in both.
@@ -93,6 +103,83 @@ namespace Tests
             Assert.Equal(new double[] { 1, 1, 2, 1, 1, 1, 1, 1 }, replicator.GetMutationRates(new Polymer<DegNucEnc, byte>("s", "ACGTACGT")));
             replicator.NormalizeMutationRate(0.01, enc.FromString("ACGTACGT"));
             Assert.Equal(0.02, replicator.MutationRate, 10);
+        }
+
+        [Fact]
+        public void GapStatesAccumulateAtInternalNodes()
+        {
+            var pa = new PolymerAlignment<DegNucEnc, byte>(new PolymerCollection<DegNucEnc, byte>(">a\nAC-T\n>b\nACGT\n"));
+            pa.SetReference(pmfPolymer("Reference", "ACGT"), PolymerAlignment.MakeIdentityMap(4));
+            var analyst = new TreeAnalyst(pa, new KimuraEvolutionModel(0.3, new double[] { 2 }), 0.001, 0.9);
+            var gaps = new Dictionary<string, double[][]>();
+            analyst.ComputeGapPlacementsBackward2(new Tree<string>("(a:0.1,b:0.1)I1;"), gaps);
+            Assert.Equal(new double[] { 1, 0, 1 }, gaps["I1"][2]);
+        }
+
+        [Fact]
+        public void CollectionRefusesAnEncoderOfAnotherType()
+        {
+            var pc = new PolymerCollection<PureNucEnc, byte>();
+            Assert.Throws<Exception>(() => pc.Encoder = new DegNucEnc());
+            Assert.IsType<PureNucEnc>(pc.Encoder);
+        }
+
+        [Fact]
+        public void CopiedAndConvertedAlignmentsKeepTheirMapsAndReference()
+        {
+            var pa = new PolymerAlignment<DegNucEnc, byte>(new PolymerCollection<DegNucEnc, byte>(">a\nAC-GT\n>b\nACCGT\n"));
+            Assert.Equal(GapType.Open, new PolymerAlignment<DegNucEnc, byte>(pa).IsGap("a", 2));
+
+            pa.SetReference(pmfPolymer("Reference", "ACCGT"), PolymerAlignment.MakeIdentityMap(5));
+            var copy = new PolymerAlignment<DegNucEnc, byte>(pa);
+            Assert.Equal(pa.RefSeq(3), copy.RefSeq(3));
+
+            PolymerAlignment<PMFEnc, double[]> pmf = PolymerAlignment<DegNucEnc, byte>.ToPolymerPMFAlignment(pa);
+            Assert.Equal(GapType.Open, pmf.IsGap("a", 2));
+            Assert.Equal(pa.RefSeq(3), pmf.RefSeq(3));
+            pmf.Map.Remove("b");
+            Assert.True(pa.Map.ContainsKey("b"));
+        }
+
+        [Fact]
+        public void MemberOverhangingTheReferenceStartIsAdded()
+        {
+            var pa = new PolymerAlignment<DegNucEnc, byte>();
+            pa.AddAlignedMember(new Polymer<DegNucEnc, byte>("a", "ACGT"), PolymerAlignment.MakeIdentityMap(4));
+            pa.SetReference(pmfPolymer("Reference", "ACGT"), PolymerAlignment.MakeIdentityMap(4));
+            // b starts two bases before the reference; c, added after it, does not.
+            pa.AddMemberViaPair(new PolymerPair<DegNucEnc, byte, PMFEnc, double[]>(
+                new Polymer<DegNucEnc, byte>("b", "TTACGT"), pmfPolymer("r", "ACGT"), new[] { 0, 1, 2, 3, 4, 5 }, new[] { -1, -1, 0, 1, 2, 3 }));
+            pa.AddMemberViaPair(new PolymerPair<DegNucEnc, byte, PMFEnc, double[]>(
+                new Polymer<DegNucEnc, byte>("c", "ACGA"), pmfPolymer("r", "ACGT"), new[] { 0, 1, 2, 3 }, new[] { 0, 1, 2, 3 }));
+            Assert.Equal(new[] { -1, -1, 0, 1, 2, 3 }, pa.Map["a"]);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 }, pa.Map["b"]);
+            Assert.Equal(new[] { -1, -1, 0, 1, 2, 3 }, pa.Map["c"]);
+        }
+
+        [Fact]
+        public void AddingAMemberKeepsTheAlignmentsTrailingColumns()
+        {
+            // a runs two bases past the end of the germline, so the alignment has two more columns
+            // than the pair of b, which does not.
+            string germline = CalriVanTests.Germline;
+            int n = germline.Length;
+            int[] refMap = PolymerAlignment.MakeIdentityMap(n).Concat(new[] { n - 1, n - 1 }).ToArray();
+            var pa = new PolymerAlignment<DegNucEnc, byte>(new PolymerPair<DegNucEnc, byte, PMFEnc, double[]>(
+                new Polymer<DegNucEnc, byte>("a", germline + "TT"), pmfPolymer("UCA", germline), PolymerAlignment.MakeIdentityMap(n + 2), refMap));
+            Assert.True(pa.AddAndAlignMember(new PolymerPair<DegNucEnc, byte, PMFEnc, double[]>(
+                new Polymer<DegNucEnc, byte>("b", germline), pmfPolymer("UCA", germline), PolymerAlignment.MakeIdentityMap(n), PolymerAlignment.MakeIdentityMap(n)), 0.001, 0.9));
+            Assert.Equal(n + 2, pa.Length);
+            Assert.Equal(PolymerAlignment.MakeIdentityMap(n + 2), pa.Map["a"]);
+            Assert.Equal(refMap, pa.Map["b"]);
+        }
+
+        [Fact]
+        public void ThreeWayMergeEndsWhenTheMainMapRunsOutFirst()
+        {
+            Dictionary<string, List<int>> merged = PolymerAlignment.MergeMaps(
+                new[] { 0, 1 }, new[] { 0, 1, 2, 3 }, new[] { new[] { 0, 1, 2 }, new[] { 0, 1, 2 } });
+            Assert.Equal(new[] { 1, 3, 2 }, new[] { merged["0"].Last(), merged["1"].Last(), merged["R"].Last() });
         }
     }
 }

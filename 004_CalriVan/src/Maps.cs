@@ -104,6 +104,7 @@ namespace CalriVan
         public static T[] MapsToGaps<U, T>(ref int[] map, T[] seq)
                             where U : MonomerEncoder<T>, new()
         {
+            U mE = new U();
             List<T> gapSeq = new List<T>();
             List<int> gapMap = new List<int>();
             int lastIndex = -1;
@@ -112,11 +113,17 @@ namespace CalriVan
                 if (map[i] > -1 && map[i] > lastIndex)
                 {
                     lastIndex++;
-                    gapSeq.Add(seq[i]);
+                    gapSeq.Add(seq[lastIndex]);
+                    gapMap.Add(lastIndex);
+                }
+                else
+                {
+                    gapSeq.Add(mE.GapValue);
                     gapMap.Add(lastIndex);
                 }
             }
 
+            map = gapMap.ToArray();
             return gapSeq.ToArray();
         }
     }

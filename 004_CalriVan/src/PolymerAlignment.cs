@@ -127,10 +127,22 @@ namespace CalriVan
                     ++j;
                 }
 
-                else
+                else if (i < n0)
                 {
                     // No map agrees with another here, so only the main map moves forward.
                     ++i;
+                }
+
+                else if (j < n1)
+                {
+                    // The main map is used up, so the candidate moves forward instead.
+                    ++j;
+                }
+
+                else
+                {
+                    // Only the reference has entries left.
+                    ++k;
                 }
 
                 // The three lists grow in step, so they always have the same length, which is the
@@ -447,11 +459,16 @@ namespace CalriVan
                 Indicator.Add(_uid, Maps.NativeToIndicator(Map[_uid]));
                 members.Add(_uid, new Polymer<U, T>(_uid, _seq));
             }
-            Reference = new Polymer<PMFEnc, double[]>(
-                pa.Reference.UID, (double[][])pa.Reference.Seq.Clone());
-            // The reference map in the copy is empty, so the reference is not placed in the
-            // alignment until SetReference is called.
-            Map.Add("Reference", new int[0]);
+            // An alignment built from a collection has no reference, and neither has its copy.
+            if (pa.Reference != null)
+            {
+                Reference = new Polymer<PMFEnc, double[]>(
+                    pa.Reference.UID, (double[][])pa.Reference.Seq.Clone());
+            }
+            // The reference map and gap states are copied too, so the reference keeps its place
+            // in the copy; a source with no reference map gives an empty one.
+            Map.Add("Reference", pa.Map.ContainsKey("Reference") ? (int[])pa.Map["Reference"].Clone() : new int[0]);
+            if (pa.Indicator.ContainsKey("Reference")) { Indicator.Add("Reference", pa.Indicator["Reference"]); }
         }
 
         /// <summary>
@@ -465,9 +482,10 @@ namespace CalriVan
         {
             PolymerAlignment<PMFEnc, double[]> targ 
                 = new PolymerAlignment<PMFEnc, double[]>();
-            // The map dictionary is shared with the source alignment rather than copied. Indicator
-            // is left as the empty constructor built it.
-            targ.Map = pa.Map;
+            // The map and indicator dictionaries are copied, so later changes to either alignment
+            // leave the other alone.
+            targ.Map = new Dictionary<string, int[]>(pa.Map);
+            targ.Indicator = new Dictionary<string, GapType[]>(pa.Indicator);
             targ.aligned = pa.aligned;
             foreach (Polymer<DegNucEnc, byte> p in pa)
             {
@@ -499,14 +517,14 @@ namespace CalriVan
                 int[] revisedMap = new int[Length];
                 // Each existing member is reindexed through the merged positions of the alignment,
                 // so repeated indices become gaps.
-                for (int i = 0; i < Length; i++) { revisedMap[i] = Map[uid][targ["2"][i]]; }
+                for (int i = 0; i < Length; i++) { revisedMap[i] = targ["2"][i] < 0 ? -1 : Map[uid][targ["2"][i]]; }
                 Map[uid] = revisedMap;
                 Indicator[uid] = Maps.NativeToIndicator(Map[uid]);
             }
             int[] refMapSolo = new int[Length];
             // The reference map is rebuilt after the members, because the reindexing reads from
             // the old reference map.
-            for (int i = 0; i < Length; i++) { refMapSolo[i] = Map["Reference"][targ["2"][i]]; }
+            for (int i = 0; i < Length; i++) { refMapSolo[i] = targ["2"][i] < 0 ? -1 : Map["Reference"][targ["2"][i]]; }
             Map["Reference"] = refMapSolo;
             Indicator["Reference"] = Maps.NativeToIndicator(Map["Reference"]);
             string uidtemp = pair.Polymer0.UID;
@@ -516,7 +534,7 @@ namespace CalriVan
             Map.Add(uidtemp, new int[Length]);
             for (int i = 0; i < Length; i++)
             {
-                Map[uidtemp][i] = pair.Map[0][targ["1"][i]];
+                Map[uidtemp][i] = targ["1"][i] < 0 ? -1 : pair.Map[0][targ["1"][i]];
             }
             Indicator.Add(uidtemp, Maps.NativeToIndicator(Map[uidtemp]));
         }
@@ -573,13 +591,20 @@ namespace CalriVan
                 revisedMap.Add(uid, new List<int>() { Map[uid][0] });
             }
             int jal = 0, ial = 0, idx = 0;
-            // The non-short-circuit & stops the loop as soon as any one of the three sequences
-            // runs out.
-            while (jal < sing.Length - 1 & ial < Map["Reference"].Length - 1
-                   & idx < res.Length - 1)
+            // The loop runs until both the new pair and the alignment are used up. Once any one
+            // of the three sequences runs out, the columns left over in the pair or the alignment
+            // follow, the side that has ended repeating its last entry.
+            while (jal < sing.Length - 1 | ial < Map["Reference"].Length - 1)
             {
+                if (jal == sing.Length - 1 | ial == Map["Reference"].Length - 1
+                    | idx == res.Length - 1)
+                {
+                    if (jal < sing.Length - 1) { ++jal; }
+                    if (ial < Map["Reference"].Length - 1) { ++ial; }
+                }
+
                 // Criterion for symmetric agreement of sequences 0 and 1.
-                if (res.Map[j][idx + 1] == sing.Map[k][jal + 1])
+                else if (res.Map[j][idx + 1] == sing.Map[k][jal + 1])
                 {
                     // Criterion for mutual symmetric agreement of sequence 0 and 1.
                     if (res.Map[i][idx + 1] == Map["Reference"][ial + 1])

@@ -27,9 +27,9 @@ namespace CalriVan
             get => encoder;
             set
             {
-                // The check reads the current Encoder, not the incoming value. Until a constructor
-                // has run it is null and this line throws.
-                if (typeof(T) != Encoder.NativeType)
+                // The incoming encoder must encode T and be a U, since members are given it cast
+                // to U.
+                if (typeof(T) != value.NativeType || !(value is U))
                 {
                     throw new Exception("Mismatch between monomer type and Encoder type.");
                 }

@@ -349,6 +349,7 @@ namespace CalriVan
             {
                 for (Int32 i = 0; i < this.alignment.Length; i++)
                 {
+                    gaps[tree.Name][i] = new Double[3];
                     foreach (Tree<String> subTree in tree.Children)
                         for (Int32 j = 0; j < 3; j++)
                             gaps[tree.Name][i][j] += gaps[subTree.Name][i][j];
