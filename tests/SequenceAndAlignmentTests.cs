@@ -83,6 +83,9 @@ namespace Tests
                 PolymerCollection<PMFEnc, double[]> pc = SequenceFileReader.ReadNPMF(
                     "a\t1\t2\nA\t0.25\t1\nG\t0.25\t0\nT\t0.25\t0\nC\t0.25\t0\n-\t0\t0\nError\t0.75\t0\n");
                 Assert.Equal(0.25, pc["a"].Seq[0][0]);
+                // What the program writes it reads back the same.
+                Assert.Equal(0.25, SequenceFileReader.ReadNPMF(Writer.WriteNPMF(pc["a"], new int[] { 0, 1 }))["a"].Seq[0][0]);
+                Assert.Equal(0.25, SequenceFileReader.ReadNPMF(Polymer<PMFEnc, double[]>.ToNPMF(pc["a"]))["a"].Seq[0][0]);
 
                 var replicator = new GeneReplicator(new MemoryStream(Encoding.ASCII.GetBytes("NNNNN\t0.5\t1\t0\t0\n")));
                 Assert.Equal(0.5, replicator.GetMutationRate(enc.FromString("ACGTA")));

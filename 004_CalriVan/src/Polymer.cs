@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 
 namespace CalriVan
 {
@@ -421,14 +422,14 @@ namespace CalriVan
                 outstring.Append(SymbolSets.ValidSymbols(MonomerType.PureNucleotide)[j]);
                 for (int i = 0; i < p.Seq.Length; i++)
                 {
-                    outstring.Append("\t" + pmfs[i][j]);
+                    outstring.Append("\t" + pmfs[i][j].ToString(CultureInfo.InvariantCulture));
                 }
                 outstring.AppendLine();
             }
             outstring.Append('-');
             for (int i = 0; i < p.Seq.Length; i++)
             {
-                outstring.Append("\t" + pmfs[i][4]);
+                outstring.Append("\t" + pmfs[i][4].ToString(CultureInfo.InvariantCulture));
             }
             outstring.AppendLine();
             outstring.Append("Error");
@@ -441,7 +442,7 @@ namespace CalriVan
                 {
                     if (x > maximum) { maximum = x; }
                 }
-                outstring.Append("\t" + (1.0 - maximum));
+                outstring.Append("\t" + (1.0 - maximum).ToString(CultureInfo.InvariantCulture));
             }
             outstring.AppendLine();
             return outstring.ToString();

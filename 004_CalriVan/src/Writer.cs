@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 
 namespace CalriVan
 {
@@ -150,7 +151,7 @@ namespace CalriVan
 				{
 					if (types[j] == GapType.None)
 					{
-						sb.Append('\t' + p.Seq[map[j]][i].ToString());
+						sb.Append('\t' + p.Seq[map[j]][i].ToString(CultureInfo.InvariantCulture));
 					}
 					else
 					{
@@ -164,7 +165,7 @@ namespace CalriVan
 			{
 				if (types[j] == GapType.None)
 				{
-					sb.Append('\t' + p.Seq[map[j]][4].ToString());
+					sb.Append('\t' + p.Seq[map[j]][4].ToString(CultureInfo.InvariantCulture));
 				}
 				else
 				{
@@ -192,7 +193,7 @@ namespace CalriVan
 				{
 					err = 0f;
 				}
-				sb.Append('\t' + err.ToString());
+				sb.Append('\t' + err.ToString(CultureInfo.InvariantCulture));
 			}
 			sb.AppendLine();
 			return sb.ToString();
