@@ -5,6 +5,7 @@ using System.Linq;
 using ARALib;
 using CalriVan;
 using Cloanalyst;
+using RallaRio;
 using Utilities = Cloanalyst.Utilities;
 using Xunit;
 
@@ -167,6 +168,43 @@ namespace Tests
 
             // Without the sorting key nothing is done.
             Assert.False(Utilities.OrganizeLansatorFiles(Directory.CreateDirectory(Path.Combine(root, "empty")).FullName));
+        }
+
+        [Fact]
+        public void EverySequenceOfAPacketStartsFromTheWorkersInitialFrequency()
+        {
+            GeneSegmentLibrary<DegNucEnc, byte> gsl = StartProviders().Item2.SelectedGeneSegmentLibrary(ChainType.Heavy);
+            // A rearrangement of trimmed sample segments joined by two N regions.
+            var segments = new PolymerCollection<DegNucEnc, byte>(File.ReadAllText(Path.Combine(root, @"dependencies\gene segments", "Gene segment libraries[SAMPLE].fasta")), SequenceFileFormat.FASTA);
+            string v = segments["IGHV1-S1*01"].SeqAsString(), d = segments["IGHD1-S1*01"].SeqAsString(), j = segments["IGHJ-S1*01"].SeqAsString();
+            Polymer<DegNucEnc, byte> p = new Polymer<DegNucEnc, byte>("r1", v.Substring(0, v.Length - 6) + "ACG" + d.Substring(7, d.Length - 15) + "ACG" + j.Substring(5));
+
+            // The same sequence twice, by a worker whose initial frequency is not 0.3: both get the same scores.
+            var worker = new rmWorker(gsl, new GapProbabilities(), 0.05, 5.0, p.Seq.Length, 1000, false);
+            WorkCompletedEventArgs<TBKMath.ScoreManager2<RecombinationParameters>> done = null;
+            worker.OnStepCompleted += (sender, e) => { };
+            worker.OnWorkCompleted += (sender, e) => done = e;
+            worker.Task(new Tuple<IEnumerable<Polymer<DegNucEnc, byte>>, int>(new List<Polymer<DegNucEnc, byte>> { p, p }, 0));
+            Assert.Empty(done.Exceptions);
+            var scores = new List<string>();
+            foreach (TBKMath.ScoreManager2<RecombinationParameters> result in done.Results)
+            {
+                var line = new List<string>();
+                foreach (TBKMath.ScoredObject<RecombinationParameters> so in result) line.Add(so.Item + " " + so.Score);
+                scores.Add(string.Join("; ", line));
+            }
+            Assert.Equal(2, scores.Count);
+            Assert.Equal(scores[0], scores[1]);
+        }
+
+        [Fact]
+        public void RelativeNameWithALeadingBackslashIsWrittenInTheOutputFolder()
+        {
+            // WriteText's relative names begin with a backslash, as its documentation asks.
+            FileManager fManager = new FileManager();
+            fManager.OutputDirectory = Directory.CreateDirectory(Path.Combine(root, "out"));
+            fManager.WriteText(@"\notes.txt", "text", true);
+            Assert.Equal("text", File.ReadAllText(Path.Combine(root, "out", "notes.txt")));
         }
 
         [Fact]

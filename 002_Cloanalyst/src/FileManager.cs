@@ -571,7 +571,7 @@ namespace Cloanalyst
             {
                 // This branch combines the output directory with the name. The other branch writes
                 // to the path exactly as given.
-                using (StreamWriter writer = File.CreateText(Path.Combine(OutputDirectory.FullName, filename)))
+                using (StreamWriter writer = File.CreateText(Path.Combine(OutputDirectory.FullName, filename.TrimStart('\\'))))
                 {
                     writer.Write(text);
                 }

@@ -117,7 +117,7 @@ namespace Cloanalyst {
                 }
 
                 // Reset kernel timer for next polymer ...
-                kernel.Time = 0.3;
+                kernel.Time = initialMutationFrequency;
 
                 // Raised once per sequence, whether it succeeded or failed, so progress counts
                 // match the input count.
