@@ -350,14 +350,20 @@ namespace Cloanalyst
                 DegNucKernel kernel = new DegNucKernel(0.001, 0.1, new KimuraEvolutionModel(0.2, new double[] { 2.0 }));
 
                 LikelihoodDegNucKernel Lkernel = new LikelihoodDegNucKernel(0.001, 0.1, 0.2);
-                // create ui_ua_inferrer (with the heavy chain gene segment library), 
-                FounderInferrer ui_ua_inferrer = new FounderInferrer(gslProvider.SelectedGeneSegmentLibrary(ChainType.Heavy), kernel, Lkernel,  null);
+                // create ui_ua_inferrer (with the selected locus's gene segment library), 
+                FounderInferrer ui_ua_inferrer = new FounderInferrer(gslProvider.SelectedGeneSegmentLibrary(pcManager.SelectedLocus), kernel, Lkernel,  null);
                 UA_results[0] = ui_ua_inferrer.ComputeUCA(tree, aln, -1.0);
                 // and compute the UA.
                 Message += "UCA computation complete.\n";
                 Message += "MDL = " + UA_results[0].MDL+"\n";
             }
-            // In any case, write the modified tree
+            else
+            {
+                // Paired chains have no UCA inference here, so there is no tree or alignment to write.
+                System.Windows.MessageBox.Show("Please select a single locus to compute the UCA.");
+                return;
+            }
+            // Write the modified tree
             fManager.OutputDirectory = fManager.PCInputDirectory;
             fManager.WriteText("Clonogram.nwk", tree, true);
             // The alignment reference is replaced by the inferred UCA before writing, so the
