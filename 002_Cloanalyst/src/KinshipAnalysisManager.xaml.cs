@@ -626,12 +626,12 @@ namespace Cloanalyst
                         }
                         else
                         {
-                            if (kappaChainCollection.Contains(uid))
+                            if (kappaChainCollection != null && kappaChainCollection.Contains(uid))
                             {
                                 activeLightChainType = ARALib.ChainType.Kappa;
                                 lcCollection.AddMember(kappaChainCollection[uid]);
                             }
-                            else if (lambdaChainCollection.Contains(uid))
+                            else if (lambdaChainCollection != null && lambdaChainCollection.Contains(uid))
                             {
                                 activeLightChainType = ARALib.ChainType.Lambda;
                                 lcCollection.AddMember(lambdaChainCollection[uid]);
@@ -669,12 +669,12 @@ namespace Cloanalyst
                             }
                             else
                             {
-                                if (kappaChainCollection.Contains(uid))
+                                if (kappaChainCollection != null && kappaChainCollection.Contains(uid))
                                 {
                                     activeLightChainType = ARALib.ChainType.Kappa;
                                     lcCollection.AddMember(kappaChainCollection[uid]);
                                 }
-                                else if (lambdaChainCollection.Contains(uid))
+                                else if (lambdaChainCollection != null && lambdaChainCollection.Contains(uid))
                                 {
                                     activeLightChainType = ARALib.ChainType.Lambda;
                                     lcCollection.AddMember(lambdaChainCollection[uid]);
@@ -1593,7 +1593,7 @@ namespace Cloanalyst
 
             List<int> visits = new List<int>();
             // Counts are kept for visits 0 to 15 only. A parsed visit outside that range has no
-            // slot.
+            // slot and is not counted.
             for (int i = 0; i < 16; i++)
                 visits.Add(i);
 
@@ -1623,7 +1623,7 @@ namespace Cloanalyst
                         int otherID = -1;
                         // For IDs containing '_', the part before the first '_' with its first
                         // three characters dropped gives the visit: "abc5_x" counts toward I5.
-                        if (int.TryParse(splat[0].Substring(3), out otherID))
+                        if (int.TryParse(splat[0].Substring(3), out otherID) && ctrm[id]["I"].ContainsKey(otherID))
                         {
                             ++ctrm[id]["I"][otherID];
                         }
@@ -1634,7 +1634,7 @@ namespace Cloanalyst
                         // toward A4. With no 'V', IndexOf is -1 and the whole ID is parsed.
                         int idCandidate = caTable["ReadID", i].IndexOf('V');
                         int id2 = -1;
-                        if (int.TryParse(caTable["ReadID", i].Substring(idCandidate + 1), out id2))
+                        if (int.TryParse(caTable["ReadID", i].Substring(idCandidate + 1), out id2) && ctrm[id]["A"].ContainsKey(id2))
                         {
                             ++ctrm[id]["A"][id2];
                         }
