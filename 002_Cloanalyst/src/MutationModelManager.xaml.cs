@@ -156,7 +156,7 @@ namespace Cloanalyst
             // set the dictionary first
             modelStreams = new Dictionary<string, Stream>();
             // add in namable list
-            MutationModelChoices = new List<string>();
+            List<string> choices = new List<string>();
 
             // add in the model choices.  key:name, value: model description file (use 1 index to skip headings)
             var mutationModelCatalog = fManager.GetMutationModelCatalog();
@@ -164,13 +164,15 @@ namespace Cloanalyst
             // column 2 the model file.
             for (int i = 1; i < mutationModelCatalog.NRows; i++)
             {
-                MutationModelChoices.Add(mutationModelCatalog.Data[i, 0]);                
+                choices.Add(mutationModelCatalog.Data[i, 0]);                
                 Stream stream = fManager.GetMutationModelStream(mutationModelCatalog.Data[i, 2]);
 
                 // Dictionary.Add throws on a duplicate key, so model names in the catalogue must
                 // be unique.
                 modelStreams.Add(mutationModelCatalog.Data[i, 0], stream);                
             }
+            // The filled list is announced only now, so the bound combo box shows its items.
+            MutationModelChoices = choices;
             // Selecting the first entry pushes it through the ActiveModel binding, which builds
             // the first replicator. With only a heading row the list is empty and no replicator is
             // built.

@@ -171,8 +171,11 @@ namespace Cloanalyst
 
         private void testAligner_Click(object sender, RoutedEventArgs e)
         {
-            pcManager.PromptAndRead(ChainType.Undetermined, "");
-            testAligner(pcManager.ActiveCollection(pcManager.SelectedLocus));
+            if (!pcManager.PromptAndRead(ChainType.Undetermined, ""))
+            {
+                return;
+            }
+            testAligner(pcManager.ActiveCollection(ChainType.Undetermined));
         }
 
         private String testRASR(Dictionary<string, RecombinationParameters> pars1, Dictionary<string, RecombinationParameters> pars2)
