@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using CalriVan;
 using Xunit;
@@ -91,6 +93,42 @@ namespace Tests
 
             replicator.MutationRate = 0;
             Assert.Equal("ACGTACGT", new string(enc.ToChars(replicator.Mutate(enc.FromString("ACGTACGT")))));
+        }
+
+        [Fact]
+        public void EncodersHandleTheGapAndUnknownCharacters()
+        {
+            // The gap code 16 shares no base with A and matches only itself.
+            Assert.Equal(0.0, DegNucEnc.InnerProduct(16, 1));
+            Assert.Equal(1.0, DegNucEnc.InnerProduct(16, 16));
+
+            PureNucEnc pure = new PureNucEnc();
+            Assert.Equal("AC-T", pure.ToString(pure.FromString("AC-T")));
+
+            // An unknown character has no mass, prints as '#', and the invalid value is not valid.
+            PMFEnc pmf = new PMFEnc();
+            Assert.Equal("A#C", pmf.ToString(pmf.FromString("AXC")));
+            Assert.False(pmf.IsValid(pmf.InvalidValue));
+        }
+
+        [Fact]
+        public void PmfTextRoundTripsUnderADecimalCommaCulture()
+        {
+            CultureInfo before = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            try
+            {
+                CultureInfo.CurrentCulture = comma;
+                PMFEnc enc = new PMFEnc();
+                double[][] seq = { new double[] { 0.25, 0.5, 0.125, 0.125, 0 }, new double[] { 1, 0, 0, 0, 0 } };
+                Assert.Equal(seq, enc.FromStringNative(enc.ToStringNative(seq)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -37,7 +38,7 @@ namespace CalriVan
         /// <summary>
         /// Entry [i,j] is the number of bases shared by codes i and j, divided by the product of
         /// their degeneracies. For example, R against A gives 1 / (2*1) = 0.5. The table covers
-        /// only 0..15, so the gap code 16 has no row or column.
+        /// 0..16; the gap code 16 shares nothing with the base codes and gives 1 against itself.
         /// </summary>
         private static double[,] innerProduct;
 
@@ -121,11 +122,11 @@ namespace CalriVan
         /// </summary>
         private static void computeInnerProducts()
         {
-            DegNucEnc.innerProduct = new double[NSymbols, NSymbols];
+            DegNucEnc.innerProduct = new double[size, size];
 
-            for (int i = 0; i < NSymbols; i++)
+            for (int i = 0; i < size; i++)
             {
-                for (int j = 0; j < NSymbols; j++)
+                for (int j = 0; j < size; j++)
                 {
                     // The bitwise AND of two masks keeps only the bases the two codes share.
                     ByteBits bb = new ByteBits((byte)(i & j));
@@ -401,9 +402,9 @@ namespace CalriVan
         public override bool IsValid(double[] monomer)
         {
             const double tol = 1E-6;
-            // Valid means the right length, a sum within 1e-6 of 1 and no negative entries. The
-            // non-short-circuit & means Sum and Min are evaluated even when the length is wrong.
-            return monomer.Length == size & Math.Abs(1 - monomer.Sum()) < tol & monomer.Min() >= 0.0;
+            // Valid means the right length, a sum within 1e-6 of 1 and no negative entries. Sum
+            // and Min are evaluated only when the length is right.
+            return monomer.Length == size && Math.Abs(1 - monomer.Sum()) < tol & monomer.Min() >= 0.0;
         }
 
         /// <summary>
@@ -413,8 +414,9 @@ namespace CalriVan
         /// <returns></returns>
         public override char ToChar(double[] monomer)
         {
-            // An all-zero pmf, such as one from an unknown character, prints as '#'.
-            if (monomer.Sum() == 0) { return invalidCharacter; }
+            // An all-zero pmf, such as one from an unknown character, prints as '#', as does the
+            // NaN pmf that normalizing it gives.
+            if (!(monomer.Sum() > 0)) { return invalidCharacter; }
 
             return DegNucEnc.ByteToChar[toByte(monomer)];
         }
@@ -535,7 +537,7 @@ namespace CalriVan
             StringBuilder s = new StringBuilder();
             foreach (double d in array)
             {
-                s.Append(d.ToString()+",");
+                s.Append(d.ToString(CultureInfo.InvariantCulture)+",");
             }
             // Drops the trailing comma. This needs a non-empty array, because an empty one would
             // remove from an empty builder.
@@ -552,9 +554,8 @@ namespace CalriVan
 
             for (int i = 0; i < array.Length; i++)
             {
-                // Parsing uses the current culture, so the decimal separator must match the one
-                // DoubleArrayToString wrote.
-                if (!double.TryParse(sArray[i], out array[i]))
+                // Parsing uses the invariant culture, the one DoubleArrayToString writes with.
+                if (!double.TryParse(sArray[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out array[i]))
                 {
                     array[i] = double.NaN;
                 }

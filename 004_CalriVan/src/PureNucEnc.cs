@@ -67,9 +67,11 @@ namespace CalriVan
             // nucleotideToByte, which holds only the four bases.
             CharToByte.Add('-', 4);
 
-            byteToChar = new char[nucleotideToByte.Count];
-            for (byte b = 0; b < byteToChar.Length; b++)
+            // One slot past the four bases holds the gap character.
+            byteToChar = new char[nucleotideToByte.Count + 1];
+            for (byte b = 0; b < nucleotideToByte.Count; b++)
                 byteToChar[b] = nucleotideToChar[byteToNucleotide[b]];
+            byteToChar[4] = '-';
 
             complement = new Dictionary<byte, byte>();
             for (byte c = 0; c < byteToNucleotide.Length; c++)
