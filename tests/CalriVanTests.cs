@@ -130,5 +130,14 @@ namespace Tests
                 CultureInfo.CurrentCulture = before;
             }
         }
+
+        [Fact]
+        public void JukesCantorTypeProbabilitiesSumToOne()
+        {
+            double p = 0.75 * (1 - Math.Exp(-0.5));
+            double[] types = new JCEvolutionModel(0.1).TypeProbabilities(0.5);
+            Assert.Equal(new double[] { 1 - p, p / 3, 2 * p / 3 }, types);
+            Assert.Equal(1.0, types.Sum(), 12);
+        }
     }
 }

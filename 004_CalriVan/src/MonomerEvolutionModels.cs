@@ -128,7 +128,7 @@ namespace CalriVan
         public override double[] TypeProbabilities(double _time)
         {
             double p = 0.75 * (1 - Math.Exp(-_time));
-            return new double[] { 1 - p, p, 2 * p };
+            return new double[] { 1 - p, p / 3, 2 * p / 3 };
         }
 
         /// <summary>
