@@ -139,5 +139,31 @@ namespace Tests
             Assert.Equal(new double[] { 1 - p, p / 3, 2 * p / 3 }, types);
             Assert.Equal(1.0, types.Sum(), 12);
         }
+
+        [Fact]
+        public void LikelihoodPureNucKernelSkipsReferenceGapsAndScoresUnmatchedQuery()
+        {
+            var kernel = new LikelihoodPureNucKernel(1e-3, 0.9, 0.1);
+            kernel.Polymer1 = new Polymer<PureNucEnc, byte>("reference", "A-G");
+            // Skipping the reference gap symbol is free, whether the gap opens or continues there.
+            Assert.Equal(0.0, kernel.OpenGapScore0(0, 1));
+            Assert.Equal(0.0, kernel.ContinueGapScore0(0, 1));
+
+            // An unmatched query base scores as a base drawn evenly from the four.
+            kernel.Polymer0 = new Polymer<PMFEnc, double[]>("query", "AR");
+            Assert.Equal(new double[] { Math.Log(0.25), Math.Log(0.25) }, kernel.UnmatchedScoreArray0);
+        }
+
+        [Fact]
+        public void PmfKernelScoresAlikeFromEitherConstructor()
+        {
+            var a = new Polymer<PMFEnc, double[]>("a", "ACGT");
+            var b = new Polymer<PMFEnc, double[]>("b", "ACGA");
+            var set = new PMFKernel(1e-3, 0.9) { Polymer0 = a, Polymer1 = b };
+            var built = new PMFKernel(1e-3, 0.9, a, b);
+            Assert.Equal(set.ComparisonScore(0, 0), built.ComparisonScore(0, 0));
+            Assert.Equal(set.UnmatchedScoreArray0, built.UnmatchedScoreArray0);
+            Assert.Equal(set.UnmatchedScoreArray1, built.UnmatchedScoreArray1);
+        }
     }
 }

@@ -1261,14 +1261,15 @@ namespace CalriVan
         }
 
         /// <summary>
-        /// For each nt in polymer0, we compute its unmatchScore from loglikelihood[i][15] and logPrior1.
+        /// For each nt in polymer0, we compute its unmatchScore from the log-likelihood of a base
+        /// drawn evenly from the four, log(base mass / 4), and logPrior1.
         /// </summary>
         private void computeUnmatchedScoreArray0()
         {
             unmatchedScoreArray0 = new double[polymer0.Seq.Length];
             for (int i = 0; i < unmatchedScoreArray0.Length; i++)
             {
-                unmatchedScoreArray0[i] = this.loglikelihood[i][15] + this.logPrior1;
+                unmatchedScoreArray0[i] = Math.Log((polymer0.Seq[i][0] + polymer0.Seq[i][1] + polymer0.Seq[i][2] + polymer0.Seq[i][3]) / 4) + this.logPrior1;
             }
         }
 
@@ -1339,7 +1340,7 @@ namespace CalriVan
 
         public override double OpenGapScore0(int posIn0, int posIn1)
         {
-            if (polymer1.Seq[posIn1] == 16) return 0;
+            if (polymer1.Seq[posIn1] == 4) return 0;
 
             return LogPrior1 + openGapScore + mutationCost;
         }
@@ -1356,7 +1357,7 @@ namespace CalriVan
 
         public override double ContinueGapScore0(int posIn0, int posIn1)
         {
-            if (polymer1.Seq[posIn1] == 16) return 0;
+            if (polymer1.Seq[posIn1] == 4) return 0;
 
             return LogPrior1 + continueGapScore;
         }

@@ -17,8 +17,9 @@ namespace CalriVan
 
         public PMFKernel(Double openGapProb, Double continueGapProb, Polymer<PMFEnc, Double[]> sequence0, Polymer<PMFEnc, Double[]> sequence1) : base(openGapProb, continueGapProb)
         {
-            this.polymer0 = sequence0;
-            this.polymer1 = sequence1;
+            this.logPrior1 = -Math.Log(4);
+            this.Polymer0 = sequence0;
+            this.Polymer1 = sequence1;
             // Both indel arrays must exist before any OpenGapScore call reads them.
             this.ComputeIndelBaseProbability(0);
             this.ComputeIndelBaseProbability(1);
