@@ -165,5 +165,16 @@ namespace Tests
             Assert.Equal(set.UnmatchedScoreArray0, built.UnmatchedScoreArray0);
             Assert.Equal(set.UnmatchedScoreArray1, built.UnmatchedScoreArray1);
         }
+
+        [Fact]
+        public void AverageSequenceWeighsAResidueAgainstAnInternalGap()
+        {
+            var s0 = new Polymer<PMFEnc, double[]>("s0", "AGT");
+            var s1 = new Polymer<PMFEnc, double[]>("s1", "AT");
+            var pair = new PolymerPair<PMFEnc, double[], PMFEnc, double[]>(s0, s1, new[] { 0, 1, 2 }, new[] { 0, 0, 1 });
+            // Column 1 holds G in sequence 0 and a gap in sequence 1, with equal weights.
+            var average = PairAnalyst.GetAverageSequence(pair, new double[] { 1, 1 });
+            Assert.Equal(new double[] { 0, 0.5, 0, 0, 0.5 }, average.Seq[1]);
+        }
     }
 }

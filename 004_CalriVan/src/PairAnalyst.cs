@@ -154,9 +154,9 @@ namespace CalriVan
                     else if (pair.IsGap(1, i) == GapType.Continue || pair.IsGap(1, i) == GapType.Open)
                     {
                         for (Int32 j = 0; j < 4; j++)
-                            cons.Seq[i][j] = pair.Seq0(i)[j];
+                            cons.Seq[i][j] = weights[0] * pair.Seq0(i)[j];
                         // Gap probability mixes sequence 0's own gap mass with the full weight of
-                        // sequence 1's gap. The base entries here are not reweighted.
+                        // sequence 1's gap. The base entries carry sequence 0's weight.
                         cons.Seq[i][4] = weights[0] * pair.Seq0(i)[4] + weights[1];
                     }
                 }
