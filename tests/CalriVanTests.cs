@@ -176,5 +176,26 @@ namespace Tests
             var average = PairAnalyst.GetAverageSequence(pair, new double[] { 1, 1 });
             Assert.Equal(new double[] { 0, 0.5, 0, 0, 0.5 }, average.Seq[1]);
         }
+
+        /// <summary>The score of a global end, with a flat reference unmatched cost when below 1.</summary>
+        static double GlobalEndScore(string query, string reference, double rowScore)
+        {
+            var kernel = new DegNucLocKernel(1e-3, 0.9, new KimuraEvolutionModel(0.3, new double[] { 2 }));
+            var aligner = new PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte>(kernel);
+            kernel.Polymer0 = new Polymer<DegNucEnc, byte>("query", query);
+            kernel.Polymer1 = new Polymer<DegNucEnc, byte>("reference", reference);
+            aligner.FillScoreMatrix(1.0, rowScore, null, null, true, false);
+            return aligner.AlignmentScore;
+        }
+
+        [Fact]
+        public void ReferenceOnlyStepsAtTheEndsScoreAsElsewhere()
+        {
+            // A trailing reference base costs its unmatched score, here -2.
+            Assert.Equal(GlobalEndScore(Germline, Germline, -2) - 2, GlobalEndScore(Germline, Germline + "A", -2), 6);
+            // A trailing reference gap symbol is skipped free in the last column as in the
+            // interior; the trailing query base then costs its unmatched score, log(1/4).
+            Assert.Equal(GlobalEndScore(Germline, Germline, 1) - Math.Log(4), GlobalEndScore(Germline + "T", Germline + "-", 1), 6);
+        }
     }
 }

@@ -375,10 +375,10 @@ namespace CalriVan
                 gapExtendScore = double.MinValue;
                 for (int state = 0; state < 3; state++)
                 {
-                    // In the last column this uses the gap scores of kernel side 1, not the
-                    // ContinueGapScore0 and OpenGapScore0 used in the interior.
+                    // In the last column this uses the same ContinueGapScore0 and OpenGapScore0
+                    // as the interior.
                     expandScore = scoreMatrix[r, c - 1, state] + ((state == 2) ?
-                     kernel.ContinueGapScore1(r - 1, c - 1) : kernel.OpenGapScore1(r - 1, c - 1));
+                     kernel.ContinueGapScore0(r - 1, c - 1) : kernel.OpenGapScore0(r - 1, c - 1));
 
                     if (expandScore > gapExtendScore)
                     {
@@ -427,8 +427,8 @@ namespace CalriVan
             gapExtendScore = double.MinValue;
             for (int state = 0; state < 3; state++)
             {
-                // The two terms cancel, so this step adds nothing to the score.
-                expandScore = scoreMatrix[r, c - 1, state] + cumulativeScore1[c - 1] - cumulativeScore1[c - 1];
+                // As in the last row, the final reference monomer costs its unmatched score.
+                expandScore = scoreMatrix[r, c - 1, state] + cumulativeScore1[c] - cumulativeScore1[c - 1];
                 if (expandScore > gapExtendScore)
                 {
                     gapExtendScore = expandScore;
