@@ -197,5 +197,17 @@ namespace Tests
             // interior; the trailing query base then costs its unmatched score, log(1/4).
             Assert.Equal(GlobalEndScore(Germline, Germline, 1) - Math.Log(4), GlobalEndScore(Germline + "T", Germline + "-", 1), 6);
         }
+
+        [Fact]
+        public void DegNucKernelAlignsAQueryHoldingAGapSymbol()
+        {
+            var kernel = new DegNucKernel(1e-3, 0.9, new KimuraEvolutionModel(0.3, new double[] { 2 }));
+            var aligner = new PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte>(kernel);
+            kernel.Polymer0 = new Polymer<DegNucEnc, byte>("query", Germline.Insert(45, "-"));
+            kernel.Polymer1 = new Polymer<DegNucEnc, byte>("reference", Germline);
+            // The gap symbol is skipped as a query-only column; every base still pairs.
+            var pair = aligner.TraceBack(aligner.FillScoreMatrix(1.0, 1.0));
+            Assert.Equal(Germline.Length + 1, pair.Length);
+        }
     }
 }

@@ -746,7 +746,7 @@ namespace CalriVan
 
     #region DegNucKernel
     /// <summary>
-    /// Precomputes a 16x16 log-probability table over symbol codes 0 to 15. Each entry sums the
+    /// Precomputes a 17x17 log-probability table over symbol codes 0 to 16. Each entry sums the
     /// transition probability over all base pairs, weighted by both symbols' base probabilities.
     /// </summary>
     public class DegNucKernel : AlignmentKernel<DegNucEnc, byte, DegNucEnc, byte>
@@ -756,10 +756,10 @@ namespace CalriVan
 
         private void computeLogProbability()
         {
-            logProbability = new double[16, 16];
-            for (byte i1 = 0; i1 < 16; i1++)
+            logProbability = new double[17, 17];
+            for (byte i1 = 0; i1 < 17; i1++)
             {
-                for (byte i2 = 0; i2 < 16; i2++)
+                for (byte i2 = 0; i2 < 17; i2++)
                 {
                     double[] pmf1 = dne.ToPMF(i1);
                     double[] pmf0 = dne.ToPMF(i2);
