@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using CalriVan;
 using Xunit;
@@ -91,6 +93,121 @@ namespace Tests
 
             replicator.MutationRate = 0;
             Assert.Equal("ACGTACGT", new string(enc.ToChars(replicator.Mutate(enc.FromString("ACGTACGT")))));
+        }
+
+        [Fact]
+        public void EncodersHandleTheGapAndUnknownCharacters()
+        {
+            // The gap code 16 shares no base with A and matches only itself.
+            Assert.Equal(0.0, DegNucEnc.InnerProduct(16, 1));
+            Assert.Equal(1.0, DegNucEnc.InnerProduct(16, 16));
+
+            PureNucEnc pure = new PureNucEnc();
+            Assert.Equal("AC-T", pure.ToString(pure.FromString("AC-T")));
+
+            // An unknown character has no mass, prints as '#', and the invalid value is not valid.
+            PMFEnc pmf = new PMFEnc();
+            Assert.Equal("A#C", pmf.ToString(pmf.FromString("AXC")));
+            Assert.False(pmf.IsValid(pmf.InvalidValue));
+        }
+
+        [Fact]
+        public void PmfTextRoundTripsUnderADecimalCommaCulture()
+        {
+            CultureInfo before = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            try
+            {
+                CultureInfo.CurrentCulture = comma;
+                PMFEnc enc = new PMFEnc();
+                double[][] seq = { new double[] { 0.25, 0.5, 0.125, 0.125, 0 }, new double[] { 1, 0, 0, 0, 0 } };
+                Assert.Equal(seq, enc.FromStringNative(enc.ToStringNative(seq)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
+        }
+
+        [Fact]
+        public void JukesCantorTypeProbabilitiesSumToOne()
+        {
+            double p = 0.75 * (1 - Math.Exp(-0.5));
+            double[] types = new JCEvolutionModel(0.1).TypeProbabilities(0.5);
+            Assert.Equal(new double[] { 1 - p, p / 3, 2 * p / 3 }, types);
+            Assert.Equal(1.0, types.Sum(), 12);
+        }
+
+        [Fact]
+        public void LikelihoodPureNucKernelSkipsReferenceGapsAndScoresUnmatchedQuery()
+        {
+            var kernel = new LikelihoodPureNucKernel(1e-3, 0.9, 0.1);
+            kernel.Polymer1 = new Polymer<PureNucEnc, byte>("reference", "A-G");
+            // Skipping the reference gap symbol is free, whether the gap opens or continues there.
+            Assert.Equal(0.0, kernel.OpenGapScore0(0, 1));
+            Assert.Equal(0.0, kernel.ContinueGapScore0(0, 1));
+
+            // An unmatched query base scores as a base drawn evenly from the four.
+            kernel.Polymer0 = new Polymer<PMFEnc, double[]>("query", "AR");
+            Assert.Equal(new double[] { Math.Log(0.25), Math.Log(0.25) }, kernel.UnmatchedScoreArray0);
+        }
+
+        [Fact]
+        public void PmfKernelScoresAlikeFromEitherConstructor()
+        {
+            var a = new Polymer<PMFEnc, double[]>("a", "ACGT");
+            var b = new Polymer<PMFEnc, double[]>("b", "ACGA");
+            var set = new PMFKernel(1e-3, 0.9) { Polymer0 = a, Polymer1 = b };
+            var built = new PMFKernel(1e-3, 0.9, a, b);
+            Assert.Equal(set.ComparisonScore(0, 0), built.ComparisonScore(0, 0));
+            Assert.Equal(set.UnmatchedScoreArray0, built.UnmatchedScoreArray0);
+            Assert.Equal(set.UnmatchedScoreArray1, built.UnmatchedScoreArray1);
+        }
+
+        [Fact]
+        public void AverageSequenceWeighsAResidueAgainstAnInternalGap()
+        {
+            var s0 = new Polymer<PMFEnc, double[]>("s0", "AGT");
+            var s1 = new Polymer<PMFEnc, double[]>("s1", "AT");
+            var pair = new PolymerPair<PMFEnc, double[], PMFEnc, double[]>(s0, s1, new[] { 0, 1, 2 }, new[] { 0, 0, 1 });
+            // Column 1 holds G in sequence 0 and a gap in sequence 1, with equal weights.
+            var average = PairAnalyst.GetAverageSequence(pair, new double[] { 1, 1 });
+            Assert.Equal(new double[] { 0, 0.5, 0, 0, 0.5 }, average.Seq[1]);
+        }
+
+        /// <summary>The score of a global end, with a flat reference unmatched cost when below 1.</summary>
+        static double GlobalEndScore(string query, string reference, double rowScore)
+        {
+            var kernel = new DegNucLocKernel(1e-3, 0.9, new KimuraEvolutionModel(0.3, new double[] { 2 }));
+            var aligner = new PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte>(kernel);
+            kernel.Polymer0 = new Polymer<DegNucEnc, byte>("query", query);
+            kernel.Polymer1 = new Polymer<DegNucEnc, byte>("reference", reference);
+            aligner.FillScoreMatrix(1.0, rowScore, null, null, true, false);
+            return aligner.AlignmentScore;
+        }
+
+        [Fact]
+        public void ReferenceOnlyStepsAtTheEndsScoreAsElsewhere()
+        {
+            // A trailing reference base costs its unmatched score, here -2.
+            Assert.Equal(GlobalEndScore(Germline, Germline, -2) - 2, GlobalEndScore(Germline, Germline + "A", -2), 6);
+            // A trailing reference gap symbol is skipped free in the last column as in the
+            // interior; the trailing query base then costs its unmatched score, log(1/4).
+            Assert.Equal(GlobalEndScore(Germline, Germline, 1) - Math.Log(4), GlobalEndScore(Germline + "T", Germline + "-", 1), 6);
+        }
+
+        [Fact]
+        public void DegNucKernelAlignsAQueryHoldingAGapSymbol()
+        {
+            var kernel = new DegNucKernel(1e-3, 0.9, new KimuraEvolutionModel(0.3, new double[] { 2 }));
+            var aligner = new PairwiseAligner2<DegNucEnc, byte, DegNucEnc, byte>(kernel);
+            kernel.Polymer0 = new Polymer<DegNucEnc, byte>("query", Germline.Insert(45, "-"));
+            kernel.Polymer1 = new Polymer<DegNucEnc, byte>("reference", Germline);
+            // The gap symbol is skipped as a query-only column; every base still pairs.
+            var pair = aligner.TraceBack(aligner.FillScoreMatrix(1.0, 1.0));
+            Assert.Equal(Germline.Length + 1, pair.Length);
         }
     }
 }
