@@ -1,6 +1,6 @@
 /*
  * libclustalw2.dll.so: stands in for the program's build of ClustalW as a library,
- * "clustalw2.dll" (run_clustalw in 004_CalriVan/src/ClustalWrapper.cs). The work is done by
+ * "clustalw2.dll" (run_clustalw in CalriVan/src/ClustalWrapper.cs). The work is done by
  * Debian's clustalw program, run in a fresh temporary folder.
  */
 #define _GNU_SOURCE

@@ -1,6 +1,6 @@
 /*
  * libdnaml.dll.so: stands in for the program's build of PHYLIP dnaml as a library, "dnaml.dll"
- * (run_dnaml in 004_CalriVan/src/DNAMLWrapper.cs). The work is done by Debian's dnaml through
+ * (run_dnaml in CalriVan/src/DNAMLWrapper.cs). The work is done by Debian's dnaml through
  * nd_run.
  */
 #include "nd_common.h"

@@ -1,6 +1,6 @@
 /*
  * libNativeDnaml.so: stands in for the program's native tree builder "NativeDnaml" (the GeneTree
- * handle API and run_dnaml of 004_CalriVan/src/NativeMethods.cs). Trees are made by Debian's
+ * handle API and run_dnaml of CalriVan/src/NativeMethods.cs). Trees are made by Debian's
  * PHYLIP dnaml through nd_run. Returned strings stay owned by the handle (get_seq's copy is freed
  * by free_seq).
  */
