@@ -83,8 +83,8 @@ namespace DnamlSharp
 			FastAParser parser = new FastAParser();
 
 			Stream ms=new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes(alignmentFasta));
-			var entries1=parser.Parse(ms).ToList<ISequence>();
-			var entries=entries1.Select(item=> {return new FastaSequence()
+			var sequences=parser.Parse(ms).ToList<ISequence>();
+			var entries=sequences.Select(item=> {return new FastaSequence()
 			{
 				Id = item.ID,
 				Sequence = item.ConvertToString()
@@ -97,11 +97,11 @@ namespace DnamlSharp
 			_nativeTree=NativeMethods.NewGeneTree1(entries.Count, options.Flags);
 			NativeMethods.BeginAddEntry(_nativeTree);
 			double lik;
-			IntPtr dummy;
+			IntPtr newTree;
 			foreach( FastaSequence v in entries)
 			{
 				
-				NativeMethods.AddEntry(_nativeTree,v.Id,v.Sequence, out dummy,out lik);
+				NativeMethods.AddEntry(_nativeTree,v.Id,v.Sequence, out newTree,out lik);
 			}
 			NativeMethods.EndAddEnry(_nativeTree);
 			// Weights, categories, site rates and a user tree are applied after all sequences are
@@ -122,8 +122,8 @@ namespace DnamlSharp
 			{
 				NativeMethods.setUserTree(_nativeTree, options.UserTree);
 			}
-			if(!NativeMethods.MakeTree(_nativeTree, out dummy, out lik)){throw new Exception("error in MakeTree");}
-			NewickTree=Marshal.PtrToStringAnsi(dummy);
+			if(!NativeMethods.MakeTree(_nativeTree, out newTree, out lik)){throw new Exception("error in MakeTree");}
+			NewickTree=Marshal.PtrToStringAnsi(newTree);
 			if(NewickTree!=null)
 			{
 				if(NewickTree.Length>0)
@@ -133,7 +133,7 @@ namespace DnamlSharp
 				}
 			}
 			Likelihood=lik;
-			setHypothenticalSequence();
+			setHypotheticalSequence();
 			// A tree built from a whole alignment has no single last addition, so RemoveLast
 			// throws until Add is called.
 			lastNewick=null;
@@ -175,7 +175,7 @@ namespace DnamlSharp
 		/// AncestorSequences is cleared on every call so a previous value never outlives a new
 		/// tree.
 		/// </summary>
-		private void setHypothenticalSequence()
+		private void setHypotheticalSequence()
 		{
 			if(!hypstate.HasValue)
 			{
@@ -216,7 +216,7 @@ namespace DnamlSharp
 			}
 
 			Likelihood=lik;
-			setHypothenticalSequence();
+			setHypotheticalSequence();
 			return true;
 		}
 
@@ -248,7 +248,7 @@ namespace DnamlSharp
 			}
 
 			Likelihood=lik;
-			setHypothenticalSequence();
+			setHypotheticalSequence();
 			// After a batch of more than one sequence there is nothing single to undo, so the undo
 			// state is dropped.
 			if(seqlist.Count>1){
@@ -298,7 +298,7 @@ namespace DnamlSharp
 				}
 			}
 			Likelihood=lik;
-			setHypothenticalSequence();
+			setHypotheticalSequence();
 		}
 
 		public void SaveTreeToFile(string filename)
