@@ -25,10 +25,10 @@ namespace RallaRio
         public ParallelProgressIndicator(int nThreads)
         {
             InitializeComponent();
-            double canvas1Pos = 25;
+            double firstRowTop = 25;
 
-            mainProgressIndicator = new ProgressBarWithTextBox(canvas, canvas1Pos);
-            double p1Step = 20;
+            mainProgressIndicator = new ProgressBarWithTextBox(canvas, firstRowTop);
+            double rowStep = 20;
             mainProgressIndicator.ProgressBar.Minimum = 0;
             mainProgressIndicator.ProgressBar.Value = 0;
 
@@ -37,14 +37,14 @@ namespace RallaRio
             {
                 // Offset i + 1.5 leaves one and a half rows under the summary bar: thread 0 sits
                 // at 25 + 30 = 55, thread 1 at 75.
-                progressIndicators[i] = new ProgressBarWithTextBox(canvas, canvas1Pos + (i + 1.5) * p1Step);
+                progressIndicators[i] = new ProgressBarWithTextBox(canvas, firstRowTop + (i + 1.5) * rowStep);
                 progressIndicators[i].ProgressBar.Minimum = 0;
                 progressIndicators[i].ProgressBar.Value = 0;
                 // Thread labels are one-based for display; indices stay zero-based.
                 progressIndicators[i].ThreadIDBox.Text = (i + 1).ToString();
             }
 
-            canvas.Height = (nThreads + 1.5) * p1Step + canvas1Pos;
+            canvas.Height = (nThreads + 1.5) * rowStep + firstRowTop;
             Height = canvas.Height;
 
             canvas.Width = 300;
