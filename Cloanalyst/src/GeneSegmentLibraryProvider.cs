@@ -137,38 +137,38 @@ namespace Cloanalyst
                     this.gsLibraries.Add(kvp.Value.Species, new Dictionary<ChainType, Dictionary<string, GeneSegmentLibrary<DegNucEnc, byte>>>());
                 }
 
-                ChainType primaryVal;
+                ChainType chain;
                 // Any locus code other than H, K or L is filed under Undetermined, so unexpected codes
                 // do not throw.
-                if (kvp.Value.Locus == "H") { primaryVal = ChainType.Heavy; }
-                else if (kvp.Value.Locus == "K") { primaryVal = ChainType.Kappa; }
-                else if (kvp.Value.Locus == "L") { primaryVal = ChainType.Lambda; }
-                else { primaryVal = ChainType.Undetermined; }
+                if (kvp.Value.Locus == "H") { chain = ChainType.Heavy; }
+                else if (kvp.Value.Locus == "K") { chain = ChainType.Kappa; }
+                else if (kvp.Value.Locus == "L") { chain = ChainType.Lambda; }
+                else { chain = ChainType.Undetermined; }
 
                 // all of these sequences should come from the master annotation and can be used to make the unfiltered and filtered/coding libraries
-                if (!this.availableLibraries[kvp.Value.Species].ContainsKey(primaryVal)) {
-                    this.availableLibraries[kvp.Value.Species].Add(primaryVal, new List<string>());
+                if (!this.availableLibraries[kvp.Value.Species].ContainsKey(chain)) {
+                    this.availableLibraries[kvp.Value.Species].Add(chain, new List<string>());
                 }
-                if (!this.gsLibraries[kvp.Value.Species].ContainsKey(primaryVal)) {
-                    this.gsLibraries[kvp.Value.Species].Add(primaryVal, new Dictionary<string, GeneSegmentLibrary<DegNucEnc, byte>>());
+                if (!this.gsLibraries[kvp.Value.Species].ContainsKey(chain)) {
+                    this.gsLibraries[kvp.Value.Species].Add(chain, new Dictionary<string, GeneSegmentLibrary<DegNucEnc, byte>>());
                 }
             }
 
 
             // The unfiltered library can be used "as is"
-            foreach (string species2 in this.gsLibraries.Keys)
+            foreach (string species in this.gsLibraries.Keys)
             {
-                foreach (ChainType chainType in this.gsLibraries[species2].Keys)
+                foreach (ChainType chainType in this.gsLibraries[species].Keys)
                 {
                     // unfiltered
                     string version = masterCollection.Name + " Unf";
                     // Each iteration calls the shared builder. It therefore uses the MaxPExtension
                     // and IncludeDComplements values that were current when this method started;
                     // setting them later only affects CreateLibrary.
-                    GeneSegmentLibrary<DegNucEnc, byte> gsLib = gsLibraryBuilder.BuildLibrary(species2, chainType, null);
+                    GeneSegmentLibrary<DegNucEnc, byte> gsLib = gsLibraryBuilder.BuildLibrary(species, chainType, null);
                     gsLib.Name = version;
-                    this.gsLibraries[species2][chainType].Add(version, gsLib);
-                    this.availableLibraries[species2][chainType].Add(version);
+                    this.gsLibraries[species][chainType].Add(version, gsLib);
+                    this.availableLibraries[species][chainType].Add(version);
                 }
             }
 
@@ -176,9 +176,9 @@ namespace Cloanalyst
             // Sequences that are not functional, complete at both ends and pure are excluded
             // from the filtered libraries.
 
-            foreach (string species2 in this.gsLibraries.Keys)
+            foreach (string species in this.gsLibraries.Keys)
             {
-                foreach (ChainType chainType in this.gsLibraries[species2].Keys)
+                foreach (ChainType chainType in this.gsLibraries[species].Keys)
                 {
                     List<string> exclude = new List<string>();
                     // The locus letter is the first letter of the enum name, so Heavy gives "H",
@@ -193,7 +193,7 @@ namespace Cloanalyst
                         // An annotation is excluded when its functionality or either end's
                         // completeness is unknown (null) or false. It is also excluded when IsPure
                         // is false, but a null IsPure does not exclude it.
-                        if (kvp.Value.Locus == locus && kvp.Value.Species == species2
+                        if (kvp.Value.Locus == locus && kvp.Value.Species == species
                             && (kvp.Value.Functionality is null || kvp.Value.Functionality == false 
                             || kvp.Value.IsComplete3Prime is null || kvp.Value.IsComplete3Prime == false
                             || kvp.Value.IsComplete5Prime is null || kvp.Value.IsComplete5Prime == false
@@ -202,8 +202,8 @@ namespace Cloanalyst
                             exclude.Add(kvp.Key);
                         }
                     }
-                    Dictionary<SegmentType, Tree<bool>> sAsymms = fManager.GetStructureTrees(species2, chainType, version);
-                    GeneSegmentLibrary<DegNucEnc, byte> gsLib = gsLibraryBuilder.BuildLibrary(species2, chainType, sAsymms, exclude);
+                    Dictionary<SegmentType, Tree<bool>> sAsymms = fManager.GetStructureTrees(species, chainType, version);
+                    GeneSegmentLibrary<DegNucEnc, byte> gsLib = gsLibraryBuilder.BuildLibrary(species, chainType, sAsymms, exclude);
                     // The structure-ordered variant is registered under the " FPC-S" suffix. The
                     // unsuffixed " FPC" name is only the key used to look up structure trees.
                     version += "-S";
@@ -213,16 +213,16 @@ namespace Cloanalyst
                     if (gsLib.GeneSegmentVolumes.Count != 0)
                     {
                         gsLib.Name = version;
-                        this.gsLibraries[species2][chainType].Add(version, gsLib);
-                        this.availableLibraries[species2][chainType].Add(version);
+                        this.gsLibraries[species][chainType].Add(version, gsLib);
+                        this.availableLibraries[species][chainType].Add(version);
                     }
                 }
             }
 
             // same filter, without structure trees
-            foreach (string species2 in this.gsLibraries.Keys)
+            foreach (string species in this.gsLibraries.Keys)
             {
-                foreach (ChainType chainType in this.gsLibraries[species2].Keys)
+                foreach (ChainType chainType in this.gsLibraries[species].Keys)
                 {
                     List<string> exclude = new List<string>();
                     string locus = Enum.GetName(typeof(ChainType), chainType).Substring(0, 1);
@@ -230,7 +230,7 @@ namespace Cloanalyst
                     string version = masterCollection.Name + " FPC-F";
                     foreach (KeyValuePair<string, GeneSegmentAnnotation> kvp in masterAnnotations)
                     {
-                        if (kvp.Value.Locus == locus && kvp.Value.Species == species2
+                        if (kvp.Value.Locus == locus && kvp.Value.Species == species
                             && (kvp.Value.Functionality is null || kvp.Value.Functionality == false
                             || kvp.Value.IsComplete3Prime is null || kvp.Value.IsComplete3Prime == false
                             || kvp.Value.IsComplete5Prime is null || kvp.Value.IsComplete5Prime == false
@@ -239,12 +239,12 @@ namespace Cloanalyst
                             exclude.Add(kvp.Key);
                         }
                     }
-                    GeneSegmentLibrary<DegNucEnc, byte> gsLib = gsLibraryBuilder.BuildLibrary(species2, chainType, null, exclude);
+                    GeneSegmentLibrary<DegNucEnc, byte> gsLib = gsLibraryBuilder.BuildLibrary(species, chainType, null, exclude);
                     gsLib.Name = version;
                     if (gsLib.GeneSegmentVolumes.Count != 0)
                     {
-                        this.gsLibraries[species2][chainType].Add(version, gsLib);
-                        this.availableLibraries[species2][chainType].Add(version);
+                        this.gsLibraries[species][chainType].Add(version, gsLib);
+                        this.availableLibraries[species][chainType].Add(version);
                     }
                 }
             }

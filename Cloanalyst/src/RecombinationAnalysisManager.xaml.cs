@@ -273,7 +273,7 @@ namespace Cloanalyst
             string segmentType = "V")
 		{
 
-            GeneSegmentLibrary<DegNucEnc, byte> gslTask = this.gslProvider.CreateLibrary( species, chain, segmentType, libpc, null) ;
+            GeneSegmentLibrary<DegNucEnc, byte> gsl = this.gslProvider.CreateLibrary( species, chain, segmentType, libpc, null) ;
             int minl = this.minimumLength;
             // Lowers the length filter to the shortest sequence in pc, so this overload never
             // drops a sequence. The old value is put back only after the completion source fires.
@@ -282,7 +282,7 @@ namespace Cloanalyst
                 if (pol.Seq.Length < minl)
                     minl = pol.Seq.Length;
             }
-            int minumumLength0 = this.minimumLength;
+            int previousMinimumLength = this.minimumLength;
             this.minimumLength = minl;
 
             this.SaveResult = true;
@@ -290,9 +290,9 @@ namespace Cloanalyst
             // completes it. Analyze returns void, so awaiting this task is the only way to wait
             // for the results.
             VdjAnalysisCompleted = new TaskCompletionSource<List<Tuple<RecombinationAnalysisSummary, PolymerAlignment<LetterEnc, char>>>>();
-            this.Analyze(pc, gslTask);
+            this.Analyze(pc, gsl);
             await this.VdjAnalysisCompleted.Task;
-            this.minimumLength = minumumLength0;
+            this.minimumLength = previousMinimumLength;
             this.SaveResult = true;
             // These are the results of the manager this call created. A later run replaces
             // this.manager.

@@ -77,16 +77,16 @@ namespace Cloanalyst
         {
             // Built fresh per call, so concurrent Task calls on one worker share no inference
             // state beyond the injected model, library and replicator.
-            var evm_ = new KimuraEvolutionModel(initialMutationTime, new double[] { 2 });
-            var dal_ = new DegNucKernel(gapProbabilities.OpenInsertionProbability, gapProbabilities.ContinueInsertionProbability, evm_);
-            var ffi_ = new FounderInferrer(geneSegmentLibrary, dal_,
+            var mutationModel = new KimuraEvolutionModel(initialMutationTime, new double[] { 2 });
+            var kernel = new DegNucKernel(gapProbabilities.OpenInsertionProbability, gapProbabilities.ContinueInsertionProbability, mutationModel);
+            var founderInferrer = new FounderInferrer(geneSegmentLibrary, kernel,
                 new LikelihoodDegNucKernel(gapProbabilities.OpenInsertionProbability, gapProbabilities.ContinueInsertionProbability, initialMutationTime), 
                 recombinationModel);
-            ffi_.ScoreCutoff = this.scoreCutoff;
-            ffi_.MaxCount = maxCount;
-            ffi_.DefaultTime = initialMutationTime;
-            ffi_.Replicator = replicator;
-            ffi_.UseLocalMutabilityModel = true;
+            founderInferrer.ScoreCutoff = this.scoreCutoff;
+            founderInferrer.MaxCount = maxCount;
+            founderInferrer.DefaultTime = initialMutationTime;
+            founderInferrer.Replicator = replicator;
+            founderInferrer.UseLocalMutabilityModel = true;
             var singles = new List<Singlet>();
             var error = new List<string>();
 
@@ -101,11 +101,11 @@ namespace Cloanalyst
                 // Both times are reset before every sequence so one sequence's inference cannot
                 // carry its adjusted time into the next; results depend only on the sequence, not
                 // on its place in the batch.
-                ffi_.DefaultTime = initialMutationTime;
-                dal_.Time = initialMutationTime;
+                founderInferrer.DefaultTime = initialMutationTime;
+                kernel.Time = initialMutationTime;
                 try
                 {
-                    var sng = ffi_.CreateSinglet(poly);
+                    var sng = founderInferrer.CreateSinglet(poly);
                     // Checking the sum catches a NaN in either MDLH or MDLL, since NaN propagates
                     // through addition.
                     if (sng == null || Double.IsNaN(sng.MDLH + sng.MDLL))

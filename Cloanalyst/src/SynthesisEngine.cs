@@ -162,12 +162,12 @@ namespace Cloanalyst
             NRegionGeneratorCat nrVD = new NRegionGeneratorCat(nRDist["VDN"]);
             NRegionGeneratorCat nrDJ = new NRegionGeneratorCat(nRDist["DJN"]);
 
-            PolymerCollection<DegNucEnc, byte> vdjs_forTyping3 = recombinator.MakeVDJs(size, parameters, nrVD, nrDJ);
-            foreach(Polymer<DegNucEnc, byte> polymer in vdjs_forTyping3)
+            PolymerCollection<DegNucEnc, byte> vdjs = recombinator.MakeVDJs(size, parameters, nrVD, nrDJ);
+            foreach(Polymer<DegNucEnc, byte> polymer in vdjs)
             {
                 polymer.Seq = mmManager.Replicator.Mutate(polymer.Seq);
             }
-            return new Tuple<PolymerCollection<DegNucEnc, byte>, Dictionary<String, RecombinationParameters>>(vdjs_forTyping3, recombinator.Parameters);
+            return new Tuple<PolymerCollection<DegNucEnc, byte>, Dictionary<String, RecombinationParameters>>(vdjs, recombinator.Parameters);
         }
         private Tuple<PolymerCollection<DegNucEnc, byte>, Dictionary<String, RecombinationParameters>> synthesizeClones()
         {

@@ -65,7 +65,7 @@ namespace Cloanalyst {
             // A new kernel is built on every Task call, so its state from one packet never carries
             // into the next.
             DegNucLocKernel kernel = new DegNucLocKernel(gapProbabilities.OpenInsertionProbability, gapProbabilities.ContinueInsertionProbability, new KimuraEvolutionModel(initialMutationFrequency, new double[] { 2.0 }), null);
-            DegNucPair test = new DegNucPair();
+            DegNucPair pair = new DegNucPair();
 
             RecombinationAnalyzer<DegNucEnc, byte, DegNucEnc, byte> rma = new RecombinationAnalyzer<DegNucEnc, byte, DegNucEnc, byte>(maxLength, geneSegmentLibrary, threshold, kernel);
 
@@ -95,7 +95,7 @@ namespace Cloanalyst {
 
                     // Frequency is taken from the top-scoring V alignment and never falls below
                     // minMutationFrequency.
-                    double mutationFrequency = Math.Max(minMutationFrequency, MutationFinder<DegNucEnc, byte, DegNucEnc, byte>.MutationFrequency(test, ri.VScores.TopItem, 0, 0));
+                    double mutationFrequency = Math.Max(minMutationFrequency, MutationFinder<DegNucEnc, byte, DegNucEnc, byte>.MutationFrequency(pair, ri.VScores.TopItem, 0, 0));
                     // Converts the mismatch fraction p to a distance with -3/4 ln(1 - 4p/3). For p
                     // = 0.1 this gives -0.75 * ln(0.8667), about 0.107. For p = 0.001 it gives
                     // about 0.001. The fraction must stay below 0.75, or the log argument reaches

@@ -105,10 +105,10 @@ namespace Cloanalyst
         {
             // The kernel and analyzer are created anew for each packet, so one call to Task does
             // not share the mutable Time or Polymer0 with another call.
-            var mk = new DegNucKernel(gapProbabilities.OpenInsertionProbability, gapProbabilities.ContinueInsertionProbability,
+            var kernel = new DegNucKernel(gapProbabilities.OpenInsertionProbability, gapProbabilities.ContinueInsertionProbability,
                         new KimuraEvolutionModel(initialMutationFrequency, new double[] { 2 }));
             DegNucPair pair = new DegNucPair();
-            var analyzer = new RecombinationAnalyzer<DegNucEnc, byte, DegNucEnc, byte>(maxLength, geneSegmentLibrary, threshold, mk);
+            var analyzer = new RecombinationAnalyzer<DegNucEnc, byte, DegNucEnc, byte>(maxLength, geneSegmentLibrary, threshold, kernel);
             var tupleList = new List<Tuple<RecombinationAnalysisSummary, PolymerAlignment<LetterEnc, char>>>();
             var errorList = new List<string>();
             // The packet must be a Tuple of sequences and an int work step, otherwise this cast
@@ -129,24 +129,24 @@ namespace Cloanalyst
                         // UnmatchedScoreArray0 is read straight after this assignment, so the
                         // kernel must hold the current sequence before the cumulative unmatched
                         // scores are built.
-                        mk.Polymer0 = polymerToProcess;
-                        double[] v1umd = TBKMath.Utilities.Cumulate(mk.UnmatchedScoreArray0);
+                        kernel.Polymer0 = polymerToProcess;
+                        double[] unmatchedScoreArray0 = TBKMath.Utilities.Cumulate(kernel.UnmatchedScoreArray0);
 
                         RecombinationAnalysisSummary summary;
                         if (Rescore)
                         {
                             // The mutation frequency is measured against the best-scoring V
                             // segment, so Rescore only runs when VScores is present.
-                            var defaultMutationFrequency = Math.Max(minMutationFrequency,
+                            var mutationFrequency = Math.Max(minMutationFrequency,
                                 MutationFinder<DegNucEnc, byte, DegNucEnc, byte>.MutationFrequency(pair, data0.VScores.TopItem, 0, 0));
                             // Jukes-Cantor style distance from the observed mismatch frequency p:
                             // t = -3/4 ln(1 - 4p/3). For example, p = 0.3 gives t = -0.75 *
                             // ln(0.6), about 0.383. The floor of minMutationFrequency keeps t
                             // above zero when the top V match has no mutations.
-                            mk.Time = -0.75 * Math.Log(1 - defaultMutationFrequency * 4.0 / 3.0);
-                            data0.Rescore(mk);
+                            kernel.Time = -0.75 * Math.Log(1 - mutationFrequency * 4.0 / 3.0);
+                            data0.Rescore(kernel);
                         }
-                        summary = rasr.GetSummary(polymerToProcess.UID, data0, threshold, v1umd, false, false);
+                        summary = rasr.GetSummary(polymerToProcess.UID, data0, threshold, unmatchedScoreArray0, false, false);
                         // MaxCount is static and shared by every summarizer, so workers built with
                         // different maxCount values overwrite each other's setting. It is assigned
                         // after GetSummary, so the first summary in a batch may be made under an
@@ -184,7 +184,7 @@ namespace Cloanalyst
                 // Restores the kernel's Time after every sequence, including failed ones, so a
                 // rescored time never carries into the next sequence. The value assigned is
                 // initialMutationFrequency itself, not a time converted from it.
-                mk.Time = initialMutationFrequency;
+                kernel.Time = initialMutationFrequency;
                 // Raised once per sequence, whether it succeeded or failed. The event is invoked
                 // without a null check, so a handler must be attached before Task runs.
                 OnStepCompleted(this, stepArgs);
