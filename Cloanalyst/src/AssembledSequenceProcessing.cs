@@ -90,7 +90,7 @@ namespace Cloanalyst
             foreach (string loci in new string[] { "IGH", "IGK", "IGL" })
             {
                 aggregate.Add(loci, new PolymerCollection<DegNucEnc, byte>());
-                aggregate[loci].Name = (loci);
+                aggregate[loci].Name = loci;
             }
 
             foreach (var sampleName in manifest["samfile"])
@@ -124,8 +124,7 @@ namespace Cloanalyst
             // any existing file of that name.
             foreach (string loci in new string[] { "IGH", "IGK", "IGL" })
             {
-                string fastaStr = aggregate[loci].ToString(SequenceFileFormat.FASTA);
-                File.WriteAllText(dirin.FullName + "\\" + aggregate[loci].Name + ".fasta", fastaStr);
+                File.WriteAllText(dirin.FullName + "\\" + aggregate[loci].Name + ".fasta", aggregate[loci].ToString(SequenceFileFormat.FASTA));
             }
 
         }

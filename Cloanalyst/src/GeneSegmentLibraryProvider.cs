@@ -469,9 +469,8 @@ namespace Cloanalyst
                     int[] matrix = pwa.FillScoreMatrix(1, 1, null, null, true, true);
                     pwa.TraceBack(matrix, false, false);
                     pScores[uids[j]].Add(uids[i], pwa.AlignmentScore);
-                    bool b = false;
                     // Every reverse-complement flag is always false here.
-                    rcScores[uids[j]].Add(uids[i], b);
+                    rcScores[uids[j]].Add(uids[i], false);
                 }
             }
             return new Tuple<Dictionary<string, Dictionary<string, double>>, Dictionary<string, Dictionary<string, bool>>>(pScores, rcScores);
@@ -542,9 +541,7 @@ namespace Cloanalyst
                 MaxPExtension = maxPExtension,
                 IncludeDComplements = includeDComplements
             };
-            GeneSegmentLibrary<DegNucEnc, byte> lib = libBuilder.BuildLibrary(species, chain, null);
-
-            return lib;
+            return libBuilder.BuildLibrary(species, chain, null);
         }
 
         public void AddGeneSegmentLibrary(GeneSegmentLibrary<DegNucEnc, byte> lib, string species, ChainType chainType, string version = "dynamic")

@@ -132,8 +132,7 @@ namespace Cloanalyst
                     continue;
                 }
 
-                Singlet s = new Singlet(doubleSinglet[0], doubleSinglet[1]);
-                singlets.Add(s);
+                singlets.Add(new Singlet(doubleSinglet[0], doubleSinglet[1]));
                 // Progress is raised only for pairs that produce a Singlet; skipped pairs raise no
                 // step event, so step counts can fall short of the input count.
                 OnStepCompleted(this, ssce);

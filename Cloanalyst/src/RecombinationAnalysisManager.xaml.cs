@@ -592,8 +592,7 @@ namespace Cloanalyst
 			{
 				RecombinationModel.UpdateRecombinationModel(scoreManager, this.rmProvider.SelectedRecombinationModel(this.pcManager.SelectedLocus));
 			}
-			string str = RecombinationModel.Write(this.rmProvider.SelectedRecombinationModel(this.pcManager.SelectedLocus));
-			this.fManager.WriteText("posteriorRecombinationModel.txt", str, true);
+			this.fManager.WriteText("posteriorRecombinationModel.txt", RecombinationModel.Write(this.rmProvider.SelectedRecombinationModel(this.pcManager.SelectedLocus)), true);
 			string[] text = RecombinationModel.WriteFactors(this.rmProvider.SelectedRecombinationModel(this.pcManager.SelectedLocus));
 			for (int i = 0; i < text.Length; i++)
 			{
@@ -624,7 +623,7 @@ namespace Cloanalyst
 		#endregion
 		private RunInfo collectRunInfo()
 		{
-			RunInfo runInfo = new RunInfo()
+			return new RunInfo()
 			{
                 Chain = this.pcManager.SelectedLocus,
 				Complement = this.Complement,
@@ -639,7 +638,6 @@ namespace Cloanalyst
 				CloanalystBuildNumber = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(),
                 GeneSegmentLibraryVersion = this.gslProvider.SelectedGeneSegmentLibrary(this.pcManager.SelectedLocus).Name
 			};
-			return runInfo;
 		}
 		public static PolymerCollection<DegNucEnc, byte> MakeSimpleUAs(
 			GeneSegmentLibraryProvider gslProvider,

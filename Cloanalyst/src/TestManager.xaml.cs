@@ -69,16 +69,14 @@ namespace Cloanalyst
             // The ComboBox bindings resolve against this control, so the lists are assigned before
             // InitializeComponent evaluates them.
             this.DataContext = this;
-            List<string> segTypeList = new List<string>()
+            SgmtType = new List<string>()
             {
                 "V","D","J"
             };
-            SgmtType = segTypeList;
-            List<string> chainList = new List<string>()
+            ChnType = new List<string>()
             {
                 "H","K","L"
             };
-            ChnType = chainList;
             InitializeComponent();
             // The text box exists only after InitializeComponent has run.
             thetaTextBox.Text = "2.0";
