@@ -493,9 +493,9 @@ namespace Cloanalyst
                                 // mutability times substitution probability.
                                 char origNuc = symbols[j + l];
                                 byte origByte = enc.FromChar(symbols[j + l]);
-                                byte prob = GeneReplicator.Mutate(origByte, st);
+                                byte mutatedByte = GeneReplicator.Mutate(origByte, st);
                                 double substProb = GeneReplicator.SpectrumDistribution[motif][st];
-                                testCodon[l] = enc.ToChar(prob);
+                                testCodon[l] = enc.ToChar(mutatedByte);
 
                                 string testAA = Translator.Translate(testCodon.ToString());
                                 if (currentAA == testAA) // synonymous
@@ -588,9 +588,9 @@ namespace Cloanalyst
                             // Kept so the codon can be restored after each substitution and the
                             // next one starts from the original.
                             char origNuc = enc.ToChar(vrg.Seq[j + l]);
-                            byte prob = GeneReplicator.Mutate(vrg.Seq[j + l], st);
+                            byte mutatedByte = GeneReplicator.Mutate(vrg.Seq[j + l], st);
                             double substProb = GeneReplicator.SpectrumDistribution[motif][st];
-                            testCodon[l] = enc.ToChar(prob);
+                            testCodon[l] = enc.ToChar(mutatedByte);
 
                             string testAA = Translator.Translate(testCodon.ToString());
                             if (currentAA == testAA) // synonymous

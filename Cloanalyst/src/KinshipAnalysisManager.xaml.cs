@@ -1583,7 +1583,7 @@ namespace Cloanalyst
 
             if (caTable == null)
                 return;
-            Dictionary<int, Dictionary<string, Dictionary<int, int>>> ctrm = new Dictionary<int, Dictionary<string, Dictionary<int, int>>>();
+            Dictionary<int, Dictionary<string, Dictionary<int, int>>> cloneCounts = new Dictionary<int, Dictionary<string, Dictionary<int, int>>>();
 
             if (!caTable.ContainsColumn("ReadID") || !caTable.ContainsColumn("CloneID"))
             {
@@ -1604,15 +1604,15 @@ namespace Cloanalyst
                 int id = -1;
                 if (int.TryParse(caTable["CloneID", i], out id))
                 {
-                    if (!ctrm.ContainsKey(id))
+                    if (!cloneCounts.ContainsKey(id))
                     {
-                        ctrm.Add(id, new Dictionary<string, Dictionary<int, int>>());
+                        cloneCounts.Add(id, new Dictionary<string, Dictionary<int, int>>());
                         foreach (string chain in chains)
                         {
-                            ctrm[id].Add(chain, new Dictionary<int, int>());
+                            cloneCounts[id].Add(chain, new Dictionary<int, int>());
                             foreach (int vn in visits)
                             {
-                                ctrm[id][chain].Add(vn, 0);
+                                cloneCounts[id][chain].Add(vn, 0);
                             }
                         }
                     }
@@ -1620,23 +1620,23 @@ namespace Cloanalyst
                     if (caTable["ReadID", i].Contains("_"))
                     {
                         string[] splat = caTable["ReadID", i].Split('_');
-                        int otherID = -1;
+                        int visit = -1;
                         // For IDs containing '_', the part before the first '_' with its first
                         // three characters dropped gives the visit: "abc5_x" counts toward I5.
-                        if (int.TryParse(splat[0].Substring(3), out otherID) && ctrm[id]["I"].ContainsKey(otherID))
+                        if (int.TryParse(splat[0].Substring(3), out visit) && cloneCounts[id]["I"].ContainsKey(visit))
                         {
-                            ++ctrm[id]["I"][otherID];
+                            ++cloneCounts[id]["I"][visit];
                         }
                     }
                     else
                     {
                         // Otherwise the digits after the first 'V' give the visit: "r12V4" counts
                         // toward A4. With no 'V', IndexOf is -1 and the whole ID is parsed.
-                        int idCandidate = caTable["ReadID", i].IndexOf('V');
-                        int id2 = -1;
-                        if (int.TryParse(caTable["ReadID", i].Substring(idCandidate + 1), out id2) && ctrm[id]["A"].ContainsKey(id2))
+                        int vPosition = caTable["ReadID", i].IndexOf('V');
+                        int visit = -1;
+                        if (int.TryParse(caTable["ReadID", i].Substring(vPosition + 1), out visit) && cloneCounts[id]["A"].ContainsKey(visit))
                         {
-                            ++ctrm[id]["A"][id2];
+                            ++cloneCounts[id]["A"][visit];
                         }
                     }
                 }
@@ -1654,12 +1654,12 @@ namespace Cloanalyst
                 }
             }
             sb.AppendLine();
-            foreach (int i in ctrm.Keys)
+            foreach (int i in cloneCounts.Keys)
             {
                 sb.Append(i);
                 foreach (string chain in chains)
                     foreach (int vn in visits)
-                        sb.Append("\t" + ctrm[i][chain][vn]);
+                        sb.Append("\t" + cloneCounts[i][chain][vn]);
                 sb.Append("\n");
             }
 

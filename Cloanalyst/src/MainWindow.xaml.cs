@@ -508,7 +508,7 @@ namespace Cloanalyst
             }
             // The reference must be captured here, because the second read targets the same
             // Undetermined slot.
-            PolymerCollection<CalriVan.DegNucEnc, byte> orientationRefence = this.pcManager.ActiveCollection(ChainType.Undetermined);
+            PolymerCollection<CalriVan.DegNucEnc, byte> orientationReference = this.pcManager.ActiveCollection(ChainType.Undetermined);
 
             if (!this.pcManager.PromptAndRead(ChainType.Undetermined, "Open the collection to be oriented."))
             {
@@ -517,7 +517,7 @@ namespace Cloanalyst
             PolymerCollection<CalriVan.DegNucEnc, byte> pc = this.pcManager.ActiveCollection(ChainType.Undetermined);
             // Each returned line is UID|gene name|orientation|theta. classifications.txt stores
             // the same fields separated by tabs.
-            List<string> temp = Utilities.OrientAndDivvyUp(pc, orientationRefence);
+            List<string> temp = Utilities.OrientAndDivvyUp(pc, orientationReference);
 
             fManager.OutputDirectory = fManager.PCInputDirectory;
 
@@ -995,15 +995,15 @@ namespace Cloanalyst
                 data.Add(column, new Dictionary<string, double>());
                 for(int row = 0; row < st.NRows; row++)
                 {
-                    double tempInt = double.NaN;
+                    double score = double.NaN;
                     // Cells that do not parse, including blanks, become NaN instead of aborting
                     // the read.
-                    if (!double.TryParse(st[column, row], out tempInt))
+                    if (!double.TryParse(st[column, row], out score))
                     {
-                        tempInt = double.NaN;
+                        score = double.NaN;
                     }
                     // Entries are keyed by the row label, so a repeated row UID makes Add throw.
-                    data[column].Add(st[allUID[0], row], tempInt);
+                    data[column].Add(st[allUID[0], row], score);
                 }
             }
 
@@ -1038,9 +1038,9 @@ namespace Cloanalyst
 
             PolymerCollection<CalriVan.DegNucEnc, byte> pc = new PolymerCollection<CalriVan.DegNucEnc, byte>(temp.Item1, temp.Item3);
             pc.Name = temp.Item2;
-            List<string> temp1 = pc.GetUIDs();
+            List<string> uids = pc.GetUIDs();
             Dictionary<string, string> UIDtoName = new Dictionary<string, string>();
-            foreach(string uid in temp1)
+            foreach(string uid in uids)
             {
                 // UIDs must have the form name|id, because the tree is built on ids and renamed
                 // back to names. A UID without '|' throws, and so does a repeated id.
@@ -1050,22 +1050,22 @@ namespace Cloanalyst
 
             // The result holds '$'-separated sections: the Newick tree, the compatibilities, and
             // optionally route traces.
-            string[] temp2 = GeneSegmentLibraryProvider.StructureVolumeAsymmetric(pc).Split('$');
+            string[] sections = GeneSegmentLibraryProvider.StructureVolumeAsymmetric(pc).Split('$');
 
             this.fManager.OutputDirectory = this.fManager.PCInputDirectory;
 
-            this.fManager.WriteText(pc.Name + "-Structure(UIDs).nwk", temp2[0], true);
-            this.fManager.WriteText(pc.Name + "-Compatibilities.txt", temp2[1], true);
-            if (temp2.Length > 2)
+            this.fManager.WriteText(pc.Name + "-Structure(UIDs).nwk", sections[0], true);
+            this.fManager.WriteText(pc.Name + "-Compatibilities.txt", sections[1], true);
+            if (sections.Length > 2)
             {
-                this.fManager.WriteText(pc.Name + "-RouteTraces.txt", temp2[2], true);
+                this.fManager.WriteText(pc.Name + "-RouteTraces.txt", sections[2], true);
             }
 
             // The tree is parsed from the id-labelled Newick, so the names file has the same
             // topology as the UIDs file.
-            Tree<bool> temp3 = new Tree<bool>(temp2[0]);
-            temp3.RenameNodes(UIDtoName);
-            this.fManager.WriteText(pc.Name + "-Structure(Names).nwk", temp3.GetDescriptor(), true);
+            Tree<bool> tree = new Tree<bool>(sections[0]);
+            tree.RenameNodes(UIDtoName);
+            this.fManager.WriteText(pc.Name + "-Structure(Names).nwk", tree.GetDescriptor(), true);
             this.fManager.ResetOutputDirectory("");
 
             mainTextBox.AppendText("Structure volume complete.\n");
@@ -1099,14 +1099,14 @@ namespace Cloanalyst
             // Holds estimated fractions per UID, region and R/S class. Each is multiplied by the
             // UID's total below to give an expected count.
             Dictionary<string, Dictionary<string, Dictionary<string, double>>> summaryAll = this.fManager.ReadEstimatedMutationsTable();
-            string[] selctionType = new string[] { "R", "S" };
+            string[] selectionTypes = new string[] { "R", "S" };
             // Enum.GetNames returns names in enum value order. The fixed header assumes the
             // remaining regions come out as FR1, FR2, FR3, CDR1, CDR2, so reordering VRGRegion
             // moves values under the wrong headings.
-            List<string> RSvalue = new List<string>(Enum.GetNames(typeof(VRGRegion)));
-            RSvalue.Remove("CDR3");
-            RSvalue.Remove("FR4");
-            RSvalue.Remove("Invalid");
+            List<string> regionNames = new List<string>(Enum.GetNames(typeof(VRGRegion)));
+            regionNames.Remove("CDR3");
+            regionNames.Remove("FR4");
+            regionNames.Remove("Invalid");
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("UID\tTotal\tFR1.R\tFR1.S\tFR2.R\tFR2.S\tFR3.R\tFR3.S\tCDR1.R\tCDR1.S\tCDR2.R\tCDR2.S\tCDR.R\tCDR.S\tFR.R\tFR.S\tchisquare");
             foreach (string UID in summaryCDRFRC.Keys)
@@ -1133,12 +1133,12 @@ namespace Cloanalyst
                         continue;
                     }
 
-                    foreach (string ch in RSvalue)
+                    foreach (string ch in regionNames)
                     {
                         // Whole sequence counts
                         if (summary[UID].ContainsKey(ch))
                         {
-                            foreach (string suffix in selctionType)
+                            foreach (string suffix in selectionTypes)
                             {
                                 if (summary[UID][ch].ContainsKey(suffix))
                                 {
@@ -1897,7 +1897,7 @@ namespace Cloanalyst
             DirectoryInfo baseDir = this.fManager.InputDirectory;
             List<string> folderList = new List<string>(Directory.EnumerateDirectories(baseDir.FullName));
 
-            PolymerCollection<CalriVan.DegNucEnc, byte> headerPC = new PolymerCollection<CalriVan.DegNucEnc, byte>();
+            PolymerCollection<CalriVan.DegNucEnc, byte> heavyPC = new PolymerCollection<CalriVan.DegNucEnc, byte>();
             PolymerCollection<CalriVan.DegNucEnc, byte> kappaPC = new PolymerCollection<CalriVan.DegNucEnc, byte>();
             PolymerCollection<CalriVan.DegNucEnc, byte> lambdaPC = new PolymerCollection<CalriVan.DegNucEnc, byte>();
 
@@ -1911,7 +1911,7 @@ namespace Cloanalyst
                 {
                     foreach (Polymer<CalriVan.DegNucEnc, byte> poly in new PolymerCollection<CalriVan.DegNucEnc, byte>(File.ReadAllText("HeavyChains.fasta"), SequenceFileFormat.FASTA))
                     {
-                        headerPC.AddMember(poly);
+                        heavyPC.AddMember(poly);
                     }
                 }
                 if (File.Exists("KappaChains.fasta"))
@@ -1932,7 +1932,7 @@ namespace Cloanalyst
                 // The collected files are rewritten after every folder, so the last write holds
                 // the sequences from all folders.
                 this.fManager.OutputDirectory = baseDir;
-                this.fManager.WritePolymerCollection(headerPC.ToString(SequenceFileFormat.FASTA), "CollectedHeavies.fasta");
+                this.fManager.WritePolymerCollection(heavyPC.ToString(SequenceFileFormat.FASTA), "CollectedHeavies.fasta");
                 this.fManager.WritePolymerCollection(kappaPC.ToString(SequenceFileFormat.FASTA), "CollectedKappas.fasta");
                 this.fManager.WritePolymerCollection(lambdaPC.ToString(SequenceFileFormat.FASTA), "CollectedLambdas.fasta");
             }
@@ -2000,14 +2000,14 @@ namespace Cloanalyst
             {
                 return;
             }
-            var temp = Utilities.AnnotateGeneSegments(pc);
+            var annotations = Utilities.AnnotateGeneSegments(pc);
             foreach (Polymer<CalriVan.DegNucEnc, byte> p in pc)
             {
                 // Cuts each sequence just before CDR3Start, so only the portion upstream of CDR3
                 // is aligned. Members of pc are changed in place, and every UID needs a CDR3Start
                 // entry.
-                int stp = temp[p.UID]["CDR3Start"];
-                p.Seq = p.Subsequence(0, stp);
+                int cdr3Start = annotations[p.UID]["CDR3Start"];
+                p.Seq = p.Subsequence(0, cdr3Start);
             }
             PolymerAlignment<CalriVan.DegNucEnc, byte> results = ClustalWrapper.RunClustalW(pc);
             // The aligned rows of the members, without the blank reference row.

@@ -316,8 +316,8 @@ namespace Cloanalyst
 
                 polymerCollection[ChainType.Heavy] = ActiveCollection(ChainType.Heavy);
 
-                // The values are reported as mean, max and min in that order (l[0], l[1], l[2]).
-                int[] l = Utilities.AnalyzeLengths(ActiveCollection(ChainType.Heavy));
+                // The values are reported as mean, max and min in that order (lengths[0], lengths[1], lengths[2]).
+                int[] lengths = Utilities.AnalyzeLengths(ActiveCollection(ChainType.Heavy));
 
                 // A single sequence reports only its length, taken from MaxLength. An empty
                 // collection still counts as a successful load and is only reported as empty.
@@ -329,9 +329,9 @@ namespace Cloanalyst
                 else if (ActiveCollection(ChainType.Heavy).Count > 1)
                 {
                     MainWindow.MTextBox.AppendText(string.Format("Loaded {0} sequences.\n", ActiveCollection(ChainType.Heavy).Count));
-                    MainWindow.MTextBox.AppendText("Mean length = " + l[0] + " nt\n");
-                    MainWindow.MTextBox.AppendText("Max length = " + l[1] + " nt\n");
-                    MainWindow.MTextBox.AppendText("Min length = " + l[2] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Mean length = " + lengths[0] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Max length = " + lengths[1] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Min length = " + lengths[2] + " nt\n");
                 }
                 else
                 {
@@ -356,7 +356,7 @@ namespace Cloanalyst
 
                 polymerCollection[ChainType.Kappa] = ActiveCollection(ChainType.Kappa);
 
-                int[] l = Utilities.AnalyzeLengths(ActiveCollection(ChainType.Kappa));
+                int[] lengths = Utilities.AnalyzeLengths(ActiveCollection(ChainType.Kappa));
 
                 if (ActiveCollection(ChainType.Kappa).Count == 1)
                 {
@@ -366,9 +366,9 @@ namespace Cloanalyst
                 else if (ActiveCollection(ChainType.Kappa).Count > 1)
                 {
                     MainWindow.MTextBox.AppendText(string.Format("Loaded {0} sequences.\n", ActiveCollection(ChainType.Kappa).Count));
-                    MainWindow.MTextBox.AppendText("Mean length = " + l[0] + " nt\n");
-                    MainWindow.MTextBox.AppendText("Max length = " + l[1] + " nt\n");
-                    MainWindow.MTextBox.AppendText("Min length = " + l[2] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Mean length = " + lengths[0] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Max length = " + lengths[1] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Min length = " + lengths[2] + " nt\n");
                 }
                 else
                 {
@@ -391,7 +391,7 @@ namespace Cloanalyst
 
                 polymerCollection[ChainType.Lambda] = ActiveCollection(ChainType.Lambda);
 
-                int[] l = Utilities.AnalyzeLengths(ActiveCollection(ChainType.Lambda));
+                int[] lengths = Utilities.AnalyzeLengths(ActiveCollection(ChainType.Lambda));
 
                 if (ActiveCollection(ChainType.Lambda).Count == 1)
                 {
@@ -401,9 +401,9 @@ namespace Cloanalyst
                 else if (ActiveCollection(ChainType.Lambda).Count > 1)
                 {
                     MainWindow.MTextBox.AppendText(string.Format("Loaded {0} sequences.\n", ActiveCollection(ChainType.Lambda).Count));
-                    MainWindow.MTextBox.AppendText("Mean length = " + l[0] + " nt\n");
-                    MainWindow.MTextBox.AppendText("Max length = " + l[1] + " nt\n");
-                    MainWindow.MTextBox.AppendText("Min length = " + l[2] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Mean length = " + lengths[0] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Max length = " + lengths[1] + " nt\n");
+                    MainWindow.MTextBox.AppendText("Min length = " + lengths[2] + " nt\n");
                 }
                 else
                 {
@@ -533,7 +533,7 @@ namespace Cloanalyst
             // here.
             polymerCollection[type] = ActiveCollection(type);
 
-            int[] l = Utilities.AnalyzeLengths(ActiveCollection(type));
+            int[] lengths = Utilities.AnalyzeLengths(ActiveCollection(type));
 
             if (ActiveCollection(type).Count == 1)
             {
@@ -543,9 +543,9 @@ namespace Cloanalyst
             else if (ActiveCollection(type).Count > 1)
             {
                 MainWindow.MTextBox.AppendText(string.Format("Loaded {0} sequences.\n", ActiveCollection(type).Count));
-                MainWindow.MTextBox.AppendText("Mean length = " + l[0] + " nt\n");
-                MainWindow.MTextBox.AppendText("Max length = " + l[1] + " nt\n");
-                MainWindow.MTextBox.AppendText("Min length = " + l[2] + " nt\n");
+                MainWindow.MTextBox.AppendText("Mean length = " + lengths[0] + " nt\n");
+                MainWindow.MTextBox.AppendText("Max length = " + lengths[1] + " nt\n");
+                MainWindow.MTextBox.AppendText("Min length = " + lengths[2] + " nt\n");
             }
             else
             {

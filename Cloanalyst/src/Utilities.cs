@@ -39,9 +39,9 @@ namespace Cloanalyst
             PolymerCollection<DegNucEnc, byte> pc = new PolymerCollection<DegNucEnc, byte>(st.Item1, SequenceFileFormat.FASTA);
             foreach (Polymer<DegNucEnc, byte> p in pc)
             {
-                List<byte> brown = p.Seq.ToList();
-                brown.AddRange(code);
-                p.Seq = brown.ToArray();
+                List<byte> extended = p.Seq.ToList();
+                extended.AddRange(code);
+                p.Seq = extended.ToArray();
             }
             // Output is pointed at the input directory, so the appended file is written next to
             // the source.
@@ -139,8 +139,8 @@ namespace Cloanalyst
             // so the list must be a separate copy. A sequence with several ambiguous bases reaches
             // RemoveMember more than once.
             foreach (string name in sequences.GetUIDs())
-                foreach (byte codon in sequences[name].Seq)
-                    if (DegNucEnc.Degeneracy[codon] != 1)
+                foreach (byte nucleotide in sequences[name].Seq)
+                    if (DegNucEnc.Degeneracy[nucleotide] != 1)
                         sequences.RemoveMember(name);
             int populationafter = sequences.Count;
             File.WriteAllText(parentdir + "\\" + sequences.Name + "-purified.fasta", sequences.ToString(SequenceFileFormat.FASTA));
@@ -159,8 +159,8 @@ namespace Cloanalyst
             foreach (string name in pc.GetUIDs())
             {
                 bool clean = true;
-                foreach (byte codon in pc[name].Seq)
-                    if (DegNucEnc.Degeneracy[codon] != 1)
+                foreach (byte nucleotide in pc[name].Seq)
+                    if (DegNucEnc.Degeneracy[nucleotide] != 1)
                         clean = false;
                 result.Add(name, clean);
             }
