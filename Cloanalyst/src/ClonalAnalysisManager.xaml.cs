@@ -121,8 +121,7 @@ namespace Cloanalyst
             PropertyChangedEventHandler handler = this.PropertyChanged;
             if (handler != null)
             {
-                PropertyChangedEventArgs e = new PropertyChangedEventArgs(propertyName);
-                handler(this, e);
+                handler(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
@@ -540,7 +539,7 @@ namespace Cloanalyst
                     List<byte> tempSeq = new List<byte>();
                     foreach (byte v in vrg.Seq)
                     {
-                        if (v < (byte) 16){
+                        if (v < 16){
                             tempSeq.Add(v);
                         }
                     }

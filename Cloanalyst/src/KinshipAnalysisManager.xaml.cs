@@ -728,8 +728,7 @@ namespace Cloanalyst
 
             fManager.OutputDirectory = Directory.GetParent(fileDialog.FileName);
             string cloneDirectory = Path.Combine(fManager.OutputDirectory.FullName, "Partition");
-            string of = GetAllMutations(cloneDirectory);
-            ProcessMutationData(of);
+            ProcessMutationData(GetAllMutations(cloneDirectory));
             MainWindow.WriteTextToTextBox("Mutation Analysis complete.\n");
         }
 
@@ -1526,8 +1525,7 @@ namespace Cloanalyst
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null)
             {
-                var e = new System.ComponentModel.PropertyChangedEventArgs(propertyName);
-                handler(this, e);
+                handler(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
             }
         }
 

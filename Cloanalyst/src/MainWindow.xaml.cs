@@ -278,8 +278,7 @@ namespace Cloanalyst
                 return;
             }
 
-            string output = result.ToString(ff);
-            System.IO.File.WriteAllText(sfd.FileName, output);
+            System.IO.File.WriteAllText(sfd.FileName, result.ToString(ff));
 
             if (notFound.Count > 0)
             {
@@ -1346,11 +1345,10 @@ namespace Cloanalyst
         {
             // Copying the handler first means an unsubscribe between the null check and the call
             // cannot cause a NullReferenceException.
-            ComponentModel.PropertyChangedEventHandler temp = this.PropertyChanged;
-            if (temp != null)
+            ComponentModel.PropertyChangedEventHandler handler = this.PropertyChanged;
+            if (handler != null)
             {
-                ComponentModel.PropertyChangedEventArgs temp2 = new ComponentModel.PropertyChangedEventArgs(propertyName);
-                temp(this, temp2);
+                handler(this, new ComponentModel.PropertyChangedEventArgs(propertyName));
             }
         }
 
