@@ -331,11 +331,11 @@ namespace Cloanalyst
                 }
 
                 // The additive consensus of the alignment serves as the starting UCA.
-                Polymer<PMFEnc, double[]> md = new AlignmentAnalyst<DegNucEnc, byte>(new DegNucPMFKernel(0.001, 0.1, new KimuraEvolutionModel(0.2, new double[] { 2.0 }))).GetAdditiveConsensus(aln);
+                Polymer<PMFEnc, double[]> consensus = new AlignmentAnalyst<DegNucEnc, byte>(new DegNucPMFKernel(0.001, 0.1, new KimuraEvolutionModel(0.2, new double[] { 2.0 }))).GetAdditiveConsensus(aln);
                 // This UID must match the name passed to Reroot below.
-                md.UID = "UCA";
+                consensus.UID = "UCA";
                 // Identity map because the consensus spans every alignment column.
-                aln.SetReference(md, PolymerAlignment.MakeIdentityMap(aln.Length));
+                aln.SetReference(consensus, PolymerAlignment.MakeIdentityMap(aln.Length));
                 //Compute a tree rooted at the consensus UCA.
                 string alignedSequenceString = aln.ToString(SequenceFileFormat.FASTA);
 

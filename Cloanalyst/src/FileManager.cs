@@ -752,15 +752,15 @@ namespace Cloanalyst
         }
         public void WriteUCAComparisons(Dictionary<string, double[]> comparisons)
         {
-            StringBuilder ST = new StringBuilder();
-            ST.AppendLine("Clone 1\tClone 2\tAlignmentScore.H\tAlignmentScore.L");
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("Clone 1\tClone 2\tAlignmentScore.H\tAlignmentScore.L");
             foreach (string key in comparisons.Keys)
             {
                 // Per the header, index 0 is the heavy-chain score and index 1 the light-chain
                 // score. An array shorter than two throws.
-                ST.AppendLine(key + '\t' + comparisons[key][0] + '\t' + comparisons[key][1]);
+                sb.AppendLine(key + '\t' + comparisons[key][0] + '\t' + comparisons[key][1]);
             }
-            File.WriteAllText(ucaComparisonsFilename, ST.ToString());
+            File.WriteAllText(ucaComparisonsFilename, sb.ToString());
         }
         public string[] GetDirectories(string basePath = "")
         {

@@ -766,7 +766,7 @@ namespace Cloanalyst
                 {
                     if (alternate == seed)
                         continue;
-                    double s1, s2, mine;
+                    double s1, s2, crosssim;
                     double maxintercrosssim = double.MinValue;
                     globalseperation = double.MaxValue;
                     minseperation = double.MaxValue;
@@ -784,8 +784,8 @@ namespace Cloanalyst
                             if (s1 < globalseperation)
                                 globalseperation = s1;
                             foreach (string discovered in s2names)
-                                if ((mine = sim(unknown, discovered)) > maxintercrosssim)
-                                    maxintercrosssim = mine;
+                                if ((crosssim = sim(unknown, discovered)) > maxintercrosssim)
+                                    maxintercrosssim = crosssim;
                         }
                         else
                         {
@@ -793,8 +793,8 @@ namespace Cloanalyst
                             if (s2 < minseperation)
                                 minseperation = s2;
                             foreach (string discovered in s1names)
-                                if ((mine = sim(unknown, discovered)) > maxintercrosssim)
-                                    maxintercrosssim = mine;
+                                if ((crosssim = sim(unknown, discovered)) > maxintercrosssim)
+                                    maxintercrosssim = crosssim;
                         }
                     }
                     // maxcrosssim is kept across all seed/alternate pairs, so results are
