@@ -121,8 +121,7 @@ namespace Cloanalyst
             PropertyChangedEventHandler handler = this.PropertyChanged;
             if (handler != null)
             {
-                PropertyChangedEventArgs e = new PropertyChangedEventArgs(propertyName);
-                handler(this, e);
+                handler(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
@@ -332,11 +331,11 @@ namespace Cloanalyst
                 }
 
                 // The additive consensus of the alignment serves as the starting UCA.
-                Polymer<PMFEnc, double[]> md = new AlignmentAnalyst<DegNucEnc, byte>(new DegNucPMFKernel(0.001, 0.1, new KimuraEvolutionModel(0.2, new double[] { 2.0 }))).GetAdditiveConsensus(aln);
+                Polymer<PMFEnc, double[]> consensus = new AlignmentAnalyst<DegNucEnc, byte>(new DegNucPMFKernel(0.001, 0.1, new KimuraEvolutionModel(0.2, new double[] { 2.0 }))).GetAdditiveConsensus(aln);
                 // This UID must match the name passed to Reroot below.
-                md.UID = "UCA";
+                consensus.UID = "UCA";
                 // Identity map because the consensus spans every alignment column.
-                aln.SetReference(md, PolymerAlignment.MakeIdentityMap(aln.Length));
+                aln.SetReference(consensus, PolymerAlignment.MakeIdentityMap(aln.Length));
                 //Compute a tree rooted at the consensus UCA.
                 string alignedSequenceString = aln.ToString(SequenceFileFormat.FASTA);
 
@@ -493,9 +492,9 @@ namespace Cloanalyst
                                 // mutability times substitution probability.
                                 char origNuc = symbols[j + l];
                                 byte origByte = enc.FromChar(symbols[j + l]);
-                                byte prob = GeneReplicator.Mutate(origByte, st);
+                                byte mutatedByte = GeneReplicator.Mutate(origByte, st);
                                 double substProb = GeneReplicator.SpectrumDistribution[motif][st];
-                                testCodon[l] = enc.ToChar(prob);
+                                testCodon[l] = enc.ToChar(mutatedByte);
 
                                 string testAA = Translator.Translate(testCodon.ToString());
                                 if (currentAA == testAA) // synonymous
@@ -540,7 +539,7 @@ namespace Cloanalyst
                     List<byte> tempSeq = new List<byte>();
                     foreach (byte v in vrg.Seq)
                     {
-                        if (v < (byte) 16){
+                        if (v < 16){
                             tempSeq.Add(v);
                         }
                     }
@@ -588,9 +587,9 @@ namespace Cloanalyst
                             // Kept so the codon can be restored after each substitution and the
                             // next one starts from the original.
                             char origNuc = enc.ToChar(vrg.Seq[j + l]);
-                            byte prob = GeneReplicator.Mutate(vrg.Seq[j + l], st);
+                            byte mutatedByte = GeneReplicator.Mutate(vrg.Seq[j + l], st);
                             double substProb = GeneReplicator.SpectrumDistribution[motif][st];
-                            testCodon[l] = enc.ToChar(prob);
+                            testCodon[l] = enc.ToChar(mutatedByte);
 
                             string testAA = Translator.Translate(testCodon.ToString());
                             if (currentAA == testAA) // synonymous

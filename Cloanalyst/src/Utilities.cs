@@ -39,9 +39,9 @@ namespace Cloanalyst
             PolymerCollection<DegNucEnc, byte> pc = new PolymerCollection<DegNucEnc, byte>(st.Item1, SequenceFileFormat.FASTA);
             foreach (Polymer<DegNucEnc, byte> p in pc)
             {
-                List<byte> brown = p.Seq.ToList();
-                brown.AddRange(code);
-                p.Seq = brown.ToArray();
+                List<byte> extended = p.Seq.ToList();
+                extended.AddRange(code);
+                p.Seq = extended.ToArray();
             }
             // Output is pointed at the input directory, so the appended file is written next to
             // the source.
@@ -139,8 +139,8 @@ namespace Cloanalyst
             // so the list must be a separate copy. A sequence with several ambiguous bases reaches
             // RemoveMember more than once.
             foreach (string name in sequences.GetUIDs())
-                foreach (byte codon in sequences[name].Seq)
-                    if (DegNucEnc.Degeneracy[codon] != 1)
+                foreach (byte nucleotide in sequences[name].Seq)
+                    if (DegNucEnc.Degeneracy[nucleotide] != 1)
                         sequences.RemoveMember(name);
             int populationafter = sequences.Count;
             File.WriteAllText(parentdir + "\\" + sequences.Name + "-purified.fasta", sequences.ToString(SequenceFileFormat.FASTA));
@@ -159,8 +159,8 @@ namespace Cloanalyst
             foreach (string name in pc.GetUIDs())
             {
                 bool clean = true;
-                foreach (byte codon in pc[name].Seq)
-                    if (DegNucEnc.Degeneracy[codon] != 1)
+                foreach (byte nucleotide in pc[name].Seq)
+                    if (DegNucEnc.Degeneracy[nucleotide] != 1)
                         clean = false;
                 result.Add(name, clean);
             }
@@ -766,7 +766,7 @@ namespace Cloanalyst
                 {
                     if (alternate == seed)
                         continue;
-                    double s1, s2, mine;
+                    double s1, s2, crosssim;
                     double maxintercrosssim = double.MinValue;
                     globalseperation = double.MaxValue;
                     minseperation = double.MaxValue;
@@ -784,8 +784,8 @@ namespace Cloanalyst
                             if (s1 < globalseperation)
                                 globalseperation = s1;
                             foreach (string discovered in s2names)
-                                if ((mine = sim(unknown, discovered)) > maxintercrosssim)
-                                    maxintercrosssim = mine;
+                                if ((crosssim = sim(unknown, discovered)) > maxintercrosssim)
+                                    maxintercrosssim = crosssim;
                         }
                         else
                         {
@@ -793,8 +793,8 @@ namespace Cloanalyst
                             if (s2 < minseperation)
                                 minseperation = s2;
                             foreach (string discovered in s1names)
-                                if ((mine = sim(unknown, discovered)) > maxintercrosssim)
-                                    maxintercrosssim = mine;
+                                if ((crosssim = sim(unknown, discovered)) > maxintercrosssim)
+                                    maxintercrosssim = crosssim;
                         }
                     }
                     // maxcrosssim is kept across all seed/alternate pairs, so results are
