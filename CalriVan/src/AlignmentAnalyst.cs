@@ -107,7 +107,7 @@ namespace CalriVan
                 alignment.AddMember(p);
                 alignment.Map.Add(p.UID, PolymerAlignment.MakeIdentityMap(p.Seq.Length));
 
-                alignment.Reference.Seq = encoder.ToPMFs((T[])p.Seq);
+                alignment.Reference.Seq = encoder.ToPMFs(p.Seq);
                 // The reference map must exist before any later call, because GetAdditiveConsensus
                 // and SetReference read Map["Reference"].
                 alignment.Map["Reference"] = PolymerAlignment.MakeIdentityMap(p.Seq.Length);
@@ -170,7 +170,7 @@ namespace CalriVan
         public Polymer<PMFEnc, double[]> GetAdditiveConsensus(PolymerAlignment<U, T> a)
         {
 
-            Polymer<PMFEnc, double[]> pol = new Polymer<PMFEnc, double[]> ("Consensus", (string)null, (string)null, -33);
+            Polymer<PMFEnc, double[]> pol = new Polymer<PMFEnc, double[]> ("Consensus", (string)null, null, -33);
             int length = 0;
             // An empty reference map means no reference has been set yet; a blank reference of
             // full alignment length is installed so that every column counts as a consensus
@@ -178,7 +178,7 @@ namespace CalriVan
             if (a.Map["Reference"].Length == 0)
             {
                 length = a.Length;
-                a.SetReference(new Polymer<PMFEnc, double[]>("Reference", new double[length][], (string)null, -33), PolymerAlignment.MakeIdentityMap(length));
+                a.SetReference(new Polymer<PMFEnc, double[]>("Reference", new double[length][], null, -33), PolymerAlignment.MakeIdentityMap(length));
             }
             else
             {

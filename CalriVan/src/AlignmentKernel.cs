@@ -141,7 +141,7 @@ namespace CalriVan
             set
             {
                 openGapProbability = value;
-                openGapScore = (double)Math.Log(openGapProbability);
+                openGapScore = Math.Log(openGapProbability);
             }
         }
 
@@ -154,7 +154,7 @@ namespace CalriVan
             set
             {
                 continueGapProbability = value;
-                continueGapScore = (double)Math.Log(continueGapProbability);
+                continueGapScore = Math.Log(continueGapProbability);
             }
         }
 
@@ -906,7 +906,7 @@ namespace CalriVan
                     {
                         model.Time = time;
                         mutationProbability = 1.0 - model.TransitionProbability(0, 0);
-                        mutationCost = (double)Math.Log(mutationProbability);
+                        mutationCost = Math.Log(mutationProbability);
                         computeLogProbability();
                     }
                 }
@@ -957,7 +957,7 @@ namespace CalriVan
         public LikelihoodDegNucKernel(double openGapProb, double continueGapProb, double mutationProbability) : base(openGapProb, continueGapProb)
         {
             this.mutationProbability = mutationProbability;
-            this.mutationCost = (double)Math.Log(mutationProbability);
+            this.mutationCost = Math.Log(mutationProbability);
         }
 
         /// <summary>
@@ -967,7 +967,7 @@ namespace CalriVan
         public LikelihoodDegNucKernel(double openGapProb, double continueGapProb, double mutationProbability, Polymer<PMFEnc, double[]> query, Polymer<DegNucEnc, byte> reference) : base(openGapProb, continueGapProb)
         {
             this.mutationProbability = mutationProbability;
-            this.mutationCost = (double)Math.Log(mutationProbability);
+            this.mutationCost = Math.Log(mutationProbability);
             this.polymer0 = query;
             this.polymer1 = reference;
             makeLogLikelihood();
@@ -1006,12 +1006,12 @@ namespace CalriVan
                     }
                     deletion *= mutationProbability * openGapProbability;
 
-                    loglikelihood[i][j] = (double)Math.Log(sum + deletion);
+                    loglikelihood[i][j] = Math.Log(sum + deletion);
                 }
 
                 // Slot 16 holds only the log gap probability of the query position. It is minus
                 // infinity when that probability is 0.
-                loglikelihood[i][16] = (double)Math.Log(polymer0.Seq[i][4]);
+                loglikelihood[i][16] = Math.Log(polymer0.Seq[i][4]);
             }
         }
 
@@ -1146,7 +1146,7 @@ namespace CalriVan
             {
                 nSum += polymer0.Seq[posIn0][i];
             }
-            return (double)Math.Log(polymer0.Seq[posIn0][4] + nSum * openGapProbability * mutationProbability);
+            return Math.Log(polymer0.Seq[posIn0][4] + nSum * openGapProbability * mutationProbability);
         }
 
         public override double ContinueGapScore0(int posIn0, int posIn1)
@@ -1167,7 +1167,7 @@ namespace CalriVan
             {
                 nSum += polymer0.Seq[posIn0][i];
             }
-            return (double)Math.Log(polymer0.Seq[posIn0][4] + nSum * continueGapProbability / 4);
+            return Math.Log(polymer0.Seq[posIn0][4] + nSum * continueGapProbability / 4);
         }
 
         public override void ComputeIndelBaseProbability(int sequenceNumber)
@@ -1205,13 +1205,13 @@ namespace CalriVan
         public LikelihoodPureNucKernel(double openGapProb, double continueGapProb, double mutationProbability) : base(openGapProb, continueGapProb)
         {
             this.mutationProbability = mutationProbability;
-            this.mutationCost = (double)Math.Log(mutationProbability);
+            this.mutationCost = Math.Log(mutationProbability);
         }
 
         public LikelihoodPureNucKernel(double openGapProb, double continueGapProb, double mutationProbability, Polymer<PMFEnc, double[]> query, Polymer<PureNucEnc, byte> reference) : base(openGapProb, continueGapProb)
         {
             this.mutationProbability = mutationProbability;
-            this.mutationCost = (double)Math.Log(mutationProbability);
+            this.mutationCost = Math.Log(mutationProbability);
             this.polymer0 = query;
             this.polymer1 = reference;
             makeLogLikelihood();
@@ -1228,7 +1228,7 @@ namespace CalriVan
             for (int i = 0; i < polymer0.Seq.Length; i++)
             {
                 loglikelihood[i] = new double[6];
-                for (byte j = 0; j < (byte)5; j++)
+                for (byte j = 0; j < 5; j++)
                 {
                     pmf = pne.ToPMF(j);
 
@@ -1241,10 +1241,10 @@ namespace CalriVan
                             sum += pmf[k] * polymer0.Seq[i][k];
                         }
                     }
-                    loglikelihood[i][j] = (double)Math.Log(sum);
+                    loglikelihood[i][j] = Math.Log(sum);
                 }
                 // Slot 5 holds the log of the query position's gap probability.
-                loglikelihood[i][5] = (double)Math.Log(polymer0.Seq[i][4]);
+                loglikelihood[i][5] = Math.Log(polymer0.Seq[i][4]);
             }
         }
 
@@ -1352,7 +1352,7 @@ namespace CalriVan
             {
                 nSum += polymer0.Seq[posIn0][i];
             }
-            return (double)Math.Log(polymer0.Seq[posIn0][4] + nSum * openGapProbability * mutationProbability);
+            return Math.Log(polymer0.Seq[posIn0][4] + nSum * openGapProbability * mutationProbability);
         }
 
         public override double ContinueGapScore0(int posIn0, int posIn1)
@@ -1370,7 +1370,7 @@ namespace CalriVan
                 nSum += polymer0.Seq[posIn0][i];
             }
 
-            return (double)Math.Log(polymer0.Seq[posIn0][4] + nSum * continueGapProbability / 4);
+            return Math.Log(polymer0.Seq[posIn0][4] + nSum * continueGapProbability / 4);
         }
 
         public override void ComputeIndelBaseProbability(int sequenceNumber)

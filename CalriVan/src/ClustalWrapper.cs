@@ -63,7 +63,7 @@ namespace CalriVan
 				pa = new PolymerAlignment<DegNucEnc, byte>(res, gaps);
 				// A blank reference spanning every column is set so that later consensus and
 				// reference lookups find a map.
-				pa.SetReference(new Polymer<PMFEnc, double[]> ("Reference", new double[refLength][], (string)null, -33), PolymerAlignment.MakeIdentityMap(refLength));
+				pa.SetReference(new Polymer<PMFEnc, double[]> ("Reference", new double[refLength][], null, -33), PolymerAlignment.MakeIdentityMap(refLength));
 			}
 			catch (Exception e)
 			{

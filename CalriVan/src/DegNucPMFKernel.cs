@@ -30,7 +30,7 @@ namespace CalriVan
                         // Expected probability of the observed pairing, summed over both base
                         // distributions and weighted by the model's transition probability from j
                         // to i.
-                        expectation += p0[i] * polymer1.Seq[posIn1][j] * model.TransitionProbability((Byte)j, (Byte)i);
+                        expectation += p0[i] * polymer1.Seq[posIn1][j] * model.TransitionProbability(j, i);
                     }
                 }
             }

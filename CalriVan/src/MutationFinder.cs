@@ -35,7 +35,7 @@ namespace CalriVan
                 // substitution.
                 if(Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols && Map[p][1] > -1 && pair.Polymer1.Seq[Map[p][1]] != DegNucEnc.NSymbols)
                 {
-                    if (!DegNucEnc.AreConsistent((byte)(pair.Polymer0.Seq[Map[p][0]]), (byte)(pair.Polymer1.Seq[Map[p][1]]))) 
+                    if (!DegNucEnc.AreConsistent(pair.Polymer0.Seq[Map[p][0]], pair.Polymer1.Seq[Map[p][1]])) 
                     {
                         // Codon index in polymer 0 coordinates. For example, readingFrame 1 and
                         // index 7 give codon 2, whose first base b is 7.
@@ -159,7 +159,7 @@ namespace CalriVan
 
                 if (Map[p][0] > -1 && pair.Polymer0.Seq[Map[p][0]] != DegNucEnc.NSymbols && Map[p][1] > -1 && pair.Polymer1.Seq[Map[p][1]] != DegNucEnc.NSymbols)
                 {
-                    if (!DegNucEnc.AreConsistent((byte)(pair.Polymer0.Seq[Map[p][0]]), (byte)(pair.Polymer1.Seq[Map[p][1]])))
+                    if (!DegNucEnc.AreConsistent(pair.Polymer0.Seq[Map[p][0]], pair.Polymer1.Seq[Map[p][1]]))
                     {
                         // For example, readingFrame 1 and index 7 give codon 2, whose first base b
                         // is 7.

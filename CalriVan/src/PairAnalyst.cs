@@ -194,7 +194,7 @@ namespace CalriVan
         public static Double EstimateKimuraTime(PolymerPair<DegNucEnc, Byte, PMFEnc, Double[]> pair)
         {
             Double time;
-            Double[] fluxes = PairAnalyst.TotalFluxes((PolymerPair<DegNucEnc, Byte, PMFEnc, Double[]>)pair);
+            Double[] fluxes = PairAnalyst.TotalFluxes(pair);
             Double length = fluxes.Sum();
             // With no differences and no gaps the log formula would give 0, so a small positive
             // time, 0.5 per column, is returned instead.

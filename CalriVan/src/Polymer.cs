@@ -198,7 +198,7 @@ namespace CalriVan
             {
                // Example with offset -33: character '5' (53) becomes 20. The cast to byte keeps
                // only the low 8 bits of the sum.
-               temp[i] = (byte)((int)qualityString[i] + offset);
+               temp[i] = (byte)(qualityString[i] + offset);
             }
             return temp;
         }

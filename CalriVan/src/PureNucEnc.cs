@@ -122,7 +122,7 @@ namespace CalriVan
 
         public override char InvalidCharacter { get { return invalidCharacter; } }
 
-        public override byte InvalidValue { get { return (byte)invalidValue; } }
+        public override byte InvalidValue { get { return invalidValue; } }
 
         /// <summary>
         /// Any value past the gap returns size, which equals the invalid value.

@@ -67,7 +67,7 @@ namespace CalriVan
                             for (int i = 0; i < line.Length; i++)
                             {
                                 tmpQual[i] = 
-                                    (byte)((int)(line[i] + offset));
+                                    (byte)(line[i] + offset);
                             }
                             state = FastqReaderState.Waiting;
                             // For a repeated UID the first record is kept. Records whose sequence

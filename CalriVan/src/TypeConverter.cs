@@ -172,7 +172,7 @@ namespace CalriVan
 				ByteBits bits = new ByteBits(b);
 				for (byte i = 0; i < 4; ++i)
 				{
-					rtnVal[i] = bits[i] ? one / (double)deg : err / (4 - deg);
+					rtnVal[i] = bits[i] ? one / deg : err / (4 - deg);
 				}
 			}
 			return rtnVal;
@@ -234,7 +234,7 @@ namespace CalriVan
 			{
 				// Without quality scores the PMFs come from the degenerate codes alone, and a -33
 				// offset is passed.
-				return new Polymer<PMFEnc, double[]>(p.UID, ToPMFs(p.Seq), (string)null, -33);
+				return new Polymer<PMFEnc, double[]>(p.UID, ToPMFs(p.Seq), null, -33);
 			}
 		}
 
