@@ -650,28 +650,28 @@ namespace CalriVan
 		public override double OpenGapScore0(int posIn0, int posIn1)
         {
             // A gap against symbol code 16 costs nothing.
-            if (polymer1.Seq[posIn1] == 16) return 0;
+            if (polymer1.Seq[posIn1] == DegNucEnc.NSymbols) return 0;
 
             return LogPrior1 + (openGapScore + Math.Log(1 - Math.Exp(-model.Time * mutationRate[posIn1])));
         }
 
         public override double OpenGapScore1(int posIn0, int posIn1)
         {
-            if (polymer0.Seq[posIn0] == 16) return 0;
+            if (polymer0.Seq[posIn0] == DegNucEnc.NSymbols) return 0;
 
             return logPrior0 + (openGapScore + Math.Log(1 - Math.Exp(-model.Time * mutationRate[posIn1])));
         }
 
         public override double ContinueGapScore0(int posIn0, int posIn1)
         {
-            if (polymer1.Seq[posIn1] == 16) return 0;
+            if (polymer1.Seq[posIn1] == DegNucEnc.NSymbols) return 0;
 
             return continueGapScore + logPrior1;
         }
 
         public override double ContinueGapScore1(int posIn0, int posIn1)
         {
-            if (polymer0.Seq[posIn0] == 16) return 0;
+            if (polymer0.Seq[posIn0] == DegNucEnc.NSymbols) return 0;
 
             return continueGapScore + logPrior0;
         }
@@ -803,28 +803,28 @@ namespace CalriVan
 		
 		public override double OpenGapScore0(int posIn0, int posIn1)
         {
-            if (polymer1.Seq[posIn1] == 16) return 0;
+            if (polymer1.Seq[posIn1] == DegNucEnc.NSymbols) return 0;
 
             return LogPrior1 + openGapScore + mutationCost;
         }
 
         public override double OpenGapScore1(int posIn0, int posIn1)
         {
-            if (polymer0.Seq[posIn0] == 16) return 0;
+            if (polymer0.Seq[posIn0] == DegNucEnc.NSymbols) return 0;
 
             return logPrior0 + openGapScore + mutationCost;
         }
 
         public override double ContinueGapScore0(int posIn0, int posIn1)
         {
-            if (polymer1.Seq[posIn1] == 16) return 0;
+            if (polymer1.Seq[posIn1] == DegNucEnc.NSymbols) return 0;
 
             return continueGapScore + logPrior1;
         }
 
         public override double ContinueGapScore1(int posIn0, int posIn1)
         {
-            if (polymer0.Seq[posIn0] == 16) return 0;
+            if (polymer0.Seq[posIn0] == DegNucEnc.NSymbols) return 0;
 
             return continueGapScore + logPrior0;
         }
@@ -984,7 +984,7 @@ namespace CalriVan
             for (int i = 0; i < polymer0.Seq.Length; i++)
             {
                 loglikelihood[i] = new double[17];
-                for (byte j = 0; j < 16; j++)
+                for (byte j = 0; j < DegNucEnc.NSymbols; j++)
                 {
                     pmf = dne.ToPMF(j);
 
@@ -1011,7 +1011,7 @@ namespace CalriVan
 
                 // Slot 16 holds only the log gap probability of the query position. It is minus
                 // infinity when that probability is 0.
-                loglikelihood[i][16] = Math.Log(polymer0.Seq[i][4]);
+                loglikelihood[i][DegNucEnc.NSymbols] = Math.Log(polymer0.Seq[i][4]);
             }
         }
 
@@ -1129,7 +1129,7 @@ namespace CalriVan
 
         public override double OpenGapScore0(int posIn0, int posIn1)
         {
-            if (polymer1.Seq[posIn1] == 16) return 0;
+            if (polymer1.Seq[posIn1] == DegNucEnc.NSymbols) return 0;
 
             return LogPrior1 + openGapScore + mutationCost;
         }
@@ -1151,7 +1151,7 @@ namespace CalriVan
 
         public override double ContinueGapScore0(int posIn0, int posIn1)
         {
-            if (polymer1.Seq[posIn1] == 16) return 0;
+            if (polymer1.Seq[posIn1] == DegNucEnc.NSymbols) return 0;
 
             return LogPrior1 + continueGapScore;
         }

@@ -47,7 +47,7 @@ namespace CalriVan
         public override Double OpenGapScore1(Int32 posIn0, Int32 posIn1)
         {
             // Byte 16 is returned as zero cost, which skips the penalty for those positions.
-            if (polymer0.Seq[posIn0] == (Byte)16)
+            if (polymer0.Seq[posIn0] == DegNucEnc.NSymbols)
                 return 0;
             return logPrior0 + this.openGapScore + this.mutationCost;
         }
@@ -59,7 +59,7 @@ namespace CalriVan
 
         public override Double ContinueGapScore1(Int32 posIn0, Int32 posIn1)
         {
-            if (polymer0.Seq[posIn0] == (Byte)16)
+            if (polymer0.Seq[posIn0] == DegNucEnc.NSymbols)
                 return 0;
             return this.continueGapScore + logPrior0;
         }

@@ -130,7 +130,7 @@ namespace CalriVan
             {
                 // Only residue columns are written here. Gap columns would point at a neighbouring
                 // residue and overwrite its entry.
-                if (this.IsGap(0, i) == 0)
+                if (this.IsGap(0, i) == GapType.None)
                 {
                     inverseMap[0][this.map[0][i]] = i;
                 }
@@ -150,7 +150,7 @@ namespace CalriVan
             //create inverse map for aligned portions
             for (int i = 0; i < this.length; i++)
             {
-                if (this.IsGap(1, i) == 0)
+                if (this.IsGap(1, i) == GapType.None)
                 {
                     inverseMap[1][this.map[1][i]] = i;
                 }

@@ -23,7 +23,7 @@ namespace CalriVan
 			// nucleotide is considered.
 			if (pmf[4] > 0.5)
 			{
-				return 16;
+				return DegNucEnc.NSymbols;
 			}
 			// A flat PMF becomes 15, all four bits set; this also covers a PMF that is all gap
 			// mass below the earlier cutoff.
@@ -113,7 +113,7 @@ namespace CalriVan
 			int i;
 			for (i = 0; i < bytes.Length; ++i)
 			{
-				if (bytes[i] != 16)
+				if (bytes[i] != DegNucEnc.NSymbols)
 				{
 					break;
 				}
@@ -125,7 +125,7 @@ namespace CalriVan
 			// then flat.
 			for (i = bytes.Length - 1; i > firstNonGapNuc; --i)
 			{
-				if (bytes[i] != 16)
+				if (bytes[i] != DegNucEnc.NSymbols)
 				{
 					break;
 				}
@@ -135,7 +135,7 @@ namespace CalriVan
 			int lastNonGapNuc = i + 1;
 			for (i = firstNonGapNuc; i < lastNonGapNuc; ++i)
 			{
-				if (bytes[i] == 16)
+				if (bytes[i] == DegNucEnc.NSymbols)
 				{
 					rtnVal[i] = new double[] { 0.0, 0.0, 0.0, 0.0, 1.0 };
 				}
@@ -149,7 +149,7 @@ namespace CalriVan
 
 		public static double[] ToPMF(byte b, byte q)
 		{
-			if (b > 16)
+			if (b > DegNucEnc.NSymbols)
 				throw new ArgumentException(b + " is not a valid nucleotide byte code.");
 
 			// Phred conversion: q = 20 gives err 0.01, so each called base gets 0.99 / deg.
@@ -192,7 +192,7 @@ namespace CalriVan
 			int i;
 			for (i = 0; i < bytes.Length; ++i)
 			{
-				if (bytes[i] != 16)
+				if (bytes[i] != DegNucEnc.NSymbols)
 				{
 					break;
 				}
@@ -202,7 +202,7 @@ namespace CalriVan
 			int firstNonGapNuc = i;
 			for (i = bytes.Length - 1; i > firstNonGapNuc; --i)
 			{
-				if (bytes[i] != 16)
+				if (bytes[i] != DegNucEnc.NSymbols)
 				{
 					break;
 				}
@@ -212,7 +212,7 @@ namespace CalriVan
 			int lastNonGapNuc = i + 1;
 			for (i = firstNonGapNuc; i < lastNonGapNuc; ++i)
 			{
-				if (bytes[i] == 16)
+				if (bytes[i] == DegNucEnc.NSymbols)
 				{
 					rtnVal[i] = new double[] { 0.0, 0.0, 0.0, 0.0, 1.0 };
 				}
