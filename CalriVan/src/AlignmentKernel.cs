@@ -1025,8 +1025,7 @@ namespace CalriVan
         {
             // The score is read straight from the table, so polymer1 symbols must be codes 0 to
             // 16. No logPrior1 is added, unlike the sequence kernels.
-            double score = loglikelihood[posInQuery][polymer1.Seq[posInReference]];
-            return score;
+            return loglikelihood[posInQuery][polymer1.Seq[posInReference]];
         }
 
         /// <summary>
@@ -1256,8 +1255,7 @@ namespace CalriVan
         /// <returns></returns>
         public override double ComparisonScore(int posInQuery, int posInReference)
         {
-            double score = loglikelihood[posInQuery][polymer1.Seq[posInReference]];
-            return score;
+            return loglikelihood[posInQuery][polymer1.Seq[posInReference]];
         }
 
         /// <summary>

@@ -814,8 +814,7 @@ namespace CalriVan
             {
                 Polymer<U, T> poly = kvp.Value;
                 sb.AppendLine(">" + poly.UID);
-                string unaligned = AlignedMemberAsString(kvp.Key);
-                sb.AppendLine(unaligned);
+                sb.AppendLine(AlignedMemberAsString(kvp.Key));
             }
             return sb.ToString();
         }

@@ -511,8 +511,7 @@ namespace CalriVan
                 // Before MoveNext or after the end it returns a default pair, so Value is null.
                 try
                 {
-                    KeyValuePair<string, Polymer<U, T>> tmp = enumerator.Current;
-                    return tmp.Value;
+                    return enumerator.Current.Value;
                 }
                 catch (IndexOutOfRangeException)
                 {

@@ -97,8 +97,7 @@ namespace CalriVan
 			rtnVal.Name = string.Copy(ppmfc.Name);
 			foreach (var p in ppmfc)
 			{
-				var t = ToPolyDegNuc(p, modal);
-				rtnVal.AddMember(t);
+				rtnVal.AddMember(ToPolyDegNuc(p, modal));
 			}
 			return rtnVal;
 		}
@@ -249,8 +248,7 @@ namespace CalriVan
 			rtnVal.Name = string.Copy(pc.Name);
 			foreach (var p in pc)
 			{
-				var t = ToPolyPMF(p);
-				rtnVal.AddMember(t);
+				rtnVal.AddMember(ToPolyPMF(p));
 			}
 			return rtnVal;
 		}
