@@ -153,7 +153,7 @@ namespace CalriVan
         {
 
             double matchScore;
-            double gapOpenScore;
+            double candidateScore;
             double gapExtendScore;
             double expandScore;
 
@@ -237,10 +237,10 @@ namespace CalriVan
                     mismatchScore = kernel.ComparisonScore(r - 1, c - 1);
                     for (int state = 0; state < 3; state++)
                     {
-                        gapOpenScore = scoreMatrix[r - 1, c - 1, state] + mismatchScore;
-                        if (gapOpenScore > matchScore)
+                        candidateScore = scoreMatrix[r - 1, c - 1, state] + mismatchScore;
+                        if (candidateScore > matchScore)
                         {
-                            matchScore = gapOpenScore;
+                            matchScore = candidateScore;
                             traceBackMatrix[r, c, 1] = state;
                         }
                     }
@@ -248,10 +248,10 @@ namespace CalriVan
                     // at their unmatched cost, and the traceback stops here.
                     if (leftLocal)
                     {
-                        gapOpenScore = cumulativeScore0[r - 1] + cumulativeScore1[c - 1] + mismatchScore;
-                        if (gapOpenScore > matchScore)
+                        candidateScore = cumulativeScore0[r - 1] + cumulativeScore1[c - 1] + mismatchScore;
+                        if (candidateScore > matchScore)
                         {
-                            matchScore = gapOpenScore;
+                            matchScore = candidateScore;
                             traceBackMatrix[r, c, 1] = -1;
                         }
                     }
@@ -298,19 +298,19 @@ namespace CalriVan
                 mismatchScore = kernel.ComparisonScore(r - 1, c - 1);
                 for (int state = 0; state < 3; state++)
                 {
-                    gapOpenScore = scoreMatrix[r - 1, c - 1, state] + mismatchScore;
-                    if (gapOpenScore > matchScore)
+                    candidateScore = scoreMatrix[r - 1, c - 1, state] + mismatchScore;
+                    if (candidateScore > matchScore)
                     {
-                        matchScore = gapOpenScore;
+                        matchScore = candidateScore;
                         traceBackMatrix[r, c, 1] = state;
                     }
                 }
                 if (leftLocal)
                 {
-                    gapOpenScore = cumulativeScore0[r - 1] + cumulativeScore1[c - 1] + mismatchScore;
-                    if (gapOpenScore > matchScore)
+                    candidateScore = cumulativeScore0[r - 1] + cumulativeScore1[c - 1] + mismatchScore;
+                    if (candidateScore > matchScore)
                     {
-                        matchScore = gapOpenScore;
+                        matchScore = candidateScore;
                         traceBackMatrix[r, c, 1] = -1;
                     }
                 }
@@ -354,19 +354,19 @@ namespace CalriVan
                 mismatchScore = kernel.ComparisonScore(r - 1, c - 1);
                 for (int state = 0; state < 3; state++)
                 {
-                    gapOpenScore = scoreMatrix[r - 1, c - 1, state] + mismatchScore;
-                    if (gapOpenScore > matchScore)
+                    candidateScore = scoreMatrix[r - 1, c - 1, state] + mismatchScore;
+                    if (candidateScore > matchScore)
                     {
-                        matchScore = gapOpenScore;
+                        matchScore = candidateScore;
                         traceBackMatrix[r, c, 1] = state;
                     }
                 }
                 if (leftLocal)
                 {
-                    gapOpenScore = cumulativeScore0[r - 1] + cumulativeScore1[c - 1] + mismatchScore;
-                    if (gapOpenScore > matchScore)
+                    candidateScore = cumulativeScore0[r - 1] + cumulativeScore1[c - 1] + mismatchScore;
+                    if (candidateScore > matchScore)
                     {
-                        matchScore = gapOpenScore;
+                        matchScore = candidateScore;
                         traceBackMatrix[r, c, 1] = -1;
                     }
                 }
@@ -406,19 +406,19 @@ namespace CalriVan
             mismatchScore = kernel.ComparisonScore(r - 1, c - 1);
             for (int state = 0; state < 3; state++)
             {
-                gapOpenScore = scoreMatrix[r - 1, c - 1, state] + mismatchScore;
-                if (gapOpenScore > matchScore)
+                candidateScore = scoreMatrix[r - 1, c - 1, state] + mismatchScore;
+                if (candidateScore > matchScore)
                 {
-                    matchScore = gapOpenScore;
+                    matchScore = candidateScore;
                     traceBackMatrix[r, c, 1] = state;
                 }
             }
             if (leftLocal)
             {
-                gapOpenScore = cumulativeScore0[r - 1] + cumulativeScore1[c - 1] + mismatchScore;
-                if (gapOpenScore > matchScore)
+                candidateScore = cumulativeScore0[r - 1] + cumulativeScore1[c - 1] + mismatchScore;
+                if (candidateScore > matchScore)
                 {
-                    matchScore = gapOpenScore;
+                    matchScore = candidateScore;
                     traceBackMatrix[r, c, 1] = -1;
                 }
             }
