@@ -225,9 +225,9 @@ namespace CalriVan
         {
             if (motif.Length != width)
                 return -1;
-            byte[] mM = Motif(motif);
-            if (MotifMutabilities.ContainsKey(mM))
-                return MotifMutabilities[mM];
+            byte[] matched = Motif(motif);
+            if (MotifMutabilities.ContainsKey(matched))
+                return MotifMutabilities[matched];
             else
                 return -1;
         }

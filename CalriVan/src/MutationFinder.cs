@@ -307,8 +307,8 @@ namespace CalriVan
                             {
                                 // Codon index taken from the reference position, always in frame
                                 // 0. For example, position 7 gives codon 2, starting at base 6.
-                                int xn = (int)Math.Floor(pa.Map["Reference"][i] / 3.0);
-                                int b = xn * 3;
+                                int codon = (int)Math.Floor(pa.Map["Reference"][i] / 3.0);
+                                int b = codon * 3;
                               
                                 string refAmino;
                                 if (b + 2 < pa.Reference.Seq.Length & b > -1)
@@ -341,7 +341,7 @@ namespace CalriVan
                                 // reference amino acid and sequence amino acid.
                                 detail.Append(pmfe.ToChar(pa.Reference.Seq[pa.Map["Reference"][i]]));
                                 detail.Append("\t" + dne.ToChar(pa[s].Seq[pa.Map[s][i]]));
-                                detail.Append("\t" + xn + "\t" + refAmino + "\t" + sNucAmino);
+                                detail.Append("\t" + codon + "\t" + refAmino + "\t" + sNucAmino);
                                 mutationDictionary[s].Mutations.Add(new Mutation() { Type = MutationType.Substitution, Position = pa.Map["Reference"][i], Detail = detail.ToString() });
                             }
                         }

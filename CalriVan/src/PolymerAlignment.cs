@@ -559,17 +559,17 @@ namespace CalriVan
             List<string> orignames = GetUIDs();
             PMFKernel pmfkernel 
                 = new PMFKernel(openGapProbability, continueGapProbability);
-            PairwiseAligner2<PMFEnc, double[], PMFEnc, double[]> warpcore 
+            PairwiseAligner2<PMFEnc, double[], PMFEnc, double[]> aligner 
                 = new PairwiseAligner2<PMFEnc, double[], PMFEnc, double[]>(
                     pmfkernel);
             // The new pair's PMF side is aligned directly to the current reference, which links
             // the pair to the alignment.
             pmfkernel.Polymer0 = sing.Polymer1;
             pmfkernel.Polymer1 = Reference;
-            int[] scoreMat = warpcore.FillScoreMatrix(
+            int[] scoreMat = aligner.FillScoreMatrix(
                 logPrior, logPrior, null, null, false, false);
             PolymerPair<PMFEnc, double[], PMFEnc, double[]> res 
-                = warpcore.TraceBack(scoreMat, false, false);
+                = aligner.TraceBack(scoreMat, false, false);
             int i = 1, j = 0, k = 1;
             int n0 = res.Map[j].Length - 1;
             int n1 = res.Map[i].Length - 1;

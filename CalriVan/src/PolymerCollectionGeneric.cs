@@ -309,7 +309,7 @@ namespace CalriVan
         /// <summary>Remove a list of strings identified as polymers from the list (UIDs).</summary>
         public bool RemoveMembers(List<string> toRemove)
         {
-            bool _flag = true;
+            bool allFound = true;
             bool update_maxLength = false;
 
             // Missing UIDs are skipped but make the result false. Existing ones are still removed.
@@ -317,7 +317,7 @@ namespace CalriVan
             {
                 if (!members.ContainsKey(uid))
                 {
-                    _flag = false;
+                    allFound = false;
                 }
                 else
                 {
@@ -334,7 +334,7 @@ namespace CalriVan
             {
                 this.maxLength = getMaxLength(this);
             }
-            return _flag;
+            return allFound;
         }
 
 

@@ -22,8 +22,8 @@ namespace CalriVan
             FastqReaderState state = FastqReaderState.Start;
 
             string uid = string.Empty;
-            StringBuilder tmpStr = new StringBuilder();
-            byte[] tmpQual = null;
+            StringBuilder sequence = new StringBuilder();
+            byte[] quality = null;
             uint count = 0;
 
             using (StreamReader sr = new StreamReader(stream))
@@ -46,10 +46,10 @@ namespace CalriVan
                             }
                             break;
                         case FastqReaderState.ReadingSeq:
-                            tmpStr = new StringBuilder();
+                            sequence = new StringBuilder();
                             for (int i = 0; i < line.Length; i++)
                             {
-                                tmpStr.Append(line[i]);
+                                sequence.Append(line[i]);
                             }
                             state = FastqReaderState.Waiting;
                             break;
@@ -62,11 +62,11 @@ namespace CalriVan
                             state = FastqReaderState.ReadingQScore;
                             break;
                         case FastqReaderState.ReadingQScore:
-                            tmpQual = new byte[line.Length];
+                            quality = new byte[line.Length];
                             //read in quality scores
                             for (int i = 0; i < line.Length; i++)
                             {
-                                tmpQual[i] = 
+                                quality[i] = 
                                     (byte)(line[i] + offset);
                             }
                             state = FastqReaderState.Waiting;
@@ -75,10 +75,10 @@ namespace CalriVan
                             if (!pc.Contains(uid))
                             {
                                 //records whose sequence and quality lengths differ are skipped
-                                if (tmpStr.Length == tmpQual.Length)
+                                if (sequence.Length == quality.Length)
                                 {
-                                    pc.AddMember(new Polymer<U,T>(uid, tmpStr.ToString().ToUpper()) 
-                                    { Qual = tmpQual });
+                                    pc.AddMember(new Polymer<U,T>(uid, sequence.ToString().ToUpper()) 
+                                    { Qual = quality });
                                 }
                             }
                             count++;

@@ -50,14 +50,14 @@ namespace CalriVan
 
 		public static string WriteFasta<U, T>(PolymerAlignment<U, T> pa, bool sort_start = true) where U : MonomerEncoder<T>, new()
 		{
-			var mos = new PMFEnc();
+			var pmfe = new PMFEnc();
 			// write a PolymerAlignment to the fasta format;
 			if (pa == null)
 			{
 				return "";
 			}
 			var sb = new StringBuilder();
-			char[] o;
+			char[] chars;
 			List<string> uids = pa.GetUIDs();
 			// Orders rows by the first alignment column that maps to a residue; a row with no
 			// residue sorts as column 0.
@@ -87,14 +87,14 @@ namespace CalriVan
 			{
 				var p = pa[u];
 				sb.AppendLine('>' + p.UID);
-				o = p.SeqAsChars();
+				chars = p.SeqAsChars();
 				// A map entry below zero marks a column with no residue in this polymer, which is
 				// written as '-'.
 				for (int npos = 0; npos < pa.Length; npos++)
 				{
 					if (pa.Map[p.UID][npos] >= 0)
 					{
-						sb.Append(o[pa.Map[p.UID][npos]]);
+						sb.Append(chars[pa.Map[p.UID][npos]]);
 					}
 					else
 					{
@@ -106,12 +106,12 @@ namespace CalriVan
 			if (pa.Reference != null)
 			{
 				sb.AppendLine('>' + pa.Reference.UID);
-				o = mos.ToChars(pa.Reference.Seq);
+				chars = pmfe.ToChars(pa.Reference.Seq);
 				for (int npos = 0; npos < pa.Length; npos++)
 				{
 					if (pa.Map["reference"][npos] >= 0)
 					{
-						sb.Append(o[pa.Map["reference"][npos]]);
+						sb.Append(chars[pa.Map["reference"][npos]]);
 					}
 					else
 					{
