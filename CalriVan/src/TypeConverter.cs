@@ -23,7 +23,7 @@ namespace CalriVan
 			// nucleotide is considered.
 			if (pmf[4] > 0.5)
 			{
-				return 16;
+				return DegNucEnc.NSymbols;
 			}
 			// A flat PMF becomes 15, all four bits set; this also covers a PMF that is all gap
 			// mass below the earlier cutoff.
@@ -97,8 +97,7 @@ namespace CalriVan
 			rtnVal.Name = string.Copy(ppmfc.Name);
 			foreach (var p in ppmfc)
 			{
-				var t = ToPolyDegNuc(p, modal);
-				rtnVal.AddMember(t);
+				rtnVal.AddMember(ToPolyDegNuc(p, modal));
 			}
 			return rtnVal;
 		}
@@ -113,7 +112,7 @@ namespace CalriVan
 			int i;
 			for (i = 0; i < bytes.Length; ++i)
 			{
-				if (bytes[i] != 16)
+				if (bytes[i] != DegNucEnc.NSymbols)
 				{
 					break;
 				}
@@ -125,7 +124,7 @@ namespace CalriVan
 			// then flat.
 			for (i = bytes.Length - 1; i > firstNonGapNuc; --i)
 			{
-				if (bytes[i] != 16)
+				if (bytes[i] != DegNucEnc.NSymbols)
 				{
 					break;
 				}
@@ -135,7 +134,7 @@ namespace CalriVan
 			int lastNonGapNuc = i + 1;
 			for (i = firstNonGapNuc; i < lastNonGapNuc; ++i)
 			{
-				if (bytes[i] == 16)
+				if (bytes[i] == DegNucEnc.NSymbols)
 				{
 					rtnVal[i] = new double[] { 0.0, 0.0, 0.0, 0.0, 1.0 };
 				}
@@ -149,7 +148,7 @@ namespace CalriVan
 
 		public static double[] ToPMF(byte b, byte q)
 		{
-			if (b > 16)
+			if (b > DegNucEnc.NSymbols)
 				throw new ArgumentException(b + " is not a valid nucleotide byte code.");
 
 			// Phred conversion: q = 20 gives err 0.01, so each called base gets 0.99 / deg.
@@ -172,7 +171,7 @@ namespace CalriVan
 				ByteBits bits = new ByteBits(b);
 				for (byte i = 0; i < 4; ++i)
 				{
-					rtnVal[i] = bits[i] ? one / (double)deg : err / (4 - deg);
+					rtnVal[i] = bits[i] ? one / deg : err / (4 - deg);
 				}
 			}
 			return rtnVal;
@@ -192,7 +191,7 @@ namespace CalriVan
 			int i;
 			for (i = 0; i < bytes.Length; ++i)
 			{
-				if (bytes[i] != 16)
+				if (bytes[i] != DegNucEnc.NSymbols)
 				{
 					break;
 				}
@@ -202,7 +201,7 @@ namespace CalriVan
 			int firstNonGapNuc = i;
 			for (i = bytes.Length - 1; i > firstNonGapNuc; --i)
 			{
-				if (bytes[i] != 16)
+				if (bytes[i] != DegNucEnc.NSymbols)
 				{
 					break;
 				}
@@ -212,7 +211,7 @@ namespace CalriVan
 			int lastNonGapNuc = i + 1;
 			for (i = firstNonGapNuc; i < lastNonGapNuc; ++i)
 			{
-				if (bytes[i] == 16)
+				if (bytes[i] == DegNucEnc.NSymbols)
 				{
 					rtnVal[i] = new double[] { 0.0, 0.0, 0.0, 0.0, 1.0 };
 				}
@@ -234,7 +233,7 @@ namespace CalriVan
 			{
 				// Without quality scores the PMFs come from the degenerate codes alone, and a -33
 				// offset is passed.
-				return new Polymer<PMFEnc, double[]>(p.UID, ToPMFs(p.Seq), (string)null, -33);
+				return new Polymer<PMFEnc, double[]>(p.UID, ToPMFs(p.Seq), null, -33);
 			}
 		}
 
@@ -249,8 +248,7 @@ namespace CalriVan
 			rtnVal.Name = string.Copy(pc.Name);
 			foreach (var p in pc)
 			{
-				var t = ToPolyPMF(p);
-				rtnVal.AddMember(t);
+				rtnVal.AddMember(ToPolyPMF(p));
 			}
 			return rtnVal;
 		}
