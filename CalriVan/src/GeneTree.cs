@@ -157,7 +157,7 @@ namespace CalriVan
 				NewickTree = NewickTree.Replace("\n", string.Empty);
 			}
 			Likelihood = like;
-			setHypothenticalSequence();
+			setHypotheticalSequence();
 			// A freshly built tree has no rollback point.
 			lastNewick = null;
 			lastLike = 0;
@@ -186,7 +186,7 @@ namespace CalriVan
 			Dispose(disposing:false);
 		}
 
-		void setHypothenticalSequence()
+		void setHypotheticalSequence()
 		{
 			// The ancestor-state flag is read from the native tree only once and then cached; the
 			// copy constructor carries the cached value over.
@@ -233,7 +233,7 @@ namespace CalriVan
 			}
 			
 			Likelihood = like;
-			setHypothenticalSequence();
+			setHypotheticalSequence();
 			return ok;
 		}
 
@@ -267,7 +267,7 @@ namespace CalriVan
 			}
 
 			Likelihood = like;
-			setHypothenticalSequence();
+			setHypotheticalSequence();
 			if (seqlist.Count > 1)
 			{
 				lastNewick = null;
@@ -318,7 +318,7 @@ namespace CalriVan
 			}
 
 			Likelihood = like;
-			setHypothenticalSequence();
+			setHypotheticalSequence();
 		}
 
 		public void SaveTreeToFile(string filename)
