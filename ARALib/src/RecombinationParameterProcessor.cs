@@ -149,11 +149,11 @@ namespace ARALib
                         // derived from the top V alignment.
                         if (jPair.QueryOffset == qOffset)
                         {
-                            for (int k33 = 1; k33 < jStart; k33++)
+                            for (int jLoopIndex = 1; jLoopIndex < jStart; jLoopIndex++)
                             {
-                                if (jPair.IsGap(0, k33) == GapType.None && jPair.IsGap(1, k33) == GapType.None)
+                                if (jPair.IsGap(0, jLoopIndex) == GapType.None && jPair.IsGap(1, jLoopIndex) == GapType.None)
                                 {
-                                    int jStartIndex = jPair.Map[0][k33] + qOffset;
+                                    int jStartIndex = jPair.Map[0][jLoopIndex] + qOffset;
 
                                     //Skip this position if jStart comes before vPos. This avoids overlapping segments.
                                     if (jStartIndex <= vPos)
@@ -161,14 +161,14 @@ namespace ARALib
                                         continue;
                                     }
 
-                                    // J score is the cumulative alignment score from position k33
-                                    // to the end of the J alignment; subtracting Score[k33 - 1]
-                                    // drops everything before the J start, so k33 starts at 1 to
+                                    // J score is the cumulative alignment score from position jLoopIndex
+                                    // to the end of the J alignment; subtracting Score[jLoopIndex - 1]
+                                    // drops everything before the J start, so jLoopIndex starts at 1 to
                                     // keep that index valid.
-                                    double jScore = jPair.Score[jPair.Length - 1] - jPair.Score[k33 - 1];
+                                    double jScore = jPair.Score[jPair.Length - 1] - jPair.Score[jLoopIndex - 1];
                                     // RJ is measured from the start of the gene proper, with the P
                                     // extension length subtracted.
-                                    R.RJ = jPair.Map[1][k33] - jPair.GeneSegment.PExtensionLength;
+                                    R.RJ = jPair.Map[1][jLoopIndex] - jPair.GeneSegment.PExtensionLength;
 
                                     if (dPair != null)
                                     {
@@ -269,9 +269,9 @@ namespace ARALib
                                                         {
 
                                                             R.VDNScores = new double[R.nVDN];
-                                                            for (int k77 = 0; k77 < R.nVDN; k77++)
+                                                            for (int k = 0; k < R.nVDN; k++)
                                                             {
-                                                                R.VDNScores[k77] = NScores[vPos + k77 + 1] - NScores[vPos + k77];
+                                                                R.VDNScores[k] = NScores[vPos + k + 1] - NScores[vPos + k];
                                                             }
 
                                                             R.VDN = new double[R.nVDN][];
@@ -285,11 +285,11 @@ namespace ARALib
                                                         if (processSequence)
                                                         {
                                                             List<double[]> DJN = new List<double[]>(); 
-                                                            for (int k77 = 0; k77 < R.nDJN; k77++)
+                                                            for (int k = 0; k < R.nDJN; k++)
                                                             {
-                                                                if ((dEnd + k77 + 1 - qOffset) < NSequence.Length)
+                                                                if ((dEnd + k + 1 - qOffset) < NSequence.Length)
                                                                 {
-                                                                    DJN.Add(NSequence[dEnd + k77 + 1 - qOffset]);
+                                                                    DJN.Add(NSequence[dEnd + k + 1 - qOffset]);
                                                                 }
                                                                 else
                                                                 {
@@ -305,9 +305,9 @@ namespace ARALib
                                                         }
 
                                                         R.DJNScores = new double[R.nDJN];
-                                                        for (int k77 = 0; k77 < R.nDJN; k77++)
+                                                        for (int k = 0; k < R.nDJN; k++)
                                                         {
-                                                            R.DJNScores[k77] = NScores[dEnd + k77 + 1] - NScores[dEnd + k77];
+                                                            R.DJNScores[k] = NScores[dEnd + k + 1] - NScores[dEnd + k];
                                                         }
 
                                                         // R is reused across every loop iteration, so a copy
@@ -361,9 +361,9 @@ namespace ARALib
                                         }
 
                                         R.VDNScores = new double[R.nVDN];
-                                        for (int k77 = 0; k77 < R.nVDN; k77++)
+                                        for (int k = 0; k < R.nVDN; k++)
                                         {
-                                            R.VDNScores[k77] = NScores[vPos + k77 + 1] - NScores[vPos + k77];
+                                            R.VDNScores[k] = NScores[vPos + k + 1] - NScores[vPos + k];
                                         }
 
                                         // With no D gene, all non-templated letters are counted in
