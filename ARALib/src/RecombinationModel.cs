@@ -496,37 +496,37 @@ namespace ARALib
         public static RecombinationModel FromString(string modelString)
         {
             var pmf = new RecombinationModel();
-            var RaggedTable1 = RaggedTable.FromString(modelString);
+            var table = RaggedTable.FromString(modelString);
             var hasDs = false;
-            for (var i = 0; i < RaggedTable1.NRows; i++)
+            for (var i = 0; i < table.NRows; i++)
             {
-                if (RaggedTable1.Data[i][0][3] == 'V')
+                if (table.Data[i][0][3] == 'V')
                 {
-                    if (!pmf.VRVPMF.ContainsKey(RaggedTable1.Data[i][0]))
-                        pmf.VRVPMF.Add(RaggedTable1.Data[i][0], new Dictionary<int, double>());
-                    var r1 = int.Parse(RaggedTable1.Data[i][1]);
-                    var p = double.Parse(RaggedTable1.Data[i][2]);
-                    pmf.VRVPMF[RaggedTable1.Data[i][0]].Add(r1, p);
+                    if (!pmf.VRVPMF.ContainsKey(table.Data[i][0]))
+                        pmf.VRVPMF.Add(table.Data[i][0], new Dictionary<int, double>());
+                    var r1 = int.Parse(table.Data[i][1]);
+                    var p = double.Parse(table.Data[i][2]);
+                    pmf.VRVPMF[table.Data[i][0]].Add(r1, p);
                 }
-                else if (RaggedTable1.Data[i][0][3] == 'J')
+                else if (table.Data[i][0][3] == 'J')
                 {
-                    if (!pmf.JRJPMF.ContainsKey(RaggedTable1.Data[i][0]))
-                        pmf.JRJPMF.Add(RaggedTable1.Data[i][0], new Dictionary<int, double>());
-                    var r1 = int.Parse(RaggedTable1.Data[i][1]);
-                    var p = double.Parse(RaggedTable1.Data[i][2]);
-                    pmf.JRJPMF[RaggedTable1.Data[i][0]].Add(r1, p);
+                    if (!pmf.JRJPMF.ContainsKey(table.Data[i][0]))
+                        pmf.JRJPMF.Add(table.Data[i][0], new Dictionary<int, double>());
+                    var r1 = int.Parse(table.Data[i][1]);
+                    var p = double.Parse(table.Data[i][2]);
+                    pmf.JRJPMF[table.Data[i][0]].Add(r1, p);
                 }
-                else if (RaggedTable1.Data[i][0][3] == 'D')
+                else if (table.Data[i][0][3] == 'D')
                 {
                     hasDs = true;
-                    if (!pmf.DRDPMF.ContainsKey(RaggedTable1.Data[i][0]))
-                        pmf.DRDPMF.Add(RaggedTable1.Data[i][0], new Dictionary<int, Dictionary<int, double>>());
-                    var r1 = int.Parse(RaggedTable1.Data[i][1]);
-                    if (!pmf.DRDPMF[RaggedTable1.Data[i][0]].ContainsKey(r1))
-                        pmf.DRDPMF[RaggedTable1.Data[i][0]].Add(r1, new Dictionary<int, double>());
-                    var r2 = int.Parse(RaggedTable1.Data[i][2]);
-                    var p = double.Parse(RaggedTable1.Data[i][3]);
-                    pmf.DRDPMF[RaggedTable1.Data[i][0]][r1].Add(r2, p);
+                    if (!pmf.DRDPMF.ContainsKey(table.Data[i][0]))
+                        pmf.DRDPMF.Add(table.Data[i][0], new Dictionary<int, Dictionary<int, double>>());
+                    var r1 = int.Parse(table.Data[i][1]);
+                    if (!pmf.DRDPMF[table.Data[i][0]].ContainsKey(r1))
+                        pmf.DRDPMF[table.Data[i][0]].Add(r1, new Dictionary<int, double>());
+                    var r2 = int.Parse(table.Data[i][2]);
+                    var p = double.Parse(table.Data[i][3]);
+                    pmf.DRDPMF[table.Data[i][0]][r1].Add(r2, p);
                 }
             }
             // No D rows means a chain without D, which is marked by a null table as elsewhere in
@@ -571,57 +571,57 @@ namespace ARALib
                 }
             }
             p.JPMF = new Dictionary<string, double>();
-            foreach (var vgene in p.JRJPMF)
+            foreach (var jgene in p.JRJPMF)
             {
-                if (!p.JPMF.ContainsKey(vgene.Key))
-                    p.JPMF.Add(vgene.Key, 0);
-                foreach (var r1recVal in vgene.Value)
+                if (!p.JPMF.ContainsKey(jgene.Key))
+                    p.JPMF.Add(jgene.Key, 0);
+                foreach (var r1recVal in jgene.Value)
                 {
-                    p.JPMF[vgene.Key] += r1recVal.Value;
+                    p.JPMF[jgene.Key] += r1recVal.Value;
                 }
             }
             p.RJonJPMF = new Dictionary<string, Dictionary<int, double>>();
-            foreach (var vgene in p.JRJPMF)
+            foreach (var jgene in p.JRJPMF)
             {
-                if (!p.RJonJPMF.ContainsKey(vgene.Key))
-                    p.RJonJPMF.Add(vgene.Key, new Dictionary<int, double>());
-                foreach (var r1recVal in vgene.Value)
+                if (!p.RJonJPMF.ContainsKey(jgene.Key))
+                    p.RJonJPMF.Add(jgene.Key, new Dictionary<int, double>());
+                foreach (var r1recVal in jgene.Value)
                 {
-                    if (p.JPMF[vgene.Key] > 0)
-                        p.RJonJPMF[vgene.Key].Add(r1recVal.Key, r1recVal.Value/p.JPMF[vgene.Key]);
-                    else p.RJonJPMF[vgene.Key].Add(r1recVal.Key, 0);
+                    if (p.JPMF[jgene.Key] > 0)
+                        p.RJonJPMF[jgene.Key].Add(r1recVal.Key, r1recVal.Value/p.JPMF[jgene.Key]);
+                    else p.RJonJPMF[jgene.Key].Add(r1recVal.Key, 0);
                 }
             }
             // DPMF and RDonDPMF are left as they were when there is no D table.
             if (p.DRDPMF != null)
             {
                 p.DPMF = new Dictionary<string, double>();
-                foreach (var vgene in p.DRDPMF)
+                foreach (var dgene in p.DRDPMF)
                 {
-                    if (!p.DPMF.ContainsKey(vgene.Key))
-                        p.DPMF.Add(vgene.Key, 0);
-                    foreach (var r1recVal in vgene.Value)
+                    if (!p.DPMF.ContainsKey(dgene.Key))
+                        p.DPMF.Add(dgene.Key, 0);
+                    foreach (var r1recVal in dgene.Value)
                     {
                         foreach (var r2recVal in r1recVal.Value)
                         {
-                            p.DPMF[vgene.Key] += r2recVal.Value;
+                            p.DPMF[dgene.Key] += r2recVal.Value;
                         }
                     }
                 }
                 p.RDonDPMF = new Dictionary<string, Dictionary<int, Dictionary<int, double>>>();
-                foreach (var vgene in p.DRDPMF)
+                foreach (var dgene in p.DRDPMF)
                 {
-                    if (!p.RDonDPMF.ContainsKey(vgene.Key))
-                        p.RDonDPMF.Add(vgene.Key, new Dictionary<int, Dictionary<int, double>>());
-                    foreach (var r1recVal in vgene.Value)
+                    if (!p.RDonDPMF.ContainsKey(dgene.Key))
+                        p.RDonDPMF.Add(dgene.Key, new Dictionary<int, Dictionary<int, double>>());
+                    foreach (var r1recVal in dgene.Value)
                     {
-                        if (!p.RDonDPMF[vgene.Key].ContainsKey(r1recVal.Key))
-                            p.RDonDPMF[vgene.Key].Add(r1recVal.Key, new Dictionary<int, double>());
+                        if (!p.RDonDPMF[dgene.Key].ContainsKey(r1recVal.Key))
+                            p.RDonDPMF[dgene.Key].Add(r1recVal.Key, new Dictionary<int, double>());
                         foreach (var r2recVal in r1recVal.Value)
                         {
-                            if (p.DPMF[vgene.Key] > 0)
-                                p.RDonDPMF[vgene.Key][r1recVal.Key].Add(r2recVal.Key, r2recVal.Value/p.DPMF[vgene.Key]);
-                            else p.RDonDPMF[vgene.Key][r1recVal.Key].Add(r2recVal.Key, 0);
+                            if (p.DPMF[dgene.Key] > 0)
+                                p.RDonDPMF[dgene.Key][r1recVal.Key].Add(r2recVal.Key, r2recVal.Value/p.DPMF[dgene.Key]);
+                            else p.RDonDPMF[dgene.Key][r1recVal.Key].Add(r2recVal.Key, 0);
                         }
                     }
                 }
