@@ -191,11 +191,11 @@ namespace ARALib
             }
             else
             {
-                Clone murine = new Clone(read);
+                Clone newClone = new Clone(read);
                 // The clone key is the count before insertion, so keys run 0, 1, 2 and so on
                 // without gaps.
-                murine.Clonotype.CDR3.Name = clones.Count().ToString();
-                clones.Add(murine.Clonotype.CDR3.Name, murine);
+                newClone.Clonotype.CDR3.Name = clones.Count().ToString();
+                clones.Add(newClone.Clonotype.CDR3.Name, newClone);
             }
         }
 
@@ -264,9 +264,9 @@ namespace ARALib
             }
             else
             {
-                Clone indigo = new Clone(_read);
-                indigo.Clonotype.CDR3.Name = _clones.Count().ToString();
-                _clones.Add(indigo);
+                Clone newClone = new Clone(_read);
+                newClone.Clonotype.CDR3.Name = _clones.Count().ToString();
+                _clones.Add(newClone);
             }
         }
 
