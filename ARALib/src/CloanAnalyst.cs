@@ -333,16 +333,16 @@ namespace ARALib
                 Dictionary<string, GapType[]> indicatorH = cloan.HeavyChainAlignment.Indicator.Copy();
                 Dictionary<string, GapType[]> indicatorL = cloan.LightChainAlignment.Indicator.Copy();
                 uidKey = singlet.UIDPair[0];
-                int check2 = addPairedChain(singlet.HeavyChainPair, singlet.LightChainPair, uidKey, singlet.UIDPair);
+                int addResult = addPairedChain(singlet.HeavyChainPair, singlet.LightChainPair, uidKey, singlet.UIDPair);
                 //check for problem with heavy chain
-                if (check2 == 1)
+                if (addResult == 1)
                 {
                     // Code 1 returns before UIDKey and Count change, so there is nothing to
                     // revert.
                     return false;//on add at alignment failure
                 }//end if failure
                 //check for problem with light chain
-                if (check2 == 3)
+                if (addResult == 3)
                 {
                     //revert
                     cloan.HeavyChainAlignment.Revert(uidKey, mapH, indicatorH, refH);
@@ -353,7 +353,7 @@ namespace ARALib
                 // Accept only if the merged description length beats keeping the singlet separate,
                 // e.g. merged 180 against 100+40 + 60+30 = 230 is accepted. A code of 2 also lands
                 // in the revert below.
-                if (check2 == 0 && (cloan.MDLH + cloan.MDLL) < ((mdlH + singlet.MDLH) + (mdlL + singlet.MDLL)))
+                if (addResult == 0 && (cloan.MDLH + cloan.MDLL) < ((mdlH + singlet.MDLH) + (mdlL + singlet.MDLL)))
                 {
                     return true;
                 }//end if added pair decrease MDL measures
@@ -382,13 +382,13 @@ namespace ARALib
                 // A heavy-only singlet is keyed by its heavy UID (index 0); a light-only one by
                 // index 1.
                 uidKey = singlet.UIDPair[0];
-                int check2 = addHeavyChain(singlet.HeavyChainPair, uidKey, uidPair);
+                int addResult = addHeavyChain(singlet.HeavyChainPair, uidKey, uidPair);
                 //check for problem
-                if (check2 == 1)
+                if (addResult == 1)
                 {
                     return false;//on add at alignment failure
                 }//end if failure
-                if (check2 == 0 && cloan.MDLH < (mdl + singlet.MDLH))
+                if (addResult == 0 && cloan.MDLH < (mdl + singlet.MDLH))
                 {
                     return true;
                 }//end if added pair decrease MDL measures
@@ -410,13 +410,13 @@ namespace ARALib
                 Dictionary<string, GapType[]> indicator = cloan.LightChainAlignment.Indicator.Copy();
                 double[][] refSeq = (double[][])cloan.LightChainAlignment.Reference.Seq.Clone();
                 uidKey = singlet.UIDPair[1];
-                int check2 = addLightChain(singlet.LightChainPair, uidKey, uidPair);
+                int addResult = addLightChain(singlet.LightChainPair, uidKey, uidPair);
                 //check for problem
-                if (check2 == 1)
+                if (addResult == 1)
                 {
                     return false;//on add at alignment failure
                 }//end if failure
-                if (check2 == 0 && cloan.MDLL < (mdl + singlet.MDLL))
+                if (addResult == 0 && cloan.MDLL < (mdl + singlet.MDLL))
                 {
                     return true;
                 }//end if added pair decrease MDL measures

@@ -212,17 +212,17 @@ void ComputeUA(Polymer <DegNucEnc,byte> p, ref PolymerPair <DegNucEnc,byte,PMFEn
 
     Recombinator<DegNucEnc, byte, DegNucEnc, byte> recombinator = new Recombinator<DegNucEnc, byte, DegNucEnc, byte>(gsl, recombModel);
     Polymer<PMFEnc, double[]> uaPMF = null;
-    RecombinationAnalysisSummarizer rAnalyzer2 = new RecombinationAnalysisSummarizer();
+    RecombinationAnalysisSummarizer summarizer = new RecombinationAnalysisSummarizer();
 
     if (NoRI)
         {
         RecombinationParameters top = rpp.LogLikelihoods.TopItem;
-        gsm = rAnalyzer2.ComputeGeneSegmentMarginals(top);
+        gsm = summarizer.ComputeGeneSegmentMarginals(top);
         uaPair = recombinator.MakePMFPair(top, ri, p.UID);
         }
     else
         {
-        gsm = rAnalyzer2.ComputeGeneSegmentMarginals(rpp.LogLikelihoods, true);
+        gsm = summarizer.ComputeGeneSegmentMarginals(rpp.LogLikelihoods, true);
         uaPMF = recombinator.GetUA(rpp.LogLikelihoods);
         // Reuses the first-pass pair's query polymer and map but swaps in the marginalized
         // ancestor; this needs uaPair from the earlier pass to be non-null.
