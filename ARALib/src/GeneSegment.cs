@@ -216,48 +216,48 @@ void TransferAnnotations(char[] markers)
     // Each region start is recorded only where the marker character changes, so a run of one
     // marker sets its start once, at the run's first index. For example, "111AAA22" gives
     // CDR1Start 3 and FR2Start 6.
-    Char unc = markers[0];
+    Char currentMarker = markers[0];
     // first becomes 0 only if the array opens with '1'; otherwise it is set at the first later
     // change to '1'.
-    if (unc == '1')
+    if (currentMarker == '1')
     {
         first = 0;
     }
     for (int i = 1; i < markers.Length; i++)
     {
-        if (markers[i] != unc)
+        if (markers[i] != currentMarker)
         {
-            // Markers not listed here are skipped and do not update unc, so a later character that
+            // Markers not listed here are skipped and do not update currentMarker, so a later character that
             // matches one of them is still treated as a change.
             switch (markers[i])
             {
                 case '1':
                     first = i;
-                    unc = markers[i];
+                    currentMarker = markers[i];
                     break;
                 case 'A':
                     CDR1Start = i;
-                    unc = markers[i];
+                    currentMarker = markers[i];
                     break;
                 case '2':
                     FR2Start = i;
-                    unc = markers[i];
+                    currentMarker = markers[i];
                     break;
                 case 'B':
                     CDR2Start = i;
-                    unc = markers[i];
+                    currentMarker = markers[i];
                     break;
                 case '3':
                     FR3Start = i;
-                    unc = markers[i];
+                    currentMarker = markers[i];
                     break;
                 case 'V':
                     CDR3Start = i;
-                    unc = markers[i];
+                    currentMarker = markers[i];
                     break;
                 case '4':
                     FR4Start = i;
-                    unc = markers[i];
+                    currentMarker = markers[i];
                     break;
                 // A change to 'U' ends the scan: last becomes the index just before it, and
                 // markers after it are ignored.

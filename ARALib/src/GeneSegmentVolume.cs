@@ -26,7 +26,7 @@ namespace ARALib
             //  Assumption is that ALLELE codes are numerical
             int i = name.IndexOf('/');
             string nameroot;
-            string name2;
+            string allelePart;
             if(i<0)//  is NAME | NAME * ALLELE Code | NAME - ALLELE Code
             {
                 i = name.IndexOf('-');
@@ -36,22 +36,22 @@ namespace ARALib
                     if(i<0)//  is NAME
                         return(new string[]{name,"",""});
                     else//  is NAME*ALLELE code PRC
-                        name2 = name.Substring(i);
+                        allelePart = name.Substring(i);
                 }
                 else//  is NAME-ALLELE code PRC
-                    name2 = '-'+name.Substring(i+1).Replace('-','.');
+                    allelePart = '-'+name.Substring(i+1).Replace('-','.');
                 nameroot = name.Substring(0,i);//  both cases NAME-ALLELE CODE PRC, NAME*ALLELE code PRC
             }
             else//  is NAME/ALLELE Code
             {
                 nameroot = name.Substring(0,i);
-                name2 = name.Substring(i);
+                allelePart = name.Substring(i);
             }
-            i = name2.IndexOf('*');
-            if(i<0) return (new string[]{nameroot,name2,""});
-            string PRC = name2.Substring(i+1);
-            name2 = name2.Substring(0,i);
-            return (new string[]{nameroot,name2,PRC});
+            i = allelePart.IndexOf('*');
+            if(i<0) return (new string[]{nameroot,allelePart,""});
+            string PRC = allelePart.Substring(i+1);
+            allelePart = allelePart.Substring(0,i);
+            return (new string[]{nameroot,allelePart,PRC});
         }
         static char[]   delimiter = {'-','/'};
     }

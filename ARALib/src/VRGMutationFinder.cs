@@ -36,7 +36,7 @@ namespace ARALib
             ml.Mutations = new List<VRGMutation>();
             bool gappedQ = false;
             bool gappedS = false;
-            string gglogo = String.Empty;
+            string insertedBases = String.Empty;
             
             int topPos = pair.Length - upperLimitSetBack;
             // The count includes a column at topPos, which the loop itself does not visit.
@@ -91,7 +91,7 @@ namespace ARALib
                     else if (pair.IsGap(0, i) == GapType.None && pair.IsGap(1, i) != GapType.None)
                     {
                         gappedS = true;
-                        gglogo = dne.ToChar(pair.Polymer0.Seq[pair.Map[0][i]]).ToString();
+                        insertedBases = dne.ToChar(pair.Polymer0.Seq[pair.Map[0][i]]).ToString();
                     }
                     // Looks ahead from column i for the end of the gap run, which may be the end of
                     // the alignment, then moves i to the run's last column.
@@ -115,7 +115,7 @@ namespace ARALib
                         {
                             if (i + j < pair.Length && pair.IsGap(1, i + j) != GapType.None && pair.IsGap(0, i) == GapType.None)
                             {
-                                gglogo += dne.ToChar(pair.Polymer0.Seq[pair.Map[0][i + j]]).ToString();
+                                insertedBases += dne.ToChar(pair.Polymer0.Seq[pair.Map[0][i + j]]).ToString();
                                 continue;
                             }
                             else
@@ -125,7 +125,7 @@ namespace ARALib
                                 {
                                     Type = MutationType.Insertion,
                                     Position = i,
-                                    Detail = gglogo.Length + "\t" + gglogo + "\t\t\t"
+                                    Detail = insertedBases.Length + "\t" + insertedBases + "\t\t\t"
                                 });
                             }
                             i += j - 1;
