@@ -653,7 +653,7 @@ namespace ARALib
             // into the query; without a valid Cys position it starts at 0.
             if (ri.VScores.TopItem.Cys2CodonStart > -1 && ri.VScores.TopItem.Cys2CodonStart + 1 < ri.VScores.TopItem.Length)
             {
-                vCodon = ri.VScores.TopItem.Map[0][(int)ri.VScores.TopItem.Cys2CodonStart + 1] + 1;
+                vCodon = ri.VScores.TopItem.Map[0][ri.VScores.TopItem.Cys2CodonStart + 1] + 1;
             }
             //we only want PMF up to the J end
             int JEnd = 0;

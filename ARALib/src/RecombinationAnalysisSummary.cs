@@ -526,7 +526,7 @@ namespace ARALib
             sb.Append("\t" + summary.Mutations.NucleotidesDeleted);
             // Zero TotalBases gives NaN or infinity, since this is floating-point division and
             // does not throw.
-            sb.Append("\t" + ((double)summary.Mutations.TotalSubstitutions / (double)(summary.Mutations.TotalBases)).ToString());
+            sb.Append("\t" + ((double)summary.Mutations.TotalSubstitutions / summary.Mutations.TotalBases).ToString());
             // Printed as NaN when no assembly scored above the threshold.
             sb.Append("\t" + summary.MaximumLikelihood);
             return sb.ToString();

@@ -180,7 +180,7 @@ namespace ARALib
                     sum[t] = top.PMFs[t];
                 }
             }
-            return new Polymer<PMFEnc, double[]>(uaUID, sum, (string)null, -33);
+            return new Polymer<PMFEnc, double[]>(uaUID, sum, null, -33);
         }
 
         /// <summary>
@@ -662,7 +662,7 @@ namespace ARALib
             /// </summary>
             public GeneSegment<PMFEnc, double[]> ToGeneSegment()
             {
-                GeneSegment<PMFEnc, double[]> ua = new GeneSegment<PMFEnc, double[]>(new Polymer<PMFEnc, double[]>(uaUID, PMFs, (string)null, -33));
+                GeneSegment<PMFEnc, double[]> ua = new GeneSegment<PMFEnc, double[]>(new Polymer<PMFEnc, double[]>(uaUID, PMFs, null, -33));
                 ua.First = 0;
                 ua.Last = PMFs.Length - 1;
                 ua.Cys1CodonStart = inV(V.Cys1CodonStart);

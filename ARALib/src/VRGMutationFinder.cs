@@ -51,8 +51,8 @@ namespace ARALib
                     {
                         // Codon index relative to the reading frame, e.g. query position 10 with
                         // frame 1 gives aaPos 3 and codon start cdPos 10.
-                        int aaPos = (int)(Math.Floor((double)(pair.Map[0][i] - readingFrame) / 3.0));
-                        int cdPos = (int)(3 * Math.Floor((double)(pair.Map[0][i] - readingFrame) / 3.0)) + readingFrame;
+                        int aaPos = (int)(Math.Floor((pair.Map[0][i] - readingFrame) / 3.0));
+                        int cdPos = (int)(3 * Math.Floor((pair.Map[0][i] - readingFrame) / 3.0)) + readingFrame;
                         string t0 = String.Empty;
                         string t1 = String.Empty;
                         // A codon that runs past either end of the sequence is reported as amino
