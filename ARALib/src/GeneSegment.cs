@@ -474,7 +474,7 @@ public GeneSegmentAnnotation Copy()
 public static GeneSegmentAnnotation Copy(GeneSegmentAnnotation annotation)
 {
 
-    GeneSegmentAnnotation gsa = new GeneSegmentAnnotation
+    return new GeneSegmentAnnotation
     {
         Allele = annotation.Allele,
         CDR1Start = annotation.CDR1Start,
@@ -496,7 +496,6 @@ public static GeneSegmentAnnotation Copy(GeneSegmentAnnotation annotation)
         Segment = annotation.Segment,
         Species = annotation.Species
     };
-    return gsa;
 }
 /// <summary>
 /// Reads a tab-delimited annotation table into a Dictionary of GeneSegmentAnnotation keyed by UID.

@@ -459,8 +459,7 @@ namespace ARALib
         public static String SummaryHeader()
         {
             // Column order here must match the append order in ToString.
-            String hdr = "UID\tVGene\tProbVAllele\tProbVGene\tProbVFam\tDGene\tProbDAllele\tProbDGene\tProbDFam\tJGene\tProbJAllele\tProbJFam\tRV\tRD1\tRD2\tRJ\tCDR3\tCDR3Length\tCDR3ReadFrame\tnVDNs\tnDJNs\tAA@Cys1\tAA@Cys2\tAA@JInvRes\t#VBases\t#VSubstitutions\t#VInsertions\t#VDeletions\tMuFreq\tMDL";
-            return hdr;
+            return "UID\tVGene\tProbVAllele\tProbVGene\tProbVFam\tDGene\tProbDAllele\tProbDGene\tProbDFam\tJGene\tProbJAllele\tProbJFam\tRV\tRD1\tRD2\tRJ\tCDR3\tCDR3Length\tCDR3ReadFrame\tnVDNs\tnDJNs\tAA@Cys1\tAA@Cys2\tAA@JInvRes\t#VBases\t#VSubstitutions\t#VInsertions\t#VDeletions\tMuFreq\tMDL";
         }
         public static String ToString(RecombinationAnalysisSummary summary)
         {
@@ -472,13 +471,11 @@ namespace ARALib
             {
                 // A name plus tabs marks a row with no V assignment, keeping the row in line with
                 // the header.
-                String outStr = summary.QueryName + "\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t";
-                return outStr;
+                return summary.QueryName + "\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t";
             }
             if (summary.VProbs == null)
             {
-                String outStr = summary.QueryName + "\t" + summary.RecombPars.VGeneName + "\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t";
-                return outStr;
+                return summary.QueryName + "\t" + summary.RecombPars.VGeneName + "\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t";
             }
             StringBuilder sb = new StringBuilder();
 

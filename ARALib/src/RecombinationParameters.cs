@@ -280,9 +280,8 @@ namespace ARALib {
         /// written, so the output does not round-trip through the table readers.
         /// </summary>
         public static string Write(RecombinationParameters rp) {
-            string result = rp.VGeneName + "\t" + rp.DGeneName + "\t" + rp.JGeneName + "\t" +
+            return rp.VGeneName + "\t" + rp.DGeneName + "\t" + rp.JGeneName + "\t" +
                  rp.RV + "\t" + rp.RD1 + "\t" + rp.RD2 + "\t" + rp.RJ + "\t" + rp.SVDN + "\t" + rp.SDJN;
-            return result;
         }
 
         /// <summary>
@@ -302,8 +301,7 @@ namespace ARALib {
             rp.RD1 = Int32.Parse(components[5]);
             rp.RD2 = Int32.Parse(components[6]);
             rp.RJ = Int32.Parse(components[7]);
-            ScoredObject<RecombinationParameters> result = new ScoredObject<RecombinationParameters> {Score = score, Item = rp};
-            return result;
+            return new ScoredObject<RecombinationParameters> {Score = score, Item = rp};
         }
 
         public static ScoreManager2<RecombinationParameters> FromTable(Table table) {
@@ -324,9 +322,8 @@ namespace ARALib {
         /// probability column. This header lists VDN and DJN, but Write does not emit them.
         /// </summary>
         public static string WriteHeader() {
-            string result = "\t" + "VGene" + "\t" + "DGene" + "\t" + "JGene" + "\t"
+            return "\t" + "VGene" + "\t" + "DGene" + "\t" + "JGene" + "\t"
                 + "RV" + "\t" + "RD1" + "\t" + "RD2" + "\t" + "RJ" + "\t" + "VDN" + "\t" + "DJN";
-            return result;
         }
 
         /// <summary>
@@ -416,9 +413,8 @@ namespace ARALib {
                 !ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments.ContainsKey(rp.JGeneUID)) {
                 return -1;
             }
-            int vjLen = ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].Length - ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].PExtensionLength - rp.RV
+            return ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].Length - ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].PExtensionLength - rp.RV
                 + rp.nVDN + rp.nDJN + ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments[rp.JGeneUID].Length - ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments[rp.JGeneUID].PExtensionLength - rp.RJ;
-            return vjLen;
         }
 
         /// <summary>
@@ -429,29 +425,26 @@ namespace ARALib {
         /// </summary>
         public static int CDR3Length(RecombinationParameters rp, 
             GeneSegmentLibrary<DegNucEnc, byte> ggl) {
-            int length;
             if (ggl.Chain == ChainType.Heavy) {
                 if (!ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments.ContainsKey(rp.VGeneUID) ||
                     !ggl.GeneSegmentVolumes[SegmentType.D].GeneSegments.ContainsKey(rp.DGeneUID) ||
                     !ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments.ContainsKey(rp.JGeneUID)) {
                     return -1;
                 }
-                length = 
+                return 
                     ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].Seq.Length - ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].PExtensionLength - rp.RV
                     - (ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].Cys2CodonStart + 3) + rp.nVDN
                     + ggl.GeneSegmentVolumes[SegmentType.D].GeneSegments[rp.DGeneUID].Seq.Length - 2 * ggl.GeneSegmentVolumes[SegmentType.D].GeneSegments[rp.DGeneUID].PExtensionLength - rp.RD1 - rp.RD2
                      + rp.nDJN + ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments[rp.JGeneUID].FR4Start - ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments[rp.JGeneUID].PExtensionLength - rp.RJ;
-                return length;
             }
             if (!ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments.ContainsKey(rp.VGeneUID) ||
                 !ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments.ContainsKey(rp.JGeneUID)) {
                 return -1;
             }
-            int lengthVJ = 
+            return 
                 ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].Seq.Length - ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].PExtensionLength - rp.RV
                 - (ggl.GeneSegmentVolumes[SegmentType.V].GeneSegments[rp.VGeneUID].Cys2CodonStart + 3) + rp.nVDN + rp.nDJN
                 + ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments[rp.JGeneUID].FR4Start - ggl.GeneSegmentVolumes[SegmentType.J].GeneSegments[rp.JGeneUID].PExtensionLength - rp.RJ;
-            return lengthVJ;
         }
     }
 }
