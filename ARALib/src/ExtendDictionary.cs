@@ -17,8 +17,7 @@ namespace ARALib
             Dictionary<string, int[]> d2 = new Dictionary<string, int[]>();
             foreach (KeyValuePair<string, int[]> kv in d)
             {
-                int[] arr = (int[])kv.Value.Clone();
-                d2.Add(kv.Key, arr);
+                d2.Add(kv.Key, (int[])kv.Value.Clone());
             }//end foreach key value pair
             return d2;
         }//end extension method
@@ -31,8 +30,7 @@ namespace ARALib
             Dictionary<string, GapType[]> d2 = new Dictionary<string, GapType[]>();
             foreach (KeyValuePair<string, GapType[]> kv in d)
             {
-                GapType[] arr = (GapType[])kv.Value.Clone();
-                d2.Add(kv.Key, arr);
+                d2.Add(kv.Key, (GapType[])kv.Value.Clone());
             }//end foreach key value pair
             return d2;
         }//end extension method

@@ -88,15 +88,13 @@ namespace ARALib
                 {
                     if (dGeneAnnotations.ContainsKey(p.UID))
                     {
-                        var old = dGeneAnnotations[p.UID];
-                            var anno = old.Copy();
+                            var anno = dGeneAnnotations[p.UID].Copy();
 
                         // The complement's family name gets a 'C' suffix, and the name is rebuilt
                         // with a two-digit allele. For example, allele 1 is written as "01".
                         anno.FamilyName = anno.FamilyName + 'C';
                         anno.Name = anno.FamilyName + anno.GeneName + anno.Allele.ToString("D2");
-                            Polymer<U, T> c = p.Complement();
-                            addedComplements.Add(c);
+                            addedComplements.Add(p.Complement());
                         // The annotation is added under the same UID as the original, which is
                         // already a key there, so Dictionary.Add throws for it.
                         dGeneAnnotations.Add(p.UID, anno);
