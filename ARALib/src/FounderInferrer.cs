@@ -340,9 +340,9 @@ public UAData ComputeUCA(String treeDescriptor, PolymerAlignment <DegNucEnc,byte
     recombinationParameterProcessor.LogLikelihoods.ExponentiateAndNormalize();
     RecombinationAnalysisSummarizer recombinationAnalysisSummarizer = new RecombinationAnalysisSummarizer();
     GeneSegmentMarginals gsm = recombinationAnalysisSummarizer.ComputeGeneSegmentMarginals(recombinationParameterProcessor.LogLikelihoods, true);
-    Polymer<PMFEnc, double[]> upt = recombinator.GetUA(recombinationParameterProcessor.LogLikelihoods);
+    Polymer<PMFEnc, double[]> ua = recombinator.GetUA(recombinationParameterProcessor.LogLikelihoods);
 
-    if(upt == null)
+    if(ua == null)
     {
         uaData.MDL = double.MaxValue;
         uaData.Pair = null;
