@@ -627,23 +627,23 @@ namespace ARALib
             // The analyst writes output to a fixed placeholder file name in the working directory.
             tAnalyst.OutputFile = "Dummy.txt";
             tAnalyst.ComputeLikelihoodFunction(tree);
-            Polymer<PMFEnc, double[]> aaSeq = tAnalyst.Alignment.Reference;
-            lKernel.Polymer0 = aaSeq;
+            Polymer<PMFEnc, double[]> reference = tAnalyst.Alignment.Reference;
+            lKernel.Polymer0 = reference;
             // The mutation probability is one minus the chance that a state stays unchanged over
             // the trunk time.
             lKernel.MutationProbability = 1.0d - model.TransitionProbability(1, 1);
-            Polymer<PMFEnc, double[]> seq = new Polymer<PMFEnc, double[]>("query") { Seq = aaSeq.Seq };
+            Polymer<PMFEnc, double[]> seq = new Polymer<PMFEnc, double[]>("query") { Seq = reference.Seq };
             double[] parentNScores = lKernel.NScoreArray();
             RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte> rga;
             if (chainType == ChainType.Heavy)
             {
-                rga = new RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte>(aaSeq.Seq.Length, gslHeavy, ScoreCutoff, lKernel);
+                rga = new RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte>(reference.Seq.Length, gslHeavy, ScoreCutoff, lKernel);
             }//end if heavy chain
             else
             {
-                rga = new RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte>(aaSeq.Seq.Length, gslLight, ScoreCutoff, lKernel);
+                rga = new RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte>(reference.Seq.Length, gslLight, ScoreCutoff, lKernel);
             }//end else light chain
-            RecombinationIntermediate<PMFEnc, double[], DegNucEnc, byte> ri = rga.ProcessVDJ(aaSeq);
+            RecombinationIntermediate<PMFEnc, double[], DegNucEnc, byte> ri = rga.ProcessVDJ(reference);
             if (ri == null || ri.VScores == null || ri.VScores.Count == 0) return false;
             RecombinationParameterProcessor<PMFEnc, double[], DegNucEnc, byte> rpp = new RecombinationParameterProcessor<PMFEnc, double[], DegNucEnc, byte>(4.60);
             rpp.MaxCount = MaxParameterCount;//limit size of recombination space
