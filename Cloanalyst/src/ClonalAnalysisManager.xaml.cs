@@ -268,28 +268,28 @@ namespace Cloanalyst
         {
             StringBuilder MAoutput = new StringBuilder();
             MAoutput.AppendLine("CloneID\tUID\tTotal\tCDR.R.O\tCDR.R.E\tCDR.S.O\tCDR.S.E\tFR.R.O\tFR.R.E\tFR.S.O\tFR.S.E\tT0\tT1\tMean\tsCDR.R\tsFR.R\tsRatio");
-            foreach (string single_id in ma.Keys)
+            foreach (string cloneID in ma.Keys)
             {
-                foreach (string uid in ma[single_id].Keys)
+                foreach (string uid in ma[cloneID].Keys)
                 {
-                    if (ma[single_id][uid] != null && ma[single_id][uid].TotalObs != 0)
+                    if (ma[cloneID][uid] != null && ma[cloneID][uid].TotalObs != 0)
                     {
-                        MAoutput.Append(single_id + "\t" + uid + "\t" + ma[single_id][uid].TotalObs);
+                        MAoutput.Append(cloneID + "\t" + uid + "\t" + ma[cloneID][uid].TotalObs);
                         foreach (string s1 in new string[] { "CDR", "FR" })
                         {
                             foreach (string s2 in new string[] { "R", "S" })
                             {
-                                MAoutput.Append("\t" + ma[single_id][uid].Data[s1][s2]["O"]);
-                                MAoutput.Append("\t" + ma[single_id][uid].Data[s1][s2]["E"]);
+                                MAoutput.Append("\t" + ma[cloneID][uid].Data[s1][s2]["O"]);
+                                MAoutput.Append("\t" + ma[cloneID][uid].Data[s1][s2]["E"]);
                             }
                         }
-                        MAoutput.Append("\t" + ma[single_id][uid].Times[0] + "\t" + ma[single_id][uid].Times[1] + "\t" + (ma[single_id][uid].Times[0] + ma[single_id][uid].Times[1]) / 2.0);
-                        double ratio = ((double)ma[single_id][uid].TotalObs * ma[single_id][uid].Data["CDR"]["R"]["O"] + 4 * ma[single_id][uid].Data["CDR"]["R"]["E"]) / (4 + ma[single_id][uid].TotalObs) / ma[single_id][uid].Data["CDR"]["R"]["E"];
+                        MAoutput.Append("\t" + ma[cloneID][uid].Times[0] + "\t" + ma[cloneID][uid].Times[1] + "\t" + (ma[cloneID][uid].Times[0] + ma[cloneID][uid].Times[1]) / 2.0);
+                        double ratio = ((double)ma[cloneID][uid].TotalObs * ma[cloneID][uid].Data["CDR"]["R"]["O"] + 4 * ma[cloneID][uid].Data["CDR"]["R"]["E"]) / (4 + ma[cloneID][uid].TotalObs) / ma[cloneID][uid].Data["CDR"]["R"]["E"];
                         MAoutput.Append("\t" + Math.Log(ratio));
-                        ratio = ((double)ma[single_id][uid].TotalObs * ma[single_id][uid].Data["FR"]["R"]["O"] + 4 * ma[single_id][uid].Data["FR"]["R"]["E"]) / (4 + ma[single_id][uid].TotalObs) / ma[single_id][uid].Data["FR"]["R"]["E"];
+                        ratio = ((double)ma[cloneID][uid].TotalObs * ma[cloneID][uid].Data["FR"]["R"]["O"] + 4 * ma[cloneID][uid].Data["FR"]["R"]["E"]) / (4 + ma[cloneID][uid].TotalObs) / ma[cloneID][uid].Data["FR"]["R"]["E"];
                         MAoutput.Append("\t" + Math.Log(ratio));
-                        ratio = ((double)ma[single_id][uid].TotalObs * ma[single_id][uid].Data["CDR"]["S"]["O"] + 4 * ma[single_id][uid].Data["CDR"]["S"]["E"]) / (ma[single_id][uid].TotalObs * ma[single_id][uid].Data["FR"]["S"]["O"] + 4 * ma[single_id][uid].Data["FR"]["S"]["E"]);
-                        MAoutput.Append("\t" + Math.Log(ratio * ma[single_id][uid].Data["FR"]["S"]["E"] / ma[single_id][uid].Data["CDR"]["S"]["E"]));
+                        ratio = ((double)ma[cloneID][uid].TotalObs * ma[cloneID][uid].Data["CDR"]["S"]["O"] + 4 * ma[cloneID][uid].Data["CDR"]["S"]["E"]) / (ma[cloneID][uid].TotalObs * ma[cloneID][uid].Data["FR"]["S"]["O"] + 4 * ma[cloneID][uid].Data["FR"]["S"]["E"]);
+                        MAoutput.Append("\t" + Math.Log(ratio * ma[cloneID][uid].Data["FR"]["S"]["E"] / ma[cloneID][uid].Data["CDR"]["S"]["E"]));
                         MAoutput.AppendLine();
                     }
                 }

@@ -502,21 +502,21 @@ namespace Cloanalyst
                     // Every sequence in pc needs a computed annotation, or the whole creation
                     // fails.
                     if (!newAnnotations.ContainsKey(seq.UID)) { throw new Exception("Annotation for seq missing"); }
-                    Dictionary<string, int> calignment = newAnnotations[seq.UID];
+                    Dictionary<string, int> regionStarts = newAnnotations[seq.UID];
 
                     GeneSegmentAnnotation gsa = new GeneSegmentAnnotation();
                     gsa.Species = species;
                     gsa.Locus = chain.ToString().Substring(0, 1);
                     gsa.Segment = segtype;
                     gsa.Name = seq.Name;
-                    gsa.Cys1CodonStart = calignment["Cys1CodonStart"] - 1;
-                    gsa.Cys2CodonStart = calignment["Cys2CodonStart"] - 1;
-                    gsa.CDR1Start = calignment["CDR1Start"] - 1;
-                    gsa.FR2Start = calignment["FR2Start"] - 1;
-                    gsa.CDR2Start = calignment["CDR2Start"] - 1;
-                    gsa.FR3Start = calignment["FR3Start"] - 1;
-                    gsa.CDR3Start = calignment["CDR3Start"] - 1;
-                    gsa.FR4Start = calignment["FR4Start"] - 1;
+                    gsa.Cys1CodonStart = regionStarts["Cys1CodonStart"] - 1;
+                    gsa.Cys2CodonStart = regionStarts["Cys2CodonStart"] - 1;
+                    gsa.CDR1Start = regionStarts["CDR1Start"] - 1;
+                    gsa.FR2Start = regionStarts["FR2Start"] - 1;
+                    gsa.CDR2Start = regionStarts["CDR2Start"] - 1;
+                    gsa.FR3Start = regionStarts["FR3Start"] - 1;
+                    gsa.CDR3Start = regionStarts["CDR3Start"] - 1;
+                    gsa.FR4Start = regionStarts["FR4Start"] - 1;
                     gsaDict.Add(seq.UID, gsa);
                 }
 

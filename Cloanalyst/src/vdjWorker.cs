@@ -123,8 +123,8 @@ namespace Cloanalyst
                 timer.Start();
                 try
                 {
-                    RecombinationIntermediate<DegNucEnc, byte, DegNucEnc, byte> data0 = analyzer.ProcessVDJ(polymerToProcess);
-                    if (data0.VScores != null)
+                    RecombinationIntermediate<DegNucEnc, byte, DegNucEnc, byte> ri = analyzer.ProcessVDJ(polymerToProcess);
+                    if (ri.VScores != null)
                     {
                         // UnmatchedScoreArray0 is read straight after this assignment, so the
                         // kernel must hold the current sequence before the cumulative unmatched
@@ -138,15 +138,15 @@ namespace Cloanalyst
                             // The mutation frequency is measured against the best-scoring V
                             // segment, so Rescore only runs when VScores is present.
                             var mutationFrequency = Math.Max(minMutationFrequency,
-                                MutationFinder<DegNucEnc, byte, DegNucEnc, byte>.MutationFrequency(pair, data0.VScores.TopItem, 0, 0));
+                                MutationFinder<DegNucEnc, byte, DegNucEnc, byte>.MutationFrequency(pair, ri.VScores.TopItem, 0, 0));
                             // Jukes-Cantor style distance from the observed mismatch frequency p:
                             // t = -3/4 ln(1 - 4p/3). For example, p = 0.3 gives t = -0.75 *
                             // ln(0.6), about 0.383. The floor of minMutationFrequency keeps t
                             // above zero when the top V match has no mutations.
                             kernel.Time = -0.75 * Math.Log(1 - mutationFrequency * 4.0 / 3.0);
-                            data0.Rescore(kernel);
+                            ri.Rescore(kernel);
                         }
-                        summary = rasr.GetSummary(polymerToProcess.UID, data0, threshold, unmatchedScoreArray0, false, false);
+                        summary = rasr.GetSummary(polymerToProcess.UID, ri, threshold, unmatchedScoreArray0, false, false);
                         // MaxCount is static and shared by every summarizer, so workers built with
                         // different maxCount values overwrite each other's setting. It is assigned
                         // after GetSummary, so the first summary in a batch may be made under an
@@ -154,7 +154,7 @@ namespace Cloanalyst
                         RecombinationAnalysisSummarizer.MaxCount = maxCount;
                         if (writeAlignments)
                         {
-                            var rAlignment = Recombinator<DegNucEnc, byte, DegNucEnc, byte>.MakeMarkedUAAlignment(summary.RecombPars, data0,
+                            var rAlignment = Recombinator<DegNucEnc, byte, DegNucEnc, byte>.MakeMarkedUAAlignment(summary.RecombPars, ri,
                                 geneSegmentLibrary);
 
                             tupleList.Add(new Tuple<RecombinationAnalysisSummary, PolymerAlignment<LetterEnc, char>>(summary, rAlignment));
@@ -168,7 +168,7 @@ namespace Cloanalyst
                     {
                         // With no V scores there is no unmatched score array to pass, so the
                         // summary gets null and no alignment is produced.
-                        RecombinationAnalysisSummary summary = rasr.GetSummary(polymerToProcess.UID, data0, threshold, null, false, false);
+                        RecombinationAnalysisSummary summary = rasr.GetSummary(polymerToProcess.UID, ri, threshold, null, false, false);
                         RecombinationAnalysisSummarizer.MaxCount = maxCount;
                         tupleList.Add(new Tuple<RecombinationAnalysisSummary, PolymerAlignment<LetterEnc, char>>(summary, null));
                     }
