@@ -262,12 +262,12 @@ public UAData ComputeUCA(String treeDescriptor, PolymerAlignment <DegNucEnc,byte
     Polymer<PMFEnc, double[]> query = analyst.Alignment.Reference;
     likKernel.Polymer0 = query;
 
-    Polymer<PMFEnc, double[]> benchmark = new Polymer<PMFEnc, double[]>("query");
+    Polymer<PMFEnc, double[]> normalizedQuery = new Polymer<PMFEnc, double[]>("query");
     // The recombination analyzer is sized from the normalized reference, which has the same length
     // as query.
-    benchmark.Seq = PMFEnc.Normalize(query.Seq);
+    normalizedQuery.Seq = PMFEnc.Normalize(query.Seq);
     double[] unmatched = likKernel.NScoreArray();
-    RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte> recombinationAnalyzer = new RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte>(benchmark.Seq.Length, gsl, ScoreCutoff, likKernel);
+    RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte> recombinationAnalyzer = new RecombinationAnalyzer<PMFEnc, double[], DegNucEnc, byte>(normalizedQuery.Seq.Length, gsl, ScoreCutoff, likKernel);
     RecombinationIntermediate<PMFEnc, double[], DegNucEnc, byte> predecessorIntermediate = recombinationAnalyzer.ProcessVDJ(query);
     if (predecessorIntermediate.VScores == null)
     {
@@ -286,7 +286,7 @@ public UAData ComputeUCA(String treeDescriptor, PolymerAlignment <DegNucEnc,byte
     }
     int jEnd = ((predecessorIntermediate.JScores.Count == 0) ? 0 : predecessorIntermediate.JScores.TopItem.Map[0].Last());
     // The baseline length is the last mapped position of the top J, not jEnd - j2Start, so
-    // benchmark.Seq[j2Start + i] must stay in range for every i below it.
+    // normalizedQuery.Seq[j2Start + i] must stay in range for every i below it.
     int baselineLength = jEnd;
     double[][] baseline;
     if (baselineLength > 0)
@@ -299,7 +299,7 @@ public UAData ComputeUCA(String treeDescriptor, PolymerAlignment <DegNucEnc,byte
             baseline[i] = new double[5];
             for (int j = 0; j < 4; j++)
             {
-                baseline[i][j] = benchmark.Seq[j2Start + i][j];
+                baseline[i][j] = normalizedQuery.Seq[j2Start + i][j];
             }
         }
     }

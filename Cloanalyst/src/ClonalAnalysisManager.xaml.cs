@@ -349,9 +349,9 @@ namespace Cloanalyst
                 DegNucKernel kernel = new DegNucKernel(0.001, 0.1, new KimuraEvolutionModel(0.2, new double[] { 2.0 }));
 
                 LikelihoodDegNucKernel Lkernel = new LikelihoodDegNucKernel(0.001, 0.1, 0.2);
-                // create ui_ua_inferrer (with the selected locus's gene segment library), 
-                FounderInferrer ui_ua_inferrer = new FounderInferrer(gslProvider.SelectedGeneSegmentLibrary(pcManager.SelectedLocus), kernel, Lkernel,  null);
-                UA_results[0] = ui_ua_inferrer.ComputeUCA(tree, aln, -1.0);
+                // create founderInferrer (with the selected locus's gene segment library), 
+                FounderInferrer founderInferrer = new FounderInferrer(gslProvider.SelectedGeneSegmentLibrary(pcManager.SelectedLocus), kernel, Lkernel,  null);
+                UA_results[0] = founderInferrer.ComputeUCA(tree, aln, -1.0);
                 // and compute the UA.
                 Message += "UCA computation complete.\n";
                 Message += "MDL = " + UA_results[0].MDL+"\n";
